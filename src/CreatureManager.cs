@@ -561,7 +561,7 @@ namespace NorteRix
             {
                 switch (code)
                 {
-                    case Net.EvRoundStart:
+                    case Net.EvSync:
                         if (!trusted) return;
                         object[] rs = (object[])data;
                         string modVersion = (string)rs[0], levelId = (string)rs[1];
@@ -595,7 +595,7 @@ namespace NorteRix
                         }
                         break;
 
-                    case Net.EvState:
+                    case Net.EvHidden:
                         if (!trusted || !Active) return;
                         // Index layout: 0 hidden, 1 revealed, 2 watched, 3 delivered, 4 goal, 5
                         // explorers won, 6 focus, 7 scream, 8 to 10 bodies, 11 sprint, 12
@@ -683,7 +683,7 @@ namespace NorteRix
                         }
                         break;
 
-                    case Net.EvMessage:
+                    case Net.EvMsg:
                         {
                             if (!trusted) return;
                             object[] m = (object[])data;
@@ -701,7 +701,7 @@ namespace NorteRix
                             break;
                         }
 
-                    case Net.EvOrderG:
+                    case Net.EvPing:
                         {
                             if (!trusted || !IsLocalCreature) return;
                             object[] o = (object[])data;
@@ -723,7 +723,7 @@ namespace NorteRix
                             break;
                         }
 
-                    case Net.EvState2:
+                    case Net.EvStatus:
                         {
                             if (!trusted || !IsLocalCreature) return;
                             float[] t = (float[])data;
@@ -749,7 +749,7 @@ namespace NorteRix
                             break;
                         }
 
-                    case Net.EvReqRepair:
+                    case Net.EvRepair:
                         if (!IsHost || !Active) return;
                         // The creature may not request door repairs.
                         if (Net.Multi && sender == CreatureActor) return;   // pas la creature
@@ -757,19 +757,19 @@ namespace NorteRix
                         break;
 
                     // Accepted from any sender and keyed by that sender.
-                    case Net.EvLantern: Lamp.OnState(sender, (bool)data); break;
+                    case Net.EvLamp: Lamp.OnState(sender, (bool)data); break;
 
-                    case Net.EvGenSync:
+                    case Net.EvGen:
                         if (!trusted || IsHost) return;
                         Generators.OnSync((object[])data);
                         break;
 
-                    case Net.EvMiniSync:
+                    case Net.EvMini:
                         if (!trusted || IsHost) return;
                         Minis.OnSync(this, (object[])data);
                         break;
 
-                    case Net.EvHoleSync:
+                    case Net.EvHoles:
                         if (!trusted || IsHost) return;
                         RatHoles.OnSync((object[])data);
                         break;
@@ -780,7 +780,7 @@ namespace NorteRix
                         RatHoles.HostRequest(this, Net.Multi ? sender : Net.LocalActor, (int[])data);
                         break;
 
-                    case Net.EvEvent:
+                    case Net.EvBalls:
                         {
                             if (!trusted) return;
                             object[] a = (object[])data;
@@ -802,7 +802,7 @@ namespace NorteRix
                             break;
                         }
 
-                    case Net.EvReq:
+                    case Net.EvBallReq:
                         {
                             if (!IsHost || !Active) return;
                             float[] rq = (float[])data;
@@ -823,12 +823,12 @@ namespace NorteRix
                             break;
                         }
 
-                    case Net.EvHoleAnswer:
+                    case Net.EvHoleAns:
                         if (!trusted) return;
                         RatHoles.OnAnswer(this, (int[])data);
                         break;
 
-                    case Net.EvReady:
+                    case Net.EvSmall:
                         {
                             // The same event carries two payloads: a float array goes to Souls,
                             // anything else is read as a bool for Small.
@@ -843,7 +843,7 @@ namespace NorteRix
                         Lobby.OnSync((object[])data);
                         break;
 
-                    case Net.EvCtrl:
+                    case Net.EvAction:
                         if (!IsHost || !Active || (Net.Multi && sender != CreatureActor)) return;
                         Host.Action((byte)data);
                         break;
@@ -1028,8 +1028,8 @@ namespace NorteRix
                 y = im.GetMovementY();
                 run = im.KeyHold(InputKey.Stamina);
                 // A click first goes to Telsarix; only if it does not use it is action 1 sent.
-                if (im.KeyDown(InputKey.Interact) && !Telsarix.TryPossessClick(this)) Net.Send(Net.EvCtrl, (byte)1);
-                if (im.KeyDown(InputKey.Tumble)) Net.Send(Net.EvCtrl, (byte)2);
+                if (im.KeyDown(InputKey.Interact) && !Telsarix.TryPossessClick(this)) Net.Send(Net.EvAction, (byte)1, 0, true);
+                if (im.KeyDown(InputKey.Tumble)) Net.Send(Net.EvAction, (byte)2, 0, true);
             }
             bool lookScan = !chat && !DebugMenu.Open && !TutoPlayer.Playing && Input.GetMouseButton(1);
             // A change of the scan button resets the timer so the change is sent the same frame.

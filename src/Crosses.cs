@@ -295,7 +295,7 @@ namespace NorteRix
             for (int i = 0; i < List.Count; i++) { keys[i] = List[i].Key; held[i] = List[i].Held ? 1 : 0; }
             // Keys and held flags are parallel arrays. The level id lets clients on another level
             // ignore the message.
-            Net.Send(198, new object[] { KState, CreatureManager.CurrentLevelId(), keys, held });
+            Net.Send(198, new object[] { KState, CreatureManager.CurrentLevelId(), keys, held }, -1, false);
         }
 
         internal static void OnEvent(CreatureManager m, object[] a)

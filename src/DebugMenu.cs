@@ -517,7 +517,7 @@ namespace NorteRix
             {
                 Card("Ames et Veilleurs");
                 var mine = Puppets.Mine;
-                Stat("Moi", Souls.Current == Souls.Mode.Alive ? "vivant (ou pas encore ame)"
+                Stat("Moi", Souls.Current == Souls.Mode.None ? "vivant (ou pas encore ame)"
                     : Souls.Current == Souls.Mode.Free ? "AME libre"
                     : Souls.Current == Souls.Mode.Puppet ? "dans un VEILLEUR" : "CAPTIF de la creature");
                 int habites = 0;
@@ -1037,7 +1037,7 @@ namespace NorteRix
             {
                 GUILayout.BeginHorizontal();
                 // Hidden ones show the seconds until they return, never a negative value.
-                string info = q.State == Minis.H.Hidden ? $"revient dans {Mathf.Max(0f, q.BackAt - Time.time):0} s" : $"{Vector3.Distance(myPos, q.Pos):0} m";
+                string info = q.State == Minis.St.Away ? $"revient dans {Mathf.Max(0f, q.BackAt - Time.time):0} s" : $"{Vector3.Distance(myPos, q.Pos):0} m";
                 GUILayout.Label($"#{q.Id}   {Minis.StateName(q.State)}   {info}", sText, GUILayout.Width(380));
                 if (GUILayout.Button("Retirer", sBtnSmall, GUILayout.Width(80))) Minis.DebugRemove(m, q);
                 GUILayout.EndHorizontal();

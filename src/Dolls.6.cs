@@ -90,7 +90,7 @@ internal static partial class Dolls
                     // When stalking ends, the doll waits 35 to 70 s before stalking again and
                     // switches straight to hiding in the same tick.
                     mind.NextStalk = now + UnityEngine.Random.Range(35f, 70f);
-                    mind.Intent = Mind.Hide; mind.HideGoing = false;
+                    mind.Intent = IntHide; mind.HideGoing = false;
                     return MindHide(m, d, mind, c, now, dt);
                 }
                 // The stalk distance is 7 m at Bold 0 and 4.5 m at Bold 1. The doll stops when
@@ -118,7 +118,7 @@ internal static partial class Dolls
                 }
                 return true;
             }
-            case Mind.Hide:
+            case IntHide:
                 return MindHide(m, d, mind, c, now, dt);
             default:
                 // Assise dans sa cachette : elle y reste jusqu'a la fin du delai.
@@ -136,7 +136,7 @@ internal static partial class Dolls
                     if (UnityEngine.Random.value < 0.6f + 0.35f * mind.Nervous)
                     {
                         mind.HideGoing = false;
-                        mind.Intent = Mind.Hide;
+                        mind.Intent = IntHide;
                         return MindHide(m, d, mind, c, now, dt);
                     }
                     return false;

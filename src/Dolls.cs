@@ -12,6 +12,13 @@ namespace NorteRix {
         internal const int KindStates = 10, KindSound = 11;
         private const int StIdle = 0, StWalk = 1, StFlee = 2, StTired = 3, StHeld = 4, StSleep = 5, StCaptured = 6, StHollow = 7, StHollowHeld = 8, StPyre = 9, StDrown = 10, StRot = 11;
         private const int StFrozen = 12, StHide = 13, StWatch = 14, StSneak = 15, StStalk = 16;
+        // Noms des etats sous lesquels la possession et l'esprit des poupees les lisent.
+        // Extracting, Extracted, Smash, Roam, Locked et Air ne sont aucun etat de poupee.
+        private static class St {
+            internal const int Sit = StHide, Wander = StIdle, Rest = StIdle, Walk = StWalk, Chase = StFlee, Grabbed = StHeld;
+            internal const int Sleep = StSleep, Caged = StCaptured, Holy = StDrown, Dying = StPyre, Dead = StRot, Broken = StHollow, Fallen = StFrozen;
+            internal const int Extracting = 100, Extracted = 101, Smash = 102, Roam = 103, Locked = 104, Air = 105;
+        }
         internal const int KindIntro = 12, KindIntroSpots = 13;
         internal const float PyreTime = 4.5f;
         internal const float BurnTime = 7f, RotTime = 5f;

@@ -214,7 +214,7 @@ namespace NorteRix
         class Flick { public Light L; public float Base, Seed; }
 
         // La robe : un profil de rayons par hauteur, évasé sous la taille, et une cape par-dessus.
-        sealed class Robe
+        sealed class RobeShape
         {
             public List<Vector2> prof; public float waist, bottom, seed, amp; public List<float> hs;
             public bool seated;

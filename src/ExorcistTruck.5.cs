@@ -10,7 +10,6 @@ namespace NorteRix;
 
 internal static partial class ExorcistTruck
 {
-	private static float exNextStruggle;
 
 	private static void Tear(int i, float now)
 	{

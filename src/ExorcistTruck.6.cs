@@ -470,6 +470,7 @@ namespace NorteRix
             // bone.
             host.SetParent(d.Host, true);          // sous l'os porteur du torse
             Func<float, float, float> outer = lastOuter;
+            var slice = new BodySlice { r = r, d = d, body = body, outer = outer };
 
             float shoulder = d.Top - 0.03f;                                        // haut d'epaule
             // A third of the torso height, kept within 0.14 to 0.26: Top 1.2, Bottom 0.4 gives
@@ -483,13 +484,13 @@ namespace NorteRix
                     // 0.62 r to 0.012, so the strands nearly meet at the bottom.
                     float u = i / 9f;
                     float w = Mathf.Lerp(r * 0.62f, 0.012f, u);
-                    Bead(host, jn(side * w, Mathf.Lerp(shoulder, chest + 0.075f, u), r, d, body, outer), 0.022f, bead, PrimitiveType.Sphere, Quaternion.identity);
+                    Bead(host, BodyPoint(side * w, Mathf.Lerp(shoulder, chest + 0.075f, u), ref slice), 0.022f, bead, PrimitiveType.Sphere, Quaternion.identity);
                 }
             // ...et la croix au bout
             Quaternion facing = Quaternion.LookRotation(body.forward, body.up);
             // Pushed 8 mm forward so the cross sits in front of the beads rather than inside the
             // torso.
-            Vector3 minH = jn(0f, chest, r, d, body, outer) + body.forward * 0.008f;
+            Vector3 minH = BodyPoint(0f, chest, ref slice) + body.forward * 0.008f;
             Bead(host, minH, 0f, ChapelArt.Gold, PrimitiveType.Cube, facing, new Vector3(0.03f, 0.15f, 0.018f));          // la hampe
             Bead(host, minH + body.up * 0.035f, 0f, ChapelArt.Gold, PrimitiveType.Cube, facing, new Vector3(0.095f, 0.028f, 0.018f)); // la traverse
         }

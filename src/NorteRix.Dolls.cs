@@ -132,7 +132,7 @@ namespace NorteRix
             d.StunUntil = now + 0.35f;
             Net.Send(198, new object[] { 81, d.Key, best.Id, hitp, 1 }, -1, true);
             m.Host.SendPingPublic(hitp, 0, best.Id, 40f);
-            Telsarix.HostSnd(Telsarix.SK.Stab, c, d.Key);
+            Telsarix.HostSnd(Telsarix.SndCackle, c, d.Key);
             Plugin.Log.LogInfo($"Creature : [Possession] la poupee {d.Key} poignarde {best.Id} (ralenti + saignement)");
         }
 
@@ -278,7 +278,7 @@ namespace NorteRix
                 TelsarixDisarm(m, d, Center(d), true);
                 return;
             }
-            Telsarix.HostSnd(Telsarix.SK.Wall, Center(d), d.Key);
+            Telsarix.HostSnd(Telsarix.SndHit, Center(d), d.Key);
             if (m.CreatureActor > 0) Net.Send(183, new object[] { $"Il te COGNE contre le mur ! ({t.Hits}/{have}) Encore {have - t.Hits} et il t'arrache ton couteau", 2.5f }, m.CreatureActor, true);
         }
 
@@ -504,7 +504,7 @@ namespace NorteRix
             // A freshly armed doll waits 8 s before its first stab.
             Td(d).NextStab = Time.time + 8f;
             Td(d).FleeUntil = 0f; Td(d).FuryUntil = 0f; Td(d).VengefulUntil = 0f;
-            Telsarix.HostSnd(Telsarix.SK.Arm, Center(d), d.Key);
+            Telsarix.HostSnd(Telsarix.SndPick, Center(d), d.Key);
             Plugin.Log.LogInfo($"Creature : [Telsarix] la poupee {d.Key} est ARMEE ({why}) : {ArmedCount()}/{ArmedCap(CreatureManager.I)}");
         }
         private static void TelsarixDisarm(CreatureManager m, Doll d, Vector3 c, bool byImpact)

@@ -1,6 +1,5 @@
 using BepInEx;
 using BepInEx.Configuration;
-using NorteRix.annexe;
 using HarmonyLib;
 using LevelGeneration;
 using Photon.Pun;

@@ -1768,7 +1768,7 @@ namespace NorteRix
             float gs = Screen.height / 1080f;
             foreach (Minis.Mini em in Minis.List)
             {
-                if (!revealed.Contains(em.Id) || em.State == Minis.St.Dead) continue;
+                if (!revealed.Contains(em.Id) || em.State == Minis.St.Away) continue;
                 Vector3 sp = cam.WorldToViewportPoint(em.ShownPos + Vector3.up * 1.6f);
                 // Skips points behind the camera.
                 if (sp.z <= 0f) continue;

@@ -1251,14 +1251,13 @@ namespace NorteRix
                 autoTruckStep++;
                 try { a(); } catch (System.Exception e) { Plugin.Log.LogWarning("QuickStart : [camion] " + e.Message); }
             }
-            // Floor and Point read f, which is assigned a few lines below. They are only called
-            // from the actions, which run after that assignment. Heights are offsets above
+            float f = ExorcistTruck.FloorY;
+            // Floor and Point read f, assigned just above. Heights are offsets above
             // ExorcistTruck.FloorY, and Floor adds 0.05 so the stand point is just above the
             // floor.
             Vector3 Floor(float x, float z) => ExorcistTruck.W(x, f + 0.05f, z);
             Vector3 Point(float x, float y, float z) => ExorcistTruck.W(x, f + y, z);
             idx = 0; done = false;
-            float f = ExorcistTruck.FloorY;
             float bx = ExorcistTruck.BackX;
             At(6f, () =>
             {

@@ -352,7 +352,7 @@ namespace NorteRix {
                 Hud.Message($"Trop tot : possession dans {Mathf.CeilToInt(PossCdLeft)} s", 2f);
                 return true;
             }
-            Net.Send(199, new float[] { 95f, selKey }, targetActor: 0, reliable: true);
+            Net.Send(199, new float[] { 95f, selKey }, target: 0, reliable: true);
             return true;
         }
 
@@ -469,7 +469,7 @@ namespace NorteRix {
             // Layout: sub-id, level id, knives, chests, chest keys, lockers. The send is
             // unreliable; a lost packet is covered by the full resend at most 3 s later.
             Net.Send(198, new object[] { KState, CreatureManager.CurrentLevelId(), kp, cp, ck, cl },
-                targetActor: -1, reliable: false);
+                target: -1, reliable: false);
         }
 
         // Couteau lache au sol (dormant le temps indique).
@@ -497,12 +497,12 @@ namespace NorteRix {
         internal static void HostSnd(int snd, Vector3 at, int key) {
             // Muted dolls stay silent except for hit sounds.
             if (key != 0 && snd != SndHit && Dolls.TelsarixMuteKey(key)) return;
-            Net.Send(198, new object[] { KSnd, snd, at, key }, targetActor: -1, reliable: false);
+            Net.Send(198, new object[] { KSnd, snd, at, key }, target: -1, reliable: false);
         }
         // Hote : le joueur doit lacher la poupee.
         internal static void HostRelease(int actor, int why) {
             // Actor numbers of 0 or less are not sent.
-            if (actor > 0) Net.Send(198, new object[] { KRelease, why }, targetActor: actor, reliable: true);
+            if (actor > 0) Net.Send(198, new object[] { KRelease, why }, target: actor, reliable: true);
         }
         // Niveau genere cote hote : poser les couteaux (sol) et les coffres.
         internal static void HostPlace(CreatureManager m) {
@@ -1104,7 +1104,7 @@ namespace NorteRix {
             if (m == null) return "?";
             int key = Dolls.List.Count>0 ? Dolls.List[0].Key : 0;
             Vector3 at = PlayerAvatar.instance ? PlayerAvatar.instance.transform.position + Vector3.up : Vector3.zero;
-            Net.Send(198, new object[] { KStab, key, Net.LocalActor, at }, targetActor: -1, reliable: true);
+            Net.Send(198, new object[] { KStab, key, Net.LocalActor, at }, target: -1, reliable: true);
             if (m.IsHost) m.Host.SendPingPublic(at, 0, Net.LocalActor, 40f);   // le ping te designe
             return "coup de couteau (effets seulement)";
         }

@@ -1147,7 +1147,7 @@ namespace NorteRix
                 x.Eye = eyeGo.AddComponent<Light>();
                 x.Eye.type = LightType.Point; x.Eye.range = 2.6f; x.Eye.shadows = LightShadows.None;
                 x.Eye.color = new Color(1f, 0.55f, 0.15f);
-                Plugin.Log.LogInfo("Creature : [Mini] #" + x.Id + " visuel cree (Robe " + rawH.ToString("0.00") + " m -> " + Cfg.MiniTaille.ToString("0.00") + " m, echelle x" + factor.ToString("0.00") + ")");
+                Plugin.Log.LogInfo("Creature : [Mini] #" + x.Id + " visuel cree (Robe " + rawH.ToString("0.00") + " m -> " + Cfg.MiniTaille.V.ToString("0.00") + " m, echelle x" + factor.ToString("0.00") + ")");
             }
             catch (Exception e)
             {

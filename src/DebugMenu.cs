@@ -555,7 +555,7 @@ namespace NorteRix
                         }
                         if (Btn("Revoir le film des morts"))
                         {
-                            Open = false; TutoPlayer.Start(death: false, replay: true, pause: false);
+                            Open = false; TutoPlayer.Start(false, dead: true);
                         }
                     });
                 }

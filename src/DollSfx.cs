@@ -13,7 +13,7 @@ internal static class DollSfx
     /// </summary>
     private const int Rate = 44100;
 
-    internal static void Play(int snd, Transform follow, Vector3 at, int size)
+    internal static void Play(int snd, Transform follow, Vector3 at, int size = 1)
     {
         try
         {
@@ -55,7 +55,7 @@ internal static class DollSfx
     /// <summary>Ultra-V3 — l'ambiance : le souffle de l'âme captive, lointain,
     /// presque inaudible (une vingtaine de mètres) — le secret sonore de la
     /// Poupée. Quelques instances tout au plus dans une manche : aucun coût.</summary>
-    internal static void Soul(Vector3 at, int size)
+    internal static void Soul(Vector3 at, int size = 1)
     {
         try
         {

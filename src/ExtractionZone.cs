@@ -240,7 +240,7 @@ internal static class ExtractionZone
     }
 
     // Comme Inside, sans les salles des téléporteurs.
-    internal static bool InsideExtraction(Vector3 p, float margin)
+    internal static bool InsideExtraction(Vector3 p, float margin = 0f)
     {
         Refresh();
         foreach (var b in boxes)

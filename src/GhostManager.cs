@@ -55,7 +55,7 @@ internal class GhostManager
     /// <summary>
     /// With outline null, outline mode is always off.
     /// </summary>
-    internal GhostManager(Color tint, Func<float> life, float alpha,
+    internal GhostManager(Color tint, Func<float> life, float alpha = 0.55f,
                           Func<bool> outline = null)
     {
         Tint = tint;
@@ -395,7 +395,7 @@ internal class GhostManager
 
     // seenForReal dit si l'objet reel est percu a l'instant : son fantome
     // est alors ecourte.
-    internal void Update(Camera cam, bool visible, Func<int, bool> seenForReal)
+    internal void Update(Camera cam, bool visible, Func<int, bool> seenForReal = null)
     {
         if (ghosts.Count == 0)
         {

@@ -540,7 +540,7 @@ namespace NorteRix
         }
 
         // Cadre sombre a trait rouge (accueil et choix)
-        internal static void Frame(TutoPix p, Btn b, bool on, bool primary, float a, uint accent = Red)
+        internal static void Frame(TutoPix p, Btn b, bool on, bool primary = false, float a = 1f, uint accent = Red)
         {
             // RedDark is used only when the accent is exactly Red. Other accents are darkened to
             // 18%.

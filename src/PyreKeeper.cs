@@ -83,7 +83,7 @@ internal static class PyreKeeper
                 // Root is cleared before the handover so that a later Clear() cannot destroy the
                 // object NpcExodus now holds.
                 root = null;
-                NpcExodus.Take(keep, visual, "Frere Gaspard", tp, bubble: false, minSeconds: 0.5f);
+                NpcExodus.Take(keep, visual, "Frere Gaspard", tp, viaPod: false, delay: 0.5f);
                 // Thrown logs are unparented (see Release), so they would not leave with root.
                 // They are destroyed here.
                 foreach (var l in logs)
@@ -202,7 +202,7 @@ internal static class PyreKeeper
 
         GameObject vis = null;
         // A failed clone is logged and Build returns false, so it is retried 2 s later.
-        try { vis = BotManager.CloneVisual(ply, CreatureManager.I, offline: true); }
+        try { vis = BotManager.CloneVisual(ply, CreatureManager.I, noCosmetics: true); }
         catch (Exception ex) { Plugin.Log.LogWarning($"Creature : [Gardien] copie impossible : {ex.Message}"); }
         if (!vis) return false;
 
@@ -276,7 +276,7 @@ internal static class PyreKeeper
         if (armR) armR.localRotation = armRest;
         NpcRig.FindPupils(vis.transform, pupils);
         ExorcistTruck.Skin(vis, ply, new Color(0.92f, 0.92f, 0.9f));
-        ExorcistTruck.Robe(vis.transform, black: false, new Color(0.12f, 0.3f, 0.12f));
+        ExorcistTruck.Robe(vis.transform, seated: false, new Color(0.12f, 0.3f, 0.12f));
         ExorcistTruck.Necklace(vis.transform);
 
         var col = new GameObject("CreatureGardienCollision");

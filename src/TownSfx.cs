@@ -14,14 +14,16 @@ namespace NorteRix
     internal static class Sfx
     {
         /// <summary>
-        /// Filled by Init, which runs on the first Play call; null until then.
+        /// Filled by Init, which runs before the first use of Sfx.
         /// </summary>
         internal static AudioClip Hit, Kill, Thud, Whoosh, Tick;
+
+        static Sfx() { try { Init(); } catch (Exception e) { Plugin.Log.LogWarning("Creature : sons de retour impossibles (" + e.Message + ")"); } }
 
         private static AudioSource src;
         private const int Rate = 44100;
 
-        internal static void Play(AudioClip clip, float volume)
+        internal static void Play(AudioClip clip, float volume = 1f)
         {
             try
             {

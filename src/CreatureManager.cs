@@ -297,6 +297,7 @@ namespace NorteRix
             Safe.Run("Boules (decor)", this, m => RatBalls.LateUpdate(m));
             Safe.Run("Mini-monstres", this, m => Minis.LateUpdate(m));
             Safe.Run("Poupees", this, m => Dolls.LateUpdate(m));
+            Safe.Run("Feu", this, m => HolyFire.Update(Time.deltaTime));
             Safe.Run("Gore", this, m => Gore.LateUpdate(m));
             Safe.Run("Membres", this, m => DollParts.LateUpdate(m));
             Safe.Run("Rituel", this, m => Ritual.LateUpdate(m));
@@ -305,6 +306,7 @@ namespace NorteRix
             Safe.Run("Hantise", this, m => Hantise.LateUpdate(m));
             Safe.Run("Veilleurs", this, m => Puppets.LateUpdate(m));
             Safe.Run("Ames (affichage)", this, m => Souls.LateUpdate(m));
+            Safe.Run("Ames (camera)", this, m => Souls.DriveCamera(SpectateCamera.instance));
             Safe.Run("Lueur", this, m => m.UpdateGlow());
             Safe.Run("Skin Ombeline", this, m => RobeSkin.LateUpdate(m));
             Safe.Run("Ombre", this, m => ShadowLights.Update(m));
@@ -347,8 +349,8 @@ namespace NorteRix
                 ((SemiUI)MissionUI.instance).Hide();
 
             Safe.Run("Silhouette creature", this, m => m.ExplorerFocusView());
-            // Auras are emptied every frame, so they must be added again each frame.
-            Auras.Clear();
+            // Une aura par corps a ranimer ; Update detruit celles des corps qui n'y sont plus.
+            Safe.Run("Aura de ranimation", this, m => m.Auras.Update(m.Bodies, Camera.main));
 
             Safe.Run("Reconstruction", this, m => BodyRebuild.Update(m));
         }
@@ -486,8 +488,8 @@ namespace NorteRix
             if (IsHost) RatBalls.HostReset();
             Minis.Reset();
             Dolls.ClearAll();
-            Crosses.ClearAll();
             if (IsHost) Crosses.HostReset();
+            Crosses.ClearAll();
             Hantise.Clear();
             if (IsHost) Hantise.HostReset();
             Puppets.Clear();
@@ -531,8 +533,8 @@ namespace NorteRix
             RatBalls.ClearAll();
             Minis.Reset();
             Dolls.ClearAll();
-            Crosses.ClearAll();
             if (IsHost) Crosses.HostReset();
+            Crosses.ClearAll();
             Hantise.Clear();
             if (IsHost) Hantise.HostReset();
             if (IsHost) Puppets.HostReset();

@@ -164,7 +164,7 @@ internal static class DollParts
 				{
 					// Force fades linearly to zero at 9 s. Example: at 4.5 s, fade is 0.5.
 					float fade = 1f - life / 9f;
-					if (p.Limb <= 1)      // jambe : sautille vers la poupee
+					if (p.Limb >= 2 && p.Limb <= 3) // jambe : sautille vers la poupee
 					{
 						p.NextKick = now + UnityEngine.Random.Range(0.35f, 0.7f);
 						Dolls.Doll d = Dolls.List.Find(x => x.Key == p.Doll);
@@ -175,7 +175,7 @@ internal static class DollParts
 						if (to.magnitude > 0.3f && to.magnitude < 8f)
 							rb.AddForce(to.normalized * (0.55f * fade) + Vector3.up * (0.35f * fade), ForceMode.Acceleration);
 					}
-					else if (p.Limb <= 3) // bras : elan aleatoire, roulement
+					else if (p.Limb <= 1) // bras : elan aleatoire, roulement
 					{
 						p.NextKick = now + UnityEngine.Random.Range(0.5f, 1.4f);
 						rb.AddForce((UnityEngine.Random.insideUnitSphere * 0.6f + Vector3.up * 1.4f) * fade, ForceMode.Acceleration);

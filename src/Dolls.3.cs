@@ -68,7 +68,6 @@ internal static partial class Dolls
 
         Fluff.Update(dt);
         DollSoul.Update(dt);
-        HolyFire.Update(dt);
         UpdateAuras(m, dt);
         UpdateSense(m, dt);
     }

@@ -313,6 +313,8 @@ namespace NorteRix
                 GoreSfx.Shriek(at);
                 // Sang sur le sol.
                 Vector3 foot = d.Vis != null && d.Vis.Root ? d.Vis.Root.transform.position : joint;
+                // La silhouette a la craie, la ou la poupee a perdu la tete.
+                GoreArt.Chalk(foot, bloody, key);
                 if (bloody && Physics.Raycast(foot + Vector3.up * 0.3f, Vector3.down, out var gh, 3f, LayerMask.GetMask("Default"), QueryTriggerInteraction.Ignore))
                     GoreArt.Splat(gh.point, gh.normal, 0.20f, false);
             }

@@ -148,7 +148,7 @@ namespace NorteRix
                 // feet.
                 if (hit.distance < 1.5f) continue;
                 if (!Hidden(cam, hit.point)) continue;
-                bool floor = Mathf.Abs(hit.normal.y) < 0.5f;
+                bool floor = Mathf.Abs(hit.normal.y) >= 0.5f;
                 float size = Random.Range(0.18f, 0.45f) * (0.7f + 0.6f * Gore.Level);
                 GoreArt.Splat(hit.point, hit.normal, floor ? size * 0.8f : size, floor);
                 if (!floor && Random.value < 0.5f)

@@ -2657,6 +2657,7 @@ namespace NorteRix
             // A creature win takes one back off levelsCompleted, never below zero, before
             // ChangeLevel runs.
             if (CreatureWon && RunManager.instance && RunManager.instance.levelsCompleted > 0) { RunManager.instance.levelsCompleted--; }
+            Lobby.WaitingRoomRequested = true;
             try { RunManager.instance.ChangeLevel(true, false, RunManager.ChangeLevelType.Normal); }
             catch (System.Exception ex) { Plugin.Log.LogWarning("Creature : passage a la salle d'attente impossible (" + ex.Message + ")"); }
         }

@@ -93,7 +93,7 @@ internal static class PyreKeeper
             }
             return;
         }
-        if (!want || lv != level)
+        if (!want || (level != null && lv != level))
             Clear();
         if (!want)
             return;

@@ -191,6 +191,7 @@ namespace NorteRix
                 SemiFunc.UIHideValuableDiscover();
             }
             catch { }
+            hudHidden = true;
             // Logged once per visit; ClearAll resets the flag.
             if (!loggedHud)
             {

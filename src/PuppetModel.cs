@@ -17,7 +17,12 @@ namespace NorteRix
         internal static Mesh SitMesh, Disc;
         static ParticleSystem motes;
         static bool ready, failed;
-        internal static AudioClip Creak, Knock, Clatter, Gulp, Chime;
+        internal static AudioClip Creak, Gulp;
+        // Les sons lus hors du modele sont faits a la premiere lecture, modele charge ou non.
+        static AudioClip knock, clatter, chime;
+        internal static AudioClip Knock => knock ? knock : knock = MakeKnock();
+        internal static AudioClip Clatter => clatter ? clatter : clatter = MakeClatter();
+        internal static AudioClip Chime => chime ? chime : chime = MakeChime();
         internal static readonly Color Spirit = new Color(0.62f, 0.86f, 1f);
         static MaterialPropertyBlock mpb;
         const int Rate = 44100;
@@ -59,8 +64,7 @@ namespace NorteRix
                 glowMatFar = AddMat(ic, CompareFunction.Always, BlendMode.One);
                 wispMat = AddMat(ic, CompareFunction.Always, BlendMode.One);
                 MakeMotes();
-                Creak = MakeCreak(); Knock = MakeKnock(); Clatter = MakeClatter();
-                Gulp = MakeGulp(); Chime = MakeChime();
+                Creak = MakeCreak(); Gulp = MakeGulp();
                 ready = true;
                 Plugin.Log.LogInfo("Creature : [Veilleur] modele pret (" + sw.ElapsedMilliseconds + " ms)");
             }

@@ -538,7 +538,7 @@ namespace NorteRix
             // steps + 1 points are sampled from gap to gap + len and snapped down to the U grid.
             // Only a repeat of the previous square is skipped.
             int steps = Mathf.Max(1, Mathf.CeilToInt(len / blue));
-            float lastx = Mathf.NaN, lasty = Mathf.NaN;
+            float lastx = float.NaN, lasty = float.NaN;
             for (int i = 0; i <= steps; i++) {
                 float d = gap + len * i / steps;
                 // Subtracting (t - U) / 2 centers a thicker square on its grid cell.

@@ -312,10 +312,10 @@ internal static partial class Hud
                 num2 += num4 + R() * 0.04f;
             }
         }
-        Hud.Bp bp = default(Hud.Bp);
-        Hud.Bp bp2 = default(Hud.Bp);
-        Hud.Bp bp3 = default(Hud.Bp);
-        Hud.Bp bp4 = default(Hud.Bp);
+        TelsarixSfx.Res bp = default(TelsarixSfx.Res);
+        TelsarixSfx.Res bp2 = default(TelsarixSfx.Res);
+        TelsarixSfx.Res bp3 = default(TelsarixSfx.Res);
+        TelsarixSfx.Res bp4 = default(TelsarixSfx.Res);
         int num5 = 0;
         float num6 = 0.0001f;
         float num7 = 500f;
@@ -716,9 +716,9 @@ internal static partial class Hud
         int num = Mathf.RoundToInt(2.6f * 44100f);
         float[] array = new float[num];
         System.Random random = new System.Random(13);
-        Hud.Bp bp5 = default(Hud.Bp);
+        TelsarixSfx.Res bp5 = default(TelsarixSfx.Res);
         bp5.Set(180f, 0.8f);
-        Hud.Bp bp6 = default(Hud.Bp);
+        TelsarixSfx.Res bp6 = default(TelsarixSfx.Res);
         bp6.Set(1400f, 1.5f);
         float num2 = 0f;
         float num3 = 0f;

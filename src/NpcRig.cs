@@ -157,8 +157,8 @@ namespace NorteRix
                 else if (n == "ANIM PUPIL LEFT" || n == "ANIM PUPIL RIGHT")
                 {
                     // La pupille est avancée sur l'axe Z, d'au moins 0.05.
-                    Vector3 pos = new Vector3(0, 0, Mathf.Max(0.05f, t.localPosition.magnitude));
-                    t.localPosition = pos; rig.resetPos.Add(t); rig.resetPos0.Add(pos);
+                    Vector3 rest = new Vector3(0, 0, Mathf.Max(0.05f, t.localPosition.magnitude));
+                    t.localPosition = rest; rig.resetPos.Add(t); rig.resetPos0.Add(rest);
                 }
             }
             // Pupils are collected after the rest poses above are applied.

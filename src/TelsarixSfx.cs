@@ -700,7 +700,7 @@ namespace NorteRix
         }
 
         // Band-pass biquad.
-        private struct Res
+        internal struct Res
         {
             /// <summary>
             /// Band-pass biquad with 0 dB peak gain; b1 is zero in this form, so it is not stored.

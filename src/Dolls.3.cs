@@ -92,7 +92,8 @@ internal static partial class Dolls
 
         // Where the floor is under it, taken from under the body. With no floor
         // in reach, or moving fast, it counts as falling.
-        bool hitGround = !holdover && Physics.Raycast(c, Vector3.down, out var gh,
+        RaycastHit gh = default;
+        bool hitGround = !holdover && Physics.Raycast(c, Vector3.down, out gh,
             d.R + 0.4f, LayerMask.GetMask("Default"), QueryTriggerInteraction.Ignore);
         // The doll counts as falling with no floor within R + 0.4 below its centre, or at over 6
         // m/s. Sloth and Vanity never fall.
@@ -384,7 +385,8 @@ internal static partial class Dolls
 
         bool blown = d.St == 8;
         // A blown doll is carried along and never checks for a floor.
-        bool onGround = !blown && Physics.Raycast(c, Vector3.down, out var gh,
+        RaycastHit gh = default;
+        bool onGround = !blown && Physics.Raycast(c, Vector3.down, out gh,
             d.R + 0.4f, LayerMask.GetMask("Default"), QueryTriggerInteraction.Ignore);
         bool tumbling = !blown && (!onGround || d.Vel.magnitude > 6f);
 

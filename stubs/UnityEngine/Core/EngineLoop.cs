@@ -54,7 +54,7 @@ namespace UnityEngine
             }
         }
 
-        public static bool Send(MonoBehaviour target, string name)
+        public static bool Send(Object target, string name)
         {
             var mi = Find(target.GetType(), name);
             if (mi == null) return false;
@@ -71,7 +71,7 @@ namespace UnityEngine
             Call(target, mi, null);
             return true;
         }
-        static void Call(MonoBehaviour target, MethodInfo mi, object[] args)
+        static void Call(Object target, MethodInfo mi, object[] args)
         {
             try { mi.Invoke(target, args); }
             catch (TargetInvocationException e) { Report(e.InnerException ?? e); }

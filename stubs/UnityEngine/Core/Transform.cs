@@ -155,7 +155,7 @@ namespace UnityEngine
         public int childCount => m_Children.Count;
         public Transform GetChild(int index)
         {
-            if (index < 0 || index >= m_Children.Count) throw new UnityException("Transform child out of bounds");
+            if (index < 0 || index >= m_Children.Count) throw new ArgumentOutOfRangeException(nameof(index), "Transform child out of bounds");
             return m_Children[index];
         }
         public Transform root { get { var t = this; while (t.m_Parent != null) t = t.m_Parent; return t; } }
@@ -199,13 +199,6 @@ namespace UnityEngine
         {
             get { int n = 1; foreach (var c in m_Children) n += c.hierarchyCount; return n; }
         }
-    }
-
-    public class UnityException : Exception
-    {
-        public UnityException() { }
-        public UnityException(string message) : base(message) { }
-        public UnityException(string message, Exception inner) : base(message, inner) { }
     }
 
     public sealed partial class RectTransform : Transform

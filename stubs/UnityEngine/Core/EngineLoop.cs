@@ -205,6 +205,7 @@ namespace UnityEngine
             foreach (var o in ObjectRegistry.Snapshot())
                 if (o is GameObject g && Object.IsAlive(g) && g.transform.parent == null && !g.m_DontDestroyOnLoad)
                     Object.DestroyNow(g);
+            Time.MarkLevelLoad();
         }
 
         /// <summary>Remet le moteur à zéro (tests) : détruit tout, temps et entrées remis à l'origine.</summary>

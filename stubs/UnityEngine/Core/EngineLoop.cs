@@ -181,18 +181,21 @@ namespace UnityEngine
             var list = Ordered().Where(b => Messages.Find(b.GetType(), "OnGUI") != null).ToArray();
             if (list.Length == 0) { Input.ConsumeGuiEvents(); return; }
             var events = Input.ConsumeGuiEvents();
-            events.Add(new Event { type = EventType.Repaint });
+            var mp = Input.mousePosition;
+            events.Add(new Event { type = EventType.Repaint, mousePosition = new Vector2(mp.x, Screen.height - mp.y) });
             foreach (var ev in events)
             {
                 foreach (var b in list)
                 {
                     if (!b.isActiveAndEnabled || !b.m_Started) continue;
-                    var layout = new Event(ev) { type = EventType.Layout };
-                    Event.current = layout;
-                    Messages.Send(b, "OnGUI");
-                    if (!b.isActiveAndEnabled) continue;
-                    Event.current = ev;
+                    if (b.useGUILayout)
+                    {
+                        Event.current = new Event(ev) { type = EventType.Layout };
+                        Messages.Send(b, "OnGUI");
+                        if (!b.isActiveAndEnabled) continue;
+                    }
                     if (ev.type == EventType.Used) continue;
+                    Event.current = ev;
                     Messages.Send(b, "OnGUI");
                 }
             }

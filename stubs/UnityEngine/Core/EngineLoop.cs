@@ -202,11 +202,12 @@ namespace UnityEngine
             Event.current = null;
         }
 
-        /// <summary>Détruit chaque GameObject racine non marqué DontDestroyOnLoad (changement de scène).</summary>
+        /// <summary>Détruit chaque GameObject racine non marqué DontDestroyOnLoad ni HideFlags.DontSave (changement de scène).</summary>
         public static void UnloadScene()
         {
             foreach (var o in ObjectRegistry.Snapshot())
-                if (o is GameObject g && Object.IsAlive(g) && g.transform.parent == null && !g.m_DontDestroyOnLoad)
+                if (o is GameObject g && Object.IsAlive(g) && g.transform.parent == null && !g.m_DontDestroyOnLoad
+                    && (g.hideFlags & (HideFlags.DontSaveInEditor | HideFlags.DontSaveInBuild)) == 0)
                     Object.DestroyNow(g);
             Time.MarkLevelLoad();
         }

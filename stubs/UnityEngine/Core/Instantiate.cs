@@ -139,7 +139,7 @@ namespace UnityEngine
             if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>)) return IsSerializableType(t.GetGenericArguments()[0], depth + 1);
             if (typeof(Delegate).IsAssignableFrom(t) || t.IsInterface || t.IsAbstract || t.IsPointer) return false;
             if (t.Assembly == s_Engine) return true;
-            return t.IsDefined(typeof(SerializableAttribute), false) && !t.IsGenericType;
+            return t.IsDefined(typeof(SerializableAttribute), false);
         }
 
         static object CopyValue(object v, Type declared, Dictionary<Object, Object> map, int depth)

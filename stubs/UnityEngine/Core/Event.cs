@@ -27,7 +27,7 @@ namespace UnityEngine
         }
 
         EventType m_Type;
-        public EventType type { get => m_Type; set { if (m_Type != EventType.Used || value == EventType.Used) { } m_Type = value; if (value != EventType.Used) rawType = value; } }
+        public EventType type { get => m_Type; set { m_Type = value; if (value != EventType.Used) rawType = value; } }
         public EventType rawType { get; private set; }
         public Vector2 mousePosition { get; set; }
         public Vector2 delta { get; set; }

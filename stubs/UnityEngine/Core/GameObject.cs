@@ -5,6 +5,12 @@ using System.Linq;
 
 namespace UnityEngine
 {
+    public class MissingReferenceException : Exception
+    {
+        public MissingReferenceException() { }
+        public MissingReferenceException(string message) : base(message) { }
+    }
+
     public enum SendMessageOptions { RequireReceiver = 0, DontRequireReceiver = 1 }
 
     public sealed partial class GameObject : Object
@@ -80,6 +86,7 @@ namespace UnityEngine
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
         public Component AddComponent(Type componentType)
         {
+            if (!IsAlive(this)) throw new MissingReferenceException("The object of type 'GameObject' has been destroyed but you are still trying to access it.");
             if (componentType == null || !typeof(Component).IsAssignableFrom(componentType) || componentType.IsAbstract)
             {
                 Debug.LogError("AddComponent: invalid type " + componentType);

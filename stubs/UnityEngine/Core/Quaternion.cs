@@ -128,10 +128,10 @@ namespace UnityEngine
                 float m12 = 2f * (yz - wx);
                 float m20 = 2f * (xz - wy);
                 float m22 = 1f - 2f * (xx + yy);
-                float sx = Mathf.Clamp(-m12, -1f, 1f);
-                float ax = (float)Math.Asin(sx);
+                float cx = (float)Math.Sqrt(m02 * m02 + m22 * m22);
+                float ax = (float)Math.Atan2(-m12, cx);
                 float ay, az;
-                if (Math.Abs(sx) < 0.9999f)
+                if (cx > 1e-5f)
                 {
                     ay = (float)Math.Atan2(m02, m22);
                     az = (float)Math.Atan2(m10, m11);

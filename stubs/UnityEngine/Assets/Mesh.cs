@@ -98,6 +98,18 @@ namespace UnityEngine
             bounds = default;
         }
 
+        // Copie complète des données (MeshFilter.mesh, BakeMesh, Instantiate).
+        internal void CopyTo(Mesh m)
+        {
+            m._vertices = Copy(_vertices); m._normals = Copy(_normals); m._tangents = Copy(_tangents);
+            m._uv = Copy(_uv); m._uv2 = Copy(_uv2); m._uv3 = Copy(_uv3); m._uv4 = Copy(_uv4);
+            m._colors = Copy(_colors); m._boneWeights = Copy(_boneWeights); m._bindposes = Copy(_bindposes);
+            m._indices.Clear(); foreach (var t in _indices) m._indices.Add((int[])t.Clone());
+            m._topology.Clear(); m._topology.AddRange(_topology);
+            m.bounds = bounds; m.indexFormat = indexFormat;
+        }
+        internal Mesh Duplicate(string newName) { var m = new Mesh { name = newName }; CopyTo(m); return m; }
+
         public void MarkDynamic() { }
         public void MarkModified() { }
         public void Optimize() { }

@@ -241,6 +241,8 @@ namespace UnityEngine
             public float radiusScale { get; set; } = 1f;
             public bool enableDynamicColliders { get; set; } = true;
             public bool sendCollisionMessages { get; set; }
+            // Unity le type LayerMask; un int (masque de couches) reçoit LayerMask.GetMask sans dépendre de la physique.
+            public int collidesWith { get; set; } = -1;
         }
         public sealed class TrailModule { public bool enabled { get; set; } public float ratio { get; set; } = 1f; public MinMaxCurve lifetime { get; set; } = 1f; }
 

@@ -45,10 +45,15 @@ namespace UnityEngine
 
     public class Animator : Behaviour
     {
-        readonly Dictionary<int, float> _floats = new Dictionary<int, float>();
-        readonly Dictionary<int, int> _ints = new Dictionary<int, int>();
-        readonly Dictionary<int, bool> _bools = new Dictionary<int, bool>();
-        readonly HashSet<int> _triggers = new HashSet<int>();
+        Dictionary<int, float> _floats = new Dictionary<int, float>();
+        Dictionary<int, int> _ints = new Dictionary<int, int>();
+        Dictionary<int, bool> _bools = new Dictionary<int, bool>();
+        HashSet<int> _triggers = new HashSet<int>();
+        internal override void ResetForClone()
+        {
+            _floats = new Dictionary<int, float>(_floats); _ints = new Dictionary<int, int>(_ints);
+            _bools = new Dictionary<int, bool>(_bools); _triggers = new HashSet<int>(_triggers);
+        }
         int _state; float _stateStart;
 
         public float speed { get; set; } = 1f;

@@ -91,6 +91,13 @@ namespace UnityEngine
             for (int i = 0; i < data.Length; i++) data[i] = _data[(start + i) % _data.Length];
             return true;
         }
+        internal override Object StandInClone()
+        {
+            var c = (AudioClip)base.StandInClone();
+            c._data = (float[])_data.Clone();
+            return c;
+        }
+
         public bool LoadAudioData() { loadState = AudioDataLoadState.Loaded; return true; }
         public bool UnloadAudioData() => true;
     }
@@ -160,6 +167,11 @@ namespace UnityEngine
             get => clip != null ? (int)(time * clip.frequency) : 0;
             set { if (clip != null) time = value / (float)clip.frequency; }
         }
+
+        // Unity: une source activée avec playOnAwake et un clip joue; désactivée, elle s'arrête.
+        internal override void OnBecameEnabled() { if (playOnAwake && clip != null) Play(); }
+        internal override void OnBecameDisabled() => Stop();
+        internal override void ResetForClone() { _playing = _paused = false; _oneShotEnd = float.NegativeInfinity; }
 
         public void Play() { _playing = clip != null; _paused = false; _start = Time.time; }
         public void Play(ulong delay) => PlayDelayed(delay / 44100f);

@@ -2,6 +2,7 @@
 // projection maths (from the transform and the screen size); nothing is drawn.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine.Rendering;
 
 namespace UnityEngine
@@ -17,20 +18,12 @@ namespace UnityEngine
 
     public class Camera : Behaviour
     {
-        static readonly List<Camera> All = new List<Camera>();
-        public Camera() { lock (All) All.Add(this); }
-
-        // Caméras vivantes, actives et activées, par profondeur croissante (comme Unity).
+        // Caméras vivantes, actives et activées, par profondeur croissante puis ordre de création.
         static List<Camera> Live()
         {
             var l = new List<Camera>();
-            lock (All)
-            {
-                All.RemoveAll(c => !c);
-                foreach (var c in All) if (c.enabled && c.gameObject != null && c.gameObject.activeInHierarchy) l.Add(c);
-            }
-            l.Sort((a, b) => a.depth.CompareTo(b.depth));
-            return l;
+            foreach (var o in FindAll(typeof(Camera), false, false)) { var c = (Camera)o; if (c.isActiveAndEnabled) l.Add(c); }
+            return l.OrderBy(c => c.depth).ThenBy(c => c.m_Seq).ToList();
         }
         public static Camera main { get { foreach (var c in Live()) if (c.CompareTag("MainCamera")) return c; return null; } }
         public static Camera[] allCameras => Live().ToArray();

@@ -158,6 +158,8 @@ namespace UnityEngine
             hideFlags = source.hideFlags;
         }
 
+        internal override Object StandInClone() => new Material(this);
+
         public Shader shader { get => _shader; set { if (value != null) _shader = value; } }
         public int renderQueue { get => _queue >= 0 ? _queue : (_shader ? _shader.renderQueue : 2000); set => _queue = value; }
         public int rawRenderQueue => _queue;

@@ -108,6 +108,7 @@ namespace UnityEngine
             m._topology.Clear(); m._topology.AddRange(_topology);
             m.bounds = bounds; m.indexFormat = indexFormat;
         }
+        internal override Object StandInClone() { var m = new Mesh(); CopyTo(m); return m; }
         internal Mesh Duplicate(string newName) { var m = new Mesh { name = newName }; CopyTo(m); return m; }
 
         public void MarkDynamic() { }

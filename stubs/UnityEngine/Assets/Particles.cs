@@ -117,7 +117,10 @@ namespace UnityEngine
             public void ResetStartColor() => _color = false;
         }
 
-        public sealed class MainModule
+        // Copie d'un module pour un clone d'Instantiate (les modules sont des réglages simples).
+        public abstract class ModuleCopy { internal T Copy<T>() where T : ModuleCopy => (T)MemberwiseClone(); }
+
+        public sealed class MainModule : ModuleCopy
         {
             public float duration { get; set; } = 5f;
             public bool loop { get; set; } = true;
@@ -148,7 +151,7 @@ namespace UnityEngine
             public float startSpeedMultiplier { get => startSpeed.constantMax; set => startSpeed = value; }
             public float startSizeMultiplier { get => startSize.constantMax; set => startSize = value; }
         }
-        public sealed class EmissionModule
+        public sealed class EmissionModule : ModuleCopy
         {
             public bool enabled { get; set; } = true;
             public MinMaxCurve rateOverTime { get; set; } = 10f;
@@ -156,7 +159,7 @@ namespace UnityEngine
             public float rateOverTimeMultiplier { get => rateOverTime.constantMax; set => rateOverTime = value; }
             public float rateOverDistanceMultiplier { get => rateOverDistance.constantMax; set => rateOverDistance = value; }
         }
-        public sealed class ShapeModule
+        public sealed class ShapeModule : ModuleCopy
         {
             public bool enabled { get; set; } = true;
             public ParticleSystemShapeType shapeType { get; set; } = ParticleSystemShapeType.Cone;
@@ -173,8 +176,8 @@ namespace UnityEngine
             public bool alignToDirection { get; set; }
             public Mesh mesh { get; set; }
         }
-        public sealed class ColorOverLifetimeModule { public bool enabled { get; set; } public MinMaxGradient color { get; set; } = Color.white; }
-        public sealed class SizeOverLifetimeModule
+        public sealed class ColorOverLifetimeModule : ModuleCopy { public bool enabled { get; set; } public MinMaxGradient color { get; set; } = Color.white; }
+        public sealed class SizeOverLifetimeModule : ModuleCopy
         {
             public bool enabled { get; set; }
             public bool separateAxes { get; set; }
@@ -184,7 +187,7 @@ namespace UnityEngine
             public MinMaxCurve z { get; set; } = 1f;
             public float sizeMultiplier { get => size.curveMultiplier; set { var s = size; s.curveMultiplier = value; size = s; } }
         }
-        public sealed class RotationOverLifetimeModule
+        public sealed class RotationOverLifetimeModule : ModuleCopy
         {
             public bool enabled { get; set; }
             public bool separateAxes { get; set; }
@@ -192,7 +195,7 @@ namespace UnityEngine
             public MinMaxCurve y { get; set; } = 0f;
             public MinMaxCurve z { get; set; } = 0.7853982f;
         }
-        public sealed class VelocityOverLifetimeModule
+        public sealed class VelocityOverLifetimeModule : ModuleCopy
         {
             public bool enabled { get; set; }
             public ParticleSystemSimulationSpace space { get; set; }
@@ -201,7 +204,7 @@ namespace UnityEngine
             public MinMaxCurve z { get; set; } = 0f;
             public MinMaxCurve speedModifier { get; set; } = 1f;
         }
-        public sealed class LimitVelocityOverLifetimeModule
+        public sealed class LimitVelocityOverLifetimeModule : ModuleCopy
         {
             public bool enabled { get; set; }
             public MinMaxCurve limit { get; set; } = 1f;
@@ -209,7 +212,7 @@ namespace UnityEngine
             public MinMaxCurve drag { get; set; } = 0f;
             public bool separateAxes { get; set; }
         }
-        public sealed class ForceOverLifetimeModule
+        public sealed class ForceOverLifetimeModule : ModuleCopy
         {
             public bool enabled { get; set; }
             public ParticleSystemSimulationSpace space { get; set; }
@@ -217,7 +220,7 @@ namespace UnityEngine
             public MinMaxCurve y { get; set; } = 0f;
             public MinMaxCurve z { get; set; } = 0f;
         }
-        public sealed class NoiseModule
+        public sealed class NoiseModule : ModuleCopy
         {
             public bool enabled { get; set; }
             public MinMaxCurve strength { get; set; } = 1f;
@@ -227,7 +230,7 @@ namespace UnityEngine
             public int octaveCount { get; set; } = 1;
             public ParticleSystemNoiseQuality quality { get; set; } = ParticleSystemNoiseQuality.High;
         }
-        public sealed class CollisionModule
+        public sealed class CollisionModule : ModuleCopy
         {
             public bool enabled { get; set; }
             public ParticleSystemCollisionType type { get; set; } = ParticleSystemCollisionType.Planes;
@@ -244,26 +247,39 @@ namespace UnityEngine
             // Unity le type LayerMask; un int (masque de couches) reçoit LayerMask.GetMask sans dépendre de la physique.
             public int collidesWith { get; set; } = -1;
         }
-        public sealed class TrailModule { public bool enabled { get; set; } public float ratio { get; set; } = 1f; public MinMaxCurve lifetime { get; set; } = 1f; }
+        public sealed class TrailModule : ModuleCopy { public bool enabled { get; set; } public float ratio { get; set; } = 1f; public MinMaxCurve lifetime { get; set; } = 1f; }
 
-        public MainModule main { get; } = new MainModule();
-        public EmissionModule emission { get; } = new EmissionModule();
-        public ShapeModule shape { get; } = new ShapeModule();
-        public ColorOverLifetimeModule colorOverLifetime { get; } = new ColorOverLifetimeModule();
-        public SizeOverLifetimeModule sizeOverLifetime { get; } = new SizeOverLifetimeModule();
-        public RotationOverLifetimeModule rotationOverLifetime { get; } = new RotationOverLifetimeModule();
-        public VelocityOverLifetimeModule velocityOverLifetime { get; } = new VelocityOverLifetimeModule();
-        public LimitVelocityOverLifetimeModule limitVelocityOverLifetime { get; } = new LimitVelocityOverLifetimeModule();
-        public ForceOverLifetimeModule forceOverLifetime { get; } = new ForceOverLifetimeModule();
-        public NoiseModule noise { get; } = new NoiseModule();
-        public CollisionModule collision { get; } = new CollisionModule();
-        public TrailModule trails { get; } = new TrailModule();
+        public MainModule main { get; private set; } = new MainModule();
+        public EmissionModule emission { get; private set; } = new EmissionModule();
+        public ShapeModule shape { get; private set; } = new ShapeModule();
+        public ColorOverLifetimeModule colorOverLifetime { get; private set; } = new ColorOverLifetimeModule();
+        public SizeOverLifetimeModule sizeOverLifetime { get; private set; } = new SizeOverLifetimeModule();
+        public RotationOverLifetimeModule rotationOverLifetime { get; private set; } = new RotationOverLifetimeModule();
+        public VelocityOverLifetimeModule velocityOverLifetime { get; private set; } = new VelocityOverLifetimeModule();
+        public LimitVelocityOverLifetimeModule limitVelocityOverLifetime { get; private set; } = new LimitVelocityOverLifetimeModule();
+        public ForceOverLifetimeModule forceOverLifetime { get; private set; } = new ForceOverLifetimeModule();
+        public NoiseModule noise { get; private set; } = new NoiseModule();
+        public CollisionModule collision { get; private set; } = new CollisionModule();
+        public TrailModule trails { get; private set; } = new TrailModule();
 
         // Fin de vie de chaque particule vivante (en Time.time).
-        readonly List<float> _deaths = new List<float>();
+        List<float> _deaths = new List<float>();
         readonly System.Random _rng = new System.Random();
-        bool _playing = true, _paused, _emitting = true;
+        bool _playing, _paused, _emitting;
         float _playStart;
+
+        // Unity: activé avec playOnAwake, le système joue; désactivé, il s'arrête et se vide.
+        internal override void OnHierarchyActivated() { if (main.playOnAwake) Play(false); }
+        internal override void OnHierarchyDeactivated() => Stop(false, ParticleSystemStopBehavior.StopEmittingAndClear);
+        internal override void ResetForClone()
+        {
+            main = main.Copy<MainModule>(); emission = emission.Copy<EmissionModule>(); shape = shape.Copy<ShapeModule>();
+            colorOverLifetime = colorOverLifetime.Copy<ColorOverLifetimeModule>(); sizeOverLifetime = sizeOverLifetime.Copy<SizeOverLifetimeModule>();
+            rotationOverLifetime = rotationOverLifetime.Copy<RotationOverLifetimeModule>(); velocityOverLifetime = velocityOverLifetime.Copy<VelocityOverLifetimeModule>();
+            limitVelocityOverLifetime = limitVelocityOverLifetime.Copy<LimitVelocityOverLifetimeModule>(); forceOverLifetime = forceOverLifetime.Copy<ForceOverLifetimeModule>();
+            noise = noise.Copy<NoiseModule>(); collision = collision.Copy<CollisionModule>(); trails = trails.Copy<TrailModule>();
+            _deaths = new List<float>(); _playing = _paused = _emitting = false;
+        }
 
         public uint randomSeed { get; set; }
         public bool useAutoRandomSeed { get; set; } = true;

@@ -11,8 +11,8 @@ namespace UnityEngine
     public class Renderer : Component
     {
         Material[] _shared = new Material[0];
-        readonly HashSet<Material> _instances = new HashSet<Material>();
-        readonly Dictionary<int, MaterialPropertyBlock> _blocks = new Dictionary<int, MaterialPropertyBlock>();
+        HashSet<Material> _instances = new HashSet<Material>();
+        Dictionary<int, MaterialPropertyBlock> _blocks = new Dictionary<int, MaterialPropertyBlock>();
 
         public bool enabled { get; set; } = true;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
@@ -30,6 +30,16 @@ namespace UnityEngine
         public Transform probeAnchor { get; set; }
         public int lightmapIndex { get; set; } = -1;
         public bool staticShadowCaster { get; set; }
+
+        // Copie membre à membre par Instantiate: tableaux et dictionnaires propres au clone; les instances de
+        // matériaux restent partagées mais ne sont pas « possédées » par le clone (comme Unity).
+        internal override void ResetForClone()
+        {
+            _shared = (Material[])_shared.Clone();
+            _instances = new HashSet<Material>();
+            var b = _blocks; _blocks = new Dictionary<int, MaterialPropertyBlock>();
+            foreach (var kv in b) _blocks[kv.Key] = CopyBlock(kv.Value);
+        }
 
         public Material sharedMaterial
         {
@@ -137,6 +147,7 @@ namespace UnityEngine
         Mesh _mesh;
         bool _owned;
         public Mesh sharedMesh { get => _mesh; set { _mesh = value; _owned = false; } }
+        internal override void ResetForClone() => _owned = false;
         // Règle d'Unity: le premier accès à .mesh copie le maillage partagé pour ce seul filtre.
         public Mesh mesh
         {
@@ -161,7 +172,8 @@ namespace UnityEngine
         public bool skinnedMotionVectors { get; set; } = true;
         public bool forceMatrixRecalculationPerRender { get; set; }
 
-        readonly Dictionary<int, float> _blend = new Dictionary<int, float>();
+        Dictionary<int, float> _blend = new Dictionary<int, float>();
+        internal override void ResetForClone() { base.ResetForClone(); _blend = new Dictionary<int, float>(_blend); bones = (Transform[])bones?.Clone(); }
         public void SetBlendShapeWeight(int index, float value) => _blend[index] = value;
         public float GetBlendShapeWeight(int index) => _blend.TryGetValue(index, out var v) ? v : 0f;
 
@@ -217,6 +229,7 @@ namespace UnityEngine
     public class LineRenderer : Renderer
     {
         Vector3[] _pos = new Vector3[0];
+        internal override void ResetForClone() { base.ResetForClone(); _pos = (Vector3[])_pos.Clone(); }
         public int positionCount { get => _pos.Length; set => Array.Resize(ref _pos, Math.Max(0, value)); }
         public void SetPosition(int index, Vector3 position) => _pos[index] = position;
         public Vector3 GetPosition(int index) => _pos[index];

@@ -259,6 +259,13 @@ namespace UnityEngine
             _readable = true;
         }
 
+        internal override Object StandInClone()
+        {
+            var t = (Texture2D)base.StandInClone();
+            t._pixels = (Color[])_pixels.Clone();
+            return t;
+        }
+
         public bool LoadImage(byte[] data) => ImageConversion.LoadImage(this, data, false);
         public bool LoadImage(byte[] data, bool markNonReadable) => ImageConversion.LoadImage(this, data, markNonReadable);
         public byte[] EncodeToPNG() => ImageConversion.EncodeToPNG(this);
@@ -291,6 +298,13 @@ namespace UnityEngine
         public int antiAliasing { get; set; } = 1;
         public bool useMipMap { get; set; }
         public bool autoGenerateMips { get; set; } = true;
+
+        internal override Object StandInClone()
+        {
+            var t = (RenderTexture)base.StandInClone();
+            t._buffer = null;
+            return t;
+        }
 
         public bool IsCreated() => _buffer != null;
         public bool Create() { if (_buffer == null || _buffer.Length != _width * _height) _buffer = new Color[_width * _height]; return true; }

@@ -195,34 +195,36 @@ namespace UnityEngine
         }
 
         public void BakeMesh(Mesh mesh) => BakeMesh(mesh, false);
-        // Recopie le maillage; avec os, poids et bindposes, applique le skinning linéaire dans l'espace du renderer.
+        // Recopie le maillage posé dans l'espace du renderer: skinning linéaire par les os (avec poids et
+        // bindposes), sinon le maillage tel quel. useScale garde l'échelle du transform, comme Unity.
         public void BakeMesh(Mesh mesh, bool useScale)
         {
             if (mesh == null) throw new ArgumentNullException(nameof(mesh));
             if (sharedMesh == null) { mesh.Clear(); return; }
             sharedMesh.CopyTo(mesh);
-            var bw = sharedMesh.boneWeights; var bp = sharedMesh.bindposes;
-            Matrix4x4 toLocal = useScale ? transform.worldToLocalMatrix
-                : Matrix4x4.TRS(transform.position, transform.rotation, Vector3.one).inverse;
-            var b = bones;
-            if (b == null || b.Length == 0 || bw.Length != mesh.vertexCount || bp.Length == 0) return;
-            var skin = new Matrix4x4[b.Length];
-            for (int i = 0; i < b.Length; i++) skin[i] = b[i] != null && i < bp.Length ? toLocal * b[i].localToWorldMatrix * bp[i] : Matrix4x4.identity;
+            var bw = sharedMesh.boneWeights; var bp = sharedMesh.bindposes; var b = bones;
+            bool skinned = b != null && b.Length > 0 && bw.Length == mesh.vertexCount && bp.Length > 0;
+            if (!skinned && !useScale) return;
+            Matrix4x4 toLocal = useScale ? Matrix4x4.TRS(transform.position, transform.rotation, Vector3.one).inverse : transform.worldToLocalMatrix;
+            Matrix4x4 rigid = toLocal * transform.localToWorldMatrix;
+            var skin = new Matrix4x4[skinned ? b.Length : 0];
+            for (int i = 0; i < skin.Length; i++) skin[i] = b[i] != null && i < bp.Length ? toLocal * b[i].localToWorldMatrix * bp[i] : rigid;
             var v = mesh.vertices; var n = mesh.normals;
             for (int i = 0; i < v.Length; i++)
             {
-                var w = bw[i];
-                Vector3 pv = Vector3.zero, nv = Vector3.zero;
+                Vector3 pv = Vector3.zero, nv = Vector3.zero; float total = 0f;
                 void Add(int bi, float wt)
                 {
                     if (wt <= 0f || bi < 0 || bi >= skin.Length) return;
-                    pv += skin[bi].MultiplyPoint3x4(v[i]) * wt;
+                    pv += skin[bi].MultiplyPoint3x4(v[i]) * wt; total += wt;
                     if (i < n.Length) nv += skin[bi].MultiplyVector(n[i]) * wt;
                 }
-                Add(w.boneIndex0, w.weight0); Add(w.boneIndex1, w.weight1); Add(w.boneIndex2, w.weight2); Add(w.boneIndex3, w.weight3);
+                if (skinned) { var w = bw[i]; Add(w.boneIndex0, w.weight0); Add(w.boneIndex1, w.weight1); Add(w.boneIndex2, w.weight2); Add(w.boneIndex3, w.weight3); }
+                if (total <= 0f) { pv = rigid.MultiplyPoint3x4(v[i]); if (i < n.Length) nv = rigid.MultiplyVector(n[i]); }
                 v[i] = pv; if (i < n.Length) n[i] = nv.normalized;
             }
             mesh.vertices = v; mesh.normals = n;
+            mesh.RecalculateBounds();
         }
     }
 

@@ -147,7 +147,7 @@ namespace UnityEngine
             {
                 bool main = _playing && clip != null && (loop || Elapsed < clip.length);
                 if (_playing && !main && !_paused && clip != null) _playing = false;
-                return (main && !_paused && Now >= _start) || Time.time < _oneShotEnd;
+                return (main && !_paused) || Time.time < _oneShotEnd; // vrai aussi pendant l'attente de PlayDelayed
             }
         }
 

@@ -172,7 +172,9 @@ namespace UnityEngine.AI
         // Position simulée de l'agent sur le sol (le transform la suit quand updatePosition est vrai).
         bool m_HasSim;
         Vector3 m_Sim, m_Velocity, m_Destination;
-        readonly NavMeshPath m_Path = new NavMeshPath();
+        // Chemin courant : coins (tableau remplacé en bloc, jamais modifié) et état.
+        Vector3[] m_Corners = new Vector3[0];
+        NavMeshPathStatus m_Status = NavMeshPathStatus.PathInvalid;
         bool m_HasPath;
 
         Vector3 Sim
@@ -210,13 +212,13 @@ namespace UnityEngine.AI
             set => SetDestination(value);
         }
         public bool hasPath => m_HasPath;
-        public NavMeshPathStatus pathStatus => m_Path.status;
+        public NavMeshPathStatus pathStatus => m_Status;
         public NavMeshPath path
         {
-            get { var p = new NavMeshPath { m_Corners = m_Path.m_Corners, status = m_Path.status }; return p; }
+            get => new NavMeshPath { m_Corners = m_Corners, status = m_Status };
             set => SetPath(value);
         }
-        public Vector3 steeringTarget => m_HasPath && m_Path.m_Corners.Length > 0 ? m_Path.m_Corners[m_Path.m_Corners.Length - 1] : Sim;
+        public Vector3 steeringTarget => m_HasPath && m_Corners.Length > 0 ? m_Corners[m_Corners.Length - 1] : Sim;
         public float remainingDistance => m_HasPath ? Vector3.Distance(Sim, m_Destination) : 0f;
 
         public bool SetDestination(Vector3 target)
@@ -230,9 +232,9 @@ namespace UnityEngine.AI
         public bool SetPath(NavMeshPath path)
         {
             if (path == null || path.status == NavMeshPathStatus.PathInvalid || path.m_Corners.Length == 0) { ResetPath(); return false; }
-            m_Path.m_Corners = (Vector3[])path.m_Corners.Clone();
-            m_Path.status = path.status;
-            m_Destination = m_Path.m_Corners[m_Path.m_Corners.Length - 1];
+            m_Corners = (Vector3[])path.m_Corners.Clone();
+            m_Status = path.status;
+            m_Destination = m_Corners[m_Corners.Length - 1];
             m_HasPath = true;
             return true;
         }
@@ -242,8 +244,8 @@ namespace UnityEngine.AI
         public void ResetPath()
         {
             m_HasPath = false;
-            m_Path.ClearCorners();
-            m_Path.status = NavMeshPathStatus.PathInvalid;
+            m_Corners = new Vector3[0];
+            m_Status = NavMeshPathStatus.PathInvalid;
             m_Velocity = Vector3.zero;
         }
 

@@ -54,7 +54,7 @@ namespace UnityEngine
             }
         }
 
-        public static bool Send(MonoBehaviour target, string name)
+        public static bool Send(Object target, string name)
         {
             var mi = Find(target.GetType(), name);
             if (mi == null) return false;
@@ -71,7 +71,7 @@ namespace UnityEngine
             Call(target, mi, null);
             return true;
         }
-        static void Call(MonoBehaviour target, MethodInfo mi, object[] args)
+        static void Call(Object target, MethodInfo mi, object[] args)
         {
             try { mi.Invoke(target, args); }
             catch (TargetInvocationException e) { Report(e.InnerException ?? e); }
@@ -205,6 +205,7 @@ namespace UnityEngine
             foreach (var o in ObjectRegistry.Snapshot())
                 if (o is GameObject g && Object.IsAlive(g) && g.transform.parent == null && !g.m_DontDestroyOnLoad)
                     Object.DestroyNow(g);
+            Time.MarkLevelLoad();
         }
 
         /// <summary>Remet le moteur à zéro (tests) : détruit tout, temps et entrées remis à l'origine.</summary>

@@ -277,7 +277,19 @@ namespace UnityEngine
 
     public class MeshCollider : Collider
     {
-        public Mesh sharedMesh { get; set; }
+        // Comme AddComponent dans Unity : sans maillage donné, celui du MeshFilter voisin.
+        Mesh m_Mesh;
+        bool m_MeshSet;
+        public Mesh sharedMesh
+        {
+            get
+            {
+                if (m_MeshSet) return m_Mesh;
+                MeshFilter mf = GetComponent<MeshFilter>();
+                return mf != null ? mf.sharedMesh : null;
+            }
+            set { m_Mesh = value; m_MeshSet = true; }
+        }
         public bool convex { get; set; }
 
         internal override Bounds WorldBounds()

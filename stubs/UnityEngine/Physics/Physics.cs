@@ -39,7 +39,6 @@ namespace UnityEngine
 
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
         public static bool queriesHitTriggers { get; set; } = true;
-        public static bool autoSyncTransforms { get; set; }
 
         // Paires de colliders ignorées (gardées ; sans moteur, aucun contact à filtrer).
         static readonly HashSet<(Collider, Collider)> ignored = new HashSet<(Collider, Collider)>();
@@ -180,8 +179,6 @@ namespace UnityEngine
 
         public static Collider[] OverlapCapsule(Vector3 point0, Vector3 point1, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             OverlapCapsuleList(point0, point1, radius, layerMask, queryTriggerInteraction).ToArray();
-        public static int OverlapCapsuleNonAlloc(Vector3 point0, Vector3 point1, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Fill(OverlapCapsuleList(point0, point1, radius, layerMask, queryTriggerInteraction), results);
         public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             OverlapCapsuleList(start, end, radius, layerMask, queryTriggerInteraction).Count > 0;
 

@@ -40,7 +40,6 @@ namespace UnityEngine
         public float angularDrag { get => angularDamping; set => angularDamping = value; }
         public bool useGravity { get; set; } = true;
         public bool isKinematic { get; set; }
-        public bool detectCollisions { get; set; } = true;
         public RigidbodyInterpolation interpolation { get; set; }
         public CollisionDetectionMode collisionDetectionMode { get; set; }
         public RigidbodyConstraints constraints { get; set; }
@@ -79,7 +78,6 @@ namespace UnityEngine
             if (isKinematic) return;
             linearVelocity = m_Velocity + DeltaV(force, mode);
         }
-        public void AddForce(float x, float y, float z, ForceMode mode = ForceMode.Force) => AddForce(new Vector3(x, y, z), mode);
         public void AddRelativeForce(Vector3 force, ForceMode mode = ForceMode.Force) => AddForce(transform.TransformDirection(force), mode);
 
         // Inertie approchée par une sphère pleine de la taille des colliders du corps.
@@ -110,8 +108,6 @@ namespace UnityEngine
             }
             angularVelocity = Vector3.ClampMagnitude(m_AngularVelocity + dw, maxAngularVelocity);
         }
-        public void AddTorque(float x, float y, float z, ForceMode mode = ForceMode.Force) => AddTorque(new Vector3(x, y, z), mode);
-        public void AddRelativeTorque(Vector3 torque, ForceMode mode = ForceMode.Force) => AddTorque(transform.TransformDirection(torque), mode);
 
         public void AddForceAtPosition(Vector3 force, Vector3 position, ForceMode mode = ForceMode.Force)
         {
@@ -212,11 +208,5 @@ namespace UnityEngine
         public int contactCount => m_Contacts.Length;
         public ContactPoint[] contacts => (ContactPoint[])m_Contacts.Clone();
         public ContactPoint GetContact(int index) => m_Contacts[index];
-        public int GetContacts(ContactPoint[] contacts)
-        {
-            int n = Math.Min(contacts.Length, m_Contacts.Length);
-            Array.Copy(m_Contacts, contacts, n);
-            return n;
-        }
     }
 }

@@ -108,12 +108,21 @@ namespace Photon.Pun
                     foreach (var t in callbackTargets.ToArray())
                         (t as IOnEventCallback)?.OnEvent(ev);
                 }
-                catch (Exception e) { Debug.LogError(e); }
+                catch (Exception e) { Debug.LogException(e); }
             }
             return done;
         }
 
-        internal static void ClearEvents() => incoming.Clear();
+        internal static void ResetState()
+        {
+            incoming.Clear();
+            callbackTargets.Clear();
+            views.Clear();
+            lastSubId.Clear();
+            OfflineMode = false;
+            PrefabPool = new DefaultPool();
+            NetworkingClient.LocalPlayer = new Player(-1, "", true);
+        }
 
         // ---- callbacks ----
 

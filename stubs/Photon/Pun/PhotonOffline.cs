@@ -99,5 +99,17 @@ namespace Photon.Pun
         public static int DispatchEvents() => PhotonNetwork.DispatchEvents();
 
         public static int PendingEvents => PhotonNetwork.PendingEvents;
+
+        /// <summary>
+        /// Back to the start state (for tests): out of any room, OfflineMode off, no queued or sent
+        /// events, no registered views or callback targets, a fresh local player and DefaultPool.
+        /// </summary>
+        public static void Reset()
+        {
+            PhotonNetwork.LeaveRoom();
+            PhotonNetwork.ResetState();
+            Sent.Clear();
+            nextActor = 2;
+        }
     }
 }

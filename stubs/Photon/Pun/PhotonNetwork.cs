@@ -309,6 +309,7 @@ namespace Photon.Pun
                 Debug.LogWarning("RPCs can only be sent in rooms. Call of \"" + methodName + "\" is not executed.");
                 return;
             }
+            if (InRoom) PhotonOffline.SentRpcs.Add(new PhotonOffline.SentRpc(view.ViewID, methodName, target.ToString(), parameters));
             bool local;
             switch (target)
             {
@@ -332,6 +333,7 @@ namespace Photon.Pun
                 Debug.LogWarning("RPCs can only be sent in rooms. Call of \"" + methodName + "\" is not executed.");
                 return;
             }
+            if (InRoom) PhotonOffline.SentRpcs.Add(new PhotonOffline.SentRpc(view.ViewID, methodName, targetPlayer?.ToString(), parameters));
             if (targetPlayer != null && (targetPlayer.IsLocal || !InRoom)) ExecuteRpc(view, methodName, parameters);
         }
 

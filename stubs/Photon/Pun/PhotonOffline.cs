@@ -30,6 +30,25 @@ namespace Photon.Pun
         /// <summary>Every RaiseEvent made in a room, oldest first (the host or tests may clear it).</summary>
         public static readonly List<SentEvent> Sent = new List<SentEvent>();
 
+        /// <summary>An RPC called by this client in a room: view, method, target and arguments.</summary>
+        public sealed class SentRpc
+        {
+            public readonly int ViewID;
+            public readonly string MethodName;
+            public readonly string Target;
+            public readonly object[] Args;
+
+            public SentRpc(int viewID, string methodName, string target, object[] args)
+            {
+                ViewID = viewID; MethodName = methodName; Target = target; Args = args;
+            }
+
+            public override string ToString() => MethodName + " on view " + ViewID + " to " + Target;
+        }
+
+        /// <summary>Every RPC called in a room (target All, Others, a player...), oldest first.</summary>
+        public static readonly List<SentRpc> SentRpcs = new List<SentRpc>();
+
         /// <summary>
         /// Joins a new room (leaving the current one): the local player becomes actor 1 and master.
         /// </summary>
@@ -109,6 +128,7 @@ namespace Photon.Pun
             PhotonNetwork.LeaveRoom();
             PhotonNetwork.ResetState();
             Sent.Clear();
+            SentRpcs.Clear();
             nextActor = 2;
         }
     }

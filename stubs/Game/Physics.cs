@@ -170,15 +170,18 @@ public class PhysGrabObjectImpactDetector : MonoBehaviour
         if (valuableObject)
         {
             valuableObject.dollarValueCurrent = Mathf.Max(0f, valuableObject.dollarValueCurrent - valueLost);
-            if (valuableObject.dollarValueCurrent <= 0f) valuableObject.DestroyByBreak();
+            if (valuableObject.dollarValueCurrent <= 0f) DestroyObject(true, true);
         }
-        else if (hinge && !hinge.broken && breakLevel == breakLevelHeavy)
+        else if (hinge && breakLevel == breakLevelHeavy)
         {
-            hinge.HingeBreakImpulse();
+            // A heavy hit tears the door off; a heavy hit on a torn-off door finishes it.
+            if (!hinge.broken) hinge.HingeBreakImpulse();
+            else hinge.dead = true;
         }
     }
 
-    /// <summary>Destroys the object (and its grab); effects are not drawn by the stand-in.</summary>
+    /// <summary>Destroys the object (and its grab): the one path by which a broken valuable or a
+    /// dead door goes away. Effects are not drawn by the stand-in.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void DestroyObject(bool effects = true, bool fromBreak = false)
     {
@@ -202,6 +205,7 @@ public class PhysGrabHinge : MonoBehaviour
     public float brokenTimer;
     public float deadTimer;
     public float closedAngle = 3f;
+    public float deadTime = 5f;
     public Vector3 restPosition;
     public Quaternion restRotation;
     public string wallTag = "Wall";
@@ -218,7 +222,12 @@ public class PhysGrabHinge : MonoBehaviour
     private void Update()
     {
         if (broken) brokenTimer += Time.deltaTime;
-        if (dead) deadTimer += Time.deltaTime;
+        if (dead)
+        {
+            // A dead door lies a moment, then is destroyed.
+            deadTimer += Time.deltaTime;
+            if (deadTimer > deadTime && impactDetector && SemiFunc.IsMasterClientOrSingleplayer()) impactDetector.DestroyObject(true, false);
+        }
         closed = !broken && Quaternion.Angle(transform.rotation, restRotation) < closedAngle;
     }
 
@@ -251,7 +260,6 @@ public class ValuableObject : MonoBehaviour
     public float dollarValueCurrent;
     public bool dollarValueSet;
     public bool committedToExtraction;
-    public bool destroyedByBreak;
     public ValuableVolume.Type volumeType = ValuableVolume.Type.Small;
 
     private void Awake() { if (!physGrabObject) physGrabObject = GetComponent<PhysGrabObject>(); }
@@ -265,16 +273,7 @@ public class ValuableObject : MonoBehaviour
         dollarValueCurrent = dollarValueOriginal;
         dollarValueSet = true;
     }
-
-    /// <summary>The valuable broke down to nothing: it is destroyed (the one path for that).</summary>
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void DestroyByBreak()
-    {
-        destroyedByBreak = true;
-        PhysGrabObjectImpactDetector impact = physGrabObject ? physGrabObject.impactDetector : GetComponent<PhysGrabObjectImpactDetector>();
-        if (impact) impact.DestroyObject(true, true);
-        else Destroy(gameObject);
-    }
+}
 }
 
 /// <summary>A spot in a room where a valuable of a given size can be placed.</summary>

@@ -274,7 +274,6 @@ public class ValuableObject : MonoBehaviour
         dollarValueSet = true;
     }
 }
-}
 
 /// <summary>A spot in a room where a valuable of a given size can be placed.</summary>
 public class ValuableVolume : MonoBehaviour

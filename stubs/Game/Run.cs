@@ -145,7 +145,7 @@ public class LevelGenerator : MonoBehaviour
                         if (!parent) continue;
                         parent.enemySetup = setup;
                         director.enemiesSpawned.Add(parent);
-                        parent.Spawn(at);
+                        parent.Spawn();
                     }
                 }
             }

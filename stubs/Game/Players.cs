@@ -46,8 +46,22 @@ public class PlayerAvatar : MonoBehaviour
         if (physGrabber && !physGrabber.playerAvatar) physGrabber.playerAvatar = this;
         if (!voiceChat) voiceChat = GetComponentInChildren<PlayerVoiceChat>();
         if (voiceChat && !voiceChat.playerAvatar) voiceChat.playerAvatar = this;
+        Register();
+    }
+
+    // isLocal may be set after Awake (by whoever builds the player), so Start registers again.
+    private void Start() { Register(); }
+
+    private void Register()
+    {
         if (isLocal) instance = this;
         if (GameDirector.instance && !GameDirector.instance.PlayerList.Contains(this)) GameDirector.instance.PlayerList.Add(this);
+    }
+
+    private void OnDestroy()
+    {
+        if (GameDirector.instance) GameDirector.instance.PlayerList.Remove(this);
+        if (instance == this) instance = null;
     }
 
     private void Update()

@@ -127,6 +127,7 @@ public class LevelGenerator : MonoBehaviour
         EnemyDirector director = EnemyDirector.instance;
         if (director)
         {
+            director.enemiesSpawned.RemoveAll(e => !e);
             List<EnemySetup> setups = director.PickEnemies();
             List<LevelPoint> points = LevelPathPoints.FindAll(p => p && !p.Truck && !p.inStartRoom);
             if (points.Count == 0) points = LevelPathPoints.FindAll(p => p && !p.Truck);

@@ -29,9 +29,13 @@ namespace UnityEngine
             int frame = Time.frameCount;
             if (e != lastEvent || frame != lastFrame || (e.type != lastType && e.type != EventType.Used))
             {
+                // Un passage interrompu (ExitGUI, exception) rend à l'événement précédent sa souris.
+                if (lastEvent != null && clips.Count > 0) lastEvent.mousePosition += ClipOffset;
                 lastEvent = e; lastFrame = frame; lastType = e.type;
                 idCounter = 0;
                 clips.Clear();
+                // Comme Unity au début de chaque OnGUI : matrice identité, drapeau changed baissé.
+                GUI.ResetForEvent();
                 nextName = null;
                 GUILayoutUtility.BeginEvent(e.type);
             }
@@ -92,6 +96,8 @@ namespace UnityEngine
         public static bool changed;
         public static int depth;
         public static string tooltip = "";
+
+        internal static void ResetForEvent() { s_Matrix = Matrix4x4.identity; changed = false; }
 
         public static GUISkin skin
         {

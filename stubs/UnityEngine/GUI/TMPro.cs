@@ -176,6 +176,8 @@ namespace TMPro
 
     public class TextMeshProUGUI : TMP_Text { }
 
+    /// <summary>Texte 3D : comme dans Unity, il vient avec son MeshRenderer.</summary>
+    [RequireComponent(typeof(MeshRenderer))]
     public class TextMeshPro : TMP_Text
     {
         public int sortingOrder { get; set; }

@@ -119,7 +119,7 @@ public class Arena : MonoBehaviour
 public class PropLight : MonoBehaviour
 {
     public Light lightComponent;
-    public GameObject halo;
+    public Behaviour halo;
     public float originalIntensity;
 
     private void Awake()

@@ -127,7 +127,9 @@ public class PlayerHealth : MonoBehaviour
     public Material pupilMaterial;
     public int materialHurtAmount = Shader.PropertyToID("_ColorOverlayAmount");
     public int materialHurtColor = Shader.PropertyToID("_ColorOverlay");
-    public float materialEffect;
+    /// <summary>True while the hurt flash shows on the body material.</summary>
+    public bool materialEffect;
+    public float materialEffectTimer;
     public float overrideEyeMaterialLerp;
     public Light eyeLight;
 
@@ -136,8 +138,9 @@ public class PlayerHealth : MonoBehaviour
     private void Update()
     {
         if (invincibleTimer > 0f) invincibleTimer -= Time.deltaTime;
-        if (materialEffect > 0f) materialEffect = Mathf.Max(0f, materialEffect - Time.deltaTime);
-        if (bodyMaterial) bodyMaterial.SetFloat(materialHurtAmount, materialEffect);
+        if (materialEffectTimer > 0f) materialEffectTimer = Mathf.Max(0f, materialEffectTimer - Time.deltaTime);
+        materialEffect = materialEffectTimer > 0f;
+        if (bodyMaterial) bodyMaterial.SetFloat(materialHurtAmount, materialEffectTimer);
     }
 
     /// <summary>Takes damage; at 0 health the player dies. A saving grace keeps a healthy player
@@ -151,7 +154,8 @@ public class PlayerHealth : MonoBehaviour
         int left = health - damage;
         if (left <= 0 && savingGrace && health > 5) left = 1;
         health = Mathf.Max(0, left);
-        materialEffect = 1f;
+        materialEffectTimer = 1f;
+        materialEffect = true;
         if (health <= 0 && playerAvatar) playerAvatar.PlayerDeath(enemyIndex);
     }
 
@@ -213,7 +217,7 @@ public class FlashlightController : MonoBehaviour
     public Light spotlight;
     public MeshRenderer mesh;
     public MeshRenderer meshShadows;
-    public GameObject halo;
+    public Behaviour halo;
     public bool LightActive = true;
     public bool hideFlashlight;
 
@@ -222,7 +226,7 @@ public class FlashlightController : MonoBehaviour
         bool on = LightActive && !hideFlashlight;
         if (spotlight) spotlight.enabled = on;
         if (mesh) mesh.enabled = !hideFlashlight;
-        if (halo) halo.SetActive(on);
+        if (halo) halo.enabled = on;
     }
 }
 
@@ -471,7 +475,7 @@ public class CameraCrouchPosition : MonoBehaviour
 public class Cosmetic : MonoBehaviour
 {
     public SemiFunc.CosmeticType type;
-    public List<GameObject> meshParents = new List<GameObject>();
+    public List<Transform> meshParents = new List<Transform>();
 }
 
 public class PlayerCosmetics : MonoBehaviour
@@ -481,7 +485,7 @@ public class PlayerCosmetics : MonoBehaviour
     {
         public SemiFunc.CosmeticType cosmeticType;
         public Transform parent;
-        public List<GameObject> baseMeshes = new List<GameObject>();
+        public List<Transform> baseMeshes = new List<Transform>();
     }
 
     public PlayerAvatar playerAvatar;

@@ -28,6 +28,8 @@ public class EnemyParent : MonoBehaviour
     public float DespawnedTimeMin = 30f, DespawnedTimeMax = 60f;
     public float spawnPlayerDistanceMin = 10f, spawnPlayerDistanceMax = 40f;
 
+    // Parts may be added after this one: Start looks again for the missing ones.
+    private void Start() { Awake(); }
     private void Awake()
     {
         if (!Enemy) Enemy = GetComponentInChildren<Enemy>();
@@ -201,6 +203,8 @@ public class EnemyNavMeshAgent : MonoBehaviour
     private float stopTimer;
     private float overrideTimer;
 
+    // Parts may be added after this one: Start looks again for the missing ones.
+    private void Start() { Awake(); }
     private void Awake()
     {
         if (!Agent) Agent = GetComponent<NavMeshAgent>();
@@ -273,6 +277,8 @@ public class EnemyRigidbody : MonoBehaviour
     public float rotationSpeedIdle = 2f, rotationSpeedChase = 4f;
     private float overrideSpeed, overrideLerp = -1f, overrideTimer;
 
+    // Parts may be added after this one: Start looks again for the missing ones.
+    private void Start() { Awake(); }
     private void Awake()
     {
         if (!rb) rb = GetComponent<Rigidbody>();
@@ -322,6 +328,8 @@ public class EnemyVision : MonoBehaviour
     public float VisionDistance = 12f;
     public float VisionDotStanding = 0.4f;
 
+    // Parts may be added after this one: Start looks again for the missing ones.
+    private void Start() { Awake(); }
     private void Awake() { if (!VisionTransform) VisionTransform = transform; }
 
     /// <summary>True when the player stands within sight distance and in front of the eyes.</summary>
@@ -425,6 +433,8 @@ public class EnemyRobeAnim : MonoBehaviour
     public Sound sfxHurt = new Sound();
     public Sound sfxAttack = new Sound();
 
+    // Parts may be added after this one: Start looks again for the missing ones.
+    private void Start() { Awake(); }
     private void Awake()
     {
         if (!animator) animator = GetComponent<Animator>();
@@ -453,6 +463,8 @@ public class EnemyRobe : MonoBehaviour
     public float attackRange = 1.6f;
     public float endPieceTimer;
 
+    // Parts may be added after this one: Start looks again for the missing ones.
+    private void Start() { Awake(); }
     private void Awake()
     {
         if (!enemy) enemy = GetComponent<Enemy>() ?? GetComponentInParent<Enemy>();

@@ -25,6 +25,8 @@ public class RoomVolume : MonoBehaviour
     public Module Module;
     public MapModule MapModule;
 
+    // Parts may be added after this one: Start looks again for the missing ones.
+    private void Start() { Awake(); }
     private void Awake()
     {
         if (!All.Contains(this)) All.Add(this);
@@ -122,6 +124,8 @@ public class PropLight : MonoBehaviour
     public Behaviour halo;
     public float originalIntensity;
 
+    // Parts may be added after this one: Start looks again for the missing ones.
+    private void Start() { Awake(); }
     private void Awake()
     {
         if (!lightComponent) lightComponent = GetComponent<Light>();
@@ -134,6 +138,8 @@ public class PropLightEmission : MonoBehaviour
     public Material material;
     public Color originalEmission;
 
+    // Parts may be added after this one: Start looks again for the missing ones.
+    private void Start() { Awake(); }
     private void Awake()
     {
         if (!material)

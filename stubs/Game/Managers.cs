@@ -132,6 +132,8 @@ public class CameraOverlay : MonoBehaviour
 {
     public static CameraOverlay instance;
     public Camera overlayCamera;
+    // Parts may be added after this one: Start looks again for the missing ones.
+    private void Start() { Awake(); }
     private void Awake() { instance = this; if (!overlayCamera) overlayCamera = GetComponent<Camera>(); }
 }
 
@@ -149,6 +151,8 @@ public class SpectateCamera : MonoBehaviour
     public RoomVolume currentRoom;
     public int visibilityRefreshCount;
 
+    // Parts may be added after this one: Start looks again for the missing ones.
+    private void Start() { Awake(); }
     private void Awake()
     {
         instance = this;
@@ -173,6 +177,8 @@ public class AudioScare : MonoBehaviour
     public AudioClip[] impactSounds = new AudioClip[0];
     public int impactsPlayed;
 
+    // Parts may be added after this one: Start looks again for the missing ones.
+    private void Start() { Awake(); }
     private void Awake() { instance = this; if (!audioSource) audioSource = GetComponent<AudioSource>(); }
 
     public void PlayImpact()

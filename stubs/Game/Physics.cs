@@ -27,6 +27,8 @@ public class PhysGrabObject : MonoBehaviour
     private float dragOriginal, angularDragOriginal;
     private bool gravityOriginal = true;
 
+    // Parts may be added after this one: Start looks again for the missing ones.
+    private void Start() { Awake(); }
     private void Awake()
     {
         if (!photonView) photonView = GetComponent<PhotonView>();
@@ -125,6 +127,8 @@ public class PhysGrabObjectImpactDetector : MonoBehaviour
     public float enemyInvestigateDisabledTimer;
     public int breakCount;
 
+    // Parts may be added after this one: Start looks again for the missing ones.
+    private void Start() { Awake(); }
     private void Awake()
     {
         if (!physGrabObject) physGrabObject = GetComponent<PhysGrabObject>();
@@ -210,6 +214,8 @@ public class PhysGrabHinge : MonoBehaviour
     public Quaternion restRotation;
     public string wallTag = "Wall";
 
+    // Parts may be added after this one: Start looks again for the missing ones.
+    private void Start() { Awake(); }
     private void Awake()
     {
         if (!physGrabObject) physGrabObject = GetComponent<PhysGrabObject>();
@@ -263,7 +269,7 @@ public class ValuableObject : MonoBehaviour
     public ValuableVolume.Type volumeType = ValuableVolume.Type.Small;
 
     private void Awake() { if (!physGrabObject) physGrabObject = GetComponent<PhysGrabObject>(); }
-    private void Start() { DollarValueSetLogic(); }
+    private void Start() { Awake(); DollarValueSetLogic(); }
 
     /// <summary>Rolls the value once (between valueMin and valueMax).</summary>
     public void DollarValueSetLogic()
@@ -286,6 +292,8 @@ public class PhysGrabCart : MonoBehaviour
 {
     public PhysGrabObject physGrabObject;
     public List<PhysGrabObject> itemsInCart = new List<PhysGrabObject>();
+    // Parts may be added after this one: Start looks again for the missing ones.
+    private void Start() { Awake(); }
     private void Awake() { if (!physGrabObject) physGrabObject = GetComponent<PhysGrabObject>(); }
 }
 

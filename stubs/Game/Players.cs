@@ -49,8 +49,8 @@ public class PlayerAvatar : MonoBehaviour
         Register();
     }
 
-    // isLocal may be set after Awake (by whoever builds the player), so Start registers again.
-    private void Start() { Register(); }
+    // Parts and isLocal may be set after Awake (by whoever builds the player), so Start looks again.
+    private void Start() { Awake(); }
 
     private void Register()
     {
@@ -133,6 +133,8 @@ public class PlayerHealth : MonoBehaviour
     public float overrideEyeMaterialLerp;
     public Light eyeLight;
 
+    // Parts may be added after this one: Start looks again for the missing ones.
+    private void Start() { Awake(); }
     private void Awake() { if (!playerAvatar) playerAvatar = GetComponentInParent<PlayerAvatar>(); }
 
     private void Update()
@@ -182,6 +184,8 @@ public class PlayerDeathHead : MonoBehaviour
     public bool triggered;
     public bool inExtractionPoint;
 
+    // Parts may be added after this one: Start looks again for the missing ones.
+    private void Start() { Awake(); }
     private void Awake() { if (!physGrabObject) physGrabObject = GetComponent<PhysGrabObject>(); }
 
     public void Revive() { if (playerAvatar) playerAvatar.Revive(false); }
@@ -208,6 +212,8 @@ public class PlayerAvatarVisuals : MonoBehaviour
 public class PlayerVisionTarget : MonoBehaviour
 {
     public Transform VisionTransform;
+    // Parts may be added after this one: Start looks again for the missing ones.
+    private void Start() { Awake(); }
     private void Awake() { if (!VisionTransform) VisionTransform = transform; }
 }
 
@@ -240,6 +246,8 @@ public class PlayerTumble : MonoBehaviour
     public float overrideEnemyHurtTimer;
     public Vector3 tumbleForce;
 
+    // Parts may be added after this one: Start looks again for the missing ones.
+    private void Start() { Awake(); }
     private void Awake()
     {
         if (!rb) rb = GetComponent<Rigidbody>();
@@ -371,6 +379,8 @@ public class PlayerController : MonoBehaviour
     public float overrideSpeedTimer;
     public float overrideSpeedMultiplier = 1f;
 
+    // Parts may be added after this one: Start looks again for the missing ones.
+    private void Start() { Awake(); }
     private void Awake()
     {
         instance = this;
@@ -436,6 +446,8 @@ public class PlayerCollisionStand : MonoBehaviour
     public CapsuleCollider Collider;
     public bool blocked;
 
+    // Parts may be added after this one: Start looks again for the missing ones.
+    private void Start() { Awake(); }
     private void Awake()
     {
         instance = this;

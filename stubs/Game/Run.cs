@@ -142,6 +142,8 @@ public class LevelGenerator : MonoBehaviour
                         if (prefabRef == null || !prefabRef.Prefab) continue;
                         Vector3 at = points.Count > 0 ? points[UnityEngine.Random.Range(0, points.Count)].transform.position : Vector3.zero;
                         GameObject made = Instantiate(prefabRef.Prefab, at, Quaternion.identity);
+                        // A prefab kept out of the scene is inactive; its copy comes alive here.
+                        if (!made.activeSelf) made.SetActive(true);
                         EnemyParent parent = made.GetComponent<EnemyParent>() ?? made.GetComponentInChildren<EnemyParent>();
                         if (!parent) continue;
                         parent.enemySetup = setup;
@@ -192,7 +194,7 @@ public class EnemyDirector : MonoBehaviour
 
     private void Awake() { instance = this; }
 
-    /// <summary>The game's picks for the level: a few setups from each difficulty list.</summary>
+    /// <summary>The game's picks for the level: a few different setups from each difficulty list.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public List<EnemySetup> PickEnemies()
     {
@@ -203,10 +205,16 @@ public class EnemyDirector : MonoBehaviour
         return picks;
     }
 
+    // Up to amount different setups from the list, at random.
     private static void PickFrom(List<EnemySetup> list, int amount, List<EnemySetup> picks)
     {
-        for (int i = 0; i < amount && list.Count > 0; i++)
-            picks.Add(list[UnityEngine.Random.Range(0, list.Count)]);
+        var left = list.FindAll(s => s != null && !picks.Contains(s));
+        for (int i = 0; i < amount && left.Count > 0; i++)
+        {
+            int k = UnityEngine.Random.Range(0, left.Count);
+            picks.Add(left[k]);
+            left.RemoveAt(k);
+        }
     }
 
     /// <summary>A noise: every spawned enemy that hears it within radius goes to investigate.</summary>

@@ -239,6 +239,8 @@ public class MenuPagePassword : MonoBehaviour
     public MenuTextInput passwordInput;
     public string passwordConfirmed;
 
+    // Parts may be added after this one: Start looks again for the missing ones.
+    private void Start() { Awake(); }
     private void Awake()
     {
         instance = this;

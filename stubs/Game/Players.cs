@@ -88,13 +88,11 @@ public class PlayerAvatar : MonoBehaviour
         if (physGrabber && physGrabber.grabbed) physGrabber.ReleaseObject(-1, 0.1f);
         if (playerAvatarVisuals) playerAvatarVisuals.gameObject.SetActive(false);
         if (flashlightController) flashlightController.LightActive = false;
-        if (playerDeathHead)
-        {
-            playerDeathHead.playerAvatar = this;
-            playerDeathHead.transform.position = transform.position + Vector3.up * 0.5f;
-            playerDeathHead.gameObject.SetActive(true);
-            playerDeathHead.triggered = true;
-        }
+        if (!playerDeathHead) playerDeathHead = new GameObject(playerName + " - Death Head").AddComponent<PlayerDeathHead>();
+        playerDeathHead.playerAvatar = this;
+        playerDeathHead.transform.position = transform.position + Vector3.up * 0.5f;
+        playerDeathHead.gameObject.SetActive(true);
+        playerDeathHead.triggered = true;
     }
 
     /// <summary>Back to life at the head's place (the truck heals fully, otherwise a little health).</summary>

@@ -32,18 +32,21 @@ public class PhysGrabObject : MonoBehaviour
     private void Awake()
     {
         if (!photonView) photonView = GetComponent<PhotonView>();
-        if (!rb) rb = GetComponent<Rigidbody>();
+        if (!rb)
+        {
+            rb = GetComponent<Rigidbody>();
+            if (rb)
+            {
+                massOriginal = rb.mass;
+                dragOriginal = rb.linearDamping;
+                angularDragOriginal = rb.angularDamping;
+                gravityOriginal = rb.useGravity;
+            }
+        }
         if (!impactDetector) impactDetector = GetComponent<PhysGrabObjectImpactDetector>();
         if (!roomVolumeCheck) roomVolumeCheck = GetComponent<RoomVolumeCheck>();
         isValuable = isValuable || GetComponent<ValuableObject>();
         isCart = isCart || GetComponent<PhysGrabCart>();
-        if (rb)
-        {
-            massOriginal = rb.mass;
-            dragOriginal = rb.linearDamping;
-            angularDragOriginal = rb.angularDamping;
-            gravityOriginal = rb.useGravity;
-        }
         centerPoint = transform.position;
     }
 

@@ -2,6 +2,7 @@
 // (EnemyNavMeshAgent, EnemyRigidbody, EnemyVision, EnemyHealth, EnemyJump), the Robe
 // (EnemyRobe, EnemyRobeAnim) and the small helpers they use (Sound, SpringQuaternion).
 // Plain data plus the game's plain AI; no animation, no real pathfinding beyond NavMeshAgent.
+// Components find their parts in Awake and again in Start (parts may be added after them).
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using Photon.Pun;
@@ -28,7 +29,6 @@ public class EnemyParent : MonoBehaviour
     public float DespawnedTimeMin = 30f, DespawnedTimeMax = 60f;
     public float spawnPlayerDistanceMin = 10f, spawnPlayerDistanceMax = 40f;
 
-    // Parts may be added after this one: Start looks again for the missing ones.
     private void Start() { Awake(); }
     private void Awake()
     {
@@ -63,7 +63,7 @@ public class EnemyParent : MonoBehaviour
         {
             Enemy.EnemyParent = this;
             Enemy.CurrentState = EnemyState.Spawn;
-            if (Enemy.HasHealth) Enemy.Health.healthCurrent = Enemy.Health.health;
+            if (Enemy.HasHealth) { Enemy.Health.healthCurrent = Enemy.Health.health; Enemy.Health.dead = false; }
             Enemy.TeleportToPoint(spawnPlayerDistanceMin, spawnPlayerDistanceMax);
         }
     }
@@ -203,7 +203,6 @@ public class EnemyNavMeshAgent : MonoBehaviour
     private float stopTimer;
     private float overrideTimer;
 
-    // Parts may be added after this one: Start looks again for the missing ones.
     private void Start() { Awake(); }
     private void Awake()
     {
@@ -277,7 +276,6 @@ public class EnemyRigidbody : MonoBehaviour
     public float rotationSpeedIdle = 2f, rotationSpeedChase = 4f;
     private float overrideSpeed, overrideLerp = -1f, overrideTimer;
 
-    // Parts may be added after this one: Start looks again for the missing ones.
     private void Start() { Awake(); }
     private void Awake()
     {
@@ -328,7 +326,6 @@ public class EnemyVision : MonoBehaviour
     public float VisionDistance = 12f;
     public float VisionDotStanding = 0.4f;
 
-    // Parts may be added after this one: Start looks again for the missing ones.
     private void Start() { Awake(); }
     private void Awake() { if (!VisionTransform) VisionTransform = transform; }
 
@@ -361,7 +358,6 @@ public class EnemyHealth : MonoBehaviour
     {
         dead = true;
         if (enemy && enemy.EnemyParent) enemy.EnemyParent.Despawn();
-        dead = false;
     }
 }
 
@@ -433,7 +429,6 @@ public class EnemyRobeAnim : MonoBehaviour
     public Sound sfxHurt = new Sound();
     public Sound sfxAttack = new Sound();
 
-    // Parts may be added after this one: Start looks again for the missing ones.
     private void Start() { Awake(); }
     private void Awake()
     {
@@ -463,7 +458,6 @@ public class EnemyRobe : MonoBehaviour
     public float attackRange = 1.6f;
     public float endPieceTimer;
 
-    // Parts may be added after this one: Start looks again for the missing ones.
     private void Start() { Awake(); }
     private void Awake()
     {

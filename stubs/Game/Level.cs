@@ -1,6 +1,7 @@
 // Stand-in for the game's level pieces (Assembly-CSharp): level points, rooms, modules, spawn
 // and extraction points, the arena, prop lights, the truck screen and music holders. Plain
 // public fields, so a host can lay a level out; RoomVolume answers which room holds a point.
+// Components find their parts in Awake and again in Start (parts may be added after them).
 using System.Collections.Generic;
 using TMPro;
 using UnityEngine;
@@ -25,7 +26,6 @@ public class RoomVolume : MonoBehaviour
     public Module Module;
     public MapModule MapModule;
 
-    // Parts may be added after this one: Start looks again for the missing ones.
     private void Start() { Awake(); }
     private void Awake()
     {
@@ -124,7 +124,6 @@ public class PropLight : MonoBehaviour
     public Behaviour halo;
     public float originalIntensity;
 
-    // Parts may be added after this one: Start looks again for the missing ones.
     private void Start() { Awake(); }
     private void Awake()
     {
@@ -138,7 +137,6 @@ public class PropLightEmission : MonoBehaviour
     public Material material;
     public Color originalEmission;
 
-    // Parts may be added after this one: Start looks again for the missing ones.
     private void Start() { Awake(); }
     private void Awake()
     {

@@ -2,6 +2,7 @@
 // aim, zoom, spectate camera, environment (fog/ambient overrides), post-processing overrides,
 // lights, audio, gameplay/network settings, assets and valuables. Plain state with timed
 // overrides; nothing is rendered.
+// Components find their parts in Awake and again in Start (parts may be added after them).
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -132,7 +133,6 @@ public class CameraOverlay : MonoBehaviour
 {
     public static CameraOverlay instance;
     public Camera overlayCamera;
-    // Parts may be added after this one: Start looks again for the missing ones.
     private void Start() { Awake(); }
     private void Awake() { instance = this; if (!overlayCamera) overlayCamera = GetComponent<Camera>(); }
 }
@@ -151,7 +151,6 @@ public class SpectateCamera : MonoBehaviour
     public RoomVolume currentRoom;
     public int visibilityRefreshCount;
 
-    // Parts may be added after this one: Start looks again for the missing ones.
     private void Start() { Awake(); }
     private void Awake()
     {
@@ -177,7 +176,6 @@ public class AudioScare : MonoBehaviour
     public AudioClip[] impactSounds = new AudioClip[0];
     public int impactsPlayed;
 
-    // Parts may be added after this one: Start looks again for the missing ones.
     private void Start() { Awake(); }
     private void Awake() { instance = this; if (!audioSource) audioSource = GetComponent<AudioSource>(); }
 

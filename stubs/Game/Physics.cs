@@ -1,6 +1,7 @@
 // Stand-in for the game's grabbable physics objects (Assembly-CSharp): PhysGrabObject, its
 // impact detector (value loss, breaking, destruction, enemy noise), doors (PhysGrabHinge),
 // valuables, carts and debris particles. Plain data plus the small behaviours the mod relies on.
+// Components find their parts in Awake and again in Start (parts may be added after them).
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using Photon.Pun;
@@ -27,7 +28,6 @@ public class PhysGrabObject : MonoBehaviour
     private float dragOriginal, angularDragOriginal;
     private bool gravityOriginal = true;
 
-    // Parts may be added after this one: Start looks again for the missing ones.
     private void Start() { Awake(); }
     private void Awake()
     {
@@ -130,7 +130,6 @@ public class PhysGrabObjectImpactDetector : MonoBehaviour
     public float enemyInvestigateDisabledTimer;
     public int breakCount;
 
-    // Parts may be added after this one: Start looks again for the missing ones.
     private void Start() { Awake(); }
     private void Awake()
     {
@@ -217,7 +216,6 @@ public class PhysGrabHinge : MonoBehaviour
     public Quaternion restRotation;
     public string wallTag = "Wall";
 
-    // Parts may be added after this one: Start looks again for the missing ones.
     private void Start() { Awake(); }
     private void Awake()
     {
@@ -295,7 +293,6 @@ public class PhysGrabCart : MonoBehaviour
 {
     public PhysGrabObject physGrabObject;
     public List<PhysGrabObject> itemsInCart = new List<PhysGrabObject>();
-    // Parts may be added after this one: Start looks again for the missing ones.
     private void Start() { Awake(); }
     private void Awake() { if (!physGrabObject) physGrabObject = GetComponent<PhysGrabObject>(); }
 }

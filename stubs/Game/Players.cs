@@ -1,6 +1,7 @@
 // Stand-in for the game's player classes (Assembly-CSharp): PlayerAvatar and its parts
 // (health, death head, visuals, flashlight, tumble, grabber, voice), PlayerController, the
 // crouch collision/camera rigs and cosmetics. Plain data plus death, revive, hurt and heal.
+// Components find their parts in Awake and again in Start (parts may be added after them).
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using Photon.Pun;
@@ -131,7 +132,6 @@ public class PlayerHealth : MonoBehaviour
     public float overrideEyeMaterialLerp;
     public Light eyeLight;
 
-    // Parts may be added after this one: Start looks again for the missing ones.
     private void Start() { Awake(); }
     private void Awake() { if (!playerAvatar) playerAvatar = GetComponentInParent<PlayerAvatar>(); }
 
@@ -182,7 +182,6 @@ public class PlayerDeathHead : MonoBehaviour
     public bool triggered;
     public bool inExtractionPoint;
 
-    // Parts may be added after this one: Start looks again for the missing ones.
     private void Start() { Awake(); }
     private void Awake() { if (!physGrabObject) physGrabObject = GetComponent<PhysGrabObject>(); }
 
@@ -210,7 +209,6 @@ public class PlayerAvatarVisuals : MonoBehaviour
 public class PlayerVisionTarget : MonoBehaviour
 {
     public Transform VisionTransform;
-    // Parts may be added after this one: Start looks again for the missing ones.
     private void Start() { Awake(); }
     private void Awake() { if (!VisionTransform) VisionTransform = transform; }
 }
@@ -244,7 +242,6 @@ public class PlayerTumble : MonoBehaviour
     public float overrideEnemyHurtTimer;
     public Vector3 tumbleForce;
 
-    // Parts may be added after this one: Start looks again for the missing ones.
     private void Start() { Awake(); }
     private void Awake()
     {
@@ -377,7 +374,6 @@ public class PlayerController : MonoBehaviour
     public float overrideSpeedTimer;
     public float overrideSpeedMultiplier = 1f;
 
-    // Parts may be added after this one: Start looks again for the missing ones.
     private void Start() { Awake(); }
     private void Awake()
     {
@@ -444,7 +440,6 @@ public class PlayerCollisionStand : MonoBehaviour
     public CapsuleCollider Collider;
     public bool blocked;
 
-    // Parts may be added after this one: Start looks again for the missing ones.
     private void Start() { Awake(); }
     private void Awake()
     {

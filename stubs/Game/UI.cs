@@ -1,6 +1,7 @@
 // Stand-in for the game's UI (Assembly-CSharp): SemiUI elements that hide on request, the HUD,
 // the loading screen, chat and the menus (manager, pages, buttons, cursor). Plain state; nothing
 // is drawn.
+// Components find their parts in Awake and again in Start (parts may be added after them).
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using Photon.Realtime;
@@ -239,7 +240,6 @@ public class MenuPagePassword : MonoBehaviour
     public MenuTextInput passwordInput;
     public string passwordConfirmed;
 
-    // Parts may be added after this one: Start looks again for the missing ones.
     private void Start() { Awake(); }
     private void Awake()
     {

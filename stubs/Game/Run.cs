@@ -88,6 +88,7 @@ public class RunManager : MonoBehaviour
         if (_completedLevel && IsRunLevel(levelCurrent)) levelsCompleted++;
         if (next == null) next = levelCurrent;
 
+        if (LoadingUI.instance && !skipLoadingUI) LoadingUI.instance.StartLoading();
         EngineLoop.UnloadScene();
         levelPrevious = levelCurrent;
         levelCurrent = next;

@@ -87,6 +87,8 @@ namespace UnityEngine
         static GUISkin s_Skin;
         static int dragWindow = -1;
         static readonly Stack<int> windowIds = new Stack<int>();
+        static readonly Stack<Rect> windowRects = new Stack<Rect>();
+        static Vector2 dragFrom;
         static readonly Dictionary<int, Vector2> windowMoves = new Dictionary<int, Vector2>();
 
         public static Color color = Color.white;
@@ -350,12 +352,14 @@ namespace UnityEngine
             if (GUIState.Ev() == null || func == null) return clientRect;
             GUIState.PushClip(clientRect.position);
             windowIds.Push(id);
+            windowRects.Push(clientRect);
             GUILayoutUtility.BeginWindow(clientRect, style);
             try { func(id); }
             finally
             {
                 GUILayoutUtility.EndWindow();
                 windowIds.Pop();
+                windowRects.Pop();
                 GUIState.PopClip();
             }
             if (windowMoves.TryGetValue(id, out Vector2 move))
@@ -373,22 +377,24 @@ namespace UnityEngine
 
         public static void DragWindow() => DragWindow(new Rect(0f, 0f, 10000f, 10000f));
 
-        /// <summary>Appui dans la zone, puis glissé : la fenêtre en cours suit la souris.</summary>
+        /// <summary>Appui dans la zone, puis glissé : la fenêtre en cours suit la souris (position relue à chaque glissé).</summary>
         public static void DragWindow(Rect position)
         {
             Event e = GUIState.Ev();
             if (e == null || windowIds.Count == 0 || !enabled) return;
             int id = windowIds.Peek();
+            // Souris dans le repère du parent de la fenêtre.
+            Vector2 outer = e.mousePosition + windowRects.Peek().position;
             switch (e.type)
             {
                 case EventType.MouseDown:
-                    if (position.Contains(e.mousePosition)) { dragWindow = id; e.Use(); }
+                    if (position.Contains(e.mousePosition)) { dragWindow = id; dragFrom = outer; e.Use(); }
                     break;
                 case EventType.MouseDrag:
                     if (dragWindow == id)
                     {
-                        Vector3 d = matrix.inverse.MultiplyVector(e.delta);
-                        windowMoves[id] = (windowMoves.TryGetValue(id, out Vector2 m) ? m : Vector2.zero) + new Vector2(d.x, d.y);
+                        windowMoves[id] = (windowMoves.TryGetValue(id, out Vector2 m) ? m : Vector2.zero) + (outer - dragFrom);
+                        dragFrom = outer;
                         e.Use();
                     }
                     break;

@@ -266,9 +266,10 @@ namespace UnityEngine
     {
         public Material material;
         public string[] fontNames = new string[0];
-        public int fontSize;
-        public bool dynamic;
-        public int ascent, lineHeight;
+        public int fontSize { get; private set; }
+        public bool dynamic { get; private set; }
+        public int ascent { get; private set; }
+        public int lineHeight { get; private set; }
         public CharacterInfo[] characterInfo = new CharacterInfo[0];
 
         public Font() { }

@@ -168,10 +168,8 @@ namespace UnityEngine.InputSystem
         /// <summary>Toujours présent : il lit la souris de l'Input classique.</summary>
         public static Mouse current => s_Current ??= new Mouse();
 
+        // Position à la fin de l'image précédente, relevée par la boucle du moteur.
         Vector2 lastPos;
-        int lastFrame = -1;
-        Vector2 frameDelta;
-
         public Mouse()
         {
             leftButton = MouseButton("leftButton", 0);
@@ -181,24 +179,15 @@ namespace UnityEngine.InputSystem
             delta = new Vector2Control("delta", Delta);
             // L'Input System compte 120 par cran de molette, l'Input classique 1.
             scroll = new Vector2Control("scroll", () => Input.mouseScrollDelta * 120f);
+            lastPos = Input.mousePosition;
+            EngineLoop.AfterFrame += _ => lastPos = Input.mousePosition;
         }
 
         static ButtonControl MouseButton(string name, int b)
             => new ButtonControl(name, () => Input.GetMouseButton(b), () => Input.GetMouseButtonDown(b), () => Input.GetMouseButtonUp(b));
 
-        // Déplacement depuis l'image précédente, calculé une fois par image.
-        Vector2 Delta()
-        {
-            int f = Time.frameCount;
-            if (f != lastFrame)
-            {
-                Vector2 p = Input.mousePosition;
-                frameDelta = lastFrame < 0 ? Vector2.zero : p - lastPos;
-                lastPos = p;
-                lastFrame = f;
-            }
-            return frameDelta;
-        }
+        // Déplacement de la souris depuis la fin de l'image précédente.
+        Vector2 Delta() => (Vector2)Input.mousePosition - lastPos;
 
         public ButtonControl leftButton { get; }
         public ButtonControl rightButton { get; }

@@ -7,6 +7,7 @@ namespace UnityEngine
 {
     public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
 
+    [RequireComponent(typeof(RectTransform))]
     public sealed class Canvas : Behaviour
     {
         public RenderMode renderMode;
@@ -133,7 +134,8 @@ namespace UnityEngine.UI
 {
     using UnityEngine.EventSystems;
 
-    /// <summary>Base des éléments dessinés du canevas : couleur, matériau, cible des rayons.</summary>
+    /// <summary>Base des éléments dessinés du canevas : couleur, matériau, cible des rayons. Son objet prend un RectTransform.</summary>
+    [RequireComponent(typeof(RectTransform))]
     public abstract class Graphic : UIBehaviour
     {
         protected Material m_Material;

@@ -80,7 +80,7 @@ namespace UnityEngine
         public FontStyle fontStyle;
         public TextAnchor alignment;
         public bool wordWrap;
-        public bool richText = true;
+        public bool richText;
         public TextClipping clipping;
         public ImagePosition imagePosition;
         public Vector2 contentOffset;

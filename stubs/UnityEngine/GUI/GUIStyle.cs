@@ -199,7 +199,7 @@ namespace UnityEngine
         public float cursorFlashSpeed = -1f;
     }
 
-    public sealed class GUISkin : Object   // ScriptableObject dans Unity (absent du noyau pour l'instant)
+    public sealed class GUISkin : ScriptableObject
     {
         public Font font;
         public GUIStyle box, button, toggle, label, textField, textArea, window;

@@ -30,7 +30,7 @@ namespace TMPro
     public enum TextWrappingModes { NoWrap, Normal, PreserveWhitespace, PreserveWhitespaceNoWrap }
     public enum AtlasPopulationMode { Static, Dynamic, DynamicOS }
 
-    public abstract class TMP_Asset : Object   // ScriptableObject dans Unity (absent du noyau pour l'instant)
+    public abstract class TMP_Asset : ScriptableObject
     {
         public Material material;
     }

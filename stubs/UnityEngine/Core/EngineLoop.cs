@@ -54,7 +54,7 @@ namespace UnityEngine
             }
         }
 
-        public static bool Send(MonoBehaviour target, string name)
+        public static bool Send(Object target, string name)
         {
             var mi = Find(target.GetType(), name);
             if (mi == null) return false;
@@ -71,7 +71,7 @@ namespace UnityEngine
             Call(target, mi, null);
             return true;
         }
-        static void Call(MonoBehaviour target, MethodInfo mi, object[] args)
+        static void Call(Object target, MethodInfo mi, object[] args)
         {
             try { mi.Invoke(target, args); }
             catch (TargetInvocationException e) { Report(e.InnerException ?? e); }
@@ -181,30 +181,35 @@ namespace UnityEngine
             var list = Ordered().Where(b => Messages.Find(b.GetType(), "OnGUI") != null).ToArray();
             if (list.Length == 0) { Input.ConsumeGuiEvents(); return; }
             var events = Input.ConsumeGuiEvents();
-            events.Add(new Event { type = EventType.Repaint });
+            var mp = Input.mousePosition;
+            events.Add(new Event { type = EventType.Repaint, mousePosition = new Vector2(mp.x, Screen.height - mp.y) });
             foreach (var ev in events)
             {
                 foreach (var b in list)
                 {
                     if (!b.isActiveAndEnabled || !b.m_Started) continue;
-                    var layout = new Event(ev) { type = EventType.Layout };
-                    Event.current = layout;
-                    Messages.Send(b, "OnGUI");
-                    if (!b.isActiveAndEnabled) continue;
-                    Event.current = ev;
+                    if (b.useGUILayout)
+                    {
+                        Event.current = new Event(ev) { type = EventType.Layout };
+                        Messages.Send(b, "OnGUI");
+                        if (!b.isActiveAndEnabled) continue;
+                    }
                     if (ev.type == EventType.Used) continue;
+                    Event.current = ev;
                     Messages.Send(b, "OnGUI");
                 }
             }
             Event.current = null;
         }
 
-        /// <summary>Détruit chaque GameObject racine non marqué DontDestroyOnLoad (changement de scène).</summary>
+        /// <summary>Détruit chaque GameObject racine non marqué DontDestroyOnLoad ni HideFlags.DontSave (changement de scène).</summary>
         public static void UnloadScene()
         {
             foreach (var o in ObjectRegistry.Snapshot())
-                if (o is GameObject g && Object.IsAlive(g) && g.transform.parent == null && !g.m_DontDestroyOnLoad)
+                if (o is GameObject g && Object.IsAlive(g) && g.transform.parent == null && !g.m_DontDestroyOnLoad
+                    && (g.hideFlags & (HideFlags.DontSaveInEditor | HideFlags.DontSaveInBuild)) == 0)
                     Object.DestroyNow(g);
+            Time.MarkLevelLoad();
         }
 
         /// <summary>Remet le moteur à zéro (tests) : détruit tout, temps et entrées remis à l'origine.</summary>

@@ -534,12 +534,10 @@ public class EnemyRobe : MonoBehaviour
         {
             stateImpulse = false;
             stateTimer = Random.Range(8f, 15f);
+            // A level point away from where the Robe stands.
             LevelGenerator gen = LevelGenerator.Instance;
-            if (gen && gen.LevelPathPoints.Count > 0)
-            {
-                LevelPoint p = gen.LevelPathPoints[Random.Range(0, gen.LevelPathPoints.Count)];
-                if (p) agentDestination = p.transform.position;
-            }
+            List<LevelPoint> away = gen ? gen.LevelPathPoints.FindAll(p => p && Vector3.Distance(p.transform.position, transform.position) > 3f) : null;
+            if (away != null && away.Count > 0) agentDestination = away[Random.Range(0, away.Count)].transform.position;
             if (enemy.HasNavMeshAgent) enemy.NavMeshAgent.SetDestination(agentDestination);
         }
         if (LookForPlayer()) return;

@@ -36,6 +36,8 @@ namespace UnityEngine
                 clips.Clear();
                 // Comme Unity au début de chaque OnGUI : matrice identité, drapeau changed baissé.
                 GUI.ResetForEvent();
+                // Un nouvel appui annule une prise de souris restée sans relâchement.
+                if (e.type == EventType.MouseDown) GUIUtility.hotControl = 0;
                 nextName = null;
                 GUILayoutUtility.BeginEvent(e.type);
             }
@@ -76,7 +78,28 @@ namespace UnityEngine
             e.mousePosition = new Vector2(local.x, local.y) - clip;
         }
 
-        internal static bool IsMouseInside(Event e, Rect r) => r.Contains(e.mousePosition);
+        // Les identifiants recommencent à chaque OnGUI : le contrôle qui a pris la souris est
+        // reconnu par son identifiant ET par son rectangle à l'écran.
+        static Rect hotRect;
+
+        internal static Rect ScreenRect(Rect r)
+        {
+            Vector2 o = ClipOffset;
+            Matrix4x4 m = GUI.matrix;
+            Vector3 a = m.MultiplyPoint3x4(new Vector3(r.xMin + o.x, r.yMin + o.y, 0f));
+            Vector3 b = m.MultiplyPoint3x4(new Vector3(r.xMax + o.x, r.yMax + o.y, 0f));
+            return Rect.MinMaxRect(Mathf.Min(a.x, b.x), Mathf.Min(a.y, b.y), Mathf.Max(a.x, b.x), Mathf.Max(a.y, b.y));
+        }
+
+        internal static void Capture(int id, Rect r) { GUIUtility.hotControl = id; hotRect = ScreenRect(r); }
+
+        internal static bool IsHot(int id, Rect r)
+        {
+            if (GUIUtility.hotControl != id || id == 0) return false;
+            Rect s = ScreenRect(r);
+            return Mathf.Abs(s.x - hotRect.x) < 0.5f && Mathf.Abs(s.y - hotRect.y) < 0.5f
+                && Mathf.Abs(s.width - hotRect.width) < 0.5f && Mathf.Abs(s.height - hotRect.height) < 0.5f;
+        }
     }
 
     public class GUI
@@ -181,27 +204,27 @@ namespace UnityEngine
                 case EventType.MouseDown:
                     if (r.Contains(e.mousePosition))
                     {
-                        GUIUtility.hotControl = id;
+                        GUIState.Capture(id, r);
                         e.Use();
                         return repeat;
                     }
                     break;
                 case EventType.MouseUp:
-                    if (GUIUtility.hotControl == id || (GUIUtility.hotControl == 0 && r.Contains(e.mousePosition)))
+                    bool hot = GUIState.IsHot(id, r);
+                    if (hot || (GUIUtility.hotControl == 0 && r.Contains(e.mousePosition)))
                     {
                         GUIUtility.hotControl = 0;
+                        e.Use();
                         if (r.Contains(e.mousePosition) && !repeat)
                         {
-                            e.Use();
                             changed = true;
                             return true;
                         }
-                        e.Use();
                     }
                     break;
                 case EventType.MouseDrag:
                 case EventType.Repaint:
-                    if (repeat && GUIUtility.hotControl == id && r.Contains(e.mousePosition)) return true;
+                    if (repeat && GUIState.IsHot(id, r) && r.Contains(e.mousePosition)) return true;
                     break;
             }
             return false;
@@ -234,10 +257,10 @@ namespace UnityEngine
             Event e = GUIState.Ev();
             if (e == null || !enabled) return value;
             bool grab = e.type == EventType.MouseDown && position.Contains(e.mousePosition);
-            bool drag = e.type == EventType.MouseDrag && GUIUtility.hotControl == id;
+            bool drag = e.type == EventType.MouseDrag && GUIState.IsHot(id, position);
             if (grab || drag)
             {
-                if (grab) GUIUtility.hotControl = id;
+                if (grab) GUIState.Capture(id, position);
                 float thumbSize = horiz ? (thumb != null && thumb.fixedWidth > 0f ? thumb.fixedWidth : 12f)
                                         : (thumb != null && thumb.fixedHeight > 0f ? thumb.fixedHeight : 12f);
                 float span = (horiz ? position.width : position.height) - thumbSize;
@@ -247,7 +270,7 @@ namespace UnityEngine
                 if (nv != value) { value = nv; changed = true; }
                 e.Use();
             }
-            else if (e.type == EventType.MouseUp && GUIUtility.hotControl == id)
+            else if (e.type == EventType.MouseUp && GUIState.IsHot(id, position))
             {
                 GUIUtility.hotControl = 0;
                 e.Use();
@@ -282,7 +305,7 @@ namespace UnityEngine
         }
 
         // ---- focus ----
-        public static void SetNextControlName(string name) => GUIState.nextName = name;
+        public static void SetNextControlName(string name) { GUIState.Ev(); GUIState.nextName = name; }
         public static void FocusControl(string name)
         {
             GUIUtility.keyboardControl = name != null && GUIState.names.TryGetValue(name, out int id) ? id : 0;

@@ -114,13 +114,13 @@ namespace UnityEngine
         static Vector2 dragFrom;
         static readonly Dictionary<int, Vector2> windowMoves = new Dictionary<int, Vector2>();
 
-        public static Color color = Color.white;
-        public static Color backgroundColor = Color.white;
-        public static Color contentColor = Color.white;
-        public static bool enabled = true;
-        public static bool changed;
-        public static int depth;
-        public static string tooltip = "";
+        public static Color color { get; set; } = Color.white;
+        public static Color backgroundColor { get; set; } = Color.white;
+        public static Color contentColor { get; set; } = Color.white;
+        public static bool enabled { get; set; } = true;
+        public static bool changed { get; set; }
+        public static int depth { get; set; }
+        public static string tooltip { get; set; } = "";
 
         internal static void ResetForEvent() { s_Matrix = Matrix4x4.identity; changed = false; }
 
@@ -435,11 +435,10 @@ namespace UnityEngine
 
     public class GUIUtility
     {
-        public static int hotControl;
-        static int s_Keyboard;
-        public static int keyboardControl { get => s_Keyboard; set => s_Keyboard = value; }
+        public static int hotControl { get; set; }
+        public static int keyboardControl { get; set; }
         public static bool hasModalWindow => false;
-        public static string systemCopyBuffer = "";
+        public static string systemCopyBuffer { get; set; } = "";
 
         public static int GetControlID(FocusType focus) => GetControlID(0, focus);
         public static int GetControlID(int hint, FocusType focus) => GetControlID(hint, focus, new Rect());

@@ -80,7 +80,7 @@ namespace NorteRix
                     // Chaque octave a une periode entiere sur 128 px : la tuile se raccorde.
                     float m = 0.5f * Noise(x / 16f, y / 16f, 8, 21) + 0.3f * Noise(x / 8f, y / 8f, 16, 22) + 0.2f * Noise(x / 4f, y / 4f, 32, 23);
                     float w = 0.6f * Noise(x / 32f, y / 32f, 4, 24) + 0.4f * Noise(x / 16f, y / 16f, 8, 25);
-                    float vein = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.82f, 0.96f, 1f - Mathf.Abs(w * 2f - 1f)));
+                    float vein = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.87f, 0.975f, 1f - Mathf.Abs(w * 2f - 1f)));
                     float r = Mathf.Lerp(0.38f, 0.78f, m), g = Mathf.Lerp(0.07f, 0.36f, m), b = Mathf.Lerp(0.08f, 0.34f, m);
                     r = Mathf.Lerp(r, 0.3f, vein * 0.8f); g = Mathf.Lerp(g, 0.02f, vein * 0.8f); b = Mathf.Lerp(b, 0.06f, vein * 0.8f);
                     Set(a, n, n, x, y, r, g, b, 1f);

@@ -134,7 +134,8 @@ namespace NorteRix
                 {
                     float a = age < 1.1f ? 1f : 1f - (age - 1.1f) / 0.5f;
                     float q = Mathf.Max(2f, Mathf.Round(2f * s));
-                    float bx = btn.x - 4f * q, by = btn.yMax + 6f * s;
+                    // "!" puis REPERE, cale a droite comme le bouton.
+                    float bx = Mathf.Round(w - 20f * s - (bangTex.width + 2 + repTex.width) * q), by = btn.yMax + 6f * s;
                     GUI.color = new Color(1f, 1f, 1f, a);
                     GUI.DrawTexture(new Rect(bx, by, bangTex.width * q, bangTex.height * q), bangTex);
                     GUI.DrawTexture(new Rect(bx + (bangTex.width + 2) * q, by, repTex.width * q, repTex.height * q), repTex);

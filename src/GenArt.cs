@@ -442,10 +442,11 @@ namespace NorteRix
         /// <summary>Motte deformee (sphere bosselee) : gravats, coulures de cire.</summary>
         static void Lump(MeshData m, int sub, Reg g, V3 c, V3 rad, int seed)
         {
-            const int R = 6, Sg = 9;
+            // peu de facettes et de fortes bosses : un caillou anguleux, pas une bille
+            const int R = 5, Sg = 7;
             var rnd = new Random(seed);
             var bump = new float[Sg];
-            for (int j = 0; j < Sg; j++) bump[j] = 0.8f + 0.35f * (float)rnd.NextDouble();
+            for (int j = 0; j < Sg; j++) bump[j] = 0.72f + 0.5f * (float)rnd.NextDouble();
             var idx = new int[R + 1, Sg + 1];
             float u0 = (float)rnd.NextDouble() * (g.W * 0.5f), v0 = (float)rnd.NextDouble() * (g.H * 0.5f);
             float span = g.Ppm > 0 ? Math.Max(rad.x, rad.y) * 6.2832f * g.Ppm : g.W * 0.5f;
@@ -454,7 +455,7 @@ namespace NorteRix
                 double th = Math.PI * i / R;
                 float sy = (float)Math.Cos(th), sr = (float)Math.Sin(th);
                 // les poles restent en place, les facettes du milieu bossellent
-                float kb = i == 0 || i == R ? 1f : 0.92f + 0.16f * (float)rnd.NextDouble();
+                float kb = i == 0 || i == R ? 1f : 0.85f + 0.3f * (float)rnd.NextDouble();
                 for (int j = 0; j <= Sg; j++)
                 {
                     double ph = 6.2832 * j / Sg;

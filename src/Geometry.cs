@@ -39,10 +39,7 @@ namespace NorteRix
 
         public static V3 operator +(V3 a, V3 b) => new V3(a.x + b.x, a.y + b.y, a.z + b.z);
         public static V3 operator -(V3 a, V3 b) => new V3(a.x - b.x, a.y - b.y, a.z - b.z);
-        public static V3 operator -(V3 a) => new V3(-a.x, -a.y, -a.z);
         public static V3 operator *(V3 a, float k) => new V3(a.x * k, a.y * k, a.z * k);
-
-        public override string ToString() => $"({x:0.###}, {y:0.###}, {z:0.###})";
     }
 
     /// <summary>Coordonnees de texture.</summary>

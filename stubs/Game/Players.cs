@@ -49,8 +49,8 @@ public class PlayerAvatar : MonoBehaviour
         Register();
     }
 
-    // isLocal may be set after Awake (by whoever builds the player), so Start registers again.
-    private void Start() { Register(); }
+    // Parts and isLocal may be set after Awake (by whoever builds the player), so Start looks again.
+    private void Start() { Awake(); }
 
     private void Register()
     {
@@ -127,17 +127,22 @@ public class PlayerHealth : MonoBehaviour
     public Material pupilMaterial;
     public int materialHurtAmount = Shader.PropertyToID("_ColorOverlayAmount");
     public int materialHurtColor = Shader.PropertyToID("_ColorOverlay");
-    public float materialEffect;
+    /// <summary>True while the hurt flash shows on the body material.</summary>
+    public bool materialEffect;
+    public float materialEffectTimer;
     public float overrideEyeMaterialLerp;
     public Light eyeLight;
 
+    // Parts may be added after this one: Start looks again for the missing ones.
+    private void Start() { Awake(); }
     private void Awake() { if (!playerAvatar) playerAvatar = GetComponentInParent<PlayerAvatar>(); }
 
     private void Update()
     {
         if (invincibleTimer > 0f) invincibleTimer -= Time.deltaTime;
-        if (materialEffect > 0f) materialEffect = Mathf.Max(0f, materialEffect - Time.deltaTime);
-        if (bodyMaterial) bodyMaterial.SetFloat(materialHurtAmount, materialEffect);
+        if (materialEffectTimer > 0f) materialEffectTimer = Mathf.Max(0f, materialEffectTimer - Time.deltaTime);
+        materialEffect = materialEffectTimer > 0f;
+        if (bodyMaterial) bodyMaterial.SetFloat(materialHurtAmount, materialEffectTimer);
     }
 
     /// <summary>Takes damage; at 0 health the player dies. A saving grace keeps a healthy player
@@ -151,7 +156,8 @@ public class PlayerHealth : MonoBehaviour
         int left = health - damage;
         if (left <= 0 && savingGrace && health > 5) left = 1;
         health = Mathf.Max(0, left);
-        materialEffect = 1f;
+        materialEffectTimer = 1f;
+        materialEffect = true;
         if (health <= 0 && playerAvatar) playerAvatar.PlayerDeath(enemyIndex);
     }
 
@@ -178,6 +184,8 @@ public class PlayerDeathHead : MonoBehaviour
     public bool triggered;
     public bool inExtractionPoint;
 
+    // Parts may be added after this one: Start looks again for the missing ones.
+    private void Start() { Awake(); }
     private void Awake() { if (!physGrabObject) physGrabObject = GetComponent<PhysGrabObject>(); }
 
     public void Revive() { if (playerAvatar) playerAvatar.Revive(false); }
@@ -204,6 +212,8 @@ public class PlayerAvatarVisuals : MonoBehaviour
 public class PlayerVisionTarget : MonoBehaviour
 {
     public Transform VisionTransform;
+    // Parts may be added after this one: Start looks again for the missing ones.
+    private void Start() { Awake(); }
     private void Awake() { if (!VisionTransform) VisionTransform = transform; }
 }
 
@@ -213,7 +223,7 @@ public class FlashlightController : MonoBehaviour
     public Light spotlight;
     public MeshRenderer mesh;
     public MeshRenderer meshShadows;
-    public GameObject halo;
+    public Behaviour halo;
     public bool LightActive = true;
     public bool hideFlashlight;
 
@@ -222,7 +232,7 @@ public class FlashlightController : MonoBehaviour
         bool on = LightActive && !hideFlashlight;
         if (spotlight) spotlight.enabled = on;
         if (mesh) mesh.enabled = !hideFlashlight;
-        if (halo) halo.SetActive(on);
+        if (halo) halo.enabled = on;
     }
 }
 
@@ -236,6 +246,8 @@ public class PlayerTumble : MonoBehaviour
     public float overrideEnemyHurtTimer;
     public Vector3 tumbleForce;
 
+    // Parts may be added after this one: Start looks again for the missing ones.
+    private void Start() { Awake(); }
     private void Awake()
     {
         if (!rb) rb = GetComponent<Rigidbody>();
@@ -367,6 +379,8 @@ public class PlayerController : MonoBehaviour
     public float overrideSpeedTimer;
     public float overrideSpeedMultiplier = 1f;
 
+    // Parts may be added after this one: Start looks again for the missing ones.
+    private void Start() { Awake(); }
     private void Awake()
     {
         instance = this;
@@ -432,6 +446,8 @@ public class PlayerCollisionStand : MonoBehaviour
     public CapsuleCollider Collider;
     public bool blocked;
 
+    // Parts may be added after this one: Start looks again for the missing ones.
+    private void Start() { Awake(); }
     private void Awake()
     {
         instance = this;
@@ -471,7 +487,7 @@ public class CameraCrouchPosition : MonoBehaviour
 public class Cosmetic : MonoBehaviour
 {
     public SemiFunc.CosmeticType type;
-    public List<GameObject> meshParents = new List<GameObject>();
+    public List<Transform> meshParents = new List<Transform>();
 }
 
 public class PlayerCosmetics : MonoBehaviour
@@ -481,7 +497,7 @@ public class PlayerCosmetics : MonoBehaviour
     {
         public SemiFunc.CosmeticType cosmeticType;
         public Transform parent;
-        public List<GameObject> baseMeshes = new List<GameObject>();
+        public List<Transform> baseMeshes = new List<Transform>();
     }
 
     public PlayerAvatar playerAvatar;

@@ -333,7 +333,7 @@ namespace NorteRix
         }
 
         // ---- sprite pixel (palette de TutoSprites) ----
-        internal void Spr(string[] rows, int cx, int by, bool flip, uint accent, float a = 1f, int scale = 1, uint? flat = null)
+        internal void Spr(string[] rows, int cx, int by, bool flip, uint accent = 0xFFFFFF, float a = 1f, int scale = 1, uint? flat = null)
         {
             // Width comes from rows[0]. The sprite is centred on cx with its bottom edge at by.
             int h = rows.Length, w = rows[0].Length;

@@ -136,7 +136,7 @@ internal sealed partial class TutoFilm
 	}
 
 	/// <summary>A clean diagonal slash: three offset strokes that sweep in and then fade. Dir is +1 or -1.</summary>
-	internal static void Slash(TutoCtx c, float x, float y, float age, float dir)
+	internal static void Slash(TutoCtx c, float x, float y, float age, float dir = -1f)
 	{
 		if (age < 0 || age > .3f) return;
 		// The slash reaches full length at .08 and is gone at .3.

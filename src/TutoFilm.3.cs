@@ -12,7 +12,7 @@ internal sealed partial class TutoFilm
             Stars(c);
             float intro = Ease(P(c.T, 0f, 0.6f));
             c.P.TextC("TUTORIEL", 160, (int)L(-10f, 26f, intro), Grey);
-            c.P.TextC("CHASSEUR", 160, (int)L(-30f, 38f, intro), c.Acc, 3, 1f, alt: true);
+            c.P.TextC("CHASSEUR", 160, (int)L(-30f, 38f, intro), c.Acc, 3, 1f, shadow: true);
             c.P.TextC("MODE CREATURE", 160, 66, 6975360u);
             if (c.T > 0.8f && Blink(c.T, 1.6f))
             {
@@ -88,7 +88,7 @@ internal sealed partial class TutoFilm
                 // stay 11 px either side of it.
                 Orb(c, pairX, together ? 96 : 108, 2);
                 Robot(c, pairX - 11f, Yellow, together ? 4 : 0);
-                Robot(c, pairX + 11f, Green, together ? 4 : 0, mirror: true);
+                Robot(c, pairX + 11f, Green, together ? 4 : 0, flip: true);
                 if (together)
                 {
                     c.P.Line(pairX - 7f, 105f, pairX - 3f, 98f, Yellow, 0.6f);
@@ -115,7 +115,7 @@ internal sealed partial class TutoFilm
             CeilLight(c, 100);
             CeilLight(c, 220);
             float x = L(292f, 262f, P(c.T, 2.8f, 4.4f));
-            Robe(c, x, (c.T > 2.8f && c.T < 4.4f) ? 1 : 0, alert: true);
+            Robe(c, x, (c.T > 2.8f && c.T < 4.4f) ? 1 : 0, flip: true);
             if (c.T > 2.6f && c.T < 4.4f && Blink(c.T, 6f))
             {
                 c.P.TextC("!", (int)x, 74, Red, 2);
@@ -199,7 +199,7 @@ internal sealed partial class TutoFilm
             Table(c, 176, 236, 15);
             if (dollMode)
             {
-                Doll(c, 272f, 114f, 0, 0, live: true, 1f, DressTeal);
+                Doll(c, 272f, 114f, 0, 0, flip: true, 1f, DressTeal);
             }
             else
             {
@@ -215,7 +215,7 @@ internal sealed partial class TutoFilm
             float shrink = P(c.T, 0.8f, 1.4f);
             if (c.T < 1.4f)
             {
-                Robot(c, 90f, Cyan, 0, mirror: false, 1f - shrink);
+                Robot(c, 90f, Cyan, 0, flip: false, 1f - shrink);
             }
             // The mouse holds at 90 until the shrink ends, runs to 206, pauses 4–5 s, then runs to
             // 262, next to the object at 272.
@@ -404,7 +404,7 @@ internal sealed partial class TutoFilm
                 {
                     Shards(c, 140f, 108f, c.T - 5.5f, 13626111u);
                     Sparkles(c, 140f, 106f, c.T - 5.5f, 0.9f);
-                    Robot(c, 140f, Yellow, 0, mirror: false, P(c.T, 5.5f, 5.9f));
+                    Robot(c, 140f, Yellow, 0, flip: false, P(c.T, 5.5f, 5.9f));
                     c.P.Label("REGRANDIR = BOULE BRISEE", 140, 84, Red);
                 }
             }
@@ -423,15 +423,15 @@ internal sealed partial class TutoFilm
             // leaves off screen by 5.6 s.
             float creatureX = ((c.T < 2f) ? 340f : ((c.T < 3.5f) ? L(340f, 200f, P(c.T, 2f, 3.5f)) : ((c.T < 4.6f) ? L(200f, 240f, P(c.T, 3.6f, 4.6f)) : L(240f, 350f, P(c.T, 4.6f, 5.6f)))));
             bool blinded = c.T > 3.5f && c.T < 5f;
-            Robe(c, creatureX, (c.T > 2f) ? 1 : 0, alert: true);
+            Robe(c, creatureX, (c.T > 2f) ? 1 : 0, flip: true);
             if (blinded)
             {
-                Robe(c, creatureX, 0, alert: true, FlyTime * (1f - P(c.T, 3.5f, 5f)), 1, 16777215u, false);
+                Robe(c, creatureX, 0, flip: true, FlyTime * (1f - P(c.T, 3.5f, 5f)), 1, 16777215u, false);
                 c.P.Label("AVEUGLEE !", (int)creatureX, 74, White);
             }
             if (c.T > 5.5f && c.T < 6.6f)
             {
-                Mini(c, L(330f, 196f, P(c.T, 5.5f, 6.6f)), chase: true);
+                Mini(c, L(330f, 196f, P(c.T, 5.5f, 6.6f)), flip: true);
             }
             Poof(c, 196f, 106f, c.T - 6.6f);
             if (c.T > 6.6f)
@@ -453,7 +453,7 @@ internal sealed partial class TutoFilm
         {
             Room(c);
             CeilLight(c, 80);
-            Robe(c, 252f, 3, alert: true);
+            Robe(c, 252f, 3, flip: true);
             c.P.Shade(174, SY, 160, 112, 0.88f);
             Wall(c, 170);
             // The warning window (0.6–2.6 s) comes before listening (2.6–6.8 s). The two must meet
@@ -463,7 +463,7 @@ internal sealed partial class TutoFilm
             if (listening)
             {
                 float glare = 0.55f + 0.25f * (float)Math.Sin(c.T * 5f);
-                Robe(c, 252f, 3, alert: true, glare, 1, 16722490u, false);
+                Robe(c, 252f, 3, flip: true, glare, 1, 16722490u, false);
                 c.P.Glow(252f, 100f, 26f, 16719920u, 0.25f);
             }
             Robot(c, 46f, Yellow, (c.T < 1.2f) ? 1 : 0);
@@ -538,7 +538,7 @@ internal sealed partial class TutoFilm
             // strike. The floor of 0.02 keeps a faint outline.
             float visibility = ((c.T < 5.3f) ? (1f - P(c.T, 0.8f, 2.6f)) : P(c.T, 5.3f, 5.45f));
             bool striking = c.T > 5.3f && c.T < 6f;
-            Robe(c, 206f, striking ? 2 : 0, alert: true, System.Math.Max(0.02f, visibility));
+            Robe(c, 206f, striking ? 2 : 0, flip: true, System.Math.Max(0.02f, visibility));
             if (c.T > 0.8f && c.T < 2.6f)
             {
                 for (int i = 0; i < 12; i++)
@@ -608,7 +608,7 @@ internal sealed partial class TutoFilm
                     striking = true;
                 }
             }
-            Robe(c, creatureX, striking ? 2 : ((c.T > 2.6f) ? 1 : 0), alert: true);
+            Robe(c, creatureX, striking ? 2 : ((c.T > 2.6f) ? 1 : 0), flip: true);
             foreach (float hit in hits)
             {
                 Slash(c, 232f, 104f, c.T - hit);
@@ -638,8 +638,8 @@ internal sealed partial class TutoFilm
                 GenGhost(c, 226, Lime, 0.6f + 0.25f * (float)System.Math.Sin(c.T * 4f));
                 if (c.T > Bow)
                 {
-                    Robot(c, cyanX, Cyan, (c.T < 5f) ? 1 : 0, mirror: false, 0.35f);
-                    Robot(c, yellowX, Yellow, (c.T < 5.2f) ? 1 : 0, mirror: false, 0.35f);
+                    Robot(c, cyanX, Cyan, (c.T < 5f) ? 1 : 0, flip: false, 0.35f);
+                    Robot(c, yellowX, Yellow, (c.T < 5.2f) ? 1 : 0, flip: false, 0.35f);
                     Beam(c, cyanX + 5f, 104f, 1f, 60f, 0.7f);
                     Beam(c, yellowX + 5f, 104f, 1f, 50f, 0.7f);
                 }
@@ -678,7 +678,7 @@ internal sealed partial class TutoFilm
             bool striking = c.T > 1.8f && c.T < 2.05f || c.T > 2.4f && c.T < 2.65f;
             if (c.T < 4.1f)
             {
-                Robe(c, creatureX, striking ? 2 : ((c.T < 1.4f || c.T > 2.8f) ? 1 : 0), alert: true);
+                Robe(c, creatureX, striking ? 2 : ((c.T < 1.4f || c.T > 2.8f) ? 1 : 0), flip: true);
             }
             if (c.T > 1.4f && c.T < 1.8f)
             {
@@ -718,7 +718,7 @@ internal sealed partial class TutoFilm
             Extractor(c, 284, "6/9");
             if (dollMode)
             {
-                Doll(c, 284f, 112f, 0, 5, live: true, 1f, DressMustard);
+                Doll(c, 284f, 112f, 0, 5, flip: true, 1f, DressMustard);
             }
             else
             {
@@ -730,7 +730,7 @@ internal sealed partial class TutoFilm
             // (4.0–4.8 s) and recoils again to 172. The recoils line up with the burn and "zap"
             // times.
             float creatureX = ((c.T < 2.2f) ? L(-20f, 196f, P(c.T, 0.3f, 2.2f)) : ((c.T < 4f) ? L(196f, 174f, P(c.T, 2.2f, 2.7f)) : ((!(c.T < 4.8f)) ? L(196f, 172f, P(c.T, 4.8f, 5.3f)) : L(174f, 196f, P(c.T, 4f, 4.8f)))));
-            Robe(c, creatureX, (c.T < 2.2f || (c.T > 4f && c.T < 4.8f)) ? 1 : 0, alert: false);
+            Robe(c, creatureX, (c.T < 2.2f || (c.T > 4f && c.T < 4.8f)) ? 1 : 0, flip: false);
             // The crosses sit at x 212 and the creature's edge is taken as 6 px ahead of its x.
             // The glow starts within 30 px. At x 196 this gives 1 - 10/30 ≈ 0.67, scaled to 0.4.
             // At x 174 it is clamped to 0.
@@ -743,7 +743,7 @@ internal sealed partial class TutoFilm
             {
                 c.P.Glow(212f, 84f, 30f, 4892927u, burn * 0.5f);
             }
-            Robot(c, 256f, Yellow, 0, mirror: true, 1f);
+            Robot(c, 256f, Yellow, 0, flip: true, 1f);
             if (c.T > 2.3f && c.T < 6f)
             {
                 c.P.Label("LES CROIX LA BRULENT", 170, 68, Orange);
@@ -756,7 +756,7 @@ internal sealed partial class TutoFilm
             Room(c);
             CeilLight(c, 150);
             float creatureX = ((c.T < 1f) ? L(330f, 172f, P(c.T, 0f, 1f)) : ((!(c.T < 1.8f)) ? L(172f, 350f, P(c.T, 1.8f, 3f)) : 172f));
-            Robe(c, creatureX, (c.T > 0.95f && c.T < 1.3f) ? 2 : ((c.T < 1f || c.T > 1.8f) ? 1 : 0), alert: true);
+            Robe(c, creatureX, (c.T > 0.95f && c.T < 1.3f) ? 2 : ((c.T < 1f || c.T > 1.8f) ? 1 : 0), flip: true);
             Slash(c, 154f, 104f, c.T - 1f);
             // Scatter ramps to 1 by 1.5 s, holds until 6 s, then reassembles over 6–7 s. The whole
             // robot is drawn again once scatter is 0.
@@ -830,7 +830,7 @@ internal sealed partial class TutoFilm
             {
                 if (c.T < 4.4f)
                 {
-                    Puppet(c, 40f, 1f, facing: true, -1f, blink: false, 1f, frozen && c.T * 2f % 1f < 0.5f);
+                    Puppet(c, 40f, 1f, eyes: true, -1f, flip: false, 1f, frozen && c.T * 2f % 1f < 0.5f);
                 }
                 else
                 {
@@ -914,7 +914,7 @@ internal sealed partial class TutoFilm
             Beam(c, Typing, 104f, 1f, 150f, lampOn ? 1f : 0f);
             if (c.T > 6f && c.T < 7.2f)
             {
-                Mini(c, L(330f, 204f, P(c.T, 6f, 7.2f)), chase: true);
+                Mini(c, L(330f, 204f, P(c.T, 6f, 7.2f)), flip: true);
             }
             Poof(c, 204f, 106f, c.T - 7.2f);
             if (c.T > 7.2f)
@@ -928,13 +928,13 @@ internal sealed partial class TutoFilm
         Add("C'EST PARTI !", "^VICTOIRE^ : L'OBJECTIF. ~DEFAITE~ : TOUS A TERRE. *F1* : REVOIR CE TUTORIEL. BONNE CHANCE...", 6f, delegate(TutoCtx c)
         {
             Stars(c);
-            c.P.TextC("VICTOIRE", 90, 30, Lime, 2, 1f, alt: true);
+            c.P.TextC("VICTOIRE", 90, 30, Lime, 2, 1f, shadow: true);
             c.P.TextC("OBJECTIF ATTEINT", 90, 48, Grey);
-            c.P.TextC("DEFAITE", 230, 30, Red, 2, 1f, alt: true);
+            c.P.TextC("DEFAITE", 230, 30, Red, 2, 1f, shadow: true);
             c.P.TextC("TOUS A TERRE", 230, 48, Grey);
             if (Blink(c.T, 1.8f))
             {
-                c.P.TextC("BONNE CHANCE !", 160, 70, c.Acc, 2, 1f, alt: true);
+                c.P.TextC("BONNE CHANCE !", 160, 70, c.Acc, 2, 1f, shadow: true);
             }
             uint[] colors = new uint[4] { Cyan, Yellow, Green, Pink };
             for (int i = 0; i < 4; i++)

@@ -11,6 +11,8 @@ namespace NorteRix
     {
         private void BuildCreature()
         {
+            // Les lambdas ecrivent TutoFilm.Room, TutoFilm.dollMode... : ce nom designe ici ce film-ci (les membres statiques restent joignables).
+            TutoFilm TutoFilm = this;
             Add("BIENVENUE", "TU ES *LA CREATURE*. METS LES CHASSEURS ~TOUS A TERRE~ AVANT QU'ILS NE REMPLISSENT LEUR OBJECTIF.", 6f, delegate(TutoCtx c)
             {
                 TutoFilm.Stars(c);

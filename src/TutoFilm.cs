@@ -286,7 +286,7 @@ namespace NorteRix
         }
 
         // L'ampoule du plafond : allumee ou eteinte.
-        internal static void CeilLight(TutoCtx c, int x, float on)
+        internal static void CeilLight(TutoCtx c, int x, float on = 1f)
         {
             TutoPix p = c.P;
             p.Fill(x - 5, 22, 10, 2, 0x50566A);
@@ -543,7 +543,7 @@ namespace NorteRix
         }
 
         // Le robot. mode : 0 immobile, 1 marche, 2 court, 3 porte, 4 porte en marchant.
-        internal static void Robot(TutoCtx c, float x, uint col, int mode, bool flip = false, float a = 1f, int y = FY)
+        internal static void Robot(TutoCtx c, float x, uint col, int mode = 0, bool flip = false, float a = 1f, int y = FY)
         {
             bool moving = mode == 1 || mode == 2 || mode == 4;
             float hz = mode == 2 ? 14f : 7f;
@@ -573,7 +573,7 @@ namespace NorteRix
             }
         }
 
-        internal static void Mini(TutoCtx c, float x, bool flip, float a = 1f, int y = FY)
+        internal static void Mini(TutoCtx c, float x, bool flip = false, float a = 1f, int y = FY)
         {
             int bob = (int)(c.T * 6f) & 1;
             c.P.Glow((int)x, y - 12, 8f, 0xFF8A20, 0.25f * a);

@@ -226,41 +226,6 @@ namespace NorteRix
             return t;
         }
 
-        // ============================================================== filtre passe-bande
-        /// <summary>
-        /// Biquad passe-bande a 0 dB au centre : le meme filtre que TelsarixSfx.Res (meme
-        /// formule, memes bornes), sous le nom qu'utilisent les sons du HUD. Structure : chaque
-        /// filtre vit dans une seule variable, une copie emporte son propre historique.
-        /// </summary>
-        internal struct Bp
-        {
-            private float b0, b2, a1, a2, x1, x2, y1, y2;
-
-            /// <summary>Change les coefficients seulement : l'historique reste, on peut donc
-            /// balayer le centre sans relancer le filtre.</summary>
-            internal void Set(float f, float q)
-            {
-                // Centre borne a 20..19845 Hz (0.45 de 44100) : w reste sous Nyquist.
-                float w = 6.2831855f * Mathf.Clamp(f, 20f, 19845f) / 44100f;
-                float alpha = Mathf.Sin(w) / (2f * q);
-                float a0 = 1f + alpha;
-                b0 = alpha / a0;
-                b2 = -alpha / a0;
-                a1 = -2f * Mathf.Cos(w) / a0;
-                a2 = (1f - alpha) / a0;
-            }
-
-            internal float Run(float x)
-            {
-                float y = b0 * x + b2 * x2 - a1 * y1 - a2 * y2;
-                x2 = x1;
-                x1 = x;
-                y2 = y1;
-                y1 = y;
-                return y;
-            }
-        }
-
         // ============================================================== oeil pixel (PaintEye)
         /// <summary>Contexte de dessin d'un oeil : taille, pixels (y vers le bas a l'ecriture),
         /// ligne mediane et ouverture des paupieres haute et basse en pixels.</summary>

@@ -1,0 +1,207 @@
+// The game's part, played with the stand-ins: the run's managers, a small level with rooms, level
+// points, doors, an extraction point and valuables, the local player, and the Robe's EnemySetup.
+// BepInEx's part: its folders in a working directory, and the plugin loaded on a GameObject.
+using System.Collections.Generic;
+using System.IO;
+using Photon.Pun;
+using UnityEngine;
+using UnityEngine.AI;
+
+public static class StandInGame
+{
+    public static Level MainMenu, Lobby, Shop, Arena, RunLevel;
+
+    /// <summary>Lays out BepInEx's folders under dir, starts the game's managers and loads the plugin.</summary>
+    public static void Boot(string dir)
+    {
+        Directory.CreateDirectory(Path.Combine(dir, "BepInEx", "config"));
+        Directory.CreateDirectory(Path.Combine(dir, "creature_shots"));
+        Directory.SetCurrentDirectory(dir);
+        BepInEx.Paths.SetBepInExRootPath(Path.Combine(dir, "BepInEx"));
+
+        var game = new GameObject("GameManagers");
+        Object.DontDestroyOnLoad(game);
+        game.AddComponent<GameDirector>();
+        GameDirector.instance.CameraShake = game.AddComponent<CameraShake>();
+        GameDirector.instance.CameraImpact = game.AddComponent<CameraShake>();
+        RunManager run = game.AddComponent<RunManager>();
+        MainMenu = new Level { name = "Level - Main Menu" };
+        Lobby = new Level { name = "Level - Lobby" };
+        Shop = new Level { name = "Level - Shop" };
+        Arena = new Level { name = "Level - Arena" };
+        RunLevel = new Level { name = "Level - Manor" };
+        run.levelMainMenu = MainMenu; run.levelLobbyMenu = Lobby; run.levelLobby = Lobby;
+        run.levelShop = Shop; run.levelArena = Arena; run.levels.Add(RunLevel);
+        game.AddComponent<InputManager>();
+        game.AddComponent<EnemyDirector>().enemiesDifficulty1.Add(RobeSetup());
+        game.AddComponent<AssetManager>().enemyValuableSmall = Orb();
+        var cam = new GameObject("Main Camera") { tag = "MainCamera" };
+        Object.DontDestroyOnLoad(cam);
+        cam.AddComponent<Camera>();
+        cam.AddComponent<AudioListener>();
+
+        RunManager.LevelBuilder = BuildLevel;
+        new GameObject("BepInEx_Manager").AddComponent<NorteRix.Plugin>();
+    }
+
+    /// <summary>Goes to the given level as the game does (the run's managers then build and generate it).</summary>
+    public static void Go(Level level)
+    {
+        RunManager.instance.levelCurrent = level;
+        RunManager.instance.ChangeLevel(false, false, RunManager.ChangeLevelType.RunLevel);
+    }
+
+    static GameObject Prefab(string name)
+    {
+        var go = new GameObject(name);
+        go.SetActive(false);
+        Object.DontDestroyOnLoad(go);
+        return go;
+    }
+
+    // The Robe as the game ships it: an EnemyParent holding the enemy and its parts.
+    static EnemySetup RobeSetup()
+    {
+        GameObject robe = Prefab("Enemy - Robe");
+        robe.AddComponent<EnemyParent>().enemyName = "Robe";
+        var body = new GameObject("Enemy");
+        body.transform.SetParent(robe.transform, false);
+        body.AddComponent<Rigidbody>().useGravity = false;
+        body.AddComponent<CapsuleCollider>().height = 2.2f;
+        body.AddComponent<NavMeshAgent>();
+        body.AddComponent<PhotonView>();
+        body.AddComponent<Enemy>();
+        body.AddComponent<EnemyNavMeshAgent>();
+        body.AddComponent<EnemyRigidbody>();
+        body.AddComponent<EnemyVision>();
+        body.AddComponent<EnemyHealth>();
+        body.AddComponent<EnemyJump>();
+        body.AddComponent<EnemyRobe>();
+        var anim = new GameObject("Robe Anim");
+        anim.transform.SetParent(body.transform, false);
+        anim.AddComponent<Animator>();
+        anim.AddComponent<EnemyRobeAnim>();
+        var setup = new EnemySetup { name = "Enemy - Robe" };
+        setup.spawnObjects.Add(new PrefabRef { PrefabName = "Enemy - Robe", Prefab = robe });
+        return setup;
+    }
+
+    static GameObject Orb()
+    {
+        GameObject orb = Prefab("Enemy Valuable (Small)");
+        Valuable(orb, 0.15f, 100);
+        ((DefaultPool)PhotonNetwork.PrefabPool).ResourceCache["Valuables/" + orb.name] = orb;
+        return orb;
+    }
+
+    static void Valuable(GameObject go, float size, int dollars)
+    {
+        go.AddComponent<Rigidbody>();
+        go.AddComponent<BoxCollider>().size = Vector3.one * size;
+        go.AddComponent<MeshFilter>().sharedMesh = GameObject.CreatePrimitive(PrimitiveType.Cube).GetComponent<MeshFilter>().sharedMesh;
+        go.AddComponent<MeshRenderer>();
+        go.AddComponent<PhotonView>();
+        go.AddComponent<PhysGrabObject>().isValuable = true;
+        go.AddComponent<PhysGrabObjectImpactDetector>();
+        var vo = go.AddComponent<ValuableObject>();
+        vo.dollarValueOriginal = vo.dollarValueCurrent = dollars;
+    }
+
+    static GameObject Box(string name, Vector3 at, Vector3 size, Transform parent = null)
+    {
+        GameObject go = GameObject.CreatePrimitive(PrimitiveType.Cube);
+        go.name = name;
+        go.transform.SetParent(parent, false);
+        go.transform.position = at;
+        go.transform.localScale = size;
+        return go;
+    }
+
+    /// <summary>The level: a floor, a truck room, a start room, two rooms and the extraction room
+    /// in a row along x, with level points, doors between them, valuables and the local player.</summary>
+    public static void BuildLevel(Level level)
+    {
+        new GameObject("Level Generator").AddComponent<LevelGenerator>();
+        Box("Floor", new Vector3(20f, -0.5f, 0f), new Vector3(60f, 1f, 14f));
+        string[] rooms = { "Truck", "Start Room", "Hall", "Library", "Extraction Room" };
+        var points = new List<LevelPoint>();
+        for (int i = 0; i < rooms.Length; i++)
+        {
+            float x = i * 10f;
+            var room = new GameObject(rooms[i]);
+            room.transform.position = new Vector3(x, 2f, 0f);
+            room.AddComponent<BoxCollider>().isTrigger = true;
+            room.GetComponent<BoxCollider>().size = new Vector3(10f, 4f, 12f);
+            RoomVolume rv = room.AddComponent<RoomVolume>();
+            rv.Truck = i == 0;
+            rv.Extraction = i == rooms.Length - 1;
+            room.AddComponent<Module>().StartRoom = i == 1;
+            Box("Wall", new Vector3(x, 2f, 6.5f), new Vector3(10f, 4f, 1f), room.transform);
+            Box("Wall", new Vector3(x, 2f, -6.5f), new Vector3(10f, 4f, 1f), room.transform);
+            for (int k = -1; k <= 1; k += 2)
+            {
+                var p = new GameObject("Level Point").AddComponent<LevelPoint>();
+                p.transform.position = new Vector3(x + 2.5f * k, 0f, 2.5f * k);
+                p.Truck = rv.Truck; p.inStartRoom = i == 1; p.Room = rv; p.ModuleConnect = k > 0;
+                if (points.Count > 0) { p.ConnectedPoints.Add(points[^1]); points[^1].ConnectedPoints.Add(p); }
+                points.Add(p);
+            }
+            if (i > 0) Door(new Vector3(x - 5f, 1f, 0f));
+            if (i >= 2) for (int v = 0; v < 3; v++)
+                {
+                    var item = new GameObject(v == 0 ? "Valuable Vase" : v == 1 ? "Valuable Clock" : "Enemy Valuable (Small)");
+                    item.transform.position = new Vector3(x - 2f + 2f * v, 0.1f, -3f);
+                    Valuable(item, 0.3f, v == 2 ? 100 : 400 + 100 * v);
+                }
+        }
+        var ext = new GameObject("Extraction Point");
+        ext.transform.position = new Vector3(40f, 0f, 0f);
+        ExtractionPoint ep = ext.AddComponent<ExtractionPoint>();
+        ep.haulGoal = 2000;
+        ep.haulGoalScreen = new GameObject("Haul Goal Screen").AddComponent<TMPro.TextMeshPro>();
+        ep.haulGoalScreen.transform.SetParent(ext.transform, false);
+        ep.roomVolume = GameObject.Find("Extraction Room");
+        LocalPlayer(new Vector3(10f, 0f, 0f));
+    }
+
+    static void Door(Vector3 at)
+    {
+        GameObject door = Box("Door", at, new Vector3(0.1f, 2f, 1.2f));
+        door.AddComponent<Rigidbody>().isKinematic = true;
+        door.AddComponent<PhotonView>();
+        door.AddComponent<PhysGrabObject>();
+        door.AddComponent<PhysGrabObjectImpactDetector>();
+        door.AddComponent<HingeJoint>();
+        door.AddComponent<PhysGrabHinge>().closed = true;
+    }
+
+    static void LocalPlayer(Vector3 at)
+    {
+        var go = new GameObject("Player");
+        go.transform.position = at;
+        go.AddComponent<Rigidbody>().useGravity = false;
+        go.AddComponent<CapsuleCollider>().height = 1.8f;
+        go.AddComponent<PhotonView>();
+        go.AddComponent<PlayerHealth>();
+        go.AddComponent<PlayerController>();
+        go.AddComponent<PlayerTumble>();
+        go.AddComponent<PhysGrabber>();
+        var visuals = new GameObject("Visuals");
+        visuals.transform.SetParent(go.transform, false);
+        visuals.AddComponent<PlayerAvatarVisuals>().meshParent = visuals;
+        Box("Body", at + Vector3.up * 0.9f, new Vector3(0.5f, 1.8f, 0.5f), visuals.transform).GetComponent<Collider>().enabled = false;
+        var head = new GameObject("Vision");
+        head.transform.SetParent(go.transform, false);
+        head.transform.localPosition = Vector3.up * 1.6f;
+        head.AddComponent<PlayerVisionTarget>();
+        var lamp = new GameObject("Flashlight");
+        lamp.transform.SetParent(head.transform, false);
+        FlashlightController fc = lamp.AddComponent<FlashlightController>();
+        fc.spotlight = lamp.AddComponent<Light>();
+        PlayerAvatar avatar = go.AddComponent<PlayerAvatar>();
+        avatar.isLocal = true;
+        avatar.playerName = "Joueur";
+        PlayerAvatar.instance = avatar;
+        Camera.main.transform.SetPositionAndRotation(head.transform.position, Quaternion.identity);
+    }
+}

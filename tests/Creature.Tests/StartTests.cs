@@ -1,0 +1,28 @@
+using System.IO;
+using NorteRix;
+using UnityEngine;
+using Xunit;
+
+public class Start
+{
+    [Fact]
+    public void PluginAwakeReadsConfigAndStartsTheMod()
+    {
+        Game.Boot();
+        Assert.False(Plugin.Broken);
+        Assert.True(File.Exists(Path.Combine(Game.Dir, "BepInEx", "config", "Creature.cfg")));
+        Assert.NotNull(CreatureManager.I);
+        Assert.NotNull(Object.FindFirstObjectByType<QuickStart>());
+        Assert.True(Game.Logged("Creature 3.10.1 : demarre"));
+    }
+
+    [Fact]
+    public void HostStartsASoloRoundWithTheRobe()
+    {
+        CreatureManager m = Game.Round();
+        Assert.True(m.Active);
+        Assert.True(m.Monster);
+        Assert.Equal(Net.LocalActor, m.CreatureActor);
+        Assert.Contains(EnemyDirector.instance.enemiesSpawned, e => e && e.GetComponentInChildren<EnemyRobe>());
+    }
+}

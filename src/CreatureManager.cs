@@ -468,6 +468,7 @@ namespace NorteRix
             LevelId = CurrentLevelId();
             activeGen = LevelGenerator.Instance;
             Monster = null;
+            findTimer = 0f;   // la Robe de la nouvelle manche est cherchee tout de suite
             Hidden.Clear(); Revealed.Clear(); Marks.Clear(); Watched.Clear();
             Delivered = 0; Goal = 0; ExplorersWon = false; CreatureWonShown = false;
             FocusActive = false; FocusLeft = -1f; FocusWarnEnd = -1f; FocusPreLeft = -1f;

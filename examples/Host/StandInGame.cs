@@ -33,12 +33,14 @@ public static class StandInGame
         run.levelMainMenu = MainMenu; run.levelLobbyMenu = Lobby; run.levelLobby = Lobby;
         run.levelShop = Shop; run.levelArena = Arena; run.levels.Add(RunLevel);
         game.AddComponent<InputManager>();
+        game.AddComponent<EnvironmentDirector>();
         game.AddComponent<EnemyDirector>().enemiesDifficulty1.Add(RobeSetup());
         game.AddComponent<AssetManager>().enemyValuableSmall = Orb();
         var cam = new GameObject("Main Camera") { tag = "MainCamera" };
         Object.DontDestroyOnLoad(cam);
         cam.AddComponent<Camera>();
         cam.AddComponent<AudioListener>();
+        cam.AddComponent<CameraPosition>();
 
         RunManager.LevelBuilder = BuildLevel;
         new GameObject("BepInEx_Manager").AddComponent<NorteRix.Plugin>();
@@ -51,13 +53,26 @@ public static class StandInGame
         RunManager.instance.ChangeLevel(false, false, RunManager.ChangeLevelType.RunLevel);
     }
 
+    static Transform assets;
+
+    // Un prefab du jeu : actif, mais range sous un parent inactif, hors de la scene comme un asset
+    // (ni Update ni recherche), et ses copies naissent actives comme dans Unity.
     static GameObject Prefab(string name)
     {
+        if (!assets)
+        {
+            var holder = new GameObject("Prefabs");
+            holder.SetActive(false);
+            Object.DontDestroyOnLoad(holder);
+            assets = holder.transform;
+        }
         var go = new GameObject(name);
-        go.SetActive(false);
-        Object.DontDestroyOnLoad(go);
+        go.transform.SetParent(assets, false);
         return go;
     }
+
+    // Calque des corps d'ennemis (le mod ne le nomme pas ; seul compte qu'il ne soit pas Default).
+    const int EnemyLayer = 23;
 
     // The Robe as the game ships it: an EnemyParent holding the enemy and its parts.
     static EnemySetup RobeSetup()
@@ -66,13 +81,19 @@ public static class StandInGame
         robe.AddComponent<EnemyParent>().enemyName = "Robe";
         var body = new GameObject("Enemy");
         body.transform.SetParent(robe.transform, false);
-        body.AddComponent<Rigidbody>().useGravity = false;
-        body.AddComponent<CapsuleCollider>().height = 2.2f;
         body.AddComponent<NavMeshAgent>();
         body.AddComponent<PhotonView>();
-        body.AddComponent<Enemy>();
+        Enemy enemy = body.AddComponent<Enemy>();
         body.AddComponent<EnemyNavMeshAgent>();
-        body.AddComponent<EnemyRigidbody>();
+        // Le corps physique, a cote du controleur qu'il suit (comme sur la Robe du jeu).
+        var physical = new GameObject("Rigidbody");
+        physical.transform.SetParent(robe.transform, false);
+        physical.layer = EnemyLayer;   // hors du calque Default : les lignes de vue la traversent
+        physical.AddComponent<Rigidbody>();
+        CapsuleCollider capsule = physical.AddComponent<CapsuleCollider>();
+        capsule.height = 2.2f;
+        capsule.center = Vector3.up * 1.1f;
+        physical.AddComponent<EnemyRigidbody>().followTarget = body.transform;
         body.AddComponent<EnemyVision>();
         body.AddComponent<EnemyHealth>();
         body.AddComponent<EnemyJump>();
@@ -81,6 +102,22 @@ public static class StandInGame
         anim.transform.SetParent(body.transform, false);
         anim.AddComponent<Animator>();
         anim.AddComponent<EnemyRobeAnim>();
+        var mesh = new GameObject("Robe Mesh");
+        mesh.transform.SetParent(anim.transform, false);
+        mesh.transform.localPosition = Vector3.up * 1.1f;
+        mesh.transform.localScale = new Vector3(0.8f, 2.2f, 0.8f);
+        mesh.AddComponent<MeshFilter>().sharedMesh = GameObject.CreatePrimitive(PrimitiveType.Cube).GetComponent<MeshFilter>().sharedMesh;
+        mesh.AddComponent<MeshRenderer>();
+        // Le centre du corps et les yeux, comme sur la Robe du jeu (haute de 2,2 m).
+        var center = new GameObject("Center");
+        center.transform.SetParent(body.transform, false);
+        center.transform.localPosition = Vector3.up * 1.1f;
+        enemy.CenterTransform = center.transform;
+        var eyes = new GameObject("Vision");
+        eyes.transform.SetParent(anim.transform, false);
+        eyes.transform.localPosition = Vector3.up * 1.9f;
+        anim.GetComponent<EnemyRobeAnim>().visionTransform = eyes.transform;
+        body.GetComponent<EnemyVision>().VisionTransform = eyes.transform;
         var setup = new EnemySetup { name = "Enemy - Robe" };
         setup.spawnObjects.Add(new PrefabRef { PrefabName = "Enemy - Robe", Prefab = robe });
         return setup;
@@ -96,6 +133,7 @@ public static class StandInGame
 
     static void Valuable(GameObject go, float size, int dollars)
     {
+        go.layer = LayerMask.NameToLayer("PhysGrabObject");
         go.AddComponent<Rigidbody>();
         go.AddComponent<BoxCollider>().size = Vector3.one * size;
         go.AddComponent<MeshFilter>().sharedMesh = GameObject.CreatePrimitive(PrimitiveType.Cube).GetComponent<MeshFilter>().sharedMesh;
@@ -167,6 +205,7 @@ public static class StandInGame
     static void Door(Vector3 at)
     {
         GameObject door = Box("Door", at, new Vector3(0.1f, 2f, 1.2f));
+        door.layer = LayerMask.NameToLayer("PhysGrabObjectHinge");
         door.AddComponent<Rigidbody>().isKinematic = true;
         door.AddComponent<PhotonView>();
         door.AddComponent<PhysGrabObject>();
@@ -182,7 +221,13 @@ public static class StandInGame
         go.AddComponent<Rigidbody>().useGravity = false;
         go.AddComponent<CapsuleCollider>().height = 1.8f;
         go.AddComponent<PhotonView>();
-        go.AddComponent<PlayerHealth>();
+        PlayerHealth health = go.AddComponent<PlayerHealth>();
+        // Les yeux de l'avatar (materiaux que le jeu donne a PlayerHealth) et sa voix.
+        health.eyeMaterial = new Material(Shader.Find("Standard")) { name = "Player Eye" };
+        health.pupilMaterial = new Material(Shader.Find("Standard")) { name = "Player Pupil" };
+        var voice = new GameObject("Voice");
+        voice.transform.SetParent(go.transform, false);
+        voice.AddComponent<PlayerVoiceChat>().audioSource = voice.AddComponent<AudioSource>();
         go.AddComponent<PlayerController>();
         go.AddComponent<PlayerTumble>();
         go.AddComponent<PhysGrabber>();

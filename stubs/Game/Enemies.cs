@@ -504,9 +504,8 @@ public class EnemyRobe : MonoBehaviour
         if (currentState != State.Idle && currentState != State.Roam && currentState != State.Investigate) return;
         agentDestination = position;
         UpdateState(State.Investigate);
-        stateImpulse = false;
-        stateTimer = 8f;
-        if (enemy && enemy.HasNavMeshAgent) enemy.NavMeshAgent.SetDestination(position);
+        // StateInvestigate y envoie l'agent, dans l'Update de la Robe.
+        stateImpulse = true;
     }
 
     public void StateSpawn()

@@ -1,4 +1,5 @@
 // Jobs 7 to 14: the creature, played in a solo round (the local player is the creature, bots explore).
+using System.Collections.Generic;
 using System.Linq;
 using NorteRix;
 using UnityEngine;
@@ -44,9 +45,9 @@ public class CreatureTests
         if (!m.Bots.Ids().Any()) { m.Bots.Respawn(m); Game.Frames(5); }
         int id = m.Bots.Ids().First();
         foreach (int b in m.Bots.Ids())
-            if (m.Bots.TryGet(b, out Vector3 p, out _) && p.x > 12f && p.x < 32f && Mathf.Abs(p.z) < 5f) { id = b; break; }
+            if (m.Bots.TryGet(b, out Vector3 p, out _) && p.x > 16f && p.x < 32f && Mathf.Abs(p.z) < 5f) { id = b; break; }
         m.Bots.TryGet(id, out Vector3 at, out _);
-        if (at.x <= 12f || at.x >= 32f || Mathf.Abs(at.z) >= 5f)
+        if (at.x <= 16f || at.x >= 32f || Mathf.Abs(at.z) >= 5f)
         {
             m.Bots.Control(id, new Vector3(20f, 0f, -1f));
             for (int i = 0; i < 400 && !m.Bots.ControlDone(id); i++) Fast(1);
@@ -56,11 +57,16 @@ public class CreatureTests
         return id;
     }
 
-    /// <summary>The spot of the hall and library farthest from every bot (no bot, no bot lamp there).</summary>
+    /// <summary>The spot of the hall and library farthest from every bot, grabbable object and
+    /// generator (nothing to hit, no bot lamp there).</summary>
     static Vector3 FarFromBots()
     {
-        return new[] { new Vector3(22f, 0f, 3f), new Vector3(22f, 0f, -3f), new Vector3(30f, 0f, 3f), new Vector3(14f, 0f, 3f), new Vector3(30f, 0f, -3f), new Vector3(14f, 0f, -3f) }
-            .OrderByDescending(v => m.Bots.Ids().Select(id => m.Bots.TryGet(id, out Vector3 p, out _) ? Vector3.Distance(p, v) : 99f).DefaultIfEmpty(99f).Min()).First();
+        var things = m.Bots.Ids().Select(id => m.Bots.TryGet(id, out Vector3 p, out _) ? p : new Vector3(999f, 0f, 0f))
+            .Concat(Object.FindObjectsByType<PhysGrabObject>(FindObjectsSortMode.None).Select(o => o.transform.position))
+            .Concat(Generators.Pos).ToList();
+        var spots = new List<Vector3>();
+        for (float x = 14f; x <= 31f; x += 1f) for (float z = -4f; z <= 4f; z += 2f) spots.Add(new Vector3(x, 0f, z));
+        return spots.OrderByDescending(v => things.Select(t => Vector3.Distance(new Vector3(t.x, 0f, t.z), v)).DefaultIfEmpty(99f).Min()).First();
     }
 
     /// <summary>Frames at 20 per second (long waits).</summary>
@@ -127,7 +133,7 @@ public class CreatureTests
             foreach (int id in m.Bots.Ids()) if (m.Bots.TryGet(id, out Vector3 p, out _)) m.Bots.Control(id, p);
             float miss = m.MissAt;
             Claw(FarFromBots());
-            Assert.True(m.MissAt > miss, $"robe {Robe.transform.position} st {Robe.currentState} sp {m.MonsterPresent} obj {m.ObjectAt} hit {m.HitConfirmAt} miss {m.MissAt} t {Time.time} won {m.ExplorersWon} blind {m.Blind} ex {m.Exhaust} cd {m.AttackCd} tuto {TutoPlayer.Playing} act {m.CreatureActor} dm {DebugMenu.Open}");
+            Assert.True(m.MissAt > miss);
 
             // Un objet de valeur perd de sa valeur.
             ValuableObject vase = Object.FindObjectsByType<ValuableObject>(FindObjectsSortMode.None).Where(v => v.name == "Valuable Clock")
@@ -151,11 +157,12 @@ public class CreatureTests
             Assert.True(door.broken || !door.GetComponent<Joint>());
 
             // Une boule a rat se brise.
-            if (RatBalls.List.Count > 0)
+            RatBalls.Ball ball = RatBalls.List.FirstOrDefault(b => b.Pgo && b.Rider == 0 && b.Pgo.transform.position.x > 10f
+                && b.Pgo.transform.position.x < 33f && Mathf.Abs(b.Pgo.transform.position.z) < 5f);
+            if (ball != null)
             {
-                int balls = RatBalls.List.Count;
-                Claw(RatBalls.List[0].Pgo.transform.position);
-                Assert.True(RatBalls.List.Count < balls);
+                Claw(ball.Pgo.transform.position);
+                Assert.DoesNotContain(ball, RatBalls.List);
                 Assert.True(Game.Logged("[Boule] brisee (griffes)"));
             }
         }
@@ -201,7 +208,7 @@ public class CreatureTests
         Vector3 still = Robe.transform.position;
         Fast(45);
         Input.Release(KeyCode.W);
-        Assert.True(Vector3.Distance(still, Robe.transform.position) < 0.05f, $"{still} {Robe.transform.position} blind {m.Blind} f {m.FocusActive} {m.FocusWarning}");
+        Assert.True(Vector3.Distance(still, Robe.transform.position) < 0.05f);
         Assert.True(m.FocusActive && m.Host.HearAll);
         Assert.True(m.FocusLeft > 0f);
         Input.ReleaseMouse(1);
@@ -272,10 +279,9 @@ public class CreatureTests
             if (TutoPlayer.Playing) TutoPlayer.Stop();       // le film du chasseur
             Fast(10);
             Assert.Contains(1, m.Hidden);                    // immobile et silencieux : cache
-            Vector3 p0 = me.transform.position;
             Input.Press(KeyCode.W); Input.Press(KeyCode.LeftShift);
             Game.Frames(15);
-            Assert.True(!m.Hidden.Contains(1), $"{p0} {me.transform.position} spr {me.isSprinting} {PlayerController.instance.sprinting} dis {me.isDisabled} cd {InputManager.instance.disableControlsTimer} mv {InputManager.instance.disableMovementTimer} ctl {PlayerController.instance.inputDisableTimer} {PlayerController.instance.EnergyCurrent}");
+            Assert.DoesNotContain(1, m.Hidden);              // il court : il fait du bruit
             EnemyDirector.instance.SetInvestigate(me.transform.position, 5f, false);
             Input.Release(KeyCode.W); Input.Release(KeyCode.LeftShift);
             Fast(12);                                        // l'etat part toutes les 0,5 s
@@ -294,10 +300,169 @@ public class CreatureTests
                 Robe.enemy.Stun(1f);                         // elle reste sous la lampe
                 Fast(10);
             }
-            Assert.True(Robe.robeAnim.sfxHurt.PlayCount > hurt, $"head {Robe.enemy.Vision.VisionTransform.position} robe {Robe.transform.position} lamp {lamp.position} {lamp.forward} act {me.flashlightController.LightActive} spawned {m.MonsterPresent} inv {m.Host.Invisible} ca {m.CreatureActor} st {Robe.currentState}");   // son de douleur de la Robe
+            Assert.True(Robe.robeAnim.sfxHurt.PlayCount > hurt);   // son de douleur de la Robe
             Assert.True(Shown("La creature est aveuglee"));
         }
         finally { Robe.enemy.StunTimer = 0f; m.ToggleSoloRole(); HostLogic.DebugGod = god; }
         Assert.Equal(Net.LocalActor, m.CreatureActor);
+    }
+
+    [Fact]
+    public void DoorsHoldTheRobeTheExtractionRoomKeepsItOutAndItIsUnstuck()
+    {
+        Ready();
+        // Une porte fermee l'arrete net (et reste figee pres d'elle).
+        PhysGrabHinge door = Object.FindObjectsByType<PhysGrabHinge>(FindObjectsSortMode.None)
+            .Where(h => !h.broken && !h.dead && h.closed && h.GetComponent<Joint>() && h.transform.position.x < 20f)
+            .OrderBy(h => Vector3.Distance(h.transform.position, new Vector3(15f, 1f, 0f))).First();
+        Vector3 d = door.transform.position;
+        Place(new Vector3(d.x - 2.5f, 0f, d.z), d + Vector3.right * 5f);
+        Input.Press(KeyCode.W);
+        Game.Frames(90);
+        Input.Release(KeyCode.W);
+        Assert.InRange(Robe.transform.position.x, d.x - 2f, d.x - 0.3f);
+        Assert.True(door.physGrabObject.rb.isKinematic);
+
+        // La salle d'extraction lui reste fermee.
+        Place(new Vector3(32f, 0f, 3f), new Vector3(40f, 0f, 3f));
+        Input.Press(KeyCode.W);
+        Game.Frames(120);
+        Input.Release(KeyCode.W);
+        Assert.True(ExtractionZone.Forbids);
+        Assert.False(ExtractionZone.Inside(Robe.enemy.NavMeshAgent.transform.position, 0f));
+        Assert.True(Robe.transform.position.x < 35f);
+
+        // Hors du NavMesh (au-dela du sol) : reposee dessus.
+        int log = Game.Log.Length;
+        Robe.enemy.EnemyTeleported(new Vector3(20f, 0f, 10f));
+        Fast(30);
+        Assert.Contains(Game.Log.Skip(log), l => l.Contains("[Anti-blocage] Robe hors du NavMesh"));
+        Assert.True(Robe.enemy.NavMeshAgent.Agent.isOnNavMesh);
+
+        // Ses apparitions evitent les teleporteurs et la zone d'extraction.
+        for (int i = 0; i < 12; i++)
+        {
+            Robe.enemy.TeleportToPoint(0f, 100f);
+            Assert.False(SpawnGuard.Forbidden(Robe.enemy.NavMeshAgent.transform.position));
+        }
+        Assert.True(Game.Logged("[Apparition] point pres d'un teleporteur/sanctuaire refuse"));
+    }
+
+    [Fact]
+    public void HeadStartTutorialHoldRespawnReinforcementsAndTheAiRobe()
+    {
+        Game.Boot();
+        int renforts = HostLogic.Renforts;
+        HostLogic.Renforts = 1;                 // menu de test : un renfort prevu
+        try { m = Game.Round(40); }
+        finally { HostLogic.Renforts = renforts; }
+        Assert.True(Game.Logged("mini-monstres = 1"));
+        if (TutoPlayer.Playing) TutoPlayer.Stop();
+        EnemyParent parent = Robe.enemy.EnemyParent;
+
+        // Avance des explorateurs : la Robe n'est pas la, son compte a rebours court.
+        Assert.False(parent.Spawned);
+        Assert.True(parent.DespawnedTimer > Cfg.DelaiDepart.V - 2f);
+        Assert.True(m.SpawnWait > 0f && m.Grace);
+
+        // Tant qu'un tutoriel est regarde (F3), le compte a rebours est fige.
+        Game.Tap(KeyCode.F3);
+        Assert.True(TutoPlayer.Playing);
+        float timer = parent.DespawnedTimer;
+        Fast(40);
+        Assert.True(parent.DespawnedTimer >= timer - 0.05f);
+        Assert.True(HostLogic.TutoHeld > 1.5f);
+        TutoPlayer.Stop();
+
+        // Abattue, elle revient apres RetourApresMort.
+        m.Host.DebugSpawnRobeNow();
+        Fast(10);
+        Assert.True(parent.Spawned);
+        Robe.enemy.Health.Hurt(9999, Vector3.forward);
+        Game.Frames(3);
+        Assert.False(parent.Spawned);
+        Assert.True(parent.DespawnedTimer > Cfg.RespawnCreature.V - 1f);
+        Assert.True(Shown("La creature est a terre"));
+
+        // Sans joueur pour la piloter, l'IA du jeu la conduit et se concentre d'elle-meme.
+        m.ToggleSoloRole();
+        try
+        {
+            Game.Frames(2);
+            if (TutoPlayer.Playing) TutoPlayer.Stop();
+            m.Host.DebugSpawnRobeNow();
+            Fast(60);
+            Assert.True(parent.Spawned);
+            int log = Game.Log.Length;
+            m.Host.DebugAiFocus();
+            Game.Frames(3);
+            Assert.Contains(Game.Log.Skip(log), l => l.Contains("[IA] concentration"));
+            Assert.True(m.Host.FocusWarming || m.Host.Focusing);
+        }
+        finally { m.ToggleSoloRole(); }
+    }
+
+    [Fact]
+    public void CreatureCameraVisionGlowHiddenBodyVoiceRedEyesAndSkin()
+    {
+        Ready();
+        Place(new Vector3(20f, 0f, 0f), new Vector3(20f, 0f, 5f));
+        Game.Frames(20);
+        Vector3 eyes = Robe.robeAnim.visionTransform.position;
+        Renderer robeMesh = Robe.robeAnim.GetComponentInChildren<MeshRenderer>(true);
+        Light glow = GameObject.Find("CreatureLueur").GetComponent<Light>();
+        Renderer body = PlayerAvatar.instance.playerAvatarVisuals.GetComponentInChildren<MeshRenderer>(true);
+
+        // Premiere personne (CameraDistance 0) : camera aux yeux, corps et lueur caches pour elle.
+        Assert.True(CameraPosition.instance.overridePositionTimer > 0f);
+        Assert.True(Vector3.Distance(CameraPosition.instance.overridePosition, eyes) < 0.6f);
+        Assert.False(robeMesh.enabled);
+        Assert.False(glow.enabled);
+        Assert.False(body.enabled);                          // le corps du joueur-creature
+        // Vision de predateur : le brouillard tombe a DistanceVision.
+        Assert.Equal(Cfg.DistanceVision.V, RenderSettings.fogEndDistance, 3);
+
+        // Vue de dos : la camera recule, la Robe et sa lueur reapparaissent.
+        float dist = Cfg.CameraDistance.V;
+        Cfg.CameraDistance.V = 3f;
+        try
+        {
+            Game.Frames(20);
+            Assert.True(robeMesh.enabled && glow.enabled);
+            Assert.InRange(Vector3.Distance(CameraPosition.instance.overridePosition, eyes), 2f, 4f);
+        }
+        finally { Cfg.CameraDistance.V = dist; }
+
+        // Sa voix va a tous ; deformee (grave, echo) chez ceux qui l'entendent (test : DebugSelf).
+        PlayerVoiceChat voice = PlayerAvatar.instance.voiceChat;
+        Assert.True(voice.voiceTargetsAllTimer > 0f);
+        CreatureVoice.DebugSelf = true;
+        try
+        {
+            Game.Frames(3);
+            Assert.Equal(Cfg.VoixGrave.V, voice.pitchMultiplier, 3);
+            Assert.True(voice.audioSource.GetComponent<AudioEchoFilter>().enabled);
+        }
+        finally { CreatureVoice.DebugSelf = false; }
+        Game.Frames(2);
+        Assert.False(voice.audioSource.GetComponent<AudioEchoFilter>().enabled);
+
+        // Yeux rouges selon la cruaute (forcee par le menu de test), rendus a zero ensuite.
+        PlayerHealth health = PlayerAvatar.instance.playerHealth;
+        RedEyes.DebugLevel = 0.9f;
+        try
+        {
+            Game.Frames(2);
+            Assert.True(health.eyeMaterial.GetFloat(health.materialHurtAmount) > 0.5f);
+            Assert.True(health.pupilMaterial.GetFloat(health.materialHurtAmount) > 0.5f);
+        }
+        finally { RedEyes.DebugLevel = -1f; }
+        Game.Frames(2);
+        Assert.Equal(0f, health.eyeMaterial.GetFloat(health.materialHurtAmount));
+
+        // Skin de la Robe : sans son image, la Robe garde l'apparence du jeu, sans erreur.
+        Assert.True(Game.Logged("[Skin] texture de Soeur Agathe introuvable"));
+        Assert.False(Game.Logged("erreur dans [Skin Ombeline]"));
+        Assert.True(robeMesh.enabled || CreatureManager.FirstPerson);
     }
 }

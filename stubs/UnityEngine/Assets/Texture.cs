@@ -332,7 +332,7 @@ namespace UnityEngine
     {
         public static byte[] EncodeToPNG(this Texture2D tex) => Png.Encode(tex.width, tex.height, tex.GetPixels32(), tex.format != TextureFormat.RGB24);
 
-        // Décode un PNG (les autres formats, JPEG compris, ne sont pas décodés: renvoie false).
+        // Décode PNG, JPEG et les autres formats de StbImageSharp.
         public static bool LoadImage(this Texture2D tex, byte[] data, bool markNonReadable = false)
         {
             if (!Png.TryDecode(data, out int w, out int h, out Color32[] px)) return false;

@@ -17,6 +17,13 @@ namespace UnityEngine
 
         protected Transform() { }
 
+        // Cache des matrices monde : invalidé par un compteur global bumpé à chaque changement de pose ou de parent.
+        static long s_Version;
+        internal static void Changed() => System.Threading.Interlocked.Increment(ref s_Version);
+        long m_L2WVersion = -1, m_W2LVersion = -1, m_RotVersion = -1;
+        Matrix4x4 m_L2W, m_W2L;
+        Quaternion m_Rot;
+
         internal void CopyFrom(Transform o)
         {
             m_LocalPosition = o.m_LocalPosition; m_LocalRotation = o.m_LocalRotation; m_LocalScale = o.m_LocalScale;
@@ -26,14 +33,15 @@ namespace UnityEngine
             foreach (var c in m_Children) c.m_Parent = this;
             o.m_Children.Clear();
             o.m_Parent = null;
+            Changed();
         }
 
         public bool hasChanged { get; set; } = true;
 
         // ---- Local ---------------------------------------------------------------------------
-        public Vector3 localPosition { get => m_LocalPosition; set { m_LocalPosition = value; hasChanged = true; } }
-        public Quaternion localRotation { get => m_LocalRotation; set { m_LocalRotation = Quaternion.Normalize(value); hasChanged = true; } }
-        public Vector3 localScale { get => m_LocalScale; set { m_LocalScale = value; hasChanged = true; } }
+        public Vector3 localPosition { get => m_LocalPosition; set { m_LocalPosition = value; hasChanged = true; Changed(); } }
+        public Quaternion localRotation { get => m_LocalRotation; set { m_LocalRotation = Quaternion.Normalize(value); hasChanged = true; Changed(); } }
+        public Vector3 localScale { get => m_LocalScale; set { m_LocalScale = value; hasChanged = true; Changed(); } }
         public Vector3 localEulerAngles { get => m_LocalRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
 
         // ---- World ---------------------------------------------------------------------------
@@ -44,7 +52,13 @@ namespace UnityEngine
         }
         public Quaternion rotation
         {
-            get => m_Parent == null ? m_LocalRotation : m_Parent.rotation * m_LocalRotation;
+            get
+            {
+                if (m_Parent == null) return m_LocalRotation;
+                long v = System.Threading.Interlocked.Read(ref s_Version);
+                if (m_RotVersion != v) { m_Rot = m_Parent.rotation * m_LocalRotation; m_RotVersion = v; }
+                return m_Rot;
+            }
             set => localRotation = m_Parent == null ? value : Quaternion.Inverse(m_Parent.rotation) * value;
         }
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
@@ -58,11 +72,25 @@ namespace UnityEngine
         {
             get
             {
-                var local = Matrix4x4.TRS(m_LocalPosition, m_LocalRotation, m_LocalScale);
-                return m_Parent == null ? local : m_Parent.localToWorldMatrix * local;
+                long v = System.Threading.Interlocked.Read(ref s_Version);
+                if (m_L2WVersion != v)
+                {
+                    var local = Matrix4x4.TRS(m_LocalPosition, m_LocalRotation, m_LocalScale);
+                    m_L2W = m_Parent == null ? local : m_Parent.localToWorldMatrix * local;
+                    m_L2WVersion = v;
+                }
+                return m_L2W;
             }
         }
-        public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
+        public Matrix4x4 worldToLocalMatrix
+        {
+            get
+            {
+                long v = System.Threading.Interlocked.Read(ref s_Version);
+                if (m_W2LVersion != v) { m_W2L = localToWorldMatrix.inverse; m_W2LVersion = v; }
+                return m_W2L;
+            }
+        }
 
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.position = position; this.rotation = rotation; }
         public void SetLocalPositionAndRotation(Vector3 localPosition, Quaternion localRotation) { this.localPosition = localPosition; this.localRotation = localRotation; }
@@ -141,6 +169,7 @@ namespace UnityEngine
             if (m_Parent != null) m_Parent.m_Children.Remove(this);
             m_Parent = p;
             if (p != null) p.m_Children.Add(this);
+            Changed();
             if (worldPositionStays)
             {
                 position = wp; rotation = wr;

@@ -102,17 +102,24 @@ namespace UnityEngine
         /// <summary>Levé en toute fin d'image, après les destructions différées.</summary>
         public static event Action<int> AfterFrame;
 
-        internal static void Track(MonoBehaviour mb) { lock (gate) behaviours.Add(mb); }
+        static MonoBehaviour[] ordered = new MonoBehaviour[0];
+        static bool orderDirty;
 
+        internal static void Track(MonoBehaviour mb) { lock (gate) { behaviours.Add(mb); orderDirty = true; } }
+
+        // Comportements suivis, triés par [DefaultExecutionOrder] puis par ordre d'éveil (tri mis en cache).
         static MonoBehaviour[] Ordered()
         {
-            MonoBehaviour[] arr;
             lock (gate)
             {
-                behaviours.RemoveAll(b => b.m_Destroyed);
-                arr = behaviours.ToArray();
+                foreach (var b in behaviours) if (b.m_Destroyed) { behaviours.RemoveAll(x => x.m_Destroyed); orderDirty = true; break; }
+                if (orderDirty)
+                {
+                    ordered = behaviours.Select((b, i) => (b, i)).OrderBy(p => Messages.ExecutionOrder(p.b.GetType())).ThenBy(p => p.i).Select(p => p.b).ToArray();
+                    orderDirty = false;
+                }
+                return ordered;
             }
-            return arr.Select((b, i) => (b, i)).OrderBy(p => Messages.ExecutionOrder(p.b.GetType())).ThenBy(p => p.i).Select(p => p.b).ToArray();
         }
 
         static void Broadcast(MonoBehaviour[] list, string message)
@@ -205,7 +212,7 @@ namespace UnityEngine
         /// <summary>Détruit chaque GameObject racine non marqué DontDestroyOnLoad ni HideFlags.DontSave (changement de scène).</summary>
         public static void UnloadScene()
         {
-            foreach (var o in ObjectRegistry.Snapshot())
+            foreach (var o in ObjectRegistry.OfType(typeof(GameObject)))
                 if (o is GameObject g && Object.IsAlive(g) && g.transform.parent == null && !g.m_DontDestroyOnLoad
                     && (g.hideFlags & (HideFlags.DontSaveInEditor | HideFlags.DontSaveInBuild)) == 0)
                     Object.DestroyNow(g);
@@ -215,9 +222,9 @@ namespace UnityEngine
         /// <summary>Remet le moteur à zéro (tests) : détruit tout, temps et entrées remis à l'origine.</summary>
         public static void Reset()
         {
-            foreach (var o in ObjectRegistry.Snapshot())
+            foreach (var o in ObjectRegistry.OfType(typeof(GameObject)))
                 if (o is GameObject g && Object.IsAlive(g) && g.transform.parent == null) Object.DestroyNow(g);
-            lock (gate) { behaviours.Clear(); invokes.Clear(); }
+            lock (gate) { behaviours.Clear(); invokes.Clear(); orderDirty = true; }
             Time.Reset();
             Input.Reset();
         }

@@ -251,7 +251,7 @@ namespace UnityEngine
                 string path = name.TrimStart('/');
                 int slash = path.IndexOf('/');
                 string first = slash < 0 ? path : path.Substring(0, slash);
-                foreach (var o in ObjectRegistry.Snapshot())
+                foreach (var o in ObjectRegistry.OfType(typeof(GameObject)))
                     if (o is GameObject g && IsAlive(g) && g.activeInHierarchy && g.name == first && (!rooted || g.transform.parent == null))
                     {
                         if (slash < 0) return g;
@@ -260,19 +260,19 @@ namespace UnityEngine
                     }
                 return null;
             }
-            foreach (var o in ObjectRegistry.Snapshot())
+            foreach (var o in ObjectRegistry.OfType(typeof(GameObject)))
                 if (o is GameObject g && IsAlive(g) && g.activeInHierarchy && g.name == name) return g;
             return null;
         }
         public static GameObject FindWithTag(string tag) => FindGameObjectWithTag(tag);
         public static GameObject FindGameObjectWithTag(string tag)
         {
-            foreach (var o in ObjectRegistry.Snapshot())
+            foreach (var o in ObjectRegistry.OfType(typeof(GameObject)))
                 if (o is GameObject g && IsAlive(g) && g.activeInHierarchy && g.m_Tag == tag) return g;
             return null;
         }
         public static GameObject[] FindGameObjectsWithTag(string tag)
-            => ObjectRegistry.Snapshot().OfType<GameObject>().Where(g => IsAlive(g) && g.activeInHierarchy && g.m_Tag == tag).ToArray();
+            => ObjectRegistry.OfType(typeof(GameObject)).OfType<GameObject>().Where(g => IsAlive(g) && g.activeInHierarchy && g.m_Tag == tag).ToArray();
 
         // ---- Destruction ---------------------------------------------------------------------
 

@@ -177,8 +177,8 @@ namespace UnityEngine
         internal static List<Object> FindAll(Type type, bool includeInactive, bool sortById)
         {
             var list = new List<Object>();
-            foreach (var o in ObjectRegistry.Snapshot())
-                if (type.IsInstanceOfType(o) && IsLoaded(o, includeInactive)) list.Add(o);
+            foreach (var o in ObjectRegistry.OfType(type))
+                if (IsLoaded(o, includeInactive)) list.Add(o);
             if (sortById) list.Sort((a, b) => a.m_InstanceID.CompareTo(b.m_InstanceID));
             return list;
         }
@@ -227,26 +227,43 @@ namespace UnityEngine
             => FindAll(type, findObjectsInactive == FindObjectsInactive.Include, false).FirstOrDefault();
     }
 
-    // Registre des objets vivants (sûr entre threads).
+    // Registre des objets vivants (sûr entre threads), dans l'ordre de création.
     internal static class ObjectRegistry
     {
         static readonly object gate = new object();
         static readonly HashSet<Object> live = new HashSet<Object>(ReferenceEqualityComparer.Instance);
+        static readonly List<Object> items = new List<Object>();
+        static int removed;
+        static long version;
         static Object[] snapshot;
+        static readonly Dictionary<Type, (long ver, Object[] items)> byType = new Dictionary<Type, (long, Object[])>();
 
-        public static void Add(Object o) { lock (gate) { if (live.Add(o)) snapshot = null; } }
-        public static void Remove(Object o) { lock (gate) { if (live.Remove(o)) snapshot = null; } }
-        // Copie triée par ordre de création (stable pour l'itération).
+        public static void Add(Object o) { lock (gate) { if (live.Add(o)) { items.Add(o); snapshot = null; version++; } } }
+        public static void Remove(Object o) { lock (gate) { if (live.Remove(o)) { removed++; snapshot = null; version++; } } }
         public static Object[] Snapshot()
         {
             lock (gate)
             {
                 if (snapshot == null)
                 {
-                    snapshot = live.ToArray();
-                    Array.Sort(snapshot, (a, b) => a.m_Seq.CompareTo(b.m_Seq));
+                    if (removed > 0) { items.RemoveAll(x => !live.Contains(x)); removed = 0; }
+                    snapshot = items.ToArray();
                 }
                 return snapshot;
+            }
+        }
+        // Objets vivants d'un type (mis en cache jusqu'au prochain ajout ou retrait).
+        public static Object[] OfType(Type type)
+        {
+            lock (gate)
+            {
+                if (byType.TryGetValue(type, out var c) && c.ver == version) return c.items;
+                var all = Snapshot();
+                var list = new List<Object>();
+                foreach (var o in all) if (type.IsInstanceOfType(o)) list.Add(o);
+                var arr = list.ToArray();
+                byType[type] = (version, arr);
+                return arr;
             }
         }
     }

@@ -284,7 +284,7 @@ namespace UnityEngine
             var p = m_Transform.m_Parent;
             if (p != null) p.m_Children.Remove(m_Transform);
             m_Transform.m_Parent = null;
-            Transform.Changed();
+            m_Transform.ForceChanged();
         }
         void DestroySubtree()
         {

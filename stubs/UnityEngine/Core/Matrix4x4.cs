@@ -181,32 +181,35 @@ namespace UnityEngine
         public Matrix4x4 inverse => Inverse(this);
         public static Matrix4x4 Inverse(Matrix4x4 m)
         {
-            float s0 = m.m00 * m.m11 - m.m10 * m.m01, s1 = m.m00 * m.m12 - m.m10 * m.m02;
-            float s2 = m.m00 * m.m13 - m.m10 * m.m03, s3 = m.m01 * m.m12 - m.m11 * m.m02;
-            float s4 = m.m01 * m.m13 - m.m11 * m.m03, s5 = m.m02 * m.m13 - m.m12 * m.m03;
-            float c5 = m.m22 * m.m33 - m.m32 * m.m23, c4 = m.m21 * m.m33 - m.m31 * m.m23;
-            float c3 = m.m21 * m.m32 - m.m31 * m.m22, c2 = m.m20 * m.m33 - m.m30 * m.m23;
-            float c1 = m.m20 * m.m32 - m.m30 * m.m22, c0 = m.m20 * m.m31 - m.m30 * m.m21;
-            float det = s0 * c5 - s1 * c4 + s2 * c3 + s3 * c2 - s4 * c1 + s5 * c0;
-            if (Math.Abs(det) < 1e-30f) return zero;
-            float inv = 1f / det;
+            // Calcul en double : les matrices de hiérarchies (échelles non uniformes) perdent vite en précision.
+            double a00 = m.m00, a01 = m.m01, a02 = m.m02, a03 = m.m03, a10 = m.m10, a11 = m.m11, a12 = m.m12, a13 = m.m13;
+            double a20 = m.m20, a21 = m.m21, a22 = m.m22, a23 = m.m23, a30 = m.m30, a31 = m.m31, a32 = m.m32, a33 = m.m33;
+            double s0 = a00 * a11 - a10 * a01, s1 = a00 * a12 - a10 * a02;
+            double s2 = a00 * a13 - a10 * a03, s3 = a01 * a12 - a11 * a02;
+            double s4 = a01 * a13 - a11 * a03, s5 = a02 * a13 - a12 * a03;
+            double c5 = a22 * a33 - a32 * a23, c4 = a21 * a33 - a31 * a23;
+            double c3 = a21 * a32 - a31 * a22, c2 = a20 * a33 - a30 * a23;
+            double c1 = a20 * a32 - a30 * a22, c0 = a20 * a31 - a30 * a21;
+            double det = s0 * c5 - s1 * c4 + s2 * c3 + s3 * c2 - s4 * c1 + s5 * c0;
+            if (Math.Abs(det) < 1e-30) return zero;
+            double inv = 1.0 / det;
             var r = new Matrix4x4();
-            r.m00 = (m.m11 * c5 - m.m12 * c4 + m.m13 * c3) * inv;
-            r.m01 = (-m.m01 * c5 + m.m02 * c4 - m.m03 * c3) * inv;
-            r.m02 = (m.m31 * s5 - m.m32 * s4 + m.m33 * s3) * inv;
-            r.m03 = (-m.m21 * s5 + m.m22 * s4 - m.m23 * s3) * inv;
-            r.m10 = (-m.m10 * c5 + m.m12 * c2 - m.m13 * c1) * inv;
-            r.m11 = (m.m00 * c5 - m.m02 * c2 + m.m03 * c1) * inv;
-            r.m12 = (-m.m30 * s5 + m.m32 * s2 - m.m33 * s1) * inv;
-            r.m13 = (m.m20 * s5 - m.m22 * s2 + m.m23 * s1) * inv;
-            r.m20 = (m.m10 * c4 - m.m11 * c2 + m.m13 * c0) * inv;
-            r.m21 = (-m.m00 * c4 + m.m01 * c2 - m.m03 * c0) * inv;
-            r.m22 = (m.m30 * s4 - m.m31 * s2 + m.m33 * s0) * inv;
-            r.m23 = (-m.m20 * s4 + m.m21 * s2 - m.m23 * s0) * inv;
-            r.m30 = (-m.m10 * c3 + m.m11 * c1 - m.m12 * c0) * inv;
-            r.m31 = (m.m00 * c3 - m.m01 * c1 + m.m02 * c0) * inv;
-            r.m32 = (-m.m30 * s3 + m.m31 * s1 - m.m32 * s0) * inv;
-            r.m33 = (m.m20 * s3 - m.m21 * s1 + m.m22 * s0) * inv;
+            r.m00 = (float)((a11 * c5 - a12 * c4 + a13 * c3) * inv);
+            r.m01 = (float)((-a01 * c5 + a02 * c4 - a03 * c3) * inv);
+            r.m02 = (float)((a31 * s5 - a32 * s4 + a33 * s3) * inv);
+            r.m03 = (float)((-a21 * s5 + a22 * s4 - a23 * s3) * inv);
+            r.m10 = (float)((-a10 * c5 + a12 * c2 - a13 * c1) * inv);
+            r.m11 = (float)((a00 * c5 - a02 * c2 + a03 * c1) * inv);
+            r.m12 = (float)((-a30 * s5 + a32 * s2 - a33 * s1) * inv);
+            r.m13 = (float)((a20 * s5 - a22 * s2 + a23 * s1) * inv);
+            r.m20 = (float)((a10 * c4 - a11 * c2 + a13 * c0) * inv);
+            r.m21 = (float)((-a00 * c4 + a01 * c2 - a03 * c0) * inv);
+            r.m22 = (float)((a30 * s4 - a31 * s2 + a33 * s0) * inv);
+            r.m23 = (float)((-a20 * s4 + a21 * s2 - a23 * s0) * inv);
+            r.m30 = (float)((-a10 * c3 + a11 * c1 - a12 * c0) * inv);
+            r.m31 = (float)((a00 * c3 - a01 * c1 + a02 * c0) * inv);
+            r.m32 = (float)((-a30 * s3 + a31 * s1 - a32 * s0) * inv);
+            r.m33 = (float)((a20 * s3 - a21 * s1 + a22 * s0) * inv);
             return r;
         }
         public Matrix4x4 transpose

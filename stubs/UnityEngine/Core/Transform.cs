@@ -17,12 +17,22 @@ namespace UnityEngine
 
         protected Transform() { }
 
-        // Cache des matrices monde : invalidé par un compteur global bumpé à chaque changement de pose ou de parent.
-        static long s_Version;
-        internal static void Changed() => System.Threading.Interlocked.Increment(ref s_Version);
-        long m_L2WVersion = -1, m_W2LVersion = -1, m_RotVersion = -1;
+        // Cache des matrices monde : bits "sales" (1 = localToWorld, 2 = worldToLocal, 4 = rotation), propagés au sous-arbre.
+        // Invariant : un nœud entièrement sale (7) n'a que des descendants entièrement sales.
+        int m_Dirty = 7;
         Matrix4x4 m_L2W, m_W2L;
         Quaternion m_Rot;
+        internal void Changed()
+        {
+            if (m_Dirty == 7) return;
+            m_Dirty = 7;
+            foreach (var c in m_Children) c.Changed();
+        }
+        internal void ForceChanged()
+        {
+            m_Dirty = 7;
+            foreach (var c in m_Children) c.Changed();
+        }
 
         internal void CopyFrom(Transform o)
         {
@@ -33,7 +43,7 @@ namespace UnityEngine
             foreach (var c in m_Children) c.m_Parent = this;
             o.m_Children.Clear();
             o.m_Parent = null;
-            Changed();
+            ForceChanged();
         }
 
         public bool hasChanged { get; set; } = true;
@@ -55,8 +65,7 @@ namespace UnityEngine
             get
             {
                 if (m_Parent == null) return m_LocalRotation;
-                long v = System.Threading.Interlocked.Read(ref s_Version);
-                if (m_RotVersion != v) { m_Rot = m_Parent.rotation * m_LocalRotation; m_RotVersion = v; }
+                if ((m_Dirty & 4) != 0) { m_Rot = m_Parent.rotation * m_LocalRotation; m_Dirty &= ~4; }
                 return m_Rot;
             }
             set => localRotation = m_Parent == null ? value : Quaternion.Inverse(m_Parent.rotation) * value;
@@ -72,12 +81,11 @@ namespace UnityEngine
         {
             get
             {
-                long v = System.Threading.Interlocked.Read(ref s_Version);
-                if (m_L2WVersion != v)
+                if ((m_Dirty & 1) != 0)
                 {
                     var local = Matrix4x4.TRS(m_LocalPosition, m_LocalRotation, m_LocalScale);
                     m_L2W = m_Parent == null ? local : m_Parent.localToWorldMatrix * local;
-                    m_L2WVersion = v;
+                    m_Dirty &= ~1;
                 }
                 return m_L2W;
             }
@@ -86,8 +94,7 @@ namespace UnityEngine
         {
             get
             {
-                long v = System.Threading.Interlocked.Read(ref s_Version);
-                if (m_W2LVersion != v) { m_W2L = localToWorldMatrix.inverse; m_W2LVersion = v; }
+                if ((m_Dirty & 2) != 0) { var l2w = localToWorldMatrix; m_W2L = l2w.inverse; m_Dirty &= ~2; }
                 return m_W2L;
             }
         }
@@ -169,7 +176,7 @@ namespace UnityEngine
             if (m_Parent != null) m_Parent.m_Children.Remove(this);
             m_Parent = p;
             if (p != null) p.m_Children.Add(this);
-            Changed();
+            ForceChanged();
             if (worldPositionStays)
             {
                 position = wp; rotation = wr;

@@ -229,10 +229,10 @@ namespace UnityEngine
             Input.Reset();
         }
 
-        /// <summary>Envoie un message à un argument à un MonoBehaviour (OnTriggerEnter(Collider), OnCollisionEnter(Collision)...), s'il l'implémente.</summary>
+        /// <summary>Envoie un message à un argument à un MonoBehaviour (OnTriggerEnter(Collider), OnCollisionEnter(Collision)...), s'il l'implémente ; comme Unity, aussi aux composants désactivés d'un GameObject actif.</summary>
         public static bool SendMessage(Component target, string methodName, object argument)
         {
-            if (target is MonoBehaviour mb && mb.isActiveAndEnabled) return Messages.SendWithArg(mb, methodName, argument);
+            if (target is MonoBehaviour mb && Object.IsAlive(mb) && mb.gameObject.activeInHierarchy) return Messages.SendWithArg(mb, methodName, argument);
             return false;
         }
         /// <summary>Envoie ce message à tous les MonoBehaviour actifs d'un GameObject.</summary>
@@ -240,7 +240,7 @@ namespace UnityEngine
         {
             if (!Object.IsAlive(target)) return;
             foreach (var c in target.m_Components.ToArray())
-                if (c is MonoBehaviour mb && mb.isActiveAndEnabled) Messages.SendWithArg(mb, methodName, argument);
+                if (c is MonoBehaviour mb && Object.IsAlive(mb) && target.activeInHierarchy) Messages.SendWithArg(mb, methodName, argument);
         }
 
         // ---- Invoke ------------------------------------------------------------------------

@@ -19,7 +19,8 @@ public class Start
     [Fact]
     public void HostStartsASoloRoundWithTheRobe()
     {
-        CreatureManager m = Game.Round();
+        // La Robe est recherchee toutes les 0.5 s apres l'activation.
+        CreatureManager m = Game.Round(40);
         Assert.True(m.Active);
         Assert.True(m.Monster);
         Assert.Equal(Net.LocalActor, m.CreatureActor);

@@ -28,6 +28,12 @@ public class Network
 
     static readonly Hashtable HasMod = new Hashtable { { Net.PropKey, Plugin.Version } };
 
+    // Le mod se declare au plus toutes les 2 s dans les proprietes du joueur local (Net.EnsureProperty).
+    static void Declare()
+    {
+        for (int i = 0; i < 130 && !Plugin.Version.Equals(PhotonNetwork.LocalPlayer.CustomProperties[Net.PropKey]); i++) Game.Frames(1);
+    }
+
     static object[] RoundStart(string version, int creature, float[] cfg)
         => new object[] { version, CreatureManager.CurrentLevelId(), creature, cfg };
 
@@ -58,6 +64,10 @@ public class Network
             Game.Frames(1);
             Assert.False(m.Active);
             Assert.Contains(Messages(), t => t.Contains("l'hote a la version 3.9.0") && t.Contains("Mod inactif"));
+            // Un debut de manche d'un autre niveau est ignore.
+            PhotonOffline.ReceiveEvent(Net.EvSync, new object[] { Plugin.Version, "Level - Autre#0", host.ActorNumber, cfg }, host.ActorNumber);
+            Game.Frames(1);
+            Assert.False(m.Active);
 
             PhotonOffline.ReceiveEvent(Net.EvSync, RoundStart(Plugin.Version, host.ActorNumber, cfg), host.ActorNumber);
             Game.Frames(1);
@@ -65,6 +75,10 @@ public class Network
             Assert.Equal(host.ActorNumber, m.CreatureActor);
             Assert.False(m.IsLocalCreature);
             Assert.Equal(7.5f, Cfg.VitesseMarche.V);
+            // La creature change de joueur : la manche est gardee.
+            PhotonOffline.ReceiveEvent(Net.EvSync, RoundStart(Plugin.Version, PhotonNetwork.LocalPlayer.ActorNumber, cfg), host.ActorNumber);
+            Game.Frames(1);
+            Assert.True(m.IsLocalCreature);
         }
         finally
         {
@@ -81,8 +95,7 @@ public class Network
         try
         {
             Player guest = PhotonOffline.AddPlayer("Invite");
-            Game.Frames(1);
-            // Le mod se declare dans les proprietes du joueur local.
+            Declare();
             Assert.Equal(Plugin.Version, PhotonNetwork.LocalPlayer.CustomProperties[Net.PropKey]);
 
             CreatureManager m = Game.Round();
@@ -116,7 +129,7 @@ public class Network
         string before = File.ReadAllText(file);
         try
         {
-            Game.Frames(1);
+            Declare();
             CreatureManager m = Game.Round();
             Assert.True(m.Active);
             Cfg.DebugSolo.Value = true;

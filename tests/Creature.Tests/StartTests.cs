@@ -1,4 +1,6 @@
 using System.IO;
+using System.Linq;
+using HarmonyLib;
 using NorteRix;
 using UnityEngine;
 using Xunit;
@@ -13,6 +15,10 @@ public class Start
         Assert.True(File.Exists(Path.Combine(Game.Dir, "BepInEx", "config", "Creature.cfg")));
         Assert.NotNull(CreatureManager.I);
         Assert.NotNull(Object.FindFirstObjectByType<QuickStart>());
+        // Chaque classe de patch du mod a pris sur sa propre cible du jeu.
+        int classes = typeof(Plugin).Assembly.GetTypes().Count(t => t.IsDefined(typeof(HarmonyPatch), false));
+        Assert.NotEqual(0, classes);
+        Assert.Equal(classes, Harmony.GetAllPatchedMethods().Count(mb => Harmony.GetPatchInfo(mb).Owners.Contains("norterix.creature")));
         Assert.True(Game.Logged("Creature 3.10.1 : demarre"));
     }
 

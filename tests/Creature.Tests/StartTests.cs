@@ -30,6 +30,9 @@ public class Start
         Assert.True(m.Active);
         Assert.True(m.Monster);
         Assert.Equal(Net.LocalActor, m.CreatureActor);
+        // L'objectif de la manche, fixe par l'hote, est celui que l'etat diffuse.
+        Assert.True(m.Goal > 0);
+        Assert.Equal(m.Host.GoalPoints, m.Goal);
         Assert.Contains(EnemyDirector.instance.enemiesSpawned, e => e && e.GetComponentInChildren<EnemyRobe>());
     }
 }

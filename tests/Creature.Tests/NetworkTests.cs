@@ -116,6 +116,8 @@ public class Network
             // Le debut de manche part vers tous les joueurs, invite compris.
             Assert.Contains(PhotonOffline.Sent, e => e.Code == Net.EvSync && e.Receivers.Contains(guest.ActorNumber)
                 && (string)((object[])e.Content)[0] == Plugin.Version);
+            // Et chacun apprend qui est la creature.
+            Assert.Contains(Messages(), t => t.Contains(" est la CREATURE"));
         }
         finally { PhotonOffline.LeaveRoom(); }
     }

@@ -16,7 +16,8 @@ namespace NorteRix
         {
             // Toggling on pins the panel open with float.MaxValue, and toggling off hides it at
             // once with -1. A finite showHelpUntil shows the panel until that time.
-            if (Input.GetKeyDown(KeyCode.H)) { helpToggled = !helpToggled; showHelpUntil = helpToggled ? float.MaxValue : -1f; }
+            // OnGUI passe plusieurs fois par image (Layout, touche, Repaint) : une bascule par image.
+            if (Input.GetKeyDown(KeyCode.H) && Event.current != null && Event.current.type == EventType.Repaint) { helpToggled = !helpToggled; showHelpUntil = helpToggled ? float.MaxValue : -1f; }
             bool show = Time.unscaledTime <= showHelpUntil;
             // En salle d'attente l'aide est TOUJOURS la.
             if (!show && !waiting) return;

@@ -47,8 +47,13 @@ public static class StandInGame
     /// <summary>Goes to the given level as the game does (the run's managers then build and generate it).</summary>
     public static void Go(Level level)
     {
-        RunManager.instance.levelCurrent = level;
-        RunManager.instance.ChangeLevel(false, false, RunManager.ChangeLevelType.RunLevel);
+        RunManager run = RunManager.instance;
+        run.levelCurrent = level;
+        if (level == MainMenu) run.ChangeLevel(false, false, RunManager.ChangeLevelType.MainMenu);
+        else if (level == Lobby) run.ChangeLevel(false, false, RunManager.ChangeLevelType.LobbyMenu);
+        else if (level == Shop) run.ChangeLevel(false, false, RunManager.ChangeLevelType.Shop);
+        else if (level == Arena) run.ChangeLevel(false, true);
+        else run.ChangeLevel(false, false, RunManager.ChangeLevelType.RunLevel);
     }
 
     static GameObject Prefab(string name)

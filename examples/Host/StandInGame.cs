@@ -35,6 +35,9 @@ public static class StandInGame
         game.AddComponent<InputManager>();
         game.AddComponent<EnemyDirector>().enemiesDifficulty1.Add(RobeSetup());
         game.AddComponent<AssetManager>().enemyValuableSmall = Orb();
+        ValuableDirector valuables = game.AddComponent<ValuableDirector>();
+        valuables.smallValuables.Add(ValuablePrefab("Valuable Vase", 500));
+        valuables.mediumValuables.Add(ValuablePrefab("Valuable Clock", 600));
         var cam = new GameObject("Main Camera") { tag = "MainCamera" };
         Object.DontDestroyOnLoad(cam);
         cam.AddComponent<Camera>();
@@ -51,11 +54,19 @@ public static class StandInGame
         RunManager.instance.ChangeLevel(false, false, RunManager.ChangeLevelType.RunLevel);
     }
 
+    static Transform prefabs;
+
+    // A prefab as the game ships it: active, but out of the scene (held under an inactive root).
     static GameObject Prefab(string name)
     {
+        if (!prefabs)
+        {
+            prefabs = new GameObject("Prefabs").transform;
+            prefabs.gameObject.SetActive(false);
+            Object.DontDestroyOnLoad(prefabs.gameObject);
+        }
         var go = new GameObject(name);
-        go.SetActive(false);
-        Object.DontDestroyOnLoad(go);
+        go.transform.SetParent(prefabs, false);
         return go;
     }
 
@@ -92,6 +103,14 @@ public static class StandInGame
         Valuable(orb, 0.15f, 100);
         ((DefaultPool)PhotonNetwork.PrefabPool).ResourceCache["Valuables/" + orb.name] = orb;
         return orb;
+    }
+
+    static PrefabRef ValuablePrefab(string name, int dollars)
+    {
+        GameObject prefab = Prefab(name);
+        Valuable(prefab, 0.3f, dollars);
+        ((DefaultPool)PhotonNetwork.PrefabPool).ResourceCache["Valuables/" + name] = prefab;
+        return new PrefabRef { PrefabName = name, Prefab = prefab, ResourcePath = "Valuables/" + name };
     }
 
     static void Valuable(GameObject go, float size, int dollars)
@@ -152,6 +171,15 @@ public static class StandInGame
                     var item = new GameObject(v == 0 ? "Valuable Vase" : v == 1 ? "Valuable Clock" : "Enemy Valuable (Small)");
                     item.transform.position = new Vector3(x - 2f + 2f * v, 0.1f, -3f);
                     Valuable(item, 0.3f, v == 2 ? 100 : 400 + 100 * v);
+                    if (v == 1) item.GetComponent<ValuableObject>().volumeType = ValuableVolume.Type.Medium;
+                }
+            // The spots where the game's valuables (and the orbs) can be placed.
+            if (i >= 1) for (int v = 0; v < 2; v++)
+                {
+                    var spot = new GameObject("Valuable Volume");
+                    spot.transform.SetParent(room.transform, false);
+                    spot.transform.position = new Vector3(x - 3f + 6f * v, 0.1f, 3f);
+                    spot.AddComponent<ValuableVolume>().VolumeType = v == 0 ? ValuableVolume.Type.Small : ValuableVolume.Type.Medium;
                 }
         }
         var ext = new GameObject("Extraction Point");

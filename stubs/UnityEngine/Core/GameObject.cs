@@ -284,6 +284,7 @@ namespace UnityEngine
             var p = m_Transform.m_Parent;
             if (p != null) p.m_Children.Remove(m_Transform);
             m_Transform.m_Parent = null;
+            Transform.s_Moves++;
         }
         void DestroySubtree()
         {

@@ -194,6 +194,7 @@ namespace UnityEngine
         {
             if (m_Parent != null) m_Parent.m_Children.Remove(this);
             m_Parent = p;
+            s_Moves++;
             if (p != null) p.m_Children.Add(this);
         }
     }

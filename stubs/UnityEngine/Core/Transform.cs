@@ -14,12 +14,17 @@ namespace UnityEngine
         Vector3 m_LocalPosition;
         Quaternion m_LocalRotation = Quaternion.identity;
         Vector3 m_LocalScale = Vector3.one;
+        // Matrice monde gardee tant qu'aucun transform n'a bouge (compteur global des changements).
+        internal static int s_Moves;
+        Matrix4x4 m_World;
+        int m_WorldAt = -1;
 
         protected Transform() { }
 
         internal void CopyFrom(Transform o)
         {
             m_LocalPosition = o.m_LocalPosition; m_LocalRotation = o.m_LocalRotation; m_LocalScale = o.m_LocalScale;
+            s_Moves++;
             m_Parent = o.m_Parent;
             if (m_Parent != null) { int i = m_Parent.m_Children.IndexOf(o); if (i >= 0) m_Parent.m_Children[i] = this; }
             m_Children.AddRange(o.m_Children);
@@ -31,9 +36,9 @@ namespace UnityEngine
         public bool hasChanged { get; set; } = true;
 
         // ---- Local ---------------------------------------------------------------------------
-        public Vector3 localPosition { get => m_LocalPosition; set { m_LocalPosition = value; hasChanged = true; } }
-        public Quaternion localRotation { get => m_LocalRotation; set { m_LocalRotation = Quaternion.Normalize(value); hasChanged = true; } }
-        public Vector3 localScale { get => m_LocalScale; set { m_LocalScale = value; hasChanged = true; } }
+        public Vector3 localPosition { get => m_LocalPosition; set { m_LocalPosition = value; hasChanged = true; s_Moves++; } }
+        public Quaternion localRotation { get => m_LocalRotation; set { m_LocalRotation = Quaternion.Normalize(value); hasChanged = true; s_Moves++; } }
+        public Vector3 localScale { get => m_LocalScale; set { m_LocalScale = value; hasChanged = true; s_Moves++; } }
         public Vector3 localEulerAngles { get => m_LocalRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
 
         // ---- World ---------------------------------------------------------------------------
@@ -58,8 +63,12 @@ namespace UnityEngine
         {
             get
             {
+                if (m_WorldAt == s_Moves) return m_World;
+                int at = s_Moves;
                 var local = Matrix4x4.TRS(m_LocalPosition, m_LocalRotation, m_LocalScale);
-                return m_Parent == null ? local : m_Parent.localToWorldMatrix * local;
+                m_World = m_Parent == null ? local : m_Parent.localToWorldMatrix * local;
+                m_WorldAt = at;
+                return m_World;
             }
         }
         public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
@@ -140,6 +149,7 @@ namespace UnityEngine
             Vector3 wp = position; Quaternion wr = rotation; Vector3 ws = lossyScale;
             if (m_Parent != null) m_Parent.m_Children.Remove(this);
             m_Parent = p;
+            s_Moves++;
             if (p != null) p.m_Children.Add(this);
             if (worldPositionStays)
             {

@@ -137,10 +137,10 @@ namespace UnityEngine
         // La boîte orientée monde : centre et demi-axes (rotation et échelle du transform).
         internal Obb WorldObb()
         {
-            Transform tr = transform;
+            Matrix4x4 m = transform.localToWorldMatrix;
             Vector3 h = size * 0.5f;
-            return new Obb(tr.TransformPoint(center), tr.TransformVector(new Vector3(h.x, 0f, 0f)),
-                tr.TransformVector(new Vector3(0f, h.y, 0f)), tr.TransformVector(new Vector3(0f, 0f, h.z)));
+            return new Obb(m.MultiplyPoint3x4(center), m.MultiplyVector(new Vector3(h.x, 0f, 0f)),
+                m.MultiplyVector(new Vector3(0f, h.y, 0f)), m.MultiplyVector(new Vector3(0f, 0f, h.z)));
         }
 
         internal override Bounds WorldBounds() => TransformBounds(transform, center, size * 0.5f);

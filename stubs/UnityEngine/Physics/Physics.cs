@@ -53,11 +53,22 @@ namespace UnityEngine
         public static void SyncTransforms() { }
 
         // ---- candidate colliders ----
+        static Object[] s_Registry;
+        static Collider[] s_Colliders = new Collider[0];
         internal static List<Collider> Candidates(int layerMask, QueryTriggerInteraction q)
         {
             bool triggers = q == QueryTriggerInteraction.Collide || (q == QueryTriggerInteraction.UseGlobal && queriesHitTriggers);
             var list = new List<Collider>();
-            foreach (Collider c in Object.FindObjectsByType<Collider>(FindObjectsSortMode.None))
+            // Les colliders du registre, relus seulement quand un objet est cree ou detruit.
+            Object[] snap = ObjectRegistry.Snapshot();
+            if (!ReferenceEquals(snap, s_Registry))
+            {
+                var all = new List<Collider>();
+                foreach (Object o in snap) if (o is Collider k) all.Add(k);
+                s_Colliders = all.ToArray();
+                s_Registry = snap;
+            }
+            foreach (Collider c in s_Colliders)
             {
                 if (c == null || !c.enabled) continue;
                 GameObject go = c.gameObject;

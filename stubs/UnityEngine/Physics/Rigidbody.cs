@@ -2,7 +2,7 @@
 // ContactPoint. There is no physics engine: forces change the velocity by Unity's formulas
 // (Force: F/m·dt, Acceleration: F·dt, Impulse: F/m, VelocityChange: F), and at each fixed step
 // a non-kinematic body gains gravity, is damped, and moves its transform by its velocities.
-// No collision response.
+// No collision response, except that a falling body comes to rest on the solid collider under it.
 using System;
 
 namespace UnityEngine
@@ -153,10 +153,35 @@ namespace UnityEngine
             m_AngularVelocity = w = Vector3.ClampMagnitude(w, maxAngularVelocity);
 
             Transform tr = transform;
+            if (v.y < 0f && Land(dt)) v = m_Velocity;
             if (v != Vector3.zero) tr.position += v * dt;
             float speed = w.magnitude;
             if (speed > 1e-6f)
                 tr.rotation = Quaternion.AngleAxis(speed * dt * Mathf.Rad2Deg, w / speed) * tr.rotation;
+        }
+
+        // Seul appui sans moteur physique : un corps qui descend se pose sur le premier collider
+        // solide (statique ou cinématique) sous ses propres colliders, et y perd sa vitesse verticale.
+        bool Land(float dt)
+        {
+            Collider[] own = GetComponentsInChildren<Collider>();
+            Bounds b = default;
+            bool any = false;
+            foreach (Collider c in own)
+            {
+                if (c == null || c.isTrigger || !c.enabled) continue;
+                if (!any) { b = c.bounds; any = true; } else b.Encapsulate(c.bounds);
+            }
+            if (!any) return false;
+            foreach (RaycastHit h in Physics.RaycastAll(b.center, Vector3.down, b.extents.y - m_Velocity.y * dt, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore))
+            {
+                Rigidbody other = h.collider.attachedRigidbody;
+                if (Array.IndexOf(own, h.collider) >= 0 || (other != null && !other.isKinematic)) continue;
+                transform.position += Vector3.down * Mathf.Max(0f, h.distance - b.extents.y);
+                m_Velocity.y = 0f;
+                return true;
+            }
+            return false;
         }
     }
 

@@ -1,0 +1,79 @@
+// Jobs 45-54: living dolls, gore, possession, Telsarix, Hantise, ritual, souls and Veilleurs,
+// rats, mini-monsters and the tiny mouse mode, driven through the mod's own test entry points.
+using System.Linq;
+using NorteRix;
+using UnityEngine;
+using Xunit;
+
+public class DollTests
+{
+    // A round costs seconds to build: these tests share the one running, if any.
+    static CreatureManager InRound()
+    {
+        CreatureManager m = CreatureManager.I;
+        if (m && m.Active && m.IsHost && SemiFunc.RunIsLevel() && LevelGenerator.Instance && LevelGenerator.Instance.Generated && Dolls.List.Count >= 2)
+            return m;
+        return Game.Round(120);
+    }
+
+    static bool Sounding(string name) =>
+        Object.FindObjectsByType<AudioSource>(FindObjectsSortMode.None).Any(a => a && a.gameObject.name == name && a.isPlaying);
+
+    static int Count(string name) =>
+        Object.FindObjectsByType<Transform>(FindObjectsSortMode.None).Count(t => t && t.gameObject.name == name);
+
+    // Job 45
+    [Fact]
+    public void OrbsBecomeDollsThatSqueakBurnAndDrownInHolyWater()
+    {
+        InRound();
+        Assert.NotEmpty(Dolls.List);
+        Assert.True(Game.Logged("prete (orbe rayon"));
+        Assert.DoesNotContain(Dolls.List, d => d.Pgo && d.Pgo.transform.position.y < -1f);
+
+        Assert.Contains("couine", Dolls.DebugSqueak());
+        Game.Frames(2);
+        Assert.True(Sounding("CreatureSonPoupee"));
+
+        Assert.Contains("prend feu", Dolls.DebugIgnite());
+        Game.Frames(5);
+        Assert.Contains(Dolls.List, d => d.BurnNet);
+
+        Assert.True(Pyre.DebugFont(out Vector3 font, out _));
+        Hantise.DebugNext = 0;
+        Assert.Contains("tenue sous l'eau", Dolls.DebugHold(font + Vector3.up * (Pyre.WaterH - 0.06f)));
+        Game.Frames(360);
+        Dolls.DebugHold(null);
+        Assert.True(Game.Logged("maintenue sous l'eau benite"));
+        Assert.True(Game.Logged("noyee dans l'eau benite : elle perd son ame"));
+    }
+
+    // Job 46
+    [Fact]
+    public void TornLimbsBecomeLootAHeadLeavesChalkAndBloodAndSewingMendsThem()
+    {
+        InRound();
+        Hantise.DebugNext = 0;
+        float cruelty = Gore.Cruelty;
+        Assert.Equal("membre arrache", Dolls.DebugTear(false));
+        Game.Frames(10);
+        DollParts.P limb = Assert.Single(DollParts.List);
+        Assert.InRange(limb.Limb, 0, 3);
+        Assert.Equal("CreatureMembre", limb.Pgo.gameObject.name);
+        Assert.True(Gore.Cruelty > cruelty);
+
+        Assert.Equal("tete arrachee", Dolls.DebugTear(true));
+        Game.Frames(10);
+        Assert.True(Game.Logged("DECAPITEE"));
+        Assert.True(Game.Logged("silhouette a la craie"));
+        Assert.True(Count("CreatureCraie") > 0);
+
+        Assert.Contains("choc", Dolls.DebugSplat());
+        Game.Frames(10);
+        Assert.True(Count("CreatureTacheSang") > 0);
+
+        Assert.StartsWith("1 membre", Dolls.DebugSewAll());
+        Game.Frames(10);
+        Assert.DoesNotContain(DollParts.List, p => p.Limb < 4 && p.Doll == limb.Doll);
+    }
+}

@@ -76,4 +76,28 @@ public class DollTests
         Game.Frames(10);
         Assert.DoesNotContain(DollParts.List, p => p.Limb < 4 && p.Doll == limb.Doll);
     }
+
+    // Job 47
+    [Fact]
+    public void TheCreaturePossessesADollAndWalksIt()
+    {
+        InRound();
+        TutoPlayer.Stop();
+        Assert.StartsWith("poupee possedee", Dolls.DebugPossessNearest());
+        Game.Frames(3);
+        Assert.True(Dolls.HostPossessing);
+        Dolls.Doll d = Dolls.List.Find(x => x.Key == Dolls.PossKey);
+        Assert.True(d.Possessed && d.Armed);
+        Assert.True(Game.Logged("[Possession] la creature possede la poupee " + d.Key));
+
+        Vector3 from = d.Pgo.transform.position;
+        Input.Press(KeyCode.W);
+        Game.Frames(60);
+        Input.Release(KeyCode.W);
+        Assert.True(Vector3.Distance(from, d.Pgo.transform.position) > 0.5f);
+
+        Assert.Equal("possession terminee", Dolls.DebugPossessNearest());
+        Game.Frames(2);
+        Assert.False(Dolls.HostPossessing || d.Possessed);
+    }
 }

@@ -138,10 +138,11 @@ public static class StandInGame
             room.AddComponent<Module>().StartRoom = i == 1;
             Box("Wall", new Vector3(x, 2f, 6.5f), new Vector3(10f, 4f, 1f), room.transform);
             Box("Wall", new Vector3(x, 2f, -6.5f), new Vector3(10f, 4f, 1f), room.transform);
-            for (int k = -1; k <= 1; k += 2)
+            for (int k = -1; k <= 1; k += i >= 2 ? 1 : 2)
             {
                 var p = new GameObject("Level Point").AddComponent<LevelPoint>();
-                p.transform.position = new Vector3(x + 2.5f * k, 0f, 2.5f * k);
+                // k = 0 : un point de plus dans les pieces de jeu, pres du mur nord.
+                p.transform.position = new Vector3(x + 2.5f * k, 0f, k == 0 ? 3.5f : 2.5f * k);
                 p.Truck = rv.Truck; p.inStartRoom = i == 1; p.Room = rv; p.ModuleConnect = k > 0;
                 if (points.Count > 0) { p.ConnectedPoints.Add(points[^1]); points[^1].ConnectedPoints.Add(p); }
                 points.Add(p);

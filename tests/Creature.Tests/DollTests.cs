@@ -100,4 +100,37 @@ public class DollTests
         Game.Frames(2);
         Assert.False(Dolls.HostPossessing || d.Possessed);
     }
+
+    // Job 48 (the stand-in level has wall room for the toy chests once only two generators take theirs)
+    [Fact]
+    public void KnifeDollsArmAndAreShutInToyChests()
+    {
+        Game.Boot();
+        float gens = Cfg.GenNombre.V;
+        Cfg.GenNombre.Save(2f);
+        try { Game.Round(120); } finally { Cfg.GenNombre.Save(gens); }
+        Assert.DoesNotMatch("^0 coffre", Dolls.DebugReplaceTelsarix());
+        Assert.NotEmpty(Telsarix.Chests);
+        Game.Frames(5);
+        Assert.True(Count("CreatureCoffreAJouets") > 0);
+
+        Assert.Equal("la plus proche est armee", Dolls.DebugArmNearest());
+        Game.Frames(5);
+        Dolls.Doll armed = Assert.Single(Dolls.List, d => d.Armed);
+        Assert.True(Game.Logged("[Telsarix] la poupee " + armed.Key + " est ARMEE"));
+
+        Assert.StartsWith("la plus proche est enfermee", Dolls.DebugLockNearest());
+        Game.Frames(5);
+        Assert.True(armed.Locked);
+        Assert.Contains(Telsarix.Chests, c => c.Closed && c.Key == armed.Key);
+
+        Assert.StartsWith("coffre ouvert", Dolls.DebugChestOpen());
+        Game.Frames(5);
+        Assert.False(armed.Locked);
+        Assert.DoesNotContain(Telsarix.Chests, c => c.Closed);
+
+        Assert.Equal("coup de couteau (effets seulement)", Telsarix.DebugStabMe());
+        Game.Frames(3);
+        Assert.True(Sounding("CreatureSonTelsarix"));
+    }
 }

@@ -1,0 +1,136 @@
+// Jobs 45-54: living dolls, gore, possession, Telsarix, Hantise, ritual, souls and Veilleurs,
+// rats, mini-monsters and the tiny mouse mode, driven through the mod's own test entry points.
+using System.Linq;
+using NorteRix;
+using UnityEngine;
+using Xunit;
+
+public class DollTests
+{
+    // A round costs seconds to build: these tests share the one running, if any.
+    static CreatureManager InRound()
+    {
+        CreatureManager m = CreatureManager.I;
+        if (m && m.Active && m.IsHost && SemiFunc.RunIsLevel() && LevelGenerator.Instance && LevelGenerator.Instance.Generated && Dolls.List.Count >= 2)
+            return m;
+        return Game.Round(120);
+    }
+
+    static bool Sounding(string name) =>
+        Object.FindObjectsByType<AudioSource>(FindObjectsSortMode.None).Any(a => a && a.gameObject.name == name && a.isPlaying);
+
+    static int Count(string name) =>
+        Object.FindObjectsByType<Transform>(FindObjectsSortMode.None).Count(t => t && t.gameObject.name == name);
+
+    // Job 45
+    [Fact]
+    public void OrbsBecomeDollsThatSqueakBurnAndDrownInHolyWater()
+    {
+        InRound();
+        Assert.NotEmpty(Dolls.List);
+        Assert.True(Game.Logged("prete (orbe rayon"));
+        Assert.DoesNotContain(Dolls.List, d => d.Pgo && d.Pgo.transform.position.y < -1f);
+
+        Assert.Contains("couine", Dolls.DebugSqueak());
+        Game.Frames(2);
+        Assert.True(Sounding("CreatureSonPoupee"));
+
+        Assert.Contains("prend feu", Dolls.DebugIgnite());
+        Game.Frames(5);
+        Assert.Contains(Dolls.List, d => d.BurnNet);
+
+        Assert.True(Pyre.DebugFont(out Vector3 font, out _));
+        Hantise.DebugNext = 0;
+        Assert.Contains("tenue sous l'eau", Dolls.DebugHold(font + Vector3.up * (Pyre.WaterH - 0.06f)));
+        Game.Frames(360);
+        Dolls.DebugHold(null);
+        Assert.True(Game.Logged("maintenue sous l'eau benite"));
+        Assert.True(Game.Logged("noyee dans l'eau benite : elle perd son ame"));
+    }
+
+    // Job 46
+    [Fact]
+    public void TornLimbsBecomeLootAHeadLeavesChalkAndBloodAndSewingMendsThem()
+    {
+        InRound();
+        Hantise.DebugNext = 0;
+        float cruelty = Gore.Cruelty;
+        Assert.Equal("membre arrache", Dolls.DebugTear(false));
+        Game.Frames(10);
+        DollParts.P limb = Assert.Single(DollParts.List);
+        Assert.InRange(limb.Limb, 0, 3);
+        Assert.Equal("CreatureMembre", limb.Pgo.gameObject.name);
+        Assert.True(Gore.Cruelty > cruelty);
+
+        Assert.Equal("tete arrachee", Dolls.DebugTear(true));
+        Game.Frames(10);
+        Assert.True(Game.Logged("DECAPITEE"));
+        Assert.True(Game.Logged("silhouette a la craie"));
+        Assert.True(Count("CreatureCraie") > 0);
+
+        Assert.Contains("choc", Dolls.DebugSplat());
+        Game.Frames(10);
+        Assert.True(Count("CreatureTacheSang") > 0);
+
+        Assert.StartsWith("1 membre", Dolls.DebugSewAll());
+        Game.Frames(10);
+        Assert.DoesNotContain(DollParts.List, p => p.Limb < 4 && p.Doll == limb.Doll);
+    }
+
+    // Job 47
+    [Fact]
+    public void TheCreaturePossessesADollAndWalksIt()
+    {
+        InRound();
+        TutoPlayer.Stop();
+        Assert.StartsWith("poupee possedee", Dolls.DebugPossessNearest());
+        Game.Frames(3);
+        Assert.True(Dolls.HostPossessing);
+        Dolls.Doll d = Dolls.List.Find(x => x.Key == Dolls.PossKey);
+        Assert.True(d.Possessed && d.Armed);
+        Assert.True(Game.Logged("[Possession] la creature possede la poupee " + d.Key));
+
+        Vector3 from = d.Pgo.transform.position;
+        Input.Press(KeyCode.W);
+        Game.Frames(60);
+        Input.Release(KeyCode.W);
+        Assert.True(Vector3.Distance(from, d.Pgo.transform.position) > 0.5f);
+
+        Assert.Equal("possession terminee", Dolls.DebugPossessNearest());
+        Game.Frames(2);
+        Assert.False(Dolls.HostPossessing || d.Possessed);
+    }
+
+    // Job 48 (the stand-in level has wall room for the toy chests once only two generators take theirs)
+    [Fact]
+    public void KnifeDollsArmAndAreShutInToyChests()
+    {
+        Game.Boot();
+        float gens = Cfg.GenNombre.V;
+        Cfg.GenNombre.Save(2f);
+        try { Game.Round(120); } finally { Cfg.GenNombre.Save(gens); }
+        Assert.DoesNotMatch("^0 coffre", Dolls.DebugReplaceTelsarix());
+        Assert.NotEmpty(Telsarix.Chests);
+        Game.Frames(5);
+        Assert.True(Count("CreatureCoffreAJouets") > 0);
+
+        Assert.Equal("la plus proche est armee", Dolls.DebugArmNearest());
+        Game.Frames(5);
+        Dolls.Doll armed = Assert.Single(Dolls.List, d => d.Armed);
+        Assert.True(Game.Logged("[Telsarix] la poupee " + armed.Key + " est ARMEE"));
+
+        Assert.StartsWith("la plus proche est enfermee", Dolls.DebugLockNearest());
+        Game.Frames(5);
+        Assert.True(armed.Locked);
+        Assert.Contains(Telsarix.Chests, c => c.Closed && c.Key == armed.Key);
+
+        Assert.StartsWith("coffre ouvert", Dolls.DebugChestOpen());
+        Game.Frames(5);
+        Assert.False(armed.Locked);
+        Assert.DoesNotContain(Telsarix.Chests, c => c.Closed);
+
+        Assert.Equal("coup de couteau (effets seulement)", Telsarix.DebugStabMe());
+        Game.Frames(3);
+        Assert.True(Sounding("CreatureSonTelsarix"));
+    }
+}

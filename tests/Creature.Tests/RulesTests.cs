@@ -31,6 +31,16 @@ public class Rules : System.IDisposable
         return texts;
     }
 
+    /// <summary>The game's HUD canvas (its counters, vitals and mission line), made once.</summary>
+    static void GameHud()
+    {
+        if (HUD.instance) return;
+        var ui = new GameObject("HUD Canvas");
+        Object.DontDestroyOnLoad(ui);
+        ui.AddComponent<HUD>(); ui.AddComponent<HealthUI>(); ui.AddComponent<CurrencyUI>();
+        ui.AddComponent<HaulUI>(); ui.AddComponent<GoalUI>(); ui.AddComponent<MissionUI>();
+    }
+
     static bool Toast(string part) => Toasts().Exists(t => t.Contains(part));
 
     /// <summary>A solo round in the given role, without the tutorial films. A level costs a lot
@@ -172,12 +182,7 @@ public class Rules : System.IDisposable
     [Fact]
     public void MoneyHiddenAndExtractionScreenShowsPoints()
     {
-        if (!CurrencyUI.instance)
-        {
-            var ui = new GameObject("Game HUD");
-            Object.DontDestroyOnLoad(ui);
-            ui.AddComponent<CurrencyUI>(); ui.AddComponent<HaulUI>(); ui.AddComponent<GoalUI>(); ui.AddComponent<MissionUI>();
-        }
+        GameHud();
         CreatureManager m = Round(human: true);
         Assert.True(Until(() => m.Goal > 0, 60));
         Game.Frames(2);
@@ -295,5 +300,32 @@ public class Rules : System.IDisposable
         Assert.True(Game.Logged("QuickStart : lancement rapide demande, partie solo auto."));
         Object.Destroy(go);
         Game.Frames(1);
+    }
+
+    // Job 22 (and issue 13): in the arena waiting room (asked for by the end of a round) the test
+    // menu shows its single page; starting the next round from it brings the game HUD back.
+    [Fact]
+    public void TestMenuWaitingRoomPageAndHudBack()
+    {
+        GameHud();
+        CreatureManager m = Round(human: false);
+        Lobby.WaitingRoomRequested = true;   // comme HostLogic.EndRoundTick
+        RunManager.instance.ChangeLevel(false, true);   // le jeu mene a l'arene
+        Game.Frames(2);
+        Assert.True(WaitingDolls.Active);
+        Assert.False(m.Active);
+        Assert.True(HealthUI.instance.hidden && CurrencyUI.instance.hidden);
+        HUD.instance.Hide();   // le jeu peut masquer son HUD dans l'arene
+        Input.Press(KeyCode.F11);
+        EngineLoop.Run(27, 0.2f);
+        Input.Release(KeyCode.F11);
+        Game.Frames(2);
+        Assert.True(DebugMenu.Open);
+        Assert.DoesNotContain(Game.Log, l => l.Contains("erreur dans [Menu de test"));
+        Lobby.DebugStartNow();   // bouton "Lancer la manche MAINTENANT"
+        Assert.True(Until(() => m.Active, 30));
+        Assert.False(WaitingDolls.Active);
+        Assert.False(HUD.instance.hidden);
+        Assert.False(DebugMenu.Open && !DebugMenu.Allowed(m));
     }
 }

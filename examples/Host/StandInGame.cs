@@ -35,6 +35,9 @@ public static class StandInGame
         game.AddComponent<InputManager>();
         game.AddComponent<EnemyDirector>().enemiesDifficulty1.Add(RobeSetup());
         game.AddComponent<AssetManager>().enemyValuableSmall = Orb();
+        ValuableDirector valuables = game.AddComponent<ValuableDirector>();
+        valuables.smallValuables.Add(ValuablePrefab("Valuable Vase", 500));
+        valuables.mediumValuables.Add(ValuablePrefab("Valuable Clock", 600));
         var cam = new GameObject("Main Camera") { tag = "MainCamera" };
         Object.DontDestroyOnLoad(cam);
         cam.AddComponent<Camera>();
@@ -56,11 +59,19 @@ public static class StandInGame
         else run.ChangeLevel(false, false, RunManager.ChangeLevelType.RunLevel);
     }
 
+    static Transform prefabs;
+
+    // A prefab as the game ships it: active, but out of the scene (held under an inactive root).
     static GameObject Prefab(string name)
     {
+        if (!prefabs)
+        {
+            prefabs = new GameObject("Prefabs").transform;
+            prefabs.gameObject.SetActive(false);
+            Object.DontDestroyOnLoad(prefabs.gameObject);
+        }
         var go = new GameObject(name);
-        go.SetActive(false);
-        Object.DontDestroyOnLoad(go);
+        go.transform.SetParent(prefabs, false);
         return go;
     }
 
@@ -97,6 +108,14 @@ public static class StandInGame
         Valuable(orb, 0.15f, 100);
         ((DefaultPool)PhotonNetwork.PrefabPool).ResourceCache["Valuables/" + orb.name] = orb;
         return orb;
+    }
+
+    static PrefabRef ValuablePrefab(string name, int dollars)
+    {
+        GameObject prefab = Prefab(name);
+        Valuable(prefab, 0.3f, dollars);
+        ((DefaultPool)PhotonNetwork.PrefabPool).ResourceCache["Valuables/" + name] = prefab;
+        return new PrefabRef { PrefabName = name, Prefab = prefab, ResourcePath = "Valuables/" + name };
     }
 
     static void Valuable(GameObject go, float size, int dollars)
@@ -143,10 +162,11 @@ public static class StandInGame
             room.AddComponent<Module>().StartRoom = i == 1;
             Box("Wall", new Vector3(x, 2f, 6.5f), new Vector3(10f, 4f, 1f), room.transform);
             Box("Wall", new Vector3(x, 2f, -6.5f), new Vector3(10f, 4f, 1f), room.transform);
-            for (int k = -1; k <= 1; k += 2)
+            for (int k = -1; k <= 1; k += i >= 2 ? 1 : 2)
             {
                 var p = new GameObject("Level Point").AddComponent<LevelPoint>();
-                p.transform.position = new Vector3(x + 2.5f * k, 0f, 2.5f * k);
+                // k = 0 : un point de plus dans les pieces de jeu, pres du mur nord.
+                p.transform.position = new Vector3(x + 2.5f * k, 0f, k == 0 ? 3.5f : 2.5f * k);
                 p.Truck = rv.Truck; p.inStartRoom = i == 1; p.Room = rv; p.ModuleConnect = k > 0;
                 if (points.Count > 0) { p.ConnectedPoints.Add(points[^1]); points[^1].ConnectedPoints.Add(p); }
                 points.Add(p);
@@ -157,6 +177,15 @@ public static class StandInGame
                     var item = new GameObject(v == 0 ? "Valuable Vase" : v == 1 ? "Valuable Clock" : "Enemy Valuable (Small)");
                     item.transform.position = new Vector3(x - 2f + 2f * v, 0.1f, -3f);
                     Valuable(item, 0.3f, v == 2 ? 100 : 400 + 100 * v);
+                    if (v == 1) item.GetComponent<ValuableObject>().volumeType = ValuableVolume.Type.Medium;
+                }
+            // The spots where the game's valuables (and the orbs) can be placed.
+            if (i >= 1) for (int v = 0; v < 2; v++)
+                {
+                    var spot = new GameObject("Valuable Volume");
+                    spot.transform.SetParent(room.transform, false);
+                    spot.transform.position = new Vector3(x - 3f + 6f * v, 0.1f, 3f);
+                    spot.AddComponent<ValuableVolume>().VolumeType = v == 0 ? ValuableVolume.Type.Small : ValuableVolume.Type.Medium;
                 }
         }
         var ext = new GameObject("Extraction Point");

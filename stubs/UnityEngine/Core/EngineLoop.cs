@@ -102,17 +102,24 @@ namespace UnityEngine
         /// <summary>Levé en toute fin d'image, après les destructions différées.</summary>
         public static event Action<int> AfterFrame;
 
-        internal static void Track(MonoBehaviour mb) { lock (gate) behaviours.Add(mb); }
+        static MonoBehaviour[] ordered = new MonoBehaviour[0];
+        static bool orderDirty;
 
+        internal static void Track(MonoBehaviour mb) { lock (gate) { behaviours.Add(mb); orderDirty = true; } }
+
+        // Comportements suivis, triés par [DefaultExecutionOrder] puis par ordre d'éveil (tri mis en cache).
         static MonoBehaviour[] Ordered()
         {
-            MonoBehaviour[] arr;
             lock (gate)
             {
-                behaviours.RemoveAll(b => b.m_Destroyed);
-                arr = behaviours.ToArray();
+                foreach (var b in behaviours) if (b.m_Destroyed) { behaviours.RemoveAll(x => x.m_Destroyed); orderDirty = true; break; }
+                if (orderDirty)
+                {
+                    ordered = behaviours.Select((b, i) => (b, i)).OrderBy(p => Messages.ExecutionOrder(p.b.GetType())).ThenBy(p => p.i).Select(p => p.b).ToArray();
+                    orderDirty = false;
+                }
+                return ordered;
             }
-            return arr.Select((b, i) => (b, i)).OrderBy(p => Messages.ExecutionOrder(p.b.GetType())).ThenBy(p => p.i).Select(p => p.b).ToArray();
         }
 
         static void Broadcast(MonoBehaviour[] list, string message)
@@ -205,7 +212,7 @@ namespace UnityEngine
         /// <summary>Détruit chaque GameObject racine non marqué DontDestroyOnLoad ni HideFlags.DontSave (changement de scène).</summary>
         public static void UnloadScene()
         {
-            foreach (var o in ObjectRegistry.Snapshot())
+            foreach (var o in ObjectRegistry.OfType(typeof(GameObject)))
                 if (o is GameObject g && Object.IsAlive(g) && g.transform.parent == null && !g.m_DontDestroyOnLoad
                     && (g.hideFlags & (HideFlags.DontSaveInEditor | HideFlags.DontSaveInBuild)) == 0)
                     Object.DestroyNow(g);
@@ -215,17 +222,17 @@ namespace UnityEngine
         /// <summary>Remet le moteur à zéro (tests) : détruit tout, temps et entrées remis à l'origine.</summary>
         public static void Reset()
         {
-            foreach (var o in ObjectRegistry.Snapshot())
+            foreach (var o in ObjectRegistry.OfType(typeof(GameObject)))
                 if (o is GameObject g && Object.IsAlive(g) && g.transform.parent == null) Object.DestroyNow(g);
-            lock (gate) { behaviours.Clear(); invokes.Clear(); }
+            lock (gate) { behaviours.Clear(); invokes.Clear(); orderDirty = true; }
             Time.Reset();
             Input.Reset();
         }
 
-        /// <summary>Envoie un message à un argument à un MonoBehaviour (OnTriggerEnter(Collider), OnCollisionEnter(Collision)...), s'il l'implémente.</summary>
+        /// <summary>Envoie un message à un argument à un MonoBehaviour (OnTriggerEnter(Collider), OnCollisionEnter(Collision)...), s'il l'implémente ; comme Unity, aussi aux composants désactivés d'un GameObject actif.</summary>
         public static bool SendMessage(Component target, string methodName, object argument)
         {
-            if (target is MonoBehaviour mb && mb.isActiveAndEnabled) return Messages.SendWithArg(mb, methodName, argument);
+            if (target is MonoBehaviour mb && Object.IsAlive(mb) && mb.gameObject.activeInHierarchy) return Messages.SendWithArg(mb, methodName, argument);
             return false;
         }
         /// <summary>Envoie ce message à tous les MonoBehaviour actifs d'un GameObject.</summary>
@@ -233,7 +240,7 @@ namespace UnityEngine
         {
             if (!Object.IsAlive(target)) return;
             foreach (var c in target.m_Components.ToArray())
-                if (c is MonoBehaviour mb && mb.isActiveAndEnabled) Messages.SendWithArg(mb, methodName, argument);
+                if (c is MonoBehaviour mb && Object.IsAlive(mb) && target.activeInHierarchy) Messages.SendWithArg(mb, methodName, argument);
         }
 
         // ---- Invoke ------------------------------------------------------------------------

@@ -126,4 +126,93 @@ public class Screens : System.IDisposable
 
         NoError("HUD");
     }
+
+    static int Chapter => Field<int>(typeof(TutoPlayer), "chapter");
+    static int Chapters => ((System.Collections.ICollection)Field<TutoFilm>(typeof(TutoPlayer), "film").Chapters).Count;
+
+    /// <summary>Arrow right until the film ends; returns how many chapters were shown.</summary>
+    static int PlayThrough()
+    {
+        int shown = 1, total = Chapters;
+        while (TutoPlayer.Playing && shown <= total) { Game.Tap(KeyCode.RightArrow); shown++; }
+        Assert.False(TutoPlayer.Playing);
+        return shown - 1;
+    }
+
+    [Fact]
+    public void TutorialFilmsStartAndReachTheirLastChapterWithTheirAudio()
+    {
+        CreatureManager m = Round(false);
+        // F3 : le film de son role, avec sa musique ; fleches : chapitre suivant / precedent.
+        Game.Tap(KeyCode.F3);
+        Assert.True(TutoPlayer.Playing);
+        AudioSource music = Field<AudioSource>(typeof(TutoPlayer), "music");
+        Assert.True(music.isPlaying);
+        Assert.Equal("tuto_musique_creature", music.clip.name);
+        Game.Tap(KeyCode.RightArrow);
+        Assert.Equal(1, Chapter);
+        Assert.Equal("tuto_blip", Field<AudioSource>(typeof(TutoPlayer), "fx").lastOneShot.name);
+        Game.Tap(KeyCode.LeftArrow);
+        Assert.Equal(0, Chapter);
+        int creature = Chapters;
+        Assert.Equal(creature, PlayThrough());
+
+        // Les trois autres films : chasseur, morts, fin.
+        TutoPlayer.Start(false);
+        Assert.Equal("tuto_musique_chasseur", music.clip.name);
+        Assert.Equal(Chapters, PlayThrough());
+        TutoPlayer.Start(false, dead: true);
+        Assert.True(TutoPlayer.PlayingDead);
+        Assert.Equal(Chapters, PlayThrough());
+        TutoPlayer.DebugEnding();
+        Assert.True(TutoPlayer.PlayingEnding);
+        Assert.Equal(Chapters, PlayThrough());
+        Assert.True(Game.Logged("tutoriel des morts lance"));
+        Assert.True(Game.Logged("tutoriel FIN (victoire des chasseurs) lance"));
+        NoError("Tutoriel");
+    }
+
+    [Fact]
+    public void EveryChapterOfTheFourFilmsDrawsThroughItsWholeAnimation()
+    {
+        // Le film avale les erreurs de dessin d'un chapitre : on les appelle ici directement.
+        Round(false);
+        var failures = new System.Collections.Generic.List<string>();
+        bool chut = false;
+        foreach (int film in new[] { 0, 1, 2, 3 })
+        {
+            if (film == 3) TutoPlayer.DebugEnding(); else TutoPlayer.Start(film == 1, dead: film == 2);
+            TutoFilm f = Field<TutoFilm>(typeof(TutoPlayer), "film");
+            var pix = new TutoPix();
+            foreach (TutoChapter c in f.Chapters)
+            {
+                var sfx = new System.Collections.Generic.List<string>();
+                float prev = -1f;
+                for (float t = 0f; t <= c.Anim + 0.01f; t += 0.2f)
+                {
+                    try { c.Draw(new TutoCtx { P = pix, T = System.Math.Min(t, c.Anim), Prev = prev, Acc = 0xFFFFFF, Creature = f.Creature, Sfx = sfx }); }
+                    catch (System.Exception e) { failures.Add(film + " " + c.Title + " t=" + t.ToString("0.0") + " : " + e.GetType().Name + " " + e.Message + " " + e.StackTrace.Split('\n')[0]); break; }
+                    prev = t;
+                }
+                // Le chapitre ELLE T'ENTEND recopie l'icone "chut" du HUD (anneau orange, levres).
+                if (c.Title == "ELLE T'ENTEND")
+                {
+                    bool ring = false, lips = false;
+                    for (int y = 20; y < 41; y++)
+                        for (int x = 6; x < 27; x++)
+                        {
+                            int i = (y * 320 + x) * 4;
+                            byte r = pix.Data[i], g = pix.Data[i + 1], b = pix.Data[i + 2];
+                            ring |= r > 200 && g > 130 && g < 180 && b < 90;
+                            lips |= r > 180 && g < 70 && b < 80;
+                        }
+                    Assert.True(ring && lips);
+                    chut = true;
+                }
+            }
+            TutoPlayer.Stop();
+        }
+        Assert.Empty(failures);
+        Assert.True(chut);
+    }
 }

@@ -215,4 +215,58 @@ public class Screens : System.IDisposable
         Assert.Empty(failures);
         Assert.True(chut);
     }
+
+    [Fact]
+    public void AutoStartedFilmAsksBeforeSkippingAndTellsTheOtherPlayers()
+    {
+        Photon.Pun.PhotonOffline.JoinRoom();
+        bool once = Cfg.TutoUneSeuleFois.Value;
+        try
+        {
+            var mod = new ExitGames.Client.Photon.Hashtable { { Net.PropKey, Plugin.Version } };
+            Photon.Realtime.Player guest = Photon.Pun.PhotonOffline.AddPlayer("Invite");
+            guest.SetCustomProperties(mod);
+            Photon.Pun.PhotonNetwork.LocalPlayer.SetCustomProperties(mod);
+            // Premiere manche dans ce role, ce lancement : le film part seul.
+            Field<System.Collections.Generic.HashSet<int>>(typeof(TutoPlayer), "seenThisLaunch").Clear();
+            Cfg.TutoUneSeuleFois.Value = false;
+            Cfg.TutoAuto.Value = true;
+            CreatureManager m = Game.Round(10);
+            Assert.True(m.Active);
+            Assert.True(TutoPlayer.Playing);
+            Assert.Equal(true, Photon.Pun.PhotonNetwork.LocalPlayer.CustomProperties[TutoPlayer.PropKey]);
+            Assert.NotNull(TutoPlayer.Watching());
+
+            // Espace maintenu : une question d'abord, Entree confirme.
+            Input.Press(KeyCode.Space);
+            Game.Frames(50);
+            Input.Release(KeyCode.Space);
+            Assert.True(TutoPlayer.Playing);
+            Assert.True(Game.Logged("tutoriel - demande de confirmation pour passer"));
+            Game.Frames(20);
+            Game.Tap(KeyCode.Return);
+            Assert.False(TutoPlayer.Playing);
+            Assert.True(Game.Logged("tutoriel passe (confirme)"));
+            Game.Frames(2);
+            Assert.Equal(false, Photon.Pun.PhotonNetwork.LocalPlayer.CustomProperties[TutoPlayer.PropKey]);
+            // Un autre joueur regarde le sien : la creature l'apprend.
+            guest.SetCustomProperties(new ExitGames.Client.Photon.Hashtable { { TutoPlayer.PropKey, true } });
+            Assert.Equal("Invite", TutoPlayer.Watching());
+
+            // Lance avec F3, il passe sans question.
+            Game.Tap(KeyCode.F3);
+            Assert.True(TutoPlayer.Playing);
+            Input.Press(KeyCode.Space);
+            Game.Frames(50);
+            Input.Release(KeyCode.Space);
+            Assert.False(TutoPlayer.Playing);
+            Assert.True(Game.Logged("tutoriel passe."));
+
+            // Victoire des chasseurs : la cinematique de fin suit.
+            m.ExplorersWon = true;
+            Game.Frames(170);
+            Assert.True(TutoPlayer.PlayingEnding);
+        }
+        finally { Cfg.TutoUneSeuleFois.Value = once; Photon.Pun.PhotonOffline.LeaveRoom(); }
+    }
 }

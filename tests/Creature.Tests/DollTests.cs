@@ -7,12 +7,16 @@ using Xunit;
 
 public class DollTests
 {
-    // A round costs seconds to build: these tests share the one running, if any.
-    static CreatureManager InRound()
+    // A round costs seconds to build: these tests share the one running, if any, when the local
+    // player plays the wanted role (human = explorer against the AI-driven Robe).
+    static CreatureManager InRound(bool human = false)
     {
+        Game.Boot();
         CreatureManager m = CreatureManager.I;
-        if (m && m.Active && m.IsHost && SemiFunc.RunIsLevel() && LevelGenerator.Instance && LevelGenerator.Instance.Generated && Dolls.List.Count >= 2)
+        if (Cfg.SoloHumain.Value == human && m && m.Active && m.IsHost && !m.Host.ExplorersWon && !m.Host.CreatureWon
+            && SemiFunc.RunIsLevel() && LevelGenerator.Instance && LevelGenerator.Instance.Generated && Dolls.List.Count >= 2)
             return m;
+        Cfg.SoloHumain.Value = human;
         return Game.Round(120);
     }
 
@@ -108,6 +112,7 @@ public class DollTests
         Game.Boot();
         float gens = Cfg.GenNombre.V;
         Cfg.GenNombre.Save(2f);
+        Cfg.SoloHumain.Value = false;
         try { Game.Round(120); } finally { Cfg.GenNombre.Save(gens); }
         Assert.DoesNotMatch("^0 coffre", Dolls.DebugReplaceTelsarix());
         Assert.NotEmpty(Telsarix.Chests);
@@ -132,5 +137,49 @@ public class DollTests
         Assert.Equal("coup de couteau (effets seulement)", Telsarix.DebugStabMe());
         Game.Frames(3);
         Assert.True(Sounding("CreatureSonTelsarix"));
+    }
+
+    // Job 49
+    [Fact]
+    public void ADollsSoulPossessesThePlayerUntilFreed()
+    {
+        CreatureManager m = InRound(human: true);
+        Assert.NotEqual(Net.LocalActor, m.CreatureActor);
+        Assert.Equal("possede !", Hantise.DebugPossessMe(m));
+        Game.Frames(2);
+        Assert.True(Sounding("CreatureSonPoupee"));
+        Game.Frames(30);
+        Assert.True(Hantise.IsPossessed(Net.LocalActor));
+        Assert.True(Game.Logged("[Hantise] l'ame de la poupee POSSEDE Joueur"));
+
+        Hantise.DebugFreeAll(m);
+        Game.Frames(5);
+        Assert.False(Hantise.IsPossessed(Net.LocalActor));
+        Assert.True(Game.Logged("[Hantise] Joueur libere"));
+    }
+
+    // Job 50
+    [Fact]
+    public void APlayerInTheUnholyCircleBanishesTheCreature()
+    {
+        CreatureManager m = InRound(human: true);
+        Assert.StartsWith("cercle impie replace", Ritual.DebugReplace());
+        Gore.DebugCruelty(m, Gore.Max);
+        Game.Frames(2);
+        Assert.True(Gore.Full);
+        Assert.StartsWith("au bord du cercle impie 0", Ritual.DebugGo());
+        Assert.True(Ritual.DebugWhere(out Vector3 circle));
+        float learn = Cfg.GoreRituel.V;
+        Cfg.GoreRituel.Save(3f);
+        try
+        {
+            PlayerController.instance.transform.position = circle;
+            // un coup de la Robe pendant le rituel en retire la moitie : on attend jusqu'a 10 s
+            for (int i = 0; i < 20 && !m.Host.ExplorersWon; i++) Game.Frames(30);
+        }
+        finally { Cfg.GoreRituel.Save(learn); }
+        Assert.True(Game.Logged("[Rituel] Joueur entame le rituel au cercle 0"));
+        Assert.True(Game.Logged("[Rituel] ACCOMPLI au cercle 0 par Joueur : la creature est bannie"));
+        Assert.True(m.Host.ExplorersWon);
     }
 }

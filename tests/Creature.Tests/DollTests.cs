@@ -7,17 +7,25 @@ using Xunit;
 
 public class DollTests
 {
-    // A round costs seconds to build: these tests share the one running, if any, when the local
-    // player plays the wanted role (human = explorer against the AI-driven Robe).
+    // A round costs seconds to build: these tests share the last one they started, while the
+    // local player plays the wanted role (human = explorer against the AI-driven Robe). The
+    // stand-in level is small: with two generators instead of four, wall room is left for the
+    // toy chests and the rat holes.
+    static LevelGenerator ours;
+
     static CreatureManager InRound(bool human = false)
     {
         Game.Boot();
         CreatureManager m = CreatureManager.I;
-        if (Cfg.SoloHumain.Value == human && m && m.Active && m.IsHost && !m.Host.ExplorersWon && !m.Host.CreatureWon
-            && SemiFunc.RunIsLevel() && LevelGenerator.Instance && LevelGenerator.Instance.Generated && Dolls.List.Count >= 2)
+        if (Cfg.SoloHumain.Value == human && ours && LevelGenerator.Instance == ours && m && m.Active && m.IsHost
+            && !m.Host.ExplorersWon && !m.Host.CreatureWon && Dolls.List.Count >= 2)
             return m;
         Cfg.SoloHumain.Value = human;
-        return Game.Round(120);
+        float gens = Cfg.GenNombre.V;
+        Cfg.GenNombre.Save(2f);
+        try { m = Game.Round(120); } finally { Cfg.GenNombre.Save(gens); }
+        ours = LevelGenerator.Instance;
+        return m;
     }
 
     static bool Sounding(string name) =>
@@ -105,15 +113,11 @@ public class DollTests
         Assert.False(Dolls.HostPossessing || d.Possessed);
     }
 
-    // Job 48 (the stand-in level has wall room for the toy chests once only two generators take theirs)
+    // Job 48
     [Fact]
     public void KnifeDollsArmAndAreShutInToyChests()
     {
-        Game.Boot();
-        float gens = Cfg.GenNombre.V;
-        Cfg.GenNombre.Save(2f);
-        Cfg.SoloHumain.Value = false;
-        try { Game.Round(120); } finally { Cfg.GenNombre.Save(gens); }
+        InRound();
         Assert.DoesNotMatch("^0 coffre", Dolls.DebugReplaceTelsarix());
         Assert.NotEmpty(Telsarix.Chests);
         Game.Frames(5);
@@ -181,5 +185,27 @@ public class DollTests
         Assert.True(Game.Logged("[Rituel] Joueur entame le rituel au cercle 0"));
         Assert.True(Game.Logged("[Rituel] ACCOMPLI au cercle 0 par Joueur : la creature est bannie"));
         Assert.True(m.Host.ExplorersWon);
+    }
+
+    // Job 52
+    [Fact]
+    public void RatBallsBreakAndComeBackAndRatHolesLieAlongTheWalls()
+    {
+        CreatureManager m = InRound();
+        Assert.NotEmpty(RatBalls.List);
+        Assert.True(Game.Logged("boule(s) a rat"));
+        int n = RatBalls.List.Count;
+        Assert.StartsWith(n + " boule(s) brisee(s)", RatBalls.DebugBreakAll(m));
+        Game.Frames(3);
+        Assert.Empty(RatBalls.List);
+        Assert.True(Game.Logged("[Boule] brisee (menu de test)"));
+        Assert.True(RatBalls.Pending > 0);
+
+        RatHoles.DebugReplace();
+        Assert.NotEmpty(RatHoles.List);
+        RatHoles.DebugBlock(0, true);
+        Assert.True(RatHoles.BlockLeft(0) > 0f);
+        RatHoles.DebugClearRubble();
+        Assert.Equal(0f, RatHoles.BlockLeft(0));
     }
 }

@@ -94,6 +94,8 @@ public class PlayerAvatar : MonoBehaviour
         playerDeathHead.transform.position = transform.position + Vector3.up * 0.5f;
         playerDeathHead.gameObject.SetActive(true);
         playerDeathHead.triggered = true;
+        // Le joueur local mort regarde par la camera de spectateur.
+        if (isLocal && !SpectateCamera.instance) new GameObject("Spectate Camera").AddComponent<SpectateCamera>().player = this;
     }
 
     /// <summary>Back to life at the head's place (the truck heals fully, otherwise a little health).</summary>

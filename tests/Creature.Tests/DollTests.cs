@@ -18,7 +18,7 @@ public class DollTests
         Game.Boot();
         CreatureManager m = CreatureManager.I;
         if (Cfg.SoloHumain.Value == human && ours && LevelGenerator.Instance == ours && m && m.Active && m.IsHost
-            && !m.Host.ExplorersWon && !m.Host.CreatureWon && Dolls.List.Count >= 2)
+            && !m.Host.ExplorersWon && !m.Host.CreatureWon && Dolls.List.Count >= 2 && PlayerAvatar.instance && !PlayerAvatar.instance.isDisabled)
             return m;
         Cfg.SoloHumain.Value = human;
         float gens = Cfg.GenNombre.V;
@@ -207,5 +207,73 @@ public class DollTests
         Assert.True(RatHoles.BlockLeft(0) > 0f);
         RatHoles.DebugClearRubble();
         Assert.Equal(0f, RatHoles.BlockLeft(0));
+    }
+
+    // Job 51
+    [Fact]
+    public void ADeadPlayersSoulDrivesTheCameraAndInhabitsAVeilleur()
+    {
+        CreatureManager m = InRound(human: true);
+        Assert.NotEmpty(Puppets.List);
+        Souls.DebugKeepRound = true;
+        try
+        {
+            PlayerAvatar.instance.PlayerDeath(-1);
+            Game.Frames(30);
+            Assert.Equal(Souls.Mode.Free, Souls.Current);
+            Assert.True(Souls.TryPos(Net.LocalActor, out Vector3 feet));
+            Assert.True(Vector3.Distance(SpectateCamera.instance.transform.position, feet + Vector3.up * 1.5f) < 0.01f);
+            Assert.Equal(0.05f, SpectateCamera.instance.MainCamera.nearClipPlane);
+
+            Assert.Equal("Veilleur habite (test)", Puppets.DebugPossessNearest(m, feet, Net.LocalActor));
+            Game.Frames(60);
+            Assert.Equal(Souls.Mode.Puppet, Souls.Current);
+            Assert.NotNull(Puppets.Mine);
+            Assert.True(Vector3.Distance(SpectateCamera.instance.transform.position, Puppets.Mine.Vis.EyeCenter) < 0.1f);
+        }
+        finally { Souls.DebugKeepRound = false; }
+    }
+
+    // Job 53
+    [Fact]
+    public void MiniMonstersAppearRoamAndCarryABot()
+    {
+        CreatureManager m = InRound();
+        Assert.EndsWith("apparu devant toi", Minis.DebugSpawnInFront(m));
+        Game.Frames(60);
+        Assert.True(Minis.Present > 0);
+        Assert.StartsWith("#", Minis.DebugCatch(m));
+        Game.Frames(10);
+        Assert.Contains(Minis.List, x => x.State == Minis.St.Carry);
+        Minis.DebugRemoveAll(m);
+        Game.Frames(2);
+        Assert.Empty(Minis.List);
+
+        // le nombre prevu suit les renforts, plafonne par la configuration
+        bool on = Cfg.RenfortsActifs.B;
+        Cfg.RenfortsActifs.V = 0f;
+        Assert.Equal(0, Minis.PlannedCount);
+        Cfg.RenfortsActifs.V = on ? 1f : 0f;
+    }
+
+    // Job 54
+    [Fact]
+    public void HoldingCrouchShrinksTheExplorerIntoAMouse()
+    {
+        InRound(human: true);
+        TutoPlayer.Stop();
+        PlayerController.instance.EnergyCurrent = 40f;
+        Input.Press(KeyCode.LeftControl);
+        Game.Frames(60);
+        Assert.True(Small.LocalWant);
+        Assert.True(Small.LocalScale < 0.5f);
+        Assert.True(Small.IsSmall(Net.LocalActor));
+        Assert.True(Game.Logged("[Petit] retrecit"));
+        Assert.True(PlayerController.instance.EnergyCurrent < 40f);
+        Input.Release(KeyCode.LeftControl);
+        Game.Frames(90);
+        Assert.False(Small.LocalWant);
+        Assert.True(Game.Logged("[Petit] regrandit"));
+        Assert.Equal(1f, Small.LocalScale);
     }
 }

@@ -17,6 +17,23 @@ namespace UnityEngine
 
         protected Transform() { }
 
+        // Cache des matrices monde : bits "sales" (1 = localToWorld, 2 = worldToLocal, 4 = rotation), propagés au sous-arbre.
+        // Invariant : un nœud entièrement sale (7) n'a que des descendants entièrement sales.
+        int m_Dirty = 7;
+        Matrix4x4 m_L2W, m_W2L;
+        Quaternion m_Rot;
+        internal void Changed()
+        {
+            if (m_Dirty == 7) return;
+            m_Dirty = 7;
+            foreach (var c in m_Children) c.Changed();
+        }
+        internal void ForceChanged()
+        {
+            m_Dirty = 7;
+            foreach (var c in m_Children) c.Changed();
+        }
+
         internal void CopyFrom(Transform o)
         {
             m_LocalPosition = o.m_LocalPosition; m_LocalRotation = o.m_LocalRotation; m_LocalScale = o.m_LocalScale;
@@ -26,14 +43,15 @@ namespace UnityEngine
             foreach (var c in m_Children) c.m_Parent = this;
             o.m_Children.Clear();
             o.m_Parent = null;
+            ForceChanged();
         }
 
         public bool hasChanged { get; set; } = true;
 
         // ---- Local ---------------------------------------------------------------------------
-        public Vector3 localPosition { get => m_LocalPosition; set { m_LocalPosition = value; hasChanged = true; } }
-        public Quaternion localRotation { get => m_LocalRotation; set { m_LocalRotation = Quaternion.Normalize(value); hasChanged = true; } }
-        public Vector3 localScale { get => m_LocalScale; set { m_LocalScale = value; hasChanged = true; } }
+        public Vector3 localPosition { get => m_LocalPosition; set { m_LocalPosition = value; hasChanged = true; Changed(); } }
+        public Quaternion localRotation { get => m_LocalRotation; set { m_LocalRotation = Quaternion.Normalize(value); hasChanged = true; Changed(); } }
+        public Vector3 localScale { get => m_LocalScale; set { m_LocalScale = value; hasChanged = true; Changed(); } }
         public Vector3 localEulerAngles { get => m_LocalRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
 
         // ---- World ---------------------------------------------------------------------------
@@ -44,7 +62,12 @@ namespace UnityEngine
         }
         public Quaternion rotation
         {
-            get => m_Parent == null ? m_LocalRotation : m_Parent.rotation * m_LocalRotation;
+            get
+            {
+                if (m_Parent == null) return m_LocalRotation;
+                if ((m_Dirty & 4) != 0) { m_Rot = m_Parent.rotation * m_LocalRotation; m_Dirty &= ~4; }
+                return m_Rot;
+            }
             set => localRotation = m_Parent == null ? value : Quaternion.Inverse(m_Parent.rotation) * value;
         }
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
@@ -58,11 +81,23 @@ namespace UnityEngine
         {
             get
             {
-                var local = Matrix4x4.TRS(m_LocalPosition, m_LocalRotation, m_LocalScale);
-                return m_Parent == null ? local : m_Parent.localToWorldMatrix * local;
+                if ((m_Dirty & 1) != 0)
+                {
+                    var local = Matrix4x4.TRS(m_LocalPosition, m_LocalRotation, m_LocalScale);
+                    m_L2W = m_Parent == null ? local : m_Parent.localToWorldMatrix * local;
+                    m_Dirty &= ~1;
+                }
+                return m_L2W;
             }
         }
-        public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
+        public Matrix4x4 worldToLocalMatrix
+        {
+            get
+            {
+                if ((m_Dirty & 2) != 0) { var l2w = localToWorldMatrix; m_W2L = l2w.inverse; m_Dirty &= ~2; }
+                return m_W2L;
+            }
+        }
 
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.position = position; this.rotation = rotation; }
         public void SetLocalPositionAndRotation(Vector3 localPosition, Quaternion localRotation) { this.localPosition = localPosition; this.localRotation = localRotation; }
@@ -141,6 +176,7 @@ namespace UnityEngine
             if (m_Parent != null) m_Parent.m_Children.Remove(this);
             m_Parent = p;
             if (p != null) p.m_Children.Add(this);
+            ForceChanged();
             if (worldPositionStays)
             {
                 position = wp; rotation = wr;

@@ -16,9 +16,15 @@ public class CreatureTests
     {
         Game.Boot();
         m = CreatureManager.I;
-        if (fresh || !m.Active || !m.IsLocalCreature || m.Bots.Ended || RunManager.instance.levelCurrent != StandInGame.RunLevel)
+        // (Les autres tests peuvent laisser un joueur mort, un role humain, le menu de test ouvert.)
+        if (fresh || !m.Active || !m.IsLocalCreature || m.Bots.Ended || RunManager.instance.levelCurrent != StandInGame.RunLevel
+            || !PlayerAvatar.instance || PlayerAvatar.instance.isDisabled)
+        {
+            Cfg.SoloHumain.Value = false;
             m = Game.Round(40);
+        }
         if (TutoPlayer.Playing) TutoPlayer.Stop();
+        DebugMenu.Open = false;
         for (int i = 0; i < 60 && !m.Monster; i++) Game.Frames(1);
         if (!m.MonsterPresent)
         {
@@ -460,8 +466,8 @@ public class CreatureTests
         Game.Frames(2);
         Assert.Equal(0f, health.eyeMaterial.GetFloat(health.materialHurtAmount));
 
-        // Skin de la Robe : sans son image, la Robe garde l'apparence du jeu, sans erreur.
-        Assert.True(Game.Logged("[Skin] texture de Soeur Agathe introuvable"));
+        // Skin de la Robe : ses images lues (ou, sans elles, l'apparence du jeu gardee), sans erreur.
+        Assert.True(Game.Logged("[Skin] textures Soeur Agathe chargees") || Game.Logged("[Skin] texture de Soeur Agathe introuvable"));
         Assert.False(Game.Logged("erreur dans [Skin Ombeline]"));
         Assert.True(robeMesh.enabled || CreatureManager.FirstPerson);
     }

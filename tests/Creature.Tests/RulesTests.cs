@@ -328,4 +328,49 @@ public class Rules : System.IDisposable
         Assert.False(HUD.instance.hidden);
         Assert.False(DebugMenu.Open && !DebugMenu.Allowed(m));
     }
+
+    // Job 16: in a room, the host creature wins once every explorer is down; after the delay
+    // the level changes and the lost level is taken back off the count.
+    [Fact]
+    public void CreatureWinsWhenEveryExplorerIsDown()
+    {
+        string choice = Cfg.JoueurCreature.Value;
+        Cfg.JoueurCreature.Value = "Hote";
+        Photon.Pun.PhotonOffline.JoinRoom("Regles");
+        try
+        {
+            var bob = Photon.Pun.PhotonOffline.AddPlayer("Bob");
+            bob.CustomProperties["norteRix"] = "3.10.1";   // le mod de Bob se declare
+            Game.Frames(2);
+            Cfg.TutoAuto.Value = false;
+            CreatureManager m = Game.Round(10);
+            Assert.True(m.Active, string.Join("\n", Game.Log.TakeLast(10)));
+            Assert.Equal(1, m.CreatureActor);
+            // Les avatars que le jeu fait apparaitre par le reseau (ViewID = acteur * 1000 + n).
+            PlayerAvatar.instance.photonView.ViewID = 1001;
+            var go = new GameObject("Player Bob");
+            go.transform.position = new Vector3(20f, 0f, 2f);
+            go.AddComponent<Photon.Pun.PhotonView>().ViewID = 2001;
+            go.AddComponent<PlayerHealth>();
+            PlayerAvatar avatar = go.AddComponent<PlayerAvatar>();
+            avatar.playerName = "Bob";
+            Game.Frames(40);
+            Assert.False(m.Host.CreatureWon);
+            int completed = RunManager.instance.levelsCompleted;
+            m.Host.DebugKill(avatar);   // bouton "Tuer : Bob" du menu de test
+            Assert.True(avatar.isDisabled);
+            Assert.True(Until(() => m.Host.CreatureWon, 40));
+            Assert.True(Game.Logged("[Bilan] Victoire CREATURE"));
+            Game.Frames(2);
+            Assert.True(Toast("LA CREATURE A GAGNE"));
+            Assert.True(Until(() => RunManager.instance.levelCurrent != StandInGame.RunLevel, 60, 0.25f));
+            // Le niveau perdu n'est pas compte (le decompte ne descend pas sous zero).
+            Assert.Equal(System.Math.Max(completed, 1), RunManager.instance.levelsCompleted);
+        }
+        finally
+        {
+            Photon.Pun.PhotonOffline.LeaveRoom();
+            Cfg.JoueurCreature.Value = choice;
+        }
+    }
 }

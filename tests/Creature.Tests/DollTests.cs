@@ -1,0 +1,279 @@
+// Jobs 45-54: living dolls, gore, possession, Telsarix, Hantise, ritual, souls and Veilleurs,
+// rats, mini-monsters and the tiny mouse mode, driven through the mod's own test entry points.
+using System.Linq;
+using NorteRix;
+using UnityEngine;
+using Xunit;
+
+public class DollTests
+{
+    // A round costs seconds to build: these tests share the last one they started, while the
+    // local player plays the wanted role (human = explorer against the AI-driven Robe). The
+    // stand-in level is small: with two generators instead of four, wall room is left for the
+    // toy chests and the rat holes.
+    static LevelGenerator ours;
+
+    static CreatureManager InRound(bool human = false)
+    {
+        Game.Boot();
+        CreatureManager m = CreatureManager.I;
+        if (Cfg.SoloHumain.Value == human && ours && LevelGenerator.Instance == ours && m && m.Active && m.IsHost
+            && !m.Host.ExplorersWon && !m.Host.CreatureWon && Dolls.List.Count >= 2 && PlayerAvatar.instance && !PlayerAvatar.instance.isDisabled)
+            return m;
+        Cfg.SoloHumain.Value = human;
+        float gens = Cfg.GenNombre.V;
+        Cfg.GenNombre.Save(2f);
+        try { m = Game.Round(120); } finally { Cfg.GenNombre.Save(gens); }
+        ours = LevelGenerator.Instance;
+        return m;
+    }
+
+    static bool Sounding(string name) =>
+        Object.FindObjectsByType<AudioSource>(FindObjectsSortMode.None).Any(a => a && a.gameObject.name == name && a.isPlaying);
+
+    static int Count(string name) =>
+        Object.FindObjectsByType<Transform>(FindObjectsSortMode.None).Count(t => t && t.gameObject.name == name);
+
+    // Job 45
+    [Fact]
+    public void OrbsBecomeDollsThatSqueakBurnAndDrownInHolyWater()
+    {
+        InRound();
+        Assert.NotEmpty(Dolls.List);
+        Assert.True(Game.Logged("prete (orbe rayon"));
+        Assert.DoesNotContain(Dolls.List, d => d.Pgo && d.Pgo.transform.position.y < -1f);
+
+        Assert.Contains("couine", Dolls.DebugSqueak());
+        Game.Frames(2);
+        Assert.True(Sounding("CreatureSonPoupee"));
+
+        Assert.Contains("prend feu", Dolls.DebugIgnite());
+        Game.Frames(5);
+        Assert.Contains(Dolls.List, d => d.BurnNet);
+
+        Assert.True(Pyre.DebugFont(out Vector3 font, out _));
+        Hantise.DebugNext = 0;
+        Assert.Contains("tenue sous l'eau", Dolls.DebugHold(font + Vector3.up * (Pyre.WaterH - 0.06f)));
+        Game.Frames(360);
+        Dolls.DebugHold(null);
+        Assert.True(Game.Logged("maintenue sous l'eau benite"));
+        Assert.True(Game.Logged("noyee dans l'eau benite : elle perd son ame"));
+    }
+
+    // Job 46
+    [Fact]
+    public void TornLimbsBecomeLootAHeadLeavesChalkAndBloodAndSewingMendsThem()
+    {
+        InRound();
+        Hantise.DebugNext = 0;
+        float cruelty = Gore.Cruelty;
+        Assert.Equal("membre arrache", Dolls.DebugTear(false));
+        Game.Frames(10);
+        DollParts.P limb = Assert.Single(DollParts.List);
+        Assert.InRange(limb.Limb, 0, 3);
+        Assert.Equal("CreatureMembre", limb.Pgo.gameObject.name);
+        Assert.True(Gore.Cruelty > cruelty);
+
+        Assert.Equal("tete arrachee", Dolls.DebugTear(true));
+        Game.Frames(10);
+        Assert.True(Game.Logged("DECAPITEE"));
+        Assert.True(Game.Logged("silhouette a la craie"));
+        Assert.True(Count("CreatureCraie") > 0);
+
+        Assert.Contains("choc", Dolls.DebugSplat());
+        Game.Frames(10);
+        Assert.True(Count("CreatureTacheSang") > 0);
+
+        Assert.StartsWith("1 membre", Dolls.DebugSewAll());
+        Game.Frames(10);
+        Assert.DoesNotContain(DollParts.List, p => p.Limb < 4 && p.Doll == limb.Doll);
+    }
+
+    // Job 47
+    [Fact]
+    public void TheCreaturePossessesADollAndWalksIt()
+    {
+        InRound();
+        TutoPlayer.Stop();
+        Assert.StartsWith("poupee possedee", Dolls.DebugPossessNearest());
+        Game.Frames(3);
+        Assert.True(Dolls.HostPossessing);
+        Dolls.Doll d = Dolls.List.Find(x => x.Key == Dolls.PossKey);
+        Assert.True(d.Possessed && d.Armed);
+        Assert.True(Game.Logged("[Possession] la creature possede la poupee " + d.Key));
+
+        Vector3 from = d.Pgo.transform.position;
+        Input.Press(KeyCode.W);
+        Game.Frames(60);
+        Input.Release(KeyCode.W);
+        Assert.True(Vector3.Distance(from, d.Pgo.transform.position) > 0.5f);
+
+        Assert.Equal("possession terminee", Dolls.DebugPossessNearest());
+        Game.Frames(2);
+        Assert.False(Dolls.HostPossessing || d.Possessed);
+    }
+
+    // Job 48
+    [Fact]
+    public void KnifeDollsArmAndAreShutInToyChests()
+    {
+        InRound();
+        Assert.DoesNotMatch("^0 coffre", Dolls.DebugReplaceTelsarix());
+        Assert.NotEmpty(Telsarix.Chests);
+        Game.Frames(5);
+        Assert.True(Count("CreatureCoffreAJouets") > 0);
+
+        Assert.Equal("la plus proche est armee", Dolls.DebugArmNearest());
+        Game.Frames(5);
+        Dolls.Doll armed = Assert.Single(Dolls.List, d => d.Armed);
+        Assert.True(Game.Logged("[Telsarix] la poupee " + armed.Key + " est ARMEE"));
+
+        Assert.StartsWith("la plus proche est enfermee", Dolls.DebugLockNearest());
+        Game.Frames(5);
+        Assert.True(armed.Locked);
+        Assert.Contains(Telsarix.Chests, c => c.Closed && c.Key == armed.Key);
+
+        Assert.StartsWith("coffre ouvert", Dolls.DebugChestOpen());
+        Game.Frames(5);
+        Assert.False(armed.Locked);
+        Assert.DoesNotContain(Telsarix.Chests, c => c.Closed);
+
+        Assert.Equal("coup de couteau (effets seulement)", Telsarix.DebugStabMe());
+        Game.Frames(3);
+        Assert.True(Sounding("CreatureSonTelsarix"));
+    }
+
+    // Job 49
+    [Fact]
+    public void ADollsSoulPossessesThePlayerUntilFreed()
+    {
+        CreatureManager m = InRound(human: true);
+        Assert.NotEqual(Net.LocalActor, m.CreatureActor);
+        Assert.Equal("possede !", Hantise.DebugPossessMe(m));
+        Game.Frames(2);
+        Assert.True(Sounding("CreatureSonPoupee"));
+        Game.Frames(30);
+        Assert.True(Hantise.IsPossessed(Net.LocalActor));
+        Assert.True(Game.Logged("[Hantise] l'ame de la poupee POSSEDE Joueur"));
+
+        Hantise.DebugFreeAll(m);
+        Game.Frames(5);
+        Assert.False(Hantise.IsPossessed(Net.LocalActor));
+        Assert.True(Game.Logged("[Hantise] Joueur libere"));
+    }
+
+    // Job 50
+    [Fact]
+    public void APlayerInTheUnholyCircleBanishesTheCreature()
+    {
+        CreatureManager m = InRound(human: true);
+        Assert.StartsWith("cercle impie replace", Ritual.DebugReplace());
+        Gore.DebugCruelty(m, Gore.Max);
+        Game.Frames(2);
+        Assert.True(Gore.Full);
+        Assert.StartsWith("au bord du cercle impie 0", Ritual.DebugGo());
+        Assert.True(Ritual.DebugWhere(out Vector3 circle));
+        float learn = Cfg.GoreRituel.V;
+        Cfg.GoreRituel.Save(3f);
+        try
+        {
+            PlayerController.instance.transform.position = circle;
+            // un coup de la Robe pendant le rituel en retire la moitie : on attend jusqu'a 10 s
+            for (int i = 0; i < 20 && !m.Host.ExplorersWon; i++) Game.Frames(30);
+        }
+        finally { Cfg.GoreRituel.Save(learn); }
+        Assert.True(Game.Logged("[Rituel] Joueur entame le rituel au cercle 0"));
+        Assert.True(Game.Logged("[Rituel] ACCOMPLI au cercle 0 par Joueur : la creature est bannie"));
+        Assert.True(m.Host.ExplorersWon);
+    }
+
+    // Job 52
+    [Fact]
+    public void RatBallsBreakAndComeBackAndRatHolesLieAlongTheWalls()
+    {
+        CreatureManager m = InRound();
+        Assert.NotEmpty(RatBalls.List);
+        Assert.True(Game.Logged("boule(s) a rat"));
+        int n = RatBalls.List.Count;
+        Assert.StartsWith(n + " boule(s) brisee(s)", RatBalls.DebugBreakAll(m));
+        Game.Frames(3);
+        Assert.Empty(RatBalls.List);
+        Assert.True(Game.Logged("[Boule] brisee (menu de test)"));
+        Assert.True(RatBalls.Pending > 0);
+
+        RatHoles.DebugReplace();
+        Assert.NotEmpty(RatHoles.List);
+        RatHoles.DebugBlock(0, true);
+        Assert.True(RatHoles.BlockLeft(0) > 0f);
+        RatHoles.DebugClearRubble();
+        Assert.Equal(0f, RatHoles.BlockLeft(0));
+    }
+
+    // Job 51
+    [Fact]
+    public void ADeadPlayersSoulDrivesTheCameraAndInhabitsAVeilleur()
+    {
+        CreatureManager m = InRound(human: true);
+        Assert.NotEmpty(Puppets.List);
+        Souls.DebugKeepRound = true;
+        try
+        {
+            PlayerAvatar.instance.PlayerDeath(-1);
+            Game.Frames(30);
+            Assert.Equal(Souls.Mode.Free, Souls.Current);
+            Assert.True(Souls.TryPos(Net.LocalActor, out Vector3 feet));
+            Assert.True(Vector3.Distance(SpectateCamera.instance.transform.position, feet + Vector3.up * 1.5f) < 0.01f);
+            Assert.Equal(0.05f, SpectateCamera.instance.MainCamera.nearClipPlane);
+
+            Assert.Equal("Veilleur habite (test)", Puppets.DebugPossessNearest(m, feet, Net.LocalActor));
+            Game.Frames(60);
+            Assert.Equal(Souls.Mode.Puppet, Souls.Current);
+            Assert.NotNull(Puppets.Mine);
+            Assert.True(Vector3.Distance(SpectateCamera.instance.transform.position, Puppets.Mine.Vis.EyeCenter) < 0.1f);
+        }
+        finally { Souls.DebugKeepRound = false; }
+    }
+
+    // Job 53
+    [Fact]
+    public void MiniMonstersAppearRoamAndCarryABot()
+    {
+        CreatureManager m = InRound();
+        Assert.EndsWith("apparu devant toi", Minis.DebugSpawnInFront(m));
+        Game.Frames(60);
+        Assert.True(Minis.Present > 0);
+        Assert.StartsWith("#", Minis.DebugCatch(m));
+        Game.Frames(10);
+        Assert.Contains(Minis.List, x => x.State == Minis.St.Carry);
+        Minis.DebugRemoveAll(m);
+        Game.Frames(2);
+        Assert.Empty(Minis.List);
+
+        // le nombre prevu suit les renforts, plafonne par la configuration
+        bool on = Cfg.RenfortsActifs.B;
+        Cfg.RenfortsActifs.V = 0f;
+        Assert.Equal(0, Minis.PlannedCount);
+        Cfg.RenfortsActifs.V = on ? 1f : 0f;
+    }
+
+    // Job 54
+    [Fact]
+    public void HoldingCrouchShrinksTheExplorerIntoAMouse()
+    {
+        InRound(human: true);
+        TutoPlayer.Stop();
+        PlayerController.instance.EnergyCurrent = 40f;
+        Input.Press(KeyCode.LeftControl);
+        Game.Frames(60);
+        Assert.True(Small.LocalWant);
+        Assert.True(Small.LocalScale < 0.5f);
+        Assert.True(Small.IsSmall(Net.LocalActor));
+        Assert.True(Game.Logged("[Petit] retrecit"));
+        Assert.True(PlayerController.instance.EnergyCurrent < 40f);
+        Input.Release(KeyCode.LeftControl);
+        Game.Frames(90);
+        Assert.False(Small.LocalWant);
+        Assert.True(Game.Logged("[Petit] regrandit"));
+        Assert.Equal(1f, Small.LocalScale);
+    }
+}

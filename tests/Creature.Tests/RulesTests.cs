@@ -79,7 +79,7 @@ public class Rules : System.IDisposable
     {
         CreatureManager m = Round(human: true);
         int explorersBefore = HostLogic.ScoreExplorers;
-        var vase = Object.FindObjectsByType<ValuableObject>(FindObjectsSortMode.None).First(v => v.name == "Valuable Vase");
+        var vase = Object.FindObjectsByType<ValuableObject>(FindObjectsSortMode.None).First(v => v.name == "Valuable Vase" && v.gameObject.activeInHierarchy);
         // Posee sur le bucher, elle y reste (au repos : aucune physique de contact ici).
         vase.transform.position = new Vector3(40f, 0.5f, 0f);
         vase.GetComponent<Rigidbody>().Sleep();

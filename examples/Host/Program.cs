@@ -1,4 +1,4 @@
-// Example host: dotnet run --project examples/Host -- [frames] [KEY@FRAME[+HOLD] ...] [--level run|menu|lobby|shop|arena] [--dir DIR]
+// Example host: dotnet run --project examples/Host -- [frames] [KEY@FRAME[+HOLD] ...] [--level run|menu|lobbymenu|lobby|shop|arena] [--dir DIR]
 // e.g. "600 F11@60+320 H@400 F8@450": F11 held 5 s from frame 60, then H and F8 tapped.
 using System;
 using System.Collections.Generic;
@@ -25,7 +25,7 @@ StandInGame.Boot(dir);
 EngineLoop.Step();
 StandInGame.Go(start switch
 {
-    "menu" => StandInGame.MainMenu, "lobby" => StandInGame.Lobby, "shop" => StandInGame.Shop,
+    "menu" => StandInGame.MainMenu, "lobbymenu" => StandInGame.LobbyMenu, "lobby" => StandInGame.Lobby, "shop" => StandInGame.Shop,
     "arena" => StandInGame.Arena, _ => StandInGame.RunLevel,
 });
 EngineLoop.BeforeFrame += frame =>

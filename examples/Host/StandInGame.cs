@@ -9,7 +9,7 @@ using UnityEngine.AI;
 
 public static class StandInGame
 {
-    public static Level MainMenu, Lobby, Shop, Arena, RunLevel;
+    public static Level MainMenu, LobbyMenu, Lobby, Shop, Arena, RunLevel;
 
     /// <summary>Lays out BepInEx's folders under dir, starts the game's managers and loads the plugin.</summary>
     public static void Boot(string dir)
@@ -26,13 +26,22 @@ public static class StandInGame
         GameDirector.instance.CameraImpact = game.AddComponent<CameraShake>();
         RunManager run = game.AddComponent<RunManager>();
         MainMenu = new Level { name = "Level - Main Menu" };
+        LobbyMenu = new Level { name = "Level - Lobby Menu" };
         Lobby = new Level { name = "Level - Lobby" };
         Shop = new Level { name = "Level - Shop" };
         Arena = new Level { name = "Level - Arena" };
         RunLevel = new Level { name = "Level - Manor" };
-        run.levelMainMenu = MainMenu; run.levelLobbyMenu = Lobby; run.levelLobby = Lobby;
+        run.levelMainMenu = MainMenu; run.levelLobbyMenu = LobbyMenu; run.levelLobby = Lobby;
         run.levelShop = Shop; run.levelArena = Arena; run.levels.Add(RunLevel);
         game.AddComponent<InputManager>();
+        // Les menus du jeu : donnees reseau, mode de partie, pages, chat.
+        game.AddComponent<DataDirector>();
+        game.AddComponent<GameManager>();
+        game.AddComponent<MenuManager>();
+        game.AddComponent<ChatManager>();
+        var loading = new GameObject("Loading UI");
+        Object.DontDestroyOnLoad(loading);
+        loading.AddComponent<LoadingUI>();
         game.AddComponent<EnemyDirector>().enemiesDifficulty1.Add(RobeSetup());
         game.AddComponent<AssetManager>().enemyValuableSmall = Orb();
         ValuableDirector valuables = game.AddComponent<ValuableDirector>();
@@ -53,7 +62,8 @@ public static class StandInGame
         RunManager run = RunManager.instance;
         run.levelCurrent = level;
         if (level == MainMenu) run.ChangeLevel(false, false, RunManager.ChangeLevelType.MainMenu);
-        else if (level == Lobby) run.ChangeLevel(false, false, RunManager.ChangeLevelType.LobbyMenu);
+        else if (level == LobbyMenu) run.ChangeLevel(false, false, RunManager.ChangeLevelType.LobbyMenu);
+        else if (level == Lobby) { run.levelCurrent = Shop; run.ChangeLevel(false, false); }
         else if (level == Shop) run.ChangeLevel(false, false, RunManager.ChangeLevelType.Shop);
         else if (level == Arena) run.ChangeLevel(false, true);
         else run.ChangeLevel(false, false, RunManager.ChangeLevelType.RunLevel);
@@ -145,6 +155,18 @@ public static class StandInGame
     /// in a row along x, with level points, doors between them, valuables and the local player.</summary>
     public static void BuildLevel(Level level)
     {
+        // Menu principal et menu du salon : une page du menu, ni niveau ni joueur.
+        if (level == MainMenu || level == LobbyMenu)
+        {
+            bool main = level == MainMenu;
+            new GameObject("Level Generator").AddComponent<LevelGenerator>();
+            var go = new GameObject(main ? "Menu Page Main" : "Menu Page Lobby");
+            MenuPage page = go.AddComponent<MenuPage>();
+            page.menuPageIndex = main ? MenuPageIndex.Main : MenuPageIndex.Lobby;
+            if (main) go.AddComponent<MenuPageMain>(); else go.AddComponent<MenuPageLobby>();
+            MenuManager.instance.PageOpen(page);
+            return;
+        }
         new GameObject("Level Generator").AddComponent<LevelGenerator>();
         Box("Floor", new Vector3(20f, -0.5f, 0f), new Vector3(60f, 1f, 14f));
         string[] rooms = { "Truck", "Start Room", "Hall", "Library", "Extraction Room" };

@@ -126,7 +126,8 @@ public class LevelGenerator : MonoBehaviour
             LevelPathPoints.AddRange(FindObjectsByType<LevelPoint>(FindObjectsSortMode.None));
 
         EnemyDirector director = EnemyDirector.instance;
-        if (director)
+        // Les ennemis ne peuplent que les niveaux de la partie (pas les menus, le camion, la boutique, l'arene).
+        if (director && SemiFunc.RunIsLevel())
         {
             director.enemiesSpawned.RemoveAll(e => !e);
             List<EnemySetup> setups = director.PickEnemies();

@@ -93,6 +93,8 @@ public class LoadingUI : MonoBehaviour
         levelAnimationCompleted = true;
         if (fadeImage) fadeImage.color = new Color(0f, 0f, 0f, 0f);
         if (loadingGraphic01) loadingGraphic01.gameObject.SetActive(false);
+        // Le chargement fini, l'ecran de chargement se retire (StartLoading le rallume).
+        gameObject.SetActive(false);
     }
 }
 

@@ -25,6 +25,16 @@ public class Screens : System.IDisposable
     static T Field<T>(System.Type t, string name) =>
         (T)t.GetField(name, BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Public).GetValue(null);
 
+    static void MoveMe(Vector3 at)
+    {
+        PlayerAvatar.instance.transform.position = at;
+        Rigidbody rb = PlayerAvatar.instance.GetComponent<Rigidbody>();
+        if (rb) rb.position = at;
+    }
+
+    static string[] Toasts() => Field<System.Collections.IList>(typeof(Hud), "messages").Cast<object>()
+        .Select(x => (string)x.GetType().GetField("Text", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance).GetValue(x)).ToArray();
+
     static void NoError(string part) =>
         Assert.DoesNotContain(Game.Log, l => l.Contains("erreur dans [" + part));
 
@@ -48,7 +58,7 @@ public class Screens : System.IDisposable
     public void CreatureHudTogglesHelpWithHAndExpiresHitMarks()
     {
         CreatureManager m = Round(false, true);
-        Assert.True(m.Active && m.IsLocalCreature && m.MonsterSpawned, $"{m.Active} {m.IsLocalCreature} {m.MonsterSpawned} {m.MonsterPresent} {m.CreatureActor}");
+        Assert.True(m.Active && m.IsLocalCreature && m.MonsterSpawned);
         Game.Frames(5);
         Assert.False(TutoPlayer.Playing);
         Assert.True(Hud.ArcadeOn);
@@ -86,9 +96,9 @@ public class Screens : System.IDisposable
         // Toast : affiche puis efface a son terme.
         Hud.Message("Un toast", 0.5f);
         Game.Frames(2);
-        Assert.Contains(Field<System.Collections.IList>(typeof(Hud), "messages").Cast<object>(), x => x.ToString() != null);
+        Assert.Contains("Un toast", Toasts());
         Game.Frames(60);
-        Assert.Empty(Field<System.Collections.IList>(typeof(Hud), "messages"));
+        Assert.DoesNotContain("Un toast", Toasts());
 
         // Cercle de cruaute : suit la colere de la creature.
         Gore.DebugCruelty(m, 1000f);
@@ -107,13 +117,13 @@ public class Screens : System.IDisposable
         PlayerAvatar me = PlayerAvatar.instance;
         m.Monster.transform.position = me.transform.position + Vector3.right * 1.5f;
         Game.Frames(3);
-        Assert.True(Hud.EarOn && Hud.HeartOn, $"{Hud.EarOn} {Hud.HeartOn} {m.MonsterPresent} {m.FocusActive} {Hud.LocalAliveHunter()} {Hud.InHearZone(m)} {Hud.VitalsFrame} {Time.frameCount} {TutoPlayer.Playing}");
+        Assert.True(Hud.EarOn && Hud.HeartOn);
         Assert.True(Field<AudioSource>(typeof(Hud), "heartSrc").isPlaying);
 
         // Elle l'a entendu : sursaut (halètement) et "! REPERE".
         m.Handle(Net.EvFx, new object[] { CreatureManager.FxHeard, me.transform.position, (byte)0 }, Net.LocalActor);
         Game.Frames(2);
-        Assert.True(Field<AudioSource>(typeof(Hud), "gaspSrc").isPlaying, $"{Hud.HeardAt} {Time.time} {Hud.InHearZone(m)} {Field<bool>(typeof(Hud), "spotLatched")} {Field<float>(typeof(Hud), "lastGasp")} {Time.unscaledTime} {Field<AudioSource>(typeof(Hud), "gaspSrc").lastOneShot?.length}");
+        Assert.True(Field<AudioSource>(typeof(Hud), "gaspSrc").isPlaying);
 
         // Concentration : l'oreille se glace, les yeux s'ouvrent, les chuchotements montent.
         m.Host.DebugAiFocus();
@@ -268,5 +278,127 @@ public class Screens : System.IDisposable
             Assert.True(TutoPlayer.PlayingEnding);
         }
         finally { Cfg.TutoUneSeuleFois.Value = once; Photon.Pun.PhotonOffline.LeaveRoom(); }
+    }
+
+    // Clic a un point de l'ecran virtuel 320x180 des menus (1920x1080 : echelle 6, sans marge).
+    static void ClickMenu(float x, float y, int frames = 5)
+    {
+        Input.SetMousePosition(new Vector3(x * 6f, Screen.height - y * 6f, 0f));
+        Game.Frames(1);
+        Input.Click();
+        Game.Frames(frames);
+    }
+
+    [Fact]
+    public void MainMenuCreatureScreenCreatesAPrivateGameAndShowsTheLobbyScreen()
+    {
+        StandInGame.Go(StandInGame.MainMenu);
+        Game.Frames(60);
+        // Un chargement du jeu en cours : l'ecran de chargement du mod le couvre, puis s'efface.
+        LevelGenerator.Instance.Generated = false;
+        LoadingUI.instance.StartLoading();
+        Game.Frames(3);
+        Assert.Equal(Time.frameCount, LoadScreen.Showing);
+        LevelGenerator.Instance.Generated = true;
+        Game.Frames(40);
+        Assert.True(LoadScreen.Showing < Time.frameCount - 5);
+        Assert.True(ModMenu.Blocking);
+        ClickMenu(160, 89, 20);     // CREER UNE PARTIE
+        ClickMenu(98, 106);         // PRIVEE
+        Assert.True(Game.Logged("[Menu] creation d'une partie PRIVEE"));
+        Assert.Same(StandInGame.LobbyMenu, RunManager.instance.levelCurrent);
+        Game.Frames(240);
+        Assert.False(ModMenu.Blocking);
+        Assert.True(LobbyScreen.Blocking);
+        Assert.True(Game.Logged("[Salon] ecran arcade du salon affiche"));
+        NoError("Menu Creature");
+        NoError("Salon Creature");
+        NoError("Ecran de chargement");
+    }
+
+    [Fact]
+    public void MenuMusicPlaysInTheMenusAndStopsInARound()
+    {
+        StandInGame.Go(StandInGame.MainMenu);
+        AudioSource music = null;
+        for (int i = 0; i < 600 && !(music && music.isPlaying); i++)
+        {
+            Game.Frames(1);
+            music = Field<AudioSource>(typeof(MenuMusic), "src");
+        }
+        Assert.True(music && music.isPlaying);
+        Assert.Equal("creature_menu_musique", music.clip.name);
+        Round(true);
+        Game.Frames(120);
+        Assert.False(music.isPlaying);
+    }
+
+    [Fact]
+    public void IntroDollsFleeAndTheCinematicPlaysForTheExplorerWhoComesNear()
+    {
+        CreatureManager m = Round(true);
+        for (int i = 0; i < 300 && !IntroDolls.Any; i++) Game.Frames(1);
+        Assert.True(IntroDolls.Centroid(out Vector3 c));
+        MoveMe(c + new Vector3(2f, 0f, 0f));
+        for (int i = 0; i < 120 && !IntroFx.Active; i++) Game.Frames(1);
+        Assert.True(IntroFx.Active);
+        Assert.True(Game.Logged("[Intro] scene vue par le joueur local"));
+        Assert.True(Field<AudioSource>(typeof(IntroSound), "src").isPlaying);
+        Game.Frames(400);
+        Assert.False(IntroFx.Active);
+        NoError("Scene d'ouverture");
+    }
+
+    [Fact]
+    public void EndOfRoundMusicTakesOverWhenTheCreatureWins()
+    {
+        CreatureManager m = Round(false);
+        Assert.False(EndMusic.Hold);
+        m.Host.CreatureWon = true;
+        Game.Frames(3);
+        Assert.True(EndMusic.Hold);
+        Assert.True(Game.Logged("[Musique] fin de manche : la musique de fin passe en priorite"));
+        m.Host.CreatureWon = false;
+    }
+
+    [Fact]
+    public void TwitchWindowOpensOnceInARound()
+    {
+        typeof(TwitchPromo).GetField("welcomeDone", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+        Round(false);
+        for (int i = 0; i < 400 && !TwitchPromo.ModalOpen; i++) Game.Frames(1);
+        Assert.True(TwitchPromo.ModalOpen);
+        Assert.True(Game.Logged("[Twitch] fenetre de bienvenue ouverte en partie"));
+        NoError("Pub Twitch");
+    }
+
+    [Fact]
+    public void VolunteerCircleInTheTruckAndTheArenaWaitingRoomWithItsDolls()
+    {
+        Game.Boot();
+        // Le camion entre deux niveaux : un cercle rouge, y entrer = se porter volontaire.
+        StandInGame.Go(StandInGame.Lobby);
+        Game.Frames(10);
+        Assert.True(Lobby.HasZone && Lobby.InLobby);
+        Assert.Equal(-1, Lobby.Volunteer);
+        Game.Frames(200);
+        MoveMe(Lobby.Center + Vector3.right * 4f);
+        Game.Frames(3);
+        MoveMe(Lobby.Center);
+        Game.Frames(3);
+        Assert.Equal(Net.LocalActor, Lobby.Volunteer);
+
+        // Fin de manche : salle d'attente dans l'arene, decompte, poupees, musique de fin.
+        Lobby.WaitingRoomRequested = true;
+        StandInGame.Go(StandInGame.Arena);
+        Game.Frames(10);
+        Assert.True(Lobby.IsWaitingRoom && WaitingDolls.Active);
+        Assert.True(Lobby.TimeLeft > 0f);
+        Assert.True(HUD.instance == null || HUD.instance.hidden);
+        Assert.True(EndMusic.Hold);
+        Lobby.DebugStartNow();
+        Game.Frames(5);
+        Assert.True(SemiFunc.RunIsLevel());
+        NoError("Salle d'attente");
     }
 }

@@ -20,6 +20,10 @@ public class Rules : System.IDisposable
         Cfg.SoloHumain.Value = false;
         Cfg.DebugSolo.Value = false;
         Cfg.TutoAuto.Value = tuto;
+        DebugMenu.Open = false;
+        Input.Release(KeyCode.F11);
+        // Le HUD fait ici n'est pas celui des autres tests.
+        if (hud) { Object.Destroy(hud); Game.Frames(1); }
     }
 
     /// <summary>The texts the Hud shows now (its short messages, the "toasts").</summary>
@@ -32,10 +36,12 @@ public class Rules : System.IDisposable
     }
 
     /// <summary>The game's HUD canvas (its counters, vitals and mission line), made once.</summary>
-    static void GameHud()
+    GameObject hud;
+
+    void GameHud()
     {
         if (HUD.instance) return;
-        var ui = new GameObject("HUD Canvas");
+        var ui = hud = new GameObject("HUD Canvas");
         Object.DontDestroyOnLoad(ui);
         ui.AddComponent<HUD>(); ui.AddComponent<HealthUI>(); ui.AddComponent<CurrencyUI>();
         ui.AddComponent<HaulUI>(); ui.AddComponent<GoalUI>(); ui.AddComponent<MissionUI>();
@@ -281,8 +287,8 @@ public class Rules : System.IDisposable
         Assert.False(DebugMenu.Open);
     }
 
-    // Job 23: F5 goes to a new level; a creature_quickstart.flag file is read once at start (its
-    // words arm the tests) and deleted.
+    // Job 23: F5 goes to a new level; a creature_quickstart.flag file present when the game
+    // starts is read once and deleted, and the game goes alone from the main menu to a level.
     [Fact]
     public void QuickStartFlagAndF5NewLevel()
     {
@@ -293,13 +299,26 @@ public class Rules : System.IDisposable
         Assert.True(m.Active);
         Assert.NotEqual(level, LevelGenerator.Instance);
 
-        System.IO.File.WriteAllText(QuickStart.FlagPath, "salle captures");
-        var go = new GameObject("QuickStart test");
-        go.AddComponent<QuickStart>();
-        Assert.False(System.IO.File.Exists(QuickStart.FlagPath));
-        Assert.True(Game.Logged("QuickStart : lancement rapide demande, partie solo auto."));
-        Object.Destroy(go);
-        Game.Frames(1);
+        // Le drapeau est lu au lancement du jeu : un jeu neuf (l'hote d'exemple) part du menu
+        // principal, lance seul une partie solo et arrive dans un niveau, le drapeau efface.
+        string dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "creature-quickstart-" + System.Guid.NewGuid().ToString("N"));
+        string flag = System.IO.Path.Combine(dir, "BepInEx", "config", "creature_quickstart.flag");
+        System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(flag));
+        System.IO.File.WriteAllText(flag, "salle");
+        var run = new System.Diagnostics.ProcessStartInfo("dotnet")
+        {
+            RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false,
+        };
+        foreach (string a in new[] { typeof(StandInGame).Assembly.Location, "300", "--level", "menu", "--dir", dir }) run.ArgumentList.Add(a);
+        using var host = System.Diagnostics.Process.Start(run);
+        var err = host.StandardError.ReadToEndAsync();
+        string output = host.StandardOutput.ReadToEnd();
+        Assert.True(host.WaitForExit(300000));
+        Assert.Contains("QuickStart : lancement rapide demande, partie solo auto.", output);
+        Assert.Contains("QuickStart : menu principal detecte -> nouvelle partie solo.", output);
+        Assert.Contains("QuickStart : arrive dans un niveau, pret a tester.", output);
+        Assert.Contains("manche active : True", output);
+        Assert.False(System.IO.File.Exists(flag));
     }
 
     // Job 22 (and issue 13): in the arena waiting room (asked for by the end of a round) the test

@@ -35,9 +35,9 @@ public class Rules : System.IDisposable
         return texts;
     }
 
-    /// <summary>The game's HUD canvas (its counters, vitals and mission line), made once.</summary>
     GameObject hud;
 
+    /// <summary>The game's HUD canvas (its counters, vitals and mission line), made once.</summary>
     void GameHud()
     {
         if (HUD.instance) return;
@@ -59,7 +59,7 @@ public class Rules : System.IDisposable
         Cfg.DebugSolo.Value = false;
         CreatureManager m = CreatureManager.I;
         bool same = m && m.Active && SemiFunc.RunIsLevel() && m.SoloCreatureRole == !human && !m.Host.ExplorersWon
-            && !m.Host.CreatureWon && !m.Bots.Ended && PlayerAvatar.instance && !PlayerAvatar.instance.isDisabled;
+            && !m.Host.CreatureWon && !m.Bots.Ended && Net.Alone && PlayerAvatar.instance && !PlayerAvatar.instance.isDisabled;
         Cfg.SoloHumain.Value = human;
         if (same && (human || m.Bots.Alive == Cfg.BotsNombre.Value)) return m;
         m = Game.Round(frames);

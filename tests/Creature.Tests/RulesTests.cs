@@ -20,6 +20,10 @@ public class Rules : System.IDisposable
         Cfg.SoloHumain.Value = false;
         Cfg.DebugSolo.Value = false;
         Cfg.TutoAuto.Value = tuto;
+        DebugMenu.Open = false;
+        Input.Release(KeyCode.F11);
+        // Le HUD fait ici n'est pas celui des autres tests.
+        if (hud) { Object.Destroy(hud); Game.Frames(1); }
     }
 
     /// <summary>The texts the Hud shows now (its short messages, the "toasts").</summary>
@@ -31,11 +35,13 @@ public class Rules : System.IDisposable
         return texts;
     }
 
+    GameObject hud;
+
     /// <summary>The game's HUD canvas (its counters, vitals and mission line), made once.</summary>
-    static void GameHud()
+    void GameHud()
     {
         if (HUD.instance) return;
-        var ui = new GameObject("HUD Canvas");
+        var ui = hud = new GameObject("HUD Canvas");
         Object.DontDestroyOnLoad(ui);
         ui.AddComponent<HUD>(); ui.AddComponent<HealthUI>(); ui.AddComponent<CurrencyUI>();
         ui.AddComponent<HaulUI>(); ui.AddComponent<GoalUI>(); ui.AddComponent<MissionUI>();
@@ -53,7 +59,7 @@ public class Rules : System.IDisposable
         Cfg.DebugSolo.Value = false;
         CreatureManager m = CreatureManager.I;
         bool same = m && m.Active && SemiFunc.RunIsLevel() && m.SoloCreatureRole == !human && !m.Host.ExplorersWon
-            && !m.Host.CreatureWon && !m.Bots.Ended && PlayerAvatar.instance && !PlayerAvatar.instance.isDisabled;
+            && !m.Host.CreatureWon && !m.Bots.Ended && Net.Alone && PlayerAvatar.instance && !PlayerAvatar.instance.isDisabled;
         Cfg.SoloHumain.Value = human;
         if (same && (human || m.Bots.Alive == Cfg.BotsNombre.Value)) return m;
         m = Game.Round(frames);
@@ -79,7 +85,7 @@ public class Rules : System.IDisposable
     {
         CreatureManager m = Round(human: true);
         int explorersBefore = HostLogic.ScoreExplorers;
-        var vase = Object.FindObjectsByType<ValuableObject>(FindObjectsSortMode.None).First(v => v.name == "Valuable Vase");
+        var vase = Object.FindObjectsByType<ValuableObject>(FindObjectsSortMode.None).First(v => v.name == "Valuable Vase" && v.gameObject.activeInHierarchy);
         // Posee sur le bucher, elle y reste (au repos : aucune physique de contact ici).
         vase.transform.position = new Vector3(40f, 0.5f, 0f);
         vase.GetComponent<Rigidbody>().Sleep();
@@ -281,8 +287,8 @@ public class Rules : System.IDisposable
         Assert.False(DebugMenu.Open);
     }
 
-    // Job 23: F5 goes to a new level; a creature_quickstart.flag file is read once at start (its
-    // words arm the tests) and deleted.
+    // Job 23: F5 goes to a new level; a creature_quickstart.flag file present when the game
+    // starts is read once and deleted, and the game goes alone from the main menu to a level.
     [Fact]
     public void QuickStartFlagAndF5NewLevel()
     {
@@ -293,13 +299,26 @@ public class Rules : System.IDisposable
         Assert.True(m.Active);
         Assert.NotEqual(level, LevelGenerator.Instance);
 
-        System.IO.File.WriteAllText(QuickStart.FlagPath, "salle captures");
-        var go = new GameObject("QuickStart test");
-        go.AddComponent<QuickStart>();
-        Assert.False(System.IO.File.Exists(QuickStart.FlagPath));
-        Assert.True(Game.Logged("QuickStart : lancement rapide demande, partie solo auto."));
-        Object.Destroy(go);
-        Game.Frames(1);
+        // Le drapeau est lu au lancement du jeu : un jeu neuf (l'hote d'exemple) part du menu
+        // principal, lance seul une partie solo et arrive dans un niveau, le drapeau efface.
+        string dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "creature-quickstart-" + System.Guid.NewGuid().ToString("N"));
+        string flag = System.IO.Path.Combine(dir, "BepInEx", "config", "creature_quickstart.flag");
+        System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(flag));
+        System.IO.File.WriteAllText(flag, "salle");
+        var run = new System.Diagnostics.ProcessStartInfo("dotnet")
+        {
+            RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false,
+        };
+        foreach (string a in new[] { typeof(StandInGame).Assembly.Location, "300", "--level", "menu", "--dir", dir }) run.ArgumentList.Add(a);
+        using var host = System.Diagnostics.Process.Start(run);
+        var err = host.StandardError.ReadToEndAsync();
+        string output = host.StandardOutput.ReadToEnd();
+        Assert.True(host.WaitForExit(300000));
+        Assert.Contains("QuickStart : lancement rapide demande, partie solo auto.", output);
+        Assert.Contains("QuickStart : menu principal detecte -> nouvelle partie solo.", output);
+        Assert.Contains("QuickStart : arrive dans un niveau, pret a tester.", output);
+        Assert.Contains("manche active : True", output);
+        Assert.False(System.IO.File.Exists(flag));
     }
 
     // Job 22 (and issue 13): in the arena waiting room (asked for by the end of a round) the test
@@ -327,5 +346,50 @@ public class Rules : System.IDisposable
         Assert.False(WaitingDolls.Active);
         Assert.False(HUD.instance.hidden);
         Assert.False(DebugMenu.Open && !DebugMenu.Allowed(m));
+    }
+
+    // Job 16: in a room, the host creature wins once every explorer is down; after the delay
+    // the level changes and the lost level is taken back off the count.
+    [Fact]
+    public void CreatureWinsWhenEveryExplorerIsDown()
+    {
+        string choice = Cfg.JoueurCreature.Value;
+        Cfg.JoueurCreature.Value = "Hote";
+        Photon.Pun.PhotonOffline.JoinRoom("Regles");
+        try
+        {
+            var bob = Photon.Pun.PhotonOffline.AddPlayer("Bob");
+            bob.CustomProperties["norteRix"] = "3.10.1";   // le mod de Bob se declare
+            Game.Frames(2);
+            Cfg.TutoAuto.Value = false;
+            CreatureManager m = Game.Round(10);
+            Assert.True(m.Active, string.Join("\n", Game.Log.TakeLast(10)));
+            Assert.Equal(1, m.CreatureActor);
+            // Les avatars que le jeu fait apparaitre par le reseau (ViewID = acteur * 1000 + n).
+            PlayerAvatar.instance.photonView.ViewID = 1001;
+            var go = new GameObject("Player Bob");
+            go.transform.position = new Vector3(20f, 0f, 2f);
+            go.AddComponent<Photon.Pun.PhotonView>().ViewID = 2001;
+            go.AddComponent<PlayerHealth>();
+            PlayerAvatar avatar = go.AddComponent<PlayerAvatar>();
+            avatar.playerName = "Bob";
+            Game.Frames(40);
+            Assert.False(m.Host.CreatureWon);
+            int completed = RunManager.instance.levelsCompleted;
+            m.Host.DebugKill(avatar);   // bouton "Tuer : Bob" du menu de test
+            Assert.True(avatar.isDisabled);
+            Assert.True(Until(() => m.Host.CreatureWon, 40));
+            Assert.True(Game.Logged("[Bilan] Victoire CREATURE"));
+            Game.Frames(2);
+            Assert.True(Toast("LA CREATURE A GAGNE"));
+            Assert.True(Until(() => RunManager.instance.levelCurrent != StandInGame.RunLevel, 60, 0.25f));
+            // Le niveau perdu n'est pas compte (le decompte ne descend pas sous zero).
+            Assert.Equal(System.Math.Max(completed, 1), RunManager.instance.levelsCompleted);
+        }
+        finally
+        {
+            Photon.Pun.PhotonOffline.LeaveRoom();
+            Cfg.JoueurCreature.Value = choice;
+        }
     }
 }

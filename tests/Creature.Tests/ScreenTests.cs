@@ -239,6 +239,7 @@ public class Screens : System.IDisposable
             Photon.Pun.PhotonNetwork.LocalPlayer.SetCustomProperties(mod);
             // Premiere manche dans ce role, ce lancement : le film part seul.
             Field<System.Collections.Generic.HashSet<int>>(typeof(TutoPlayer), "seenThisLaunch").Clear();
+            typeof(TutoPlayer).GetField("triedKey", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
             Cfg.TutoUneSeuleFois.Value = false;
             Cfg.TutoAuto.Value = true;
             CreatureManager m = Game.Round(10);

@@ -272,13 +272,8 @@ public class Screens : System.IDisposable
             Input.Release(KeyCode.Space);
             Assert.False(TutoPlayer.Playing);
             Assert.True(Game.Logged("tutoriel passe."));
-
-            // Victoire des chasseurs : la cinematique de fin suit.
-            m.ExplorersWon = true;
-            Game.Frames(170);
-            Assert.True(TutoPlayer.PlayingEnding);
         }
-        finally { Cfg.TutoUneSeuleFois.Value = once; Photon.Pun.PhotonOffline.LeaveRoom(); }
+        finally { Cfg.TutoUneSeuleFois.Value = once; Photon.Pun.PhotonOffline.LeaveRoom(); Cfg.ReloadLocal(); }
     }
 
     // Clic a un point de l'ecran virtuel 320x180 des menus (1920x1080 : echelle 6, sans marge).

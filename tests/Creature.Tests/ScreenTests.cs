@@ -358,13 +358,19 @@ public class Screens : System.IDisposable
     }
 
     [Fact]
-    public void TwitchWindowOpensOnceInARound()
+    public void TwitchWindowOpensOnceInARoundAndEscapeClosesIt()
     {
         typeof(TwitchPromo).GetField("welcomeDone", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+        TwitchPromo.ModalOpen = false;
         Round(false);
         for (int i = 0; i < 400 && !TwitchPromo.ModalOpen; i++) Game.Frames(1);
         Assert.True(TwitchPromo.ModalOpen);
         Assert.True(Game.Logged("[Twitch] fenetre de bienvenue ouverte en partie"));
+        // Echap la ferme ; elle ne revient pas dans la meme partie.
+        Game.Tap(KeyCode.Escape, 30);
+        Assert.False(TwitchPromo.ModalOpen);
+        Game.Frames(240);
+        Assert.False(TwitchPromo.ModalOpen);
         NoError("Pub Twitch");
     }
 
@@ -372,6 +378,8 @@ public class Screens : System.IDisposable
     public void VolunteerCircleInTheTruckAndTheArenaWaitingRoomWithItsDolls()
     {
         Game.Boot();
+        TwitchPromo.SkipWelcomeForTest();
+        TwitchPromo.ModalOpen = false;
         // Le camion entre deux niveaux : un cercle rouge, y entrer = se porter volontaire.
         StandInGame.Go(StandInGame.Lobby);
         Game.Frames(10);
@@ -384,7 +392,7 @@ public class Screens : System.IDisposable
         Game.Frames(3);
         Assert.Equal(Net.LocalActor, Lobby.Volunteer);
 
-        // Fin de manche : salle d'attente dans l'arene, decompte, poupees, musique de fin.
+        // Fin de manche : salle d'attente dans l'arene, decompte, poupees, musique de fin, banniere Twitch.
         Lobby.WaitingRoomRequested = true;
         StandInGame.Go(StandInGame.Arena);
         Game.Frames(10);
@@ -392,6 +400,8 @@ public class Screens : System.IDisposable
         Assert.True(Lobby.TimeLeft > 0f);
         Assert.True(HUD.instance == null || HUD.instance.hidden);
         Assert.True(EndMusic.Hold);
+        Game.Frames(300);
+        Assert.True(Field<float>(typeof(TwitchPromo), "shownAt") >= 0f);
         Lobby.DebugStartNow();
         Game.Frames(5);
         Assert.True(SemiFunc.RunIsLevel());

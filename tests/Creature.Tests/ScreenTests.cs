@@ -407,4 +407,21 @@ public class Screens : System.IDisposable
         Assert.True(SemiFunc.RunIsLevel());
         NoError("Salle d'attente");
     }
+
+    [Fact]
+    public void GoreOverlayOfADollBiteDrawsAndClearRemovesIt()
+    {
+        CreatureManager m = Round(true);
+        // Morsure d'une poupee : l'eclair est peint, Clear l'efface.
+        Assert.Equal("morsure", Dolls.DebugBite());
+        Game.Frames(3);
+        Assert.True(Time.unscaledTime - Field<float>(typeof(GoreHud), "biteAt") < 0.3f);
+        Assert.NotNull(Field<Texture2D>(typeof(GoreHud), "edges"));
+        GoreHud.Seen();
+        GoreHud.Clear();
+        Assert.Equal(-99f, Field<float>(typeof(GoreHud), "biteAt"));
+        Assert.Equal(-99f, Field<float>(typeof(GoreHud), "seenAt"));
+        NoError("HUD");
+        NoError("HUD gore");
+    }
 }

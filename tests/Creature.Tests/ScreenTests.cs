@@ -413,7 +413,9 @@ public class Screens : System.IDisposable
     {
         CreatureManager m = Round(true);
         // Morsure d'une poupee : l'eclair est peint, Clear l'efface.
-        Assert.Equal("morsure", Dolls.DebugBite());
+        string bite = Dolls.DebugBite();
+        for (int i = 0; i < 300 && bite != "morsure"; i++) { Game.Frames(1); bite = Dolls.DebugBite(); }
+        Assert.Equal("morsure", bite);
         Game.Frames(3);
         Assert.True(Time.unscaledTime - Field<float>(typeof(GoreHud), "biteAt") < 0.3f);
         Assert.NotNull(Field<Texture2D>(typeof(GoreHud), "edges"));

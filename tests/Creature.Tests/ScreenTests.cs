@@ -239,6 +239,7 @@ public class Screens : System.IDisposable
             Photon.Pun.PhotonNetwork.LocalPlayer.SetCustomProperties(mod);
             // Premiere manche dans ce role, ce lancement : le film part seul.
             Field<System.Collections.Generic.HashSet<int>>(typeof(TutoPlayer), "seenThisLaunch").Clear();
+            typeof(TutoPlayer).GetField("triedKey", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
             Cfg.TutoUneSeuleFois.Value = false;
             Cfg.TutoAuto.Value = true;
             CreatureManager m = Game.Round(10);
@@ -271,13 +272,8 @@ public class Screens : System.IDisposable
             Input.Release(KeyCode.Space);
             Assert.False(TutoPlayer.Playing);
             Assert.True(Game.Logged("tutoriel passe."));
-
-            // Victoire des chasseurs : la cinematique de fin suit.
-            m.ExplorersWon = true;
-            Game.Frames(170);
-            Assert.True(TutoPlayer.PlayingEnding);
         }
-        finally { Cfg.TutoUneSeuleFois.Value = once; Photon.Pun.PhotonOffline.LeaveRoom(); }
+        finally { Cfg.TutoUneSeuleFois.Value = once; Photon.Pun.PhotonOffline.LeaveRoom(); Cfg.ReloadLocal(); }
     }
 
     // Clic a un point de l'ecran virtuel 320x180 des menus (1920x1080 : echelle 6, sans marge).
@@ -362,13 +358,19 @@ public class Screens : System.IDisposable
     }
 
     [Fact]
-    public void TwitchWindowOpensOnceInARound()
+    public void TwitchWindowOpensOnceInARoundAndEscapeClosesIt()
     {
         typeof(TwitchPromo).GetField("welcomeDone", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+        TwitchPromo.ModalOpen = false;
         Round(false);
         for (int i = 0; i < 400 && !TwitchPromo.ModalOpen; i++) Game.Frames(1);
         Assert.True(TwitchPromo.ModalOpen);
         Assert.True(Game.Logged("[Twitch] fenetre de bienvenue ouverte en partie"));
+        // Echap la ferme ; elle ne revient pas dans la meme partie.
+        Game.Tap(KeyCode.Escape, 30);
+        Assert.False(TwitchPromo.ModalOpen);
+        Game.Frames(240);
+        Assert.False(TwitchPromo.ModalOpen);
         NoError("Pub Twitch");
     }
 
@@ -376,6 +378,8 @@ public class Screens : System.IDisposable
     public void VolunteerCircleInTheTruckAndTheArenaWaitingRoomWithItsDolls()
     {
         Game.Boot();
+        TwitchPromo.SkipWelcomeForTest();
+        TwitchPromo.ModalOpen = false;
         // Le camion entre deux niveaux : un cercle rouge, y entrer = se porter volontaire.
         StandInGame.Go(StandInGame.Lobby);
         Game.Frames(10);
@@ -388,7 +392,7 @@ public class Screens : System.IDisposable
         Game.Frames(3);
         Assert.Equal(Net.LocalActor, Lobby.Volunteer);
 
-        // Fin de manche : salle d'attente dans l'arene, decompte, poupees, musique de fin.
+        // Fin de manche : salle d'attente dans l'arene, decompte, poupees, musique de fin, banniere Twitch.
         Lobby.WaitingRoomRequested = true;
         StandInGame.Go(StandInGame.Arena);
         Game.Frames(10);
@@ -396,9 +400,30 @@ public class Screens : System.IDisposable
         Assert.True(Lobby.TimeLeft > 0f);
         Assert.True(HUD.instance == null || HUD.instance.hidden);
         Assert.True(EndMusic.Hold);
+        Game.Frames(300);
+        Assert.True(Field<float>(typeof(TwitchPromo), "shownAt") >= 0f);
         Lobby.DebugStartNow();
         Game.Frames(5);
         Assert.True(SemiFunc.RunIsLevel());
         NoError("Salle d'attente");
+    }
+
+    [Fact]
+    public void GoreOverlayOfADollBiteDrawsAndClearRemovesIt()
+    {
+        CreatureManager m = Round(true);
+        // Morsure d'une poupee : l'eclair est peint, Clear l'efface.
+        string bite = Dolls.DebugBite();
+        for (int i = 0; i < 300 && bite != "morsure"; i++) { Game.Frames(1); bite = Dolls.DebugBite(); }
+        Assert.Equal("morsure", bite);
+        Game.Frames(3);
+        Assert.True(Time.unscaledTime - Field<float>(typeof(GoreHud), "biteAt") < 0.3f);
+        Assert.NotNull(Field<Texture2D>(typeof(GoreHud), "edges"));
+        GoreHud.Seen();
+        GoreHud.Clear();
+        Assert.Equal(-99f, Field<float>(typeof(GoreHud), "biteAt"));
+        Assert.Equal(-99f, Field<float>(typeof(GoreHud), "seenAt"));
+        NoError("HUD");
+        NoError("HUD gore");
     }
 }

@@ -575,7 +575,7 @@ internal static class Generators
         }
         // Repair only finishes on the next HostUpdate, which sends effect 20 and restarts the
         // cooldown. Setting cooldownUntil here is then overwritten by that completion.
-        Progress = 1f; // réparé au prochain tick de l'hôte
+        Progress = 2f; // réparé au prochain tick de l'hôte (au-delà de 1 : l'oubli sans réparateur ne le fait pas retomber)
         cooldownUntil = 0f;
     }
 

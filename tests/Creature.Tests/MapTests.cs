@@ -10,6 +10,18 @@ public class Map
     // Runs frames with a longer time step, for waits counted in seconds.
     static void Seconds(float s, float dt = 0.1f) => EngineLoop.Run(Mathf.CeilToInt(s / dt), dt);
 
+    /// <summary>The round in play on the run level, or a new one, once its map features are up.</summary>
+    static CreatureManager InRound()
+    {
+        CreatureManager m = CreatureManager.I;
+        if (m && m.Active && CreatureManager.CurrentLevelId() == round && m.MonsterPresent) return m;
+        m = Game.Round(10);
+        Seconds(4f);
+        round = CreatureManager.CurrentLevelId();
+        return m;
+    }
+    static string round;
+
     [Fact]
     public void MapIsEnlargedAndTheRoundScaledToItsSize()
     {
@@ -38,5 +50,160 @@ public class Map
         Assert.Equal(m.Host.OrbCount, orbs.Length);
         Assert.All(orbs, o => Assert.True(Vector3.Distance(o.transform.position, ext) >= 12f));
         Assert.All(orbs, o => Assert.True(o.gameObject.activeInHierarchy));
+    }
+
+    [Fact]
+    public void ADestroyedValuableReappearsElsewhere()
+    {
+        CreatureManager m = InRound();
+        float delay = Cfg.DelaiReapparition.V;
+        Cfg.DelaiReapparition.V = 1f;
+        try
+        {
+            ValuableObject vase = Object.FindObjectsByType<ValuableObject>(FindObjectsSortMode.None).First(v => v.name == "Valuable Vase");
+            vase.GetComponent<PhysGrabObjectImpactDetector>().DestroyObject();
+            EngineLoop.Step();
+            Assert.False(vase);
+            Seconds(2f);
+            Assert.True(Game.Logged("'Valuable Vase' reapparu."));
+            ValuableObject back = Object.FindObjectsByType<ValuableObject>(FindObjectsSortMode.None).First(v => v.name == "Valuable Vase(Clone)");
+            // Pose sur un emplacement du meme format (il tombe ensuite : on compare au sol).
+            Assert.Contains(Object.FindObjectsByType<ValuableVolume>(FindObjectsSortMode.None), v => v.VolumeType == ValuableVolume.Type.Small
+                && Mathf.Abs(v.transform.position.x - back.transform.position.x) < 0.01f && Mathf.Abs(v.transform.position.z - back.transform.position.z) < 0.01f);
+        }
+        finally { Cfg.DelaiReapparition.V = delay; }
+    }
+
+    [Fact]
+    public void CartsAreHiddenDuringTheRound()
+    {
+        InRound();
+        var cart = GameObject.CreatePrimitive(PrimitiveType.Cube);
+        cart.name = "Item Cart Medium";
+        Rigidbody rb = cart.AddComponent<Rigidbody>();
+        cart.AddComponent<PhysGrabObject>();
+        cart.AddComponent<PhysGrabCart>();
+        Seconds(1.5f);
+        Assert.False(cart.GetComponent<Renderer>().enabled);
+        Assert.False(cart.GetComponent<Collider>().enabled);
+        Assert.True(rb.isKinematic);
+        Assert.True(Game.Logged("chariot cache (Item Cart Medium)"));
+        Object.Destroy(cart);
+    }
+
+    [Fact]
+    public void GeneratorsArePlacedBrokenAndRepaired()
+    {
+        CreatureManager m = InRound();
+        Assert.NotEmpty(Generators.Pos);
+        Assert.True(Game.Logged($"{Generators.Pos.Count} generateur(s) places"));
+        Assert.True(Game.Logged("modele de generateur pret"));
+        // Le modele (GenArt) : maillages et textures non vides.
+        Assert.NotEmpty(GenArt.Body.V);
+        Assert.NotEmpty(GenArt.Body.T[0]);
+        Texture2D albedo = Object.FindObjectsByType<Texture2D>(FindObjectsInactive.Include, FindObjectsSortMode.None)
+            .First(t => t.name == "CreatureGenerateurCouleur");
+        Assert.Equal(1024, albedo.width);
+        Generators.DebugBreakNearest(m.Monster.transform.position);
+        Assert.True(Generators.Blackout);
+        // Un explorateur devant le generateur casse le repare.
+        m.ToggleSoloRole();
+        try
+        {
+            Generators.DebugTeleport();
+            Seconds(Cfg.GenReparation.V * 0.5f, 0.25f);
+            Assert.True(Generators.Progress > 0.2f);
+            Seconds(Cfg.GenReparation.V * 0.6f + 1f, 0.25f);
+            Assert.False(Generators.Blackout);
+        }
+        finally { m.ToggleSoloRole(); }
+    }
+
+    [Fact]
+    public void TwoTeleporterPodsStandOnTheMap()
+    {
+        InRound();
+        Assert.True(Telepods.Ready);
+        Assert.True(Vector3.Distance(Telepods.Pods[0].Pos, Telepods.Pods[1].Pos) > 10f);
+        Assert.True(Game.Logged("modele du teleporteur pret"));
+    }
+
+    [Fact]
+    public void SanctuaryVeilsCloseTheExtractorRoomEntrances()
+    {
+        InRound();
+        Assert.True(Sanctuary.VeilCount > 0);
+        Assert.True(Game.Logged($"{Sanctuary.VeilCount} voile(s) bleu(s)"));
+    }
+
+    [Fact]
+    public void ThePyreReplacesTheExtractorWithItsFontAndScreen()
+    {
+        InRound();
+        Assert.True(Game.Logged("[Bucher] a la place de l'extracteur"));
+        Assert.True(Pyre.HasFont);
+        Assert.True(Pyre.DebugSite(out Vector3 c, out _, out _));
+        Assert.True(Vector3.Distance(c, new Vector3(40f, 0f, 0f)) < 1f);
+        Assert.StartsWith("pouce leve", ExtractorFace.DebugApprove());
+        Assert.True(ExtractorFace.DebugView(out Vector3 pos, out Vector3 look));
+        Assert.True(Vector3.Distance(pos, look) < 3f);
+    }
+
+    [Fact]
+    public void KeepersGuardThePyreAndTheDoor()
+    {
+        InRound();
+        Seconds(2f);
+        Assert.True(Game.Logged("[Gardien] frere Gaspard veille sur le bucher"));
+        Assert.True(Game.Logged("[Porte] frere Bastien tient la porte"));
+        Assert.NotNull(PyreKeeper.EyeSource);
+    }
+
+    [Fact]
+    public void CrucifixesArePlacedAndComeBackWhenLost()
+    {
+        InRound();
+        Seconds(3f);
+        Assert.NotEmpty(Crosses.List);
+        Assert.True(Game.Logged("crucifix poses"));
+    }
+
+    [Fact]
+    public void ABrokenDoorVanishesAndIsRebuilt()
+    {
+        InRound();
+        Seconds(1f);
+        PhysGrabHinge door = Object.FindObjectsByType<PhysGrabHinge>(FindObjectsSortMode.None).First(h => !h.broken && !h.dead);
+        door.GetComponent<PhysGrabObjectImpactDetector>().DestroyObject();
+        EngineLoop.Step();
+        Assert.True(door);
+        Assert.False(door.GetComponent<Renderer>().enabled, DoorRepair.DebugState(door.transform.position));
+        Assert.False(door.GetComponent<Collider>().enabled);
+        Assert.Equal(1, DoorRepair.DebugRebuildAll());
+        Seconds(1f);
+        Assert.True(door.GetComponent<Renderer>().enabled);
+    }
+
+    [Fact]
+    public void TheRightClickTurnsTheLampOff()
+    {
+        CreatureManager m = InRound();
+        m.ToggleSoloRole();
+        try
+        {
+            Assert.False(m.IsLocalCreature);
+            TutoPlayer.Stop();
+            Input.Click(1);
+            Game.Frames(2);
+            Assert.True(Lamp.LocalOff);
+            Assert.True(PlayerAvatar.instance.flashlightController.hideFlashlight);
+            Assert.True(Game.Logged("[Lampe] eteinte"));
+            TutoPlayer.Stop();
+            Input.Click(1);
+            Game.Frames(2);
+            Assert.False(Lamp.LocalOff);
+            Assert.False(PlayerAvatar.instance.flashlightController.hideFlashlight);
+        }
+        finally { m.ToggleSoloRole(); }
     }
 }

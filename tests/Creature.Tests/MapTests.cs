@@ -206,4 +206,42 @@ public class Map
         }
         finally { m.ToggleSoloRole(); }
     }
+
+    [Fact]
+    public void TheLoreBookLecternIsPlacedAndRead()
+    {
+        // Sur la petite carte de l'hote, le seul mur libre est pris par les trous de rat : sans eux.
+        Game.Boot();
+        Cfg.TrousActifs.Save(0f);
+        CreatureManager m;
+        try { m = Game.Round(10); Seconds(4f); }
+        finally { Cfg.TrousActifs.Save(1f); }
+        Assert.True(LoreBook.Has, "pupitre non pose");
+        Assert.True(Game.Logged("[Livre] pupitre pose en"));
+        bool tuto = Cfg.TutoAuto.Value;
+        Cfg.TutoAuto.Value = false;
+        m.ToggleSoloRole();
+        try
+        {
+            TutoPlayer.Stop();
+            Assert.Equal("devant le livre (E pour lire)", LoreBook.DebugTeleport());
+            Camera.main.transform.SetPositionAndRotation(PlayerAvatar.instance.transform.position + Vector3.up * 1.5f,
+                Quaternion.LookRotation(LoreBook.BookPoint - (PlayerAvatar.instance.transform.position + Vector3.up * 1.5f)));
+            Game.Frames(2);
+            Assert.True(LoreBook.CanOpen, $"tuto={TutoPlayer.Playing} cam={Camera.main.transform.position} fwd={Camera.main.transform.forward} book={LoreBook.BookPoint} creature={m.IsLocalCreature} trous={RatHoles.Busy} player={PlayerAvatar.instance.transform.position}");
+            int errors = Game.Log.Count(l => l.Contains("erreur dans"));
+            Game.Tap(KeyCode.E);
+            Assert.True(LoreBook.Reading);
+            Assert.True(Game.Logged("[Livre] ouvert"));
+            Game.Tap(KeyCode.RightArrow);
+            Assert.Equal(1, LoreBook.Spread);
+            Game.Tap(KeyCode.LeftArrow);
+            Assert.Equal(0, LoreBook.Spread);
+            Game.Frames(30);
+            Game.Tap(KeyCode.E);
+            Assert.False(LoreBook.Reading);
+            Assert.Equal(errors, Game.Log.Count(l => l.Contains("erreur dans")));
+        }
+        finally { m.ToggleSoloRole(); Cfg.TutoAuto.Value = tuto; }
+    }
 }

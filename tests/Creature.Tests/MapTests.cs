@@ -244,4 +244,58 @@ public class Map
         }
         finally { m.ToggleSoloRole(); Cfg.TutoAuto.Value = tuto; }
     }
+
+    [Fact]
+    public void ASurplusExtractorIsCulledAndTheOtherGetsThePyre()
+    {
+        Game.Boot();
+        System.Action<Level> build = RunManager.LevelBuilder;
+        // Un second extracteur, dans la bibliotheque (plus pres du camion que celui de la salle d'extraction).
+        RunManager.LevelBuilder = level =>
+        {
+            build(level);
+            var ext = new GameObject("Extraction Point");
+            ext.transform.position = new Vector3(30f, 0f, 0f);
+            ExtractionPoint ep = ext.AddComponent<ExtractionPoint>();
+            ep.haulGoal = 2000;
+            ep.haulGoalScreen = new GameObject("Haul Goal Screen").AddComponent<TMPro.TextMeshPro>();
+            ep.haulGoalScreen.transform.SetParent(ext.transform, false);
+            ep.roomVolume = GameObject.Find("Library");
+        };
+        try { Game.Round(10); Seconds(4f); }
+        finally { RunManager.LevelBuilder = build; }
+        ExtractionPoint[] eps = Object.FindObjectsByType<ExtractionPoint>(FindObjectsInactive.Include, FindObjectsSortMode.None);
+        ExtractionPoint kept = eps.Single(e => e.transform.position.x == 30f), culled = eps.Single(e => e.transform.position.x == 40f);
+        Assert.True(ExtraExtractors.IsCulled(culled));
+        Assert.False(ExtraExtractors.IsCulled(kept));
+        Assert.True(ExtraExtractors.IsCulled(GameObject.Find("Extraction Room").GetComponent<RoomVolume>()));
+        Assert.False(ExtractionZone.Inside(new Vector3(40f, 1f, 0f), 0f));
+        Assert.True(Game.Logged("[Extracteurs] 1 extracteur(s) ecarte(s)"));
+        // Un seul bucher, a la place de l'extracteur garde, avec son ecran.
+        Assert.True(Pyre.DebugSite(out Vector3 c, out _, out _));
+        Assert.True(Vector3.Distance(c, kept.transform.position) < 1f);
+        Assert.Equal("pouce leve sur l'ecran du bucher (1 ecran(s))", ExtractorFace.DebugApprove());
+        // Fin de manche : l'extracteur ecarte revient.
+        CreatureManager.I.Deactivate();
+        Game.Frames(2);
+        Assert.False(ExtraExtractors.IsCulled(culled));
+        Assert.True(culled.gameObject.activeSelf);
+        round = null;
+    }
+
+    [Fact]
+    public void CrueltyMakesTheExorcistsDesertAndLeave()
+    {
+        CreatureManager m = InRound();
+        round = null;   // manche desertee : les suivantes en prennent une neuve
+        Assert.NotNull(Sfx.Hit);   // sons prets avant leur premier usage
+        Assert.False(Desertion.Deserted);
+        Gore.DebugCruelty(m, Mathf.Max(0f, Desertion.Threshold * Gore.Max - Gore.Cruelty + 0.05f));
+        Seconds(1f);
+        Assert.True(Desertion.Deserted);
+        Assert.True(Game.Logged("[Desertion] cruaute"));
+        Assert.True(NpcExodus.Count > 0);
+        Seconds(Desertion.PyreOutDelay + 0.5f);
+        Assert.True(Desertion.PyreDead);
+    }
 }

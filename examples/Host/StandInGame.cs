@@ -165,6 +165,11 @@ public static class StandInGame
                 if (points.Count > 0) { p.ConnectedPoints.Add(points[^1]); points[^1].ConnectedPoints.Add(p); }
                 points.Add(p);
             }
+            // The room's ceiling lamp.
+            var lamp = new GameObject("Ceiling Lamp");
+            lamp.transform.SetParent(room.transform, false);
+            lamp.transform.position = new Vector3(x, 3.8f, 0f);
+            lamp.AddComponent<PropLight>().lightComponent = lamp.AddComponent<Light>();
             if (i > 0) Door(new Vector3(x - 5f, 1f, 0f));
             if (i >= 2) for (int v = 0; v < 3; v++)
                 {

@@ -14,7 +14,7 @@ public class Map
     static CreatureManager InRound()
     {
         CreatureManager m = CreatureManager.I;
-        if (m && m.Active && CreatureManager.CurrentLevelId() == round && m.MonsterPresent) return m;
+        if (m && m.Active && CreatureManager.CurrentLevelId() == round && m.Monster) return m;
         m = Game.Round(10);
         Seconds(4f);
         round = CreatureManager.CurrentLevelId();
@@ -297,5 +297,26 @@ public class Map
         Assert.True(NpcExodus.Count > 0);
         Seconds(Desertion.PyreOutDelay + 0.5f);
         Assert.True(Desertion.PyreDead);
+    }
+
+    [Fact]
+    public void TheCreaturesRoomGoesDark()
+    {
+        CreatureManager m = InRound();
+        // Fin de l'avance des explorateurs : la Robe entre en jeu.
+        TutoPlayer.Stop();
+        m.Monster.enemy.EnemyParent.DespawnedTimer = 0f;
+        Game.Frames(5);
+        Assert.True(m.MonsterPresent);
+        Assert.True(Game.Logged("ombre - 5 lampe(s)"));
+        // La creature bouge (elle n'est pas invisible) : sa salle grésille puis s'eteint.
+        Input.Press(KeyCode.W);
+        Seconds(1.5f);
+        Input.Release(KeyCode.W);
+        Object room = ShadowLights.CreatureRoom;
+        Assert.NotNull(room);
+        Assert.True(ShadowLights.IsDark(room));
+        Light lamp = ((Component)room).GetComponentInChildren<PropLight>().lightComponent;
+        Assert.False(lamp.enabled);
     }
 }

@@ -170,6 +170,19 @@ public static class StandInGame
             lamp.transform.SetParent(room.transform, false);
             lamp.transform.position = new Vector3(x, 3.8f, 0f);
             lamp.AddComponent<PropLight>().lightComponent = lamp.AddComponent<Light>();
+            if (i == 0)
+            {
+                // The truck and the screen on its front wall.
+                var truck = new GameObject("Truck Run");
+                truck.transform.position = new Vector3(x, 0f, 0f);
+                var screen = new GameObject("Truck Screen");
+                screen.transform.SetParent(truck.transform, false);
+                screen.transform.localPosition = new Vector3(-4f, 1.6f, 0f);
+                var text = new GameObject("Screen Text", typeof(RectTransform));
+                text.transform.SetParent(screen.transform, false);
+                ((RectTransform)text.transform).sizeDelta = new Vector2(400f, 220f);
+                screen.AddComponent<TruckScreenText>().textMesh = text.AddComponent<TMPro.TextMeshProUGUI>();
+            }
             if (i > 0) Door(new Vector3(x - 5f, 1f, 0f));
             if (i >= 2) for (int v = 0; v < 3; v++)
                 {

@@ -160,12 +160,30 @@ public class Map
     }
 
     [Fact]
-    public void CrucifixesArePlacedAndComeBackWhenLost()
+    public void CrucifixesArePlacedAndClearedWithTheRound()
     {
-        InRound();
-        Seconds(3f);
+        Game.Round(10);
+        Seconds(7f);
         Assert.NotEmpty(Crosses.List);
         Assert.True(Game.Logged("crucifix poses"));
+        GameObject[] old = Object.FindObjectsByType<Transform>(FindObjectsSortMode.None)
+            .Where(t => Crosses.IsCross(t)).Select(t => t.gameObject).ToArray();
+        Assert.NotEmpty(old);
+        // Nouvelle manche : l'hote detruit les crucifix de la precedente avant de vider la liste.
+        Game.Round(10);
+        Seconds(4f);
+        round = CreatureManager.CurrentLevelId();
+        Assert.All(old, c => Assert.False(c));
+    }
+
+    [Fact]
+    public void TheExorcistsTruckIsDressedAsAChapel()
+    {
+        InRound();
+        Assert.True(ExorcistTruck.Built);
+        Assert.True(Game.Logged("[Camion] camion des exorcistes pret"));
+        Assert.True(Game.Logged("[Chapelle] bureau des exorcistes"));
+        Assert.True(Game.Logged("[Camion] ecran de la Societe actif"));
     }
 
     [Fact]

@@ -337,4 +337,39 @@ public class Map
         Light lamp = ((Component)room).GetComponentInChildren<PropLight>().lightComponent;
         Assert.False(lamp.enabled);
     }
+
+    [Fact]
+    public void ABlueprintPlacesTheTruckTeleporter()
+    {
+        CreatureManager m = InRound();
+        S[] pose = { Cfg.TelePoseX, Cfg.TelePoseY, Cfg.TelePoseZ, Cfg.TelePoseYaw, Cfg.TelePoseActive };
+        float[] old = pose.Select(p => p.V).ToArray();
+        bool tuto = Cfg.TutoAuto.Value;
+        Cfg.TutoAuto.Value = false;
+        m.ToggleSoloRole();
+        try
+        {
+            TutoPlayer.Stop();
+            Assert.Equal("plan bleu : vise l'endroit voulu", Telepods.DebugPosePlan());
+            Assert.True(Blueprint.Active);
+            // Vise le sol du camion, pres de la porte.
+            Vector3 aim = new Vector3(2f, 0f, 3.5f);
+            Camera.main.transform.SetPositionAndRotation(new Vector3(2f, 1.6f, 1.5f), Quaternion.LookRotation(aim - new Vector3(2f, 1.6f, 1.5f)));
+            Seconds(0.5f);
+            Input.Click(0);
+            Game.Frames(3);
+            Assert.False(Blueprint.Active);
+            Assert.True(Cfg.TelePoseActive.B);
+            Assert.True(Game.Logged("machine du camion a l'endroit choisi"));
+            Assert.True(Telepods.Ready);
+            Assert.True(Vector3.Distance(Telepods.Pods[0].Pos, aim) < 0.5f, Telepods.Pods[0].Pos.ToString());
+        }
+        finally
+        {
+            m.ToggleSoloRole();
+            Cfg.TutoAuto.Value = tuto;
+            for (int i = 0; i < pose.Length; i++) pose[i].Save(old[i]);
+            round = null;
+        }
+    }
 }

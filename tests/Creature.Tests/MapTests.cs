@@ -372,4 +372,22 @@ public class Map
             round = null;
         }
     }
+
+    [Fact]
+    public void AnEyeOpensInAWall()
+    {
+        CreatureManager m = InRound();
+        Assert.True(WallEyes.Enabled);
+        // Un oeil ouvert la ou l'on vise un mur ; seuls les explorateurs le voient.
+        m.ToggleSoloRole();
+        try
+        {
+            Camera.main.transform.SetPositionAndRotation(new Vector3(20f, 1.5f, 0f), Quaternion.LookRotation(Vector3.forward));
+            Assert.Equal("un oeil s'ouvre... ne le fixe pas", WallEyes.DebugHere());
+            Assert.True(Game.Logged("[Yeux des murs] un oeil s'ouvre"));
+            Game.Frames(5);
+            Assert.StartsWith("Yeux des murs : 1 visible(s)", WallEyes.DebugLine());
+        }
+        finally { m.ToggleSoloRole(); }
+    }
 }

@@ -390,4 +390,23 @@ public class Map
         }
         finally { m.ToggleSoloRole(); }
     }
+
+    [Fact]
+    public void NewDollOrbsWakeUpWhenTooFewAreLeft()
+    {
+        CreatureManager m = InRound();
+        round = null;
+        float delay = Cfg.PoupeeDelaiNouvelle.V;
+        Cfg.PoupeeDelaiNouvelle.V = 1f;
+        try
+        {
+            ValuableObject[] orbs = Object.FindObjectsByType<ValuableObject>(FindObjectsSortMode.None).Where(v => Orbs.IsOrb(v.name)).ToArray();
+            Assert.NotEmpty(orbs);
+            foreach (ValuableObject o in orbs) o.GetComponent<PhysGrabObjectImpactDetector>().DestroyObject();
+            Seconds(8f, 0.25f);
+            Assert.True(Game.Logged("[Poupee] une nouvelle poupee se reveille"));
+            Assert.Contains(Object.FindObjectsByType<ValuableObject>(FindObjectsSortMode.None), v => Orbs.IsOrb(v.name));
+        }
+        finally { Cfg.PoupeeDelaiNouvelle.V = delay; }
+    }
 }

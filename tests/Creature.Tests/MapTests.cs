@@ -22,6 +22,16 @@ public class Map
     }
     static string round;
 
+    /// <summary>Plays the action as the explorer (solo role switched while the round runs, no tutorial film).</summary>
+    static void AsExplorer(CreatureManager m, System.Action act)
+    {
+        bool tuto = Cfg.TutoAuto.Value;
+        Cfg.TutoAuto.Value = false;
+        m.ToggleSoloRole();
+        try { TutoPlayer.Stop(); act(); }
+        finally { m.ToggleSoloRole(); Cfg.TutoAuto.Value = tuto; }
+    }
+
     [Fact]
     public void MapIsEnlargedAndTheRoundScaledToItsSize()
     {
@@ -107,16 +117,14 @@ public class Map
         Generators.DebugBreakNearest(m.Monster.transform.position);
         Assert.True(Generators.Blackout);
         // Un explorateur devant le generateur casse le repare.
-        m.ToggleSoloRole();
-        try
+        AsExplorer(m, () =>
         {
             Generators.DebugTeleport();
             Seconds(Cfg.GenReparation.V * 0.5f, 0.25f);
             Assert.True(Generators.Progress > 0.2f);
             Seconds(Cfg.GenReparation.V * 0.6f + 1f, 0.25f);
             Assert.False(Generators.Blackout);
-        }
-        finally { m.ToggleSoloRole(); }
+        });
     }
 
     [Fact]
@@ -206,8 +214,7 @@ public class Map
     public void TheRightClickTurnsTheLampOff()
     {
         CreatureManager m = InRound();
-        m.ToggleSoloRole();
-        try
+        AsExplorer(m, () =>
         {
             Assert.False(m.IsLocalCreature);
             TutoPlayer.Stop();
@@ -221,8 +228,7 @@ public class Map
             Game.Frames(2);
             Assert.False(Lamp.LocalOff);
             Assert.False(PlayerAvatar.instance.flashlightController.hideFlashlight);
-        }
-        finally { m.ToggleSoloRole(); }
+        });
     }
 
     [Fact]
@@ -379,16 +385,14 @@ public class Map
         CreatureManager m = InRound();
         Assert.True(WallEyes.Enabled);
         // Un oeil ouvert la ou l'on vise un mur ; seuls les explorateurs le voient.
-        m.ToggleSoloRole();
-        try
+        AsExplorer(m, () =>
         {
             Camera.main.transform.SetPositionAndRotation(new Vector3(20f, 1.5f, 0f), Quaternion.LookRotation(Vector3.forward));
             Assert.Equal("un oeil s'ouvre... ne le fixe pas", WallEyes.DebugHere());
             Assert.True(Game.Logged("[Yeux des murs] un oeil s'ouvre"));
             Game.Frames(5);
             Assert.StartsWith("Yeux des murs : 1 visible(s)", WallEyes.DebugLine());
-        }
-        finally { m.ToggleSoloRole(); }
+        });
     }
 
     [Fact]

@@ -95,7 +95,7 @@ public class PlayerAvatar : MonoBehaviour
         playerDeathHead.gameObject.SetActive(true);
         playerDeathHead.triggered = true;
         // Le joueur local mort regarde par la camera de spectateur.
-        if (isLocal && !SpectateCamera.instance) new GameObject("Spectate Camera").AddComponent<SpectateCamera>().player = this;
+        if (isLocal && !SpectateCamera.instance) { SpectateCamera sc = new GameObject("Spectate Camera").AddComponent<SpectateCamera>(); sc.player = this; sc.currentState = SpectateCamera.State.Head; }
     }
 
     /// <summary>Back to life at the head's place (the truck heals fully, otherwise a little health).</summary>
@@ -396,8 +396,9 @@ public class PlayerController : MonoBehaviour
         else EnergyCurrent = Mathf.Min(EnergyStart, EnergyCurrent + dt * 0.5f);
         float speed = (sprinting ? SprintSpeed : Crouching ? CrouchSpeed : MoveSpeed) * overrideSpeedMultiplier;
         Vector3 step = transform.rotation * Vector3.ClampMagnitude(input, 1f) * speed * dt;
-        transform.position += step;
-        if (rb) rb.position = transform.position;
+        // Le corps physique porte la marche (sa vitesse se lit) ; sans lui, le transform avance.
+        if (rb && !rb.isKinematic) rb.linearVelocity = new Vector3(step.x / dt, rb.linearVelocity.y, step.z / dt);
+        else { transform.position += step; if (rb) rb.position = transform.position; }
     }
 
     public void InputDisable(float time) { inputDisableTimer = Mathf.Max(inputDisableTimer, time); }

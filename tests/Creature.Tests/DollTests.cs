@@ -17,15 +17,26 @@ public class DollTests
     {
         Game.Boot();
         CreatureManager m = CreatureManager.I;
-        if (Cfg.SoloHumain.Value == human && ours && LevelGenerator.Instance == ours && m && m.Active && m.IsHost
+        if (ours && LevelGenerator.Instance == ours && m && m.Active && m.IsHost && m.IsLocalCreature != human
             && !m.Host.ExplorersWon && !m.Host.CreatureWon && Dolls.List.Count >= 2 && PlayerAvatar.instance && !PlayerAvatar.instance.isDisabled)
             return m;
-        Cfg.SoloHumain.Value = human;
+        bool role = Cfg.SoloHumain.Value;
         float gens = Cfg.GenNombre.V;
+        Cfg.SoloHumain.Value = human;
         Cfg.GenNombre.Save(2f);
-        try { m = Game.Round(120); } finally { Cfg.GenNombre.Save(gens); }
+        try { m = Game.Round(120); } finally { Cfg.GenNombre.Save(gens); Cfg.SoloHumain.Value = role; }
         ours = LevelGenerator.Instance;
         return m;
+    }
+
+    // La Robe arrive apres l'avance des explorateurs (et le film) : on l'attend.
+    static void RobeUp(CreatureManager m)
+    {
+        TutoPlayer.Stop();
+        EnemyParent parent = m.Monster.enemy.EnemyParent;
+        parent.DespawnedTimer = Mathf.Min(parent.DespawnedTimer, 0.1f);
+        for (int i = 0; i < 120 && !parent.Spawned; i++) Game.Frames(1);
+        Assert.True(parent.Spawned);
     }
 
     static bool Sounding(string name) =>
@@ -65,11 +76,14 @@ public class DollTests
     public void TornLimbsBecomeLootAHeadLeavesChalkAndBloodAndSewingMendsThem()
     {
         InRound();
+        // les gestes de test visent la poupee la plus proche du joueur : il se place pres d'une poupee entiere
+        Dolls.Doll doll = Dolls.List.First(d => d.Pgo && !d.Soulless && !d.Armed && (Gore.Peek(d.Key)?.Missing ?? 0) == 0);
+        PlayerController.instance.transform.position = doll.Pgo.transform.position + Vector3.right * 0.3f;
         Hantise.DebugNext = 0;
         float cruelty = Gore.Cruelty;
         Assert.Equal("membre arrache", Dolls.DebugTear(false));
         Game.Frames(10);
-        DollParts.P limb = Assert.Single(DollParts.List);
+        DollParts.P limb = Assert.Single(DollParts.List, p => p.Doll == doll.Key);
         Assert.InRange(limb.Limb, 0, 3);
         Assert.Equal("CreatureMembre", limb.Pgo.gameObject.name);
         Assert.True(Gore.Cruelty > cruelty);
@@ -80,9 +94,10 @@ public class DollTests
         Assert.True(Game.Logged("silhouette a la craie"));
         Assert.True(Count("CreatureCraie") > 0);
 
+        PlayerController.instance.transform.position = doll.Pgo.transform.position + Vector3.right * 0.3f;
         Assert.Contains("choc", Dolls.DebugSplat());
         Game.Frames(10);
-        Assert.True(Count("CreatureTacheSang") > 0);
+        Assert.True(Count("CreatureTacheSang") > 0, $"sang {Gore.BloodOf(doll.Key)} " + string.Join("\n", Game.Log.Where(l => l.Contains("Gore"))));
 
         Assert.StartsWith("1 membre", Dolls.DebugSewAll());
         Game.Frames(10);
@@ -93,11 +108,10 @@ public class DollTests
     [Fact]
     public void TheCreaturePossessesADollAndWalksIt()
     {
-        InRound();
-        TutoPlayer.Stop();
+        RobeUp(InRound());
         Assert.StartsWith("poupee possedee", Dolls.DebugPossessNearest());
         Game.Frames(3);
-        Assert.True(Dolls.HostPossessing);
+        Assert.True(Dolls.HostPossessing, string.Join("\n", Game.Log.Where(l => l.Contains("Possession"))));
         Dolls.Doll d = Dolls.List.Find(x => x.Key == Dolls.PossKey);
         Assert.True(d.Possessed && d.Armed);
         Assert.True(Game.Logged("[Possession] la creature possede la poupee " + d.Key));
@@ -264,12 +278,15 @@ public class DollTests
         TutoPlayer.Stop();
         PlayerController.instance.EnergyCurrent = 40f;
         Input.Press(KeyCode.LeftControl);
+        Input.Press(KeyCode.W);
         Game.Frames(60);
+        Input.Release(KeyCode.W);
         Assert.True(Small.LocalWant);
         Assert.True(Small.LocalScale < 0.5f);
         Assert.True(Small.IsSmall(Net.LocalActor));
         Assert.True(Game.Logged("[Petit] retrecit"));
-        Assert.True(PlayerController.instance.EnergyCurrent < 40f);
+        PlayerController pc = PlayerController.instance;
+        Assert.True(pc.EnergyCurrent < 40f, $"energie {pc.EnergyCurrent}, vitesse {pc.rb.linearVelocity}, entrees coupees {pc.inputDisableTimer}, en {pc.transform.position}"); // en marchant, la souris s'epuise
         Input.Release(KeyCode.LeftControl);
         Game.Frames(90);
         Assert.False(Small.LocalWant);

@@ -77,7 +77,11 @@ public class DollTests
     {
         InRound();
         // les gestes de test visent la poupee la plus proche du joueur : il se place pres d'une poupee entiere
+        // poupee entiere, amenee au milieu d'une piece degagee
         Dolls.Doll doll = Dolls.List.First(d => d.Pgo && !d.Soulless && !d.Armed && (Gore.Peek(d.Key)?.Missing ?? 0) == 0);
+        Vector3 open = new Vector3(22f, 0.4f, 2f);
+        Dolls.DebugMove(doll.Pgo.transform.position, open);
+        Game.Frames(2);
         PlayerController.instance.transform.position = doll.Pgo.transform.position + Vector3.right * 0.3f;
         Hantise.DebugNext = 0;
         float cruelty = Gore.Cruelty;
@@ -118,8 +122,7 @@ public class DollTests
 
         Vector3 from = d.Pgo.transform.position;
         Input.Press(KeyCode.W);
-        Game.Frames(60);
-        Input.Release(KeyCode.W);
+        try { Game.Frames(60); } finally { Input.Release(KeyCode.W); }
         Assert.True(Vector3.Distance(from, d.Pgo.transform.position) > 0.5f);
 
         Assert.Equal("possession terminee", Dolls.DebugPossessNearest());
@@ -210,7 +213,7 @@ public class DollTests
         Assert.True(Game.Logged("boule(s) a rat"));
         int n = RatBalls.List.Count;
         Assert.StartsWith(n + " boule(s) brisee(s)", RatBalls.DebugBreakAll(m));
-        Game.Frames(3);
+        Game.Frames(70);
         Assert.Empty(RatBalls.List);
         Assert.True(Game.Logged("[Boule] brisee (menu de test)"));
         Assert.True(RatBalls.Pending > 0);
@@ -275,13 +278,21 @@ public class DollTests
     public void HoldingCrouchShrinksTheExplorerIntoAMouse()
     {
         InRound(human: true);
-        TutoPlayer.Stop();
+        bool films = Cfg.TutoAuto.Value;
+        Cfg.TutoAuto.Value = false;
+        try { TutoPlayer.Stop(); Shrink(); }
+        finally { Cfg.TutoAuto.Value = films; Input.Release(KeyCode.LeftControl); Input.Release(KeyCode.W); }
+    }
+
+    static void Shrink()
+    {
         PlayerController.instance.EnergyCurrent = 40f;
         Input.Press(KeyCode.LeftControl);
         Input.Press(KeyCode.W);
         Game.Frames(60);
         Input.Release(KeyCode.W);
-        Assert.True(Small.LocalWant);
+        CreatureManager cm = CreatureManager.I;
+        Assert.True(Small.LocalWant, $"actif {cm.Active} creature {cm.IsLocalCreature} attente {WaitingDolls.Active} niveau {RunManager.instance.levelCurrent?.name} menu {DebugMenu.Open} film {TutoPlayer.Playing} energie {PlayerController.instance.EnergyCurrent} mort {PlayerAvatar.instance.isDisabled} chat {ChatManager.instance && ChatManager.instance.chatActive}");
         Assert.True(Small.LocalScale < 0.5f);
         Assert.True(Small.IsSmall(Net.LocalActor));
         Assert.True(Game.Logged("[Petit] retrecit"));

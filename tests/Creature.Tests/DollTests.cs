@@ -209,6 +209,8 @@ public class DollTests
     public void RatBallsBreakAndComeBackAndRatHolesLieAlongTheWalls()
     {
         CreatureManager m = InRound();
+        Assert.Equal("boules replacees", RatBalls.DebugReplace(m));
+        Game.Frames(5);
         Assert.NotEmpty(RatBalls.List);
         Assert.True(Game.Logged("boule(s) a rat"));
         int n = RatBalls.List.Count;
@@ -248,7 +250,7 @@ public class DollTests
             Assert.NotNull(Puppets.Mine);
             Assert.True(Vector3.Distance(SpectateCamera.instance.transform.position, Puppets.Mine.Vis.EyeCenter) < 0.1f);
         }
-        finally { Souls.DebugKeepRound = false; }
+        finally { Souls.DebugKeepRound = false; PlayerAvatar.instance.Revive(true); Game.Frames(2); }
     }
 
     // Job 53

@@ -467,7 +467,7 @@ namespace NorteRix
             CreatureActor = creatureActor;
             LevelId = CurrentLevelId();
             activeGen = LevelGenerator.Instance;
-            Monster = null;
+            Monster = null; findTimer = 0f;   // nouvelle manche : le monstre est cherche tout de suite
             Hidden.Clear(); Revealed.Clear(); Marks.Clear(); Watched.Clear();
             Delivered = 0; Goal = 0; ExplorersWon = false; CreatureWonShown = false;
             FocusActive = false; FocusLeft = -1f; FocusWarnEnd = -1f; FocusPreLeft = -1f;

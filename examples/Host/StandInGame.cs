@@ -51,11 +51,20 @@ public static class StandInGame
         RunManager.instance.ChangeLevel(false, false, RunManager.ChangeLevelType.RunLevel);
     }
 
+    // Les prefabs restent hors de la scene sous une racine inactive ; leurs copies naissent actives, comme celles d'un asset.
+    static Transform prefabs;
+
     static GameObject Prefab(string name)
     {
+        if (!prefabs)
+        {
+            var root = new GameObject("Prefabs");
+            root.SetActive(false);
+            Object.DontDestroyOnLoad(root);
+            prefabs = root.transform;
+        }
         var go = new GameObject(name);
-        go.SetActive(false);
-        Object.DontDestroyOnLoad(go);
+        go.transform.SetParent(prefabs, false);
         return go;
     }
 

@@ -53,6 +53,10 @@ public class DollTests
         Assert.NotEmpty(Dolls.List);
         Assert.True(Game.Logged("prete (orbe rayon"));
         Assert.DoesNotContain(Dolls.List, d => d.Pgo && d.Pgo.transform.position.y < -1f);
+        int dolls = Dolls.List.Count;
+        Assert.EndsWith("posee devant toi", Dolls.DebugSpawnFront(new Vector3(22f, 0f, 2f)));
+        Game.Frames(90);
+        Assert.Equal(dolls + 1, Dolls.List.Count);
 
         Assert.Contains("couine", Dolls.DebugSqueak());
         Game.Frames(2);

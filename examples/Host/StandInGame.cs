@@ -35,6 +35,9 @@ public static class StandInGame
         game.AddComponent<InputManager>();
         game.AddComponent<EnemyDirector>().enemiesDifficulty1.Add(RobeSetup());
         game.AddComponent<AssetManager>().enemyValuableSmall = Orb();
+        ValuableDirector valuables = game.AddComponent<ValuableDirector>();
+        valuables.smallValuables.Add(ValuablePrefab("Valuable Vase", 500));
+        valuables.mediumValuables.Add(ValuablePrefab("Valuable Clock", 600));
         var cam = new GameObject("Main Camera") { tag = "MainCamera" };
         Object.DontDestroyOnLoad(cam);
         cam.AddComponent<Camera>();
@@ -47,21 +50,25 @@ public static class StandInGame
     /// <summary>Goes to the given level as the game does (the run's managers then build and generate it).</summary>
     public static void Go(Level level)
     {
-        RunManager.instance.levelCurrent = level;
-        RunManager.instance.ChangeLevel(false, false, RunManager.ChangeLevelType.RunLevel);
+        RunManager run = RunManager.instance;
+        run.levelCurrent = level;
+        if (level == MainMenu) run.ChangeLevel(false, false, RunManager.ChangeLevelType.MainMenu);
+        else if (level == Lobby) run.ChangeLevel(false, false, RunManager.ChangeLevelType.LobbyMenu);
+        else if (level == Shop) run.ChangeLevel(false, false, RunManager.ChangeLevelType.Shop);
+        else if (level == Arena) run.ChangeLevel(false, true);
+        else run.ChangeLevel(false, false, RunManager.ChangeLevelType.RunLevel);
     }
 
-    // Les prefabs restent hors de la scene sous une racine inactive ; leurs copies naissent actives, comme celles d'un asset.
     static Transform prefabs;
 
+    // A prefab as the game ships it: active, but out of the scene (held under an inactive root).
     static GameObject Prefab(string name)
     {
         if (!prefabs)
         {
-            var root = new GameObject("Prefabs");
-            root.SetActive(false);
-            Object.DontDestroyOnLoad(root);
-            prefabs = root.transform;
+            prefabs = new GameObject("Prefabs").transform;
+            prefabs.gameObject.SetActive(false);
+            Object.DontDestroyOnLoad(prefabs.gameObject);
         }
         var go = new GameObject(name);
         go.transform.SetParent(prefabs, false);
@@ -101,6 +108,14 @@ public static class StandInGame
         Valuable(orb, 0.15f, 100);
         ((DefaultPool)PhotonNetwork.PrefabPool).ResourceCache["Valuables/" + orb.name] = orb;
         return orb;
+    }
+
+    static PrefabRef ValuablePrefab(string name, int dollars)
+    {
+        GameObject prefab = Prefab(name);
+        Valuable(prefab, 0.3f, dollars);
+        ((DefaultPool)PhotonNetwork.PrefabPool).ResourceCache["Valuables/" + name] = prefab;
+        return new PrefabRef { PrefabName = name, Prefab = prefab, ResourcePath = "Valuables/" + name };
     }
 
     static void Valuable(GameObject go, float size, int dollars)
@@ -162,6 +177,15 @@ public static class StandInGame
                     var item = new GameObject(v == 0 ? "Valuable Vase" : v == 1 ? "Valuable Clock" : "Enemy Valuable (Small)");
                     item.transform.position = new Vector3(x - 2f + 2f * v, 0.1f, -3f);
                     Valuable(item, 0.3f, v == 2 ? 100 : 400 + 100 * v);
+                    if (v == 1) item.GetComponent<ValuableObject>().volumeType = ValuableVolume.Type.Medium;
+                }
+            // The spots where the game's valuables (and the orbs) can be placed.
+            if (i >= 1) for (int v = 0; v < 2; v++)
+                {
+                    var spot = new GameObject("Valuable Volume");
+                    spot.transform.SetParent(room.transform, false);
+                    spot.transform.position = new Vector3(x - 3f + 6f * v, 0.1f, 3f);
+                    spot.AddComponent<ValuableVolume>().VolumeType = v == 0 ? ValuableVolume.Type.Small : ValuableVolume.Type.Medium;
                 }
         }
         var ext = new GameObject("Extraction Point");

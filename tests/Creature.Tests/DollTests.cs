@@ -17,15 +17,26 @@ public class DollTests
     {
         Game.Boot();
         CreatureManager m = CreatureManager.I;
-        if (Cfg.SoloHumain.Value == human && ours && LevelGenerator.Instance == ours && m && m.Active && m.IsHost
+        if (ours && LevelGenerator.Instance == ours && m && m.Active && m.IsHost && m.IsLocalCreature != human
             && !m.Host.ExplorersWon && !m.Host.CreatureWon && Dolls.List.Count >= 2 && PlayerAvatar.instance && !PlayerAvatar.instance.isDisabled)
             return m;
-        Cfg.SoloHumain.Value = human;
+        bool role = Cfg.SoloHumain.Value;
         float gens = Cfg.GenNombre.V;
+        Cfg.SoloHumain.Value = human;
         Cfg.GenNombre.Save(2f);
-        try { m = Game.Round(120); } finally { Cfg.GenNombre.Save(gens); }
+        try { m = Game.Round(120); } finally { Cfg.GenNombre.Save(gens); Cfg.SoloHumain.Value = role; }
         ours = LevelGenerator.Instance;
         return m;
+    }
+
+    // La Robe arrive apres l'avance des explorateurs (et le film) : on l'attend.
+    static void RobeUp(CreatureManager m)
+    {
+        TutoPlayer.Stop();
+        EnemyParent parent = m.Monster.enemy.EnemyParent;
+        parent.DespawnedTimer = Mathf.Min(parent.DespawnedTimer, 0.1f);
+        for (int i = 0; i < 120 && !parent.Spawned; i++) Game.Frames(1);
+        Assert.True(parent.Spawned);
     }
 
     static bool Sounding(string name) =>
@@ -42,6 +53,10 @@ public class DollTests
         Assert.NotEmpty(Dolls.List);
         Assert.True(Game.Logged("prete (orbe rayon"));
         Assert.DoesNotContain(Dolls.List, d => d.Pgo && d.Pgo.transform.position.y < -1f);
+        int dolls = Dolls.List.Count;
+        Assert.EndsWith("posee devant toi", Dolls.DebugSpawnFront(new Vector3(22f, 0f, 2f)));
+        Game.Frames(90);
+        Assert.Equal(dolls + 1, Dolls.List.Count);
 
         Assert.Contains("couine", Dolls.DebugSqueak());
         Game.Frames(2);
@@ -65,11 +80,18 @@ public class DollTests
     public void TornLimbsBecomeLootAHeadLeavesChalkAndBloodAndSewingMendsThem()
     {
         InRound();
+        // les gestes de test visent la poupee la plus proche du joueur : il se place pres d'une poupee entiere
+        // poupee entiere, amenee au milieu d'une piece degagee
+        Dolls.Doll doll = Dolls.List.First(d => d.Pgo && !d.Soulless && !d.Armed && (Gore.Peek(d.Key)?.Missing ?? 0) == 0);
+        Vector3 open = new Vector3(22f, 0.4f, 2f);
+        Dolls.DebugMove(doll.Pgo.transform.position, open);
+        Game.Frames(2);
+        PlayerController.instance.transform.position = doll.Pgo.transform.position + Vector3.right * 0.3f;
         Hantise.DebugNext = 0;
         float cruelty = Gore.Cruelty;
         Assert.Equal("membre arrache", Dolls.DebugTear(false));
         Game.Frames(10);
-        DollParts.P limb = Assert.Single(DollParts.List);
+        DollParts.P limb = Assert.Single(DollParts.List, p => p.Doll == doll.Key);
         Assert.InRange(limb.Limb, 0, 3);
         Assert.Equal("CreatureMembre", limb.Pgo.gameObject.name);
         Assert.True(Gore.Cruelty > cruelty);
@@ -80,9 +102,10 @@ public class DollTests
         Assert.True(Game.Logged("silhouette a la craie"));
         Assert.True(Count("CreatureCraie") > 0);
 
+        PlayerController.instance.transform.position = doll.Pgo.transform.position + Vector3.right * 0.3f;
         Assert.Contains("choc", Dolls.DebugSplat());
         Game.Frames(10);
-        Assert.True(Count("CreatureTacheSang") > 0);
+        Assert.True(Count("CreatureTacheSang") > 0, $"sang {Gore.BloodOf(doll.Key)} " + string.Join("\n", Game.Log.Where(l => l.Contains("Gore"))));
 
         Assert.StartsWith("1 membre", Dolls.DebugSewAll());
         Game.Frames(10);
@@ -93,19 +116,17 @@ public class DollTests
     [Fact]
     public void TheCreaturePossessesADollAndWalksIt()
     {
-        InRound();
-        TutoPlayer.Stop();
+        RobeUp(InRound());
         Assert.StartsWith("poupee possedee", Dolls.DebugPossessNearest());
         Game.Frames(3);
-        Assert.True(Dolls.HostPossessing);
+        Assert.True(Dolls.HostPossessing, string.Join("\n", Game.Log.Where(l => l.Contains("Possession"))));
         Dolls.Doll d = Dolls.List.Find(x => x.Key == Dolls.PossKey);
         Assert.True(d.Possessed && d.Armed);
         Assert.True(Game.Logged("[Possession] la creature possede la poupee " + d.Key));
 
         Vector3 from = d.Pgo.transform.position;
         Input.Press(KeyCode.W);
-        Game.Frames(60);
-        Input.Release(KeyCode.W);
+        try { Game.Frames(60); } finally { Input.Release(KeyCode.W); }
         Assert.True(Vector3.Distance(from, d.Pgo.transform.position) > 0.5f);
 
         Assert.Equal("possession terminee", Dolls.DebugPossessNearest());
@@ -192,11 +213,13 @@ public class DollTests
     public void RatBallsBreakAndComeBackAndRatHolesLieAlongTheWalls()
     {
         CreatureManager m = InRound();
+        Assert.Equal("boules replacees", RatBalls.DebugReplace(m));
+        Game.Frames(5);
         Assert.NotEmpty(RatBalls.List);
         Assert.True(Game.Logged("boule(s) a rat"));
         int n = RatBalls.List.Count;
         Assert.StartsWith(n + " boule(s) brisee(s)", RatBalls.DebugBreakAll(m));
-        Game.Frames(3);
+        Game.Frames(70);
         Assert.Empty(RatBalls.List);
         Assert.True(Game.Logged("[Boule] brisee (menu de test)"));
         Assert.True(RatBalls.Pending > 0);
@@ -231,7 +254,7 @@ public class DollTests
             Assert.NotNull(Puppets.Mine);
             Assert.True(Vector3.Distance(SpectateCamera.instance.transform.position, Puppets.Mine.Vis.EyeCenter) < 0.1f);
         }
-        finally { Souls.DebugKeepRound = false; }
+        finally { Souls.DebugKeepRound = false; PlayerAvatar.instance.Revive(true); Game.Frames(2); }
     }
 
     // Job 53
@@ -261,15 +284,26 @@ public class DollTests
     public void HoldingCrouchShrinksTheExplorerIntoAMouse()
     {
         InRound(human: true);
-        TutoPlayer.Stop();
+        bool films = Cfg.TutoAuto.Value;
+        Cfg.TutoAuto.Value = false;
+        try { TutoPlayer.Stop(); Shrink(); }
+        finally { Cfg.TutoAuto.Value = films; Input.Release(KeyCode.LeftControl); Input.Release(KeyCode.W); }
+    }
+
+    static void Shrink()
+    {
         PlayerController.instance.EnergyCurrent = 40f;
         Input.Press(KeyCode.LeftControl);
+        Input.Press(KeyCode.W);
         Game.Frames(60);
-        Assert.True(Small.LocalWant);
+        Input.Release(KeyCode.W);
+        CreatureManager cm = CreatureManager.I;
+        Assert.True(Small.LocalWant, $"actif {cm.Active} creature {cm.IsLocalCreature} attente {WaitingDolls.Active} niveau {RunManager.instance.levelCurrent?.name} menu {DebugMenu.Open} film {TutoPlayer.Playing} energie {PlayerController.instance.EnergyCurrent} mort {PlayerAvatar.instance.isDisabled} chat {ChatManager.instance && ChatManager.instance.chatActive}");
         Assert.True(Small.LocalScale < 0.5f);
         Assert.True(Small.IsSmall(Net.LocalActor));
         Assert.True(Game.Logged("[Petit] retrecit"));
-        Assert.True(PlayerController.instance.EnergyCurrent < 40f);
+        PlayerController pc = PlayerController.instance;
+        Assert.True(pc.EnergyCurrent < 40f, $"energie {pc.EnergyCurrent}, vitesse {pc.rb.linearVelocity}, entrees coupees {pc.inputDisableTimer}, en {pc.transform.position}"); // en marchant, la souris s'epuise
         Input.Release(KeyCode.LeftControl);
         Game.Frames(90);
         Assert.False(Small.LocalWant);

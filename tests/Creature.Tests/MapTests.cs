@@ -217,9 +217,12 @@ public class Map
         AsExplorer(m, () =>
         {
             Assert.False(m.IsLocalCreature);
-            TutoPlayer.Stop();
+            DebugMenu.Open = false;   // le clic droit ne sert pas a la lampe menu ouvert
+            bool wasOff = Lamp.LocalOff;
             Input.Click(1);
             Game.Frames(2);
+            Assert.True(Lamp.LocalOff != wasOff, $"menu={DebugMenu.Open} tuto={TutoPlayer.Playing} chat={ChatManager.instance && ChatManager.instance.chatActive} page={MenuManager.instance && MenuManager.instance.currentMenuPage} dead={PlayerAvatar.instance.isDisabled}");
+            if (wasOff) { Input.Click(1); Game.Frames(2); }
             Assert.True(Lamp.LocalOff);
             Assert.True(PlayerAvatar.instance.flashlightController.hideFlashlight);
             Assert.True(Game.Logged("[Lampe] eteinte"));

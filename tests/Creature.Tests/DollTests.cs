@@ -16,15 +16,15 @@ public class DollTests
     static CreatureManager InRound(bool human = false)
     {
         Game.Boot();
+        DebugMenu.Open = false;   // un menu de test laisse ouvert coupe les entrees
         CreatureManager m = CreatureManager.I;
         if (ours && LevelGenerator.Instance == ours && m && m.Active && m.IsHost && m.IsLocalCreature != human
             && !m.Host.ExplorersWon && !m.Host.CreatureWon && Dolls.List.Count >= 2 && PlayerAvatar.instance && !PlayerAvatar.instance.isDisabled)
             return m;
-        bool role = Cfg.SoloHumain.Value;
         float gens = Cfg.GenNombre.V;
-        Cfg.SoloHumain.Value = human;
+        Cfg.SoloHumain.Value = human;   // le reglage reste celui de la manche en cours
         Cfg.GenNombre.Save(2f);
-        try { m = Game.Round(120); } finally { Cfg.GenNombre.Save(gens); Cfg.SoloHumain.Value = role; }
+        try { m = Game.Round(120); } finally { Cfg.GenNombre.Save(gens); }
         ours = LevelGenerator.Instance;
         return m;
     }

@@ -5,6 +5,7 @@ using NorteRix;
 using UnityEngine;
 using Xunit;
 
+[Fresh]
 public class CreatureTests
 {
     static CreatureManager m;

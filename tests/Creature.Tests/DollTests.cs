@@ -5,6 +5,7 @@ using NorteRix;
 using UnityEngine;
 using Xunit;
 
+[Fresh]
 public class DollTests
 {
     // A round costs seconds to build: these tests share the last one they started, while the
@@ -263,7 +264,7 @@ public class DollTests
     {
         CreatureManager m = InRound();
         Assert.EndsWith("apparu devant toi", Minis.DebugSpawnInFront(m));
-        Game.Frames(60);
+        Game.Frames(5);   // peu d'images : la lampe d'un bot qui le fixerait le renverrait
         Assert.True(Minis.Present > 0);
         Assert.StartsWith("#", Minis.DebugCatch(m));
         Game.Frames(10);

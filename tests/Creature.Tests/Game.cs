@@ -1,16 +1,19 @@
 // The example host's stand-in game, booted once for the whole test run (Unity, the game and the
 // mod keep global state, so the tests run one after the other).
-using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using NorteRix;
+using Photon.Pun;
 using UnityEngine;
 using Xunit;
+using Xunit.Sdk;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 internal static class Game
 {
     internal static string Dir;
+    static string cfgPath, cfgText;
 
     internal static void Boot()
     {
@@ -18,6 +21,23 @@ internal static class Game
         Dir = Path.Combine(Path.GetTempPath(), "creature-tests-" + System.Guid.NewGuid().ToString("N"));
         StandInGame.Boot(Dir);
         EngineLoop.Step();
+        cfgPath = Path.Combine(Dir, "BepInEx", "config", "Creature.cfg");
+        cfgText = File.ReadAllText(cfgPath);
+    }
+
+    /// <summary>What one test may leave behind is undone before the next: the config file as the
+    /// plugin wrote it, the test menu and the film closed, no key held, no Photon room.</summary>
+    internal static void Fresh()
+    {
+        Boot();
+        File.WriteAllText(cfgPath, cfgText);
+        Cfg.ReloadLocal();
+        DebugMenu.Open = false;
+        TutoPlayer.Stop();
+        // Une fin de film programmee par la victoire d'un test precedent ne part pas dans le suivant.
+        typeof(TutoPlayer).GetField("endingAt", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, -1f);
+        Input.Reset();
+        if (PhotonNetwork.InRoom) PhotonOffline.LeaveRoom();
     }
 
     /// <summary>A new run level (a solo round unless the config says otherwise), after a few frames.</summary>
@@ -43,4 +63,10 @@ internal static class Game
     internal static string[] Log => BepInEx.Logging.Logger.GetLines();
 
     internal static bool Logged(string part) => System.Array.Exists(Log, l => l.Contains(part));
+}
+
+/// <summary>Runs Game.Fresh before each test of the class.</summary>
+internal sealed class FreshAttribute : BeforeAfterTestAttribute
+{
+    public override void Before(MethodInfo methodUnderTest) => Game.Fresh();
 }

@@ -5,6 +5,7 @@ using NorteRix;
 using UnityEngine;
 using Xunit;
 
+[Fresh]
 public class Map
 {
     // Runs frames with a longer time step, for waits counted in seconds.
@@ -251,6 +252,7 @@ public class Map
         try
         {
             TutoPlayer.Stop();
+            Seconds(0.5f);   // la camera de la creature garde la vue 0.3 s apres le changement de role
             Assert.Equal("devant le livre (E pour lire)", LoreBook.DebugTeleport());
             Camera.main.transform.SetPositionAndRotation(PlayerAvatar.instance.transform.position + Vector3.up * 1.5f,
                 Quaternion.LookRotation(LoreBook.BookPoint - (PlayerAvatar.instance.transform.position + Vector3.up * 1.5f)));
@@ -359,6 +361,7 @@ public class Map
         try
         {
             TutoPlayer.Stop();
+            Seconds(0.5f);   // la camera de la creature garde la vue 0.3 s apres le changement de role
             Assert.Equal("plan bleu : vise l'endroit voulu", Telepods.DebugPosePlan());
             Assert.True(Blueprint.Active);
             // Vise le sol du camion, pres de la porte.

@@ -14,6 +14,7 @@ using Photon.Realtime;
 using UnityEngine;
 using Xunit;
 
+[Fresh]
 public class Network
 {
     // Les messages affiches par le HUD (Hud.Message).

@@ -8,6 +8,7 @@ using NorteRix;
 using UnityEngine;
 using Xunit;
 
+[Fresh]
 public class Rules : System.IDisposable
 {
     readonly bool tuto;
@@ -266,7 +267,7 @@ public class Rules : System.IDisposable
         Input.Press(KeyCode.F11);
         EngineLoop.Run(20, 0.2f);   // 4 s
         Assert.False(DebugMenu.Open);
-        EngineLoop.Run(6, 0.2f);
+        EngineLoop.Run(7, 0.2f);   // 5.4 s, au-dela des 5 s malgre l'arrondi des temps
         Assert.True(DebugMenu.Open);
         Input.Release(KeyCode.F11);
         Game.Frames(2);

@@ -6,6 +6,7 @@ using NorteRix;
 using UnityEngine;
 using Xunit;
 
+[Fresh]
 public class Screens : System.IDisposable
 {
     readonly bool tutoAuto;

@@ -30,17 +30,8 @@ namespace Photon.Realtime
         /// </summary>
         public bool SetCustomProperties(Hashtable propertiesToSet, Hashtable expectedValues = null)
         {
-            if (propertiesToSet == null || propertiesToSet.Count == 0) return false;
-            if (expectedValues != null)
-                foreach (var kv in expectedValues)
-                    if (!Equals(CustomProperties[kv.Key], kv.Value)) return false;
-            var changed = new Hashtable();
-            foreach (var kv in propertiesToSet)
-            {
-                if (kv.Value == null) CustomProperties.Remove(kv.Key);
-                else CustomProperties[kv.Key] = kv.Value;
-                changed[kv.Key] = kv.Value;
-            }
+            Hashtable changed = Room.Merge(CustomProperties, propertiesToSet, expectedValues);
+            if (changed == null) return false;
             if (room != null) Photon.Pun.PhotonNetwork.OnPlayerPropertiesChanged(this, changed);
             return true;
         }

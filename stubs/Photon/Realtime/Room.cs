@@ -30,19 +30,28 @@ namespace Photon.Realtime
         /// <summary>Merges the properties (a null value removes the key) and tells the callbacks.</summary>
         public bool SetCustomProperties(Hashtable propertiesToSet, Hashtable expectedProperties = null)
         {
-            if (propertiesToSet == null || propertiesToSet.Count == 0) return false;
-            if (expectedProperties != null)
-                foreach (var kv in expectedProperties)
-                    if (!Equals(CustomProperties[kv.Key], kv.Value)) return false;
+            Hashtable changed = Merge(CustomProperties, propertiesToSet, expectedProperties);
+            if (changed == null) return false;
+            Photon.Pun.PhotonNetwork.OnRoomPropertiesChanged(this, changed);
+            return true;
+        }
+
+        /// <summary>Merges properties into target when target holds the expected values (a null
+        /// value removes the key); returns the changed keys, or null when nothing was set.</summary>
+        internal static Hashtable Merge(Hashtable target, Hashtable propertiesToSet, Hashtable expected)
+        {
+            if (propertiesToSet == null || propertiesToSet.Count == 0) return null;
+            if (expected != null)
+                foreach (var kv in expected)
+                    if (!Equals(target[kv.Key], kv.Value)) return null;
             var changed = new Hashtable();
             foreach (var kv in propertiesToSet)
             {
-                if (kv.Value == null) CustomProperties.Remove(kv.Key);
-                else CustomProperties[kv.Key] = kv.Value;
+                if (kv.Value == null) target.Remove(kv.Key);
+                else target[kv.Key] = kv.Value;
                 changed[kv.Key] = kv.Value;
             }
-            Photon.Pun.PhotonNetwork.OnRoomPropertiesChanged(this, changed);
-            return true;
+            return changed;
         }
 
         internal void Add(Player p) { p.room = this; players[p.ActorNumber] = p; }

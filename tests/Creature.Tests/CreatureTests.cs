@@ -18,7 +18,7 @@ public class CreatureTests
         Game.Boot();
         m = CreatureManager.I;
         // (Les autres tests peuvent laisser un joueur mort, un role humain, le menu de test ouvert.)
-        if (fresh || !m.Active || !m.IsLocalCreature || m.Bots.Ended || RunManager.instance.levelCurrent != StandInGame.RunLevel
+        if (fresh || !m.Active || !m.IsLocalCreature || m.Bots.Ended || m.Host.ExplorersWon || RunManager.instance.levelCurrent != StandInGame.RunLevel
             || !PlayerAvatar.instance || PlayerAvatar.instance.isDisabled)
         {
             Cfg.SoloHumain.Value = false;
@@ -34,6 +34,8 @@ public class CreatureTests
             Fast(100);
         }
         m.Host.DebugResetCooldowns();
+        // La lumiere des lampes prise aux tests precedents ne l'aveugle pas dans celui-ci.
+        typeof(HostLogic).GetField("exposure", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(m.Host, 0f);
         return m;
     }
 
@@ -46,7 +48,8 @@ public class CreatureTests
         return false;
     }
 
-    /// <summary>A bot held in the hall (it walks there under control if needed).</summary>
+    /// <summary>A bot held in the hall (set down there if needed: the stand-in's doors do not swing
+    /// open for a bot that pushes them).</summary>
     static int Explorer()
     {
         if (!m.Bots.Ids().Any()) { m.Bots.Respawn(m); Game.Frames(5); }
@@ -56,8 +59,9 @@ public class CreatureTests
         m.Bots.TryGet(id, out Vector3 at, out _);
         if (at.x <= 16f || at.x >= 32f || Mathf.Abs(at.z) >= 5f)
         {
-            m.Bots.Control(id, new Vector3(20f, 0f, -1f));
-            for (int i = 0; i < 400 && !m.Bots.ControlDone(id); i++) Fast(1);
+            Object.FindObjectsByType<UnityEngine.AI.NavMeshAgent>(FindObjectsSortMode.None)
+                .OrderBy(a => Vector3.Distance(a.transform.position, at)).First().Warp(new Vector3(20f, 0f, -1f));
+            Game.Frames(2);
             m.Bots.TryGet(id, out at, out _);
         }
         m.Bots.Control(id, at);
@@ -208,7 +212,7 @@ public class CreatureTests
         Place(at, at + Vector3.right);
         Input.PressMouse(1);
         Game.Frames(20);
-        Assert.True(m.FocusWarning);              // preavis : les explorateurs sont prevenus
+        Assert.True(m.FocusWarning, $"etat {Robe.currentState} apparue {Robe.enemy.EnemyParent.Spawned} aveugle {typeof(HostLogic).GetField("blind", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(m.Host)} gagne {m.Host.ExplorersWon} en {Robe.transform.position}");              // preavis : les explorateurs sont prevenus
         Assert.False(m.FocusActive || m.Host.HearAll);
         Assert.True(m.FocusPreLeft > 0f);
         Input.Press(KeyCode.W);                   // figee pendant la concentration
@@ -454,7 +458,8 @@ public class CreatureTests
         Game.Frames(2);
         Assert.False(voice.audioSource.GetComponent<AudioEchoFilter>().enabled);
 
-        // Yeux rouges selon la cruaute (forcee par le menu de test), rendus a zero ensuite.
+        // Yeux rouges selon la cruaute (forcee par le menu de test), rendus a la vraie ensuite
+        // (nulle, ou montee par les coups des tests precedents).
         PlayerHealth health = PlayerAvatar.instance.playerHealth;
         RedEyes.DebugLevel = 0.9f;
         try
@@ -465,7 +470,8 @@ public class CreatureTests
         }
         finally { RedEyes.DebugLevel = -1f; }
         Game.Frames(2);
-        Assert.Equal(0f, health.eyeMaterial.GetFloat(health.materialHurtAmount));
+        Assert.Equal(RedEyes.K <= 0.001f, health.eyeMaterial.GetFloat(health.materialHurtAmount) == 0f);
+        Assert.Equal(Mathf.Clamp01((RedEyes.K - 0.45f) / 0.4f), health.pupilMaterial.GetFloat(health.materialHurtAmount), 3);
 
         // Skin de la Robe : ses images lues (ou, sans elles, l'apparence du jeu gardee), sans erreur.
         Assert.True(Game.Logged("[Skin] textures Soeur Agathe chargees") || Game.Logged("[Skin] texture de Soeur Agathe introuvable"));

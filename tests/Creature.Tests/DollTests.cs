@@ -266,7 +266,11 @@ public class DollTests
         Assert.EndsWith("apparu devant toi", Minis.DebugSpawnInFront(m));
         Game.Frames(5);   // peu d'images : la lampe d'un bot qui le fixerait le renverrait
         Assert.True(Minis.Present > 0);
-        Assert.StartsWith("#", Minis.DebugCatch(m));
+        // Le trajet est tire au hasard parmi les points du niveau (14 essais par passe) : sur le
+        // petit niveau de remplacement, un tirage peut tout manquer, le suivant reussit.
+        string caught = Minis.DebugCatch(m);
+        for (int i = 0; i < 5 && !caught.StartsWith("#"); i++) caught = Minis.DebugCatch(m);
+        Assert.StartsWith("#", caught);
         Game.Frames(10);
         Assert.Contains(Minis.List, x => x.State == Minis.St.Carry);
         Minis.DebugRemoveAll(m);

@@ -19,6 +19,8 @@ internal static class Game
     {
         if (Dir != null) return;
         Dir = Path.Combine(Path.GetTempPath(), "creature-tests-" + System.Guid.NewGuid().ToString("N"));
+        // Les memes tirages d'une execution a l'autre (le moteur, lui, part d'une graine au hasard).
+        UnityEngine.Random.InitState(int.Parse(System.Environment.GetEnvironmentVariable("CREATURE_SEED") ?? "1"));
         StandInGame.Boot(Dir);
         EngineLoop.Step();
         cfgPath = Path.Combine(Dir, "BepInEx", "config", "Creature.cfg");

@@ -318,7 +318,9 @@ public class Screens : System.IDisposable
     {
         StandInGame.Go(StandInGame.MainMenu);
         AudioSource music = null;
-        for (int i = 0; i < 600 && !(music && music.isPlaying); i++)
+        // La musique est composee sur un autre fil : on l'attend en temps reel (machine lente).
+        var clock = System.Diagnostics.Stopwatch.StartNew();
+        for (int i = 0; (i < 600 || clock.Elapsed.TotalSeconds < 120) && !(music && music.isPlaying); i++)
         {
             Game.Frames(1);
             music = Field<AudioSource>(typeof(MenuMusic), "src");

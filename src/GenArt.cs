@@ -793,23 +793,7 @@ namespace NorteRix
         /// BuildTextures doit avoir tourne. Differences centrees, bornees aux bords de l'atlas,
         /// -1..1 code en 0..1 (comme PuppetArt).
         /// </summary>
-        public static float[] NormalMap(float strength)
-        {
-            var nm = new float[S * S * 3];
-            for (int y = 0; y < S; y++)
-                for (int x = 0; x < S; x++)
-                {
-                    float hL = Hgt[y * S + Math.Max(0, x - 1)], hR = Hgt[y * S + Math.Min(S - 1, x + 1)];
-                    float hU = Hgt[Math.Max(0, y - 1) * S + x], hD = Hgt[Math.Min(S - 1, y + 1) * S + x];
-                    float dx = (hL - hR) * strength, dy = (hU - hD) * strength;
-                    float len = (float)Math.Sqrt(dx * dx + dy * dy + 1f);
-                    int k = (y * S + x) * 3;
-                    nm[k] = dx / len * 0.5f + 0.5f;
-                    nm[k + 1] = dy / len * 0.5f + 0.5f;
-                    nm[k + 2] = 1f / len * 0.5f + 0.5f;
-                }
-            return nm;
-        }
+        public static float[] NormalMap(float strength) => PuppetArt.NormalMap(Hgt, S, strength);
 
         // ---------- bruit et dessin ----------
         static float Hash(int x, int y, int s)

@@ -660,7 +660,10 @@ namespace NorteRix
         /// BuildTextures must have run first. This uses central differences, clamped at the atlas
         /// edges, and encodes -1..1 as 0..1.
         /// </summary>
-        public static float[] NormalMap(float strength)
+        public static float[] NormalMap(float strength) => NormalMap(Hgt, S, strength);
+
+        /// <summary>The same for any square height field of side S (GenArt's atlas too).</summary>
+        internal static float[] NormalMap(float[] Hgt, int S, float strength)
         {
             var nm = new float[S * S * 3];
             for (int y = 0; y < S; y++)

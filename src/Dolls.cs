@@ -360,6 +360,7 @@ namespace NorteRix {
                         try { pgo.DestroyPhysGrabObject(); Plugin.Log.LogInfo(string.Format("Creature : [Poupee] {0} : il ne reste rien du corps pourri", d.Key)); }
                         catch (Exception e) { Plugin.Log.LogWarning("Creature : [Poupee] destruction impossible : " + e.Message); }
                     }
+                    continue;
                 } else if (d.Soulless) {
                     // sans ame : deposee, elle brule sur le bucher
                     if (d.PyreT0 < 0f && banked && !held) {

@@ -1727,10 +1727,10 @@ namespace NorteRix
                     bool noisy = HearAll
                         ? spd > 0.5f
                         : spd > 0.6f && ((p.isSprinting && !TinyQuiet(actor)) || !(quietMover || WalkSilent) || RatBalls.IsRiding(actor));
-                    bool canHide = !noisy && !(revealT.TryGetValue(actor, out float rv) && rv > 0f);
+                    bool canHide = !noisy && !watched.Contains(actor) && !(revealT.TryGetValue(actor, out float rv) && rv > 0f);
                     float still = canHide ? (stillTime.TryGetValue(actor, out float sv) ? sv + dt : dt) : 0f;
                     stillTime[actor] = still;
-                    // Stillness builds only while quiet and not revealed. A player hides after
+                    // Stillness builds only while quiet, unwatched and not revealed. A player hides after
                     // DelaiEntreeCachette seconds.
                     bool hide = canHide && still >= Cfg.DelaiEntreeCachette.V;
                     if (hide != hidden.Contains(actor))
@@ -2658,7 +2658,7 @@ namespace NorteRix
             // ChangeLevel runs.
             if (CreatureWon && RunManager.instance && RunManager.instance.levelsCompleted > 0) { RunManager.instance.levelsCompleted--; }
             Lobby.WaitingRoomRequested = true;
-            try { RunManager.instance.ChangeLevel(true, false, RunManager.ChangeLevelType.Normal); }
+            try { RunManager.instance.ChangeLevel(true, true, RunManager.ChangeLevelType.Normal); }
             catch (System.Exception ex) { Plugin.Log.LogWarning("Creature : passage a la salle d'attente impossible (" + ex.Message + ")"); }
         }
 

@@ -318,6 +318,35 @@ public class CreatureTests
         Assert.Equal(Net.LocalActor, m.CreatureActor);
     }
 
+    // Job 11: in a room, an explorer still and quiet in the creature's view is watched and stays
+    // visible (VuEmpecheCachette); out of its view, or with the setting off, he hides.
+    [Fact]
+    public void AnExplorerInTheCreaturesViewCannotHide()
+    {
+        try
+        {
+            PlayerAvatar bob = Game.RoundWithBob(new Vector3(20f, 0f, 2f));
+            m = CreatureManager.I;
+            Assert.Equal(1, m.CreatureActor);
+            m.Host.DebugSpawnRobeNow();
+            Fast(100);
+            Place(new Vector3(15f, 0f, 2f), bob.transform.position);
+            Fast(20);
+            Assert.Contains(2, m.Watched);
+            Assert.DoesNotContain(2, m.Hidden);
+            Place(new Vector3(15f, 0f, 2f), new Vector3(10f, 0f, 2f));   // elle se detourne
+            Fast(20);
+            Assert.Contains(2, m.Hidden);
+            Place(new Vector3(15f, 0f, 2f), bob.transform.position);
+            Fast(20);
+            Assert.DoesNotContain(2, m.Hidden);
+            Cfg.VuEmpecheCachette.V = 0f;
+            Fast(20);
+            Assert.Contains(2, m.Hidden);
+        }
+        finally { Photon.Pun.PhotonOffline.LeaveRoom(); }
+    }
+
     [Fact]
     public void DoorsHoldTheRobeTheExtractionRoomKeepsItOutAndItIsUnstuck()
     {

@@ -74,6 +74,20 @@ public class DollTests
         Dolls.DebugHold(null);
         Assert.True(Game.Logged("maintenue sous l'eau benite"));
         Assert.True(Game.Logged("noyee dans l'eau benite : elle perd son ame"));
+
+        // Une POSSEDANTE noyee pourrit, meme tenue en main, puis son corps disparait.
+        Hantise.DebugNext = 1;
+        Dolls.DebugHold(font + Vector3.up * (Pyre.WaterH - 0.06f));
+        for (int i = 0; i < 600 && !Dolls.List.Exists(d => d.Rotten); i++) Game.Frames(1);
+        Dolls.Doll rot = Dolls.List.Find(d => d.Rotten);
+        PlayerAvatar.instance.physGrabber.GrabStart(rot.Pgo);
+        int seen = Game.Log.Length;
+        Game.Frames(60);
+        Assert.Equal(11, rot.St);   // pourrit
+        Assert.DoesNotContain(Game.Log.Skip(seen), l => l.Contains("[Poupee] " + rot.Key + " ") && l.EndsWith("-> portee"));
+        Game.Frames(300);
+        PlayerAvatar.instance.physGrabber.ReleaseObject();
+        Assert.True(Game.Logged(rot.Key + " : il ne reste rien du corps pourri"));
     }
 
     // Job 46

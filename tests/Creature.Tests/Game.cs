@@ -51,6 +51,28 @@ internal static class Game
         return CreatureManager.I;
     }
 
+    /// <summary>A room where the host plays the creature against Bob (actor 2, with the mod), and
+    /// a new round; Bob's avatar stands at the given spot. The caller leaves the room.</summary>
+    internal static PlayerAvatar RoundWithBob(Vector3 at)
+    {
+        Cfg.JoueurCreature.Value = "Hote";
+        PhotonOffline.JoinRoom("Bob");
+        var bob = PhotonOffline.AddPlayer("Bob");
+        bob.CustomProperties["norteRix"] = Plugin.Version;   // le mod de Bob se declare
+        Frames(2);
+        Cfg.TutoAuto.Value = false;
+        Round(10);
+        // Les avatars que le jeu fait apparaitre par le reseau (ViewID = acteur * 1000 + n).
+        PlayerAvatar.instance.photonView.ViewID = 1001;
+        var go = new GameObject("Player Bob");
+        go.transform.position = at;
+        go.AddComponent<PhotonView>().ViewID = 2001;
+        go.AddComponent<PlayerHealth>();
+        PlayerAvatar avatar = go.AddComponent<PlayerAvatar>();
+        avatar.playerName = "Bob";
+        return avatar;
+    }
+
     internal static void Frames(int n) => EngineLoop.Run(n);
 
     /// <summary>Taps a key for one frame, then runs the given frames.</summary>

@@ -109,7 +109,7 @@ public class Rules : System.IDisposable
         }
         finally { RunManager.LevelBuilder = build; }
         Assert.True(asked);
-        Assert.NotEqual(StandInGame.RunLevel, RunManager.instance.levelCurrent);
+        Assert.Same(StandInGame.Arena, RunManager.instance.levelCurrent);
     }
 
     // Job 16: with one bot left standing, the last-stand timer runs out and the creature wins;
@@ -329,8 +329,8 @@ public class Rules : System.IDisposable
     {
         GameHud();
         CreatureManager m = Round(human: false);
-        Lobby.WaitingRoomRequested = true;   // comme HostLogic.EndRoundTick
-        RunManager.instance.ChangeLevel(false, true);   // le jeu mene a l'arene
+        m.Host.DebugExplorersWin();   // la fin de manche mene a l'arene
+        Assert.True(Until(() => SemiFunc.RunIsArena(), 60, 0.25f));
         Game.Frames(2);
         Assert.True(WaitingDolls.Active);
         Assert.False(m.Active);
@@ -355,25 +355,12 @@ public class Rules : System.IDisposable
     public void CreatureWinsWhenEveryExplorerIsDown()
     {
         string choice = Cfg.JoueurCreature.Value;
-        Cfg.JoueurCreature.Value = "Hote";
-        Photon.Pun.PhotonOffline.JoinRoom("Regles");
         try
         {
-            var bob = Photon.Pun.PhotonOffline.AddPlayer("Bob");
-            bob.CustomProperties["norteRix"] = "3.10.1";   // le mod de Bob se declare
-            Game.Frames(2);
-            Cfg.TutoAuto.Value = false;
-            CreatureManager m = Game.Round(10);
+            PlayerAvatar avatar = Game.RoundWithBob(new Vector3(20f, 0f, 2f));
+            CreatureManager m = CreatureManager.I;
             Assert.True(m.Active, string.Join("\n", Game.Log.TakeLast(10)));
             Assert.Equal(1, m.CreatureActor);
-            // Les avatars que le jeu fait apparaitre par le reseau (ViewID = acteur * 1000 + n).
-            PlayerAvatar.instance.photonView.ViewID = 1001;
-            var go = new GameObject("Player Bob");
-            go.transform.position = new Vector3(20f, 0f, 2f);
-            go.AddComponent<Photon.Pun.PhotonView>().ViewID = 2001;
-            go.AddComponent<PlayerHealth>();
-            PlayerAvatar avatar = go.AddComponent<PlayerAvatar>();
-            avatar.playerName = "Bob";
             Game.Frames(40);
             Assert.False(m.Host.CreatureWon);
             int completed = RunManager.instance.levelsCompleted;

@@ -396,13 +396,14 @@ public class Screens : System.IDisposable
         Assert.Equal(Net.LocalActor, Lobby.Volunteer);
 
         // Fin de manche : salle d'attente dans l'arene, decompte, poupees, musique de fin, banniere Twitch.
-        Lobby.WaitingRoomRequested = true;
-        StandInGame.Go(StandInGame.Arena);
+        Round(false).Host.DebugExplorersWin();
+        for (int i = 0; i < 60 && !SemiFunc.RunIsArena(); i++) EngineLoop.Run(1, 0.25f);
         Game.Frames(10);
         Assert.True(Lobby.IsWaitingRoom && WaitingDolls.Active);
         Assert.True(Lobby.TimeLeft > 0f);
         Assert.True(HUD.instance == null || HUD.instance.hidden);
         Assert.True(EndMusic.Hold);
+        TutoPlayer.Stop();   // le film de fin de manche, passe
         Game.Frames(300);
         Assert.True(Field<float>(typeof(TwitchPromo), "shownAt") >= 0f);
         Lobby.DebugStartNow();

@@ -1,11 +1,10 @@
 // Stand-in for Unity's UnityEngine.Time (advanced by EngineLoop.Step).
-using System.Diagnostics;
 
 namespace UnityEngine
 {
     public static class Time
     {
-        static readonly Stopwatch clock = Stopwatch.StartNew();
+        static double s_Realtime;   // jamais remis à zéro, comme dans Unity
         static float s_Time, s_UnscaledTime, s_DeltaTime, s_UnscaledDeltaTime, s_FixedTime, s_FixedUnscaledTime, s_LevelLoadTime;
         static float s_SmoothDelta = 1f / 60f;
         static bool s_InFixed;
@@ -24,8 +23,8 @@ namespace UnityEngine
         public static float maximumDeltaTime { get; set; } = 1f / 3f;
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; private set; }
-        public static float realtimeSinceStartup => (float)clock.Elapsed.TotalSeconds;
-        public static double realtimeSinceStartupAsDouble => clock.Elapsed.TotalSeconds;
+        public static float realtimeSinceStartup => (float)s_Realtime;
+        public static double realtimeSinceStartupAsDouble => s_Realtime;
         public static float timeSinceLevelLoad => s_Time - s_LevelLoadTime;
         public static float smoothDeltaTime => s_SmoothDelta;
         public static bool inFixedTimeStep => s_InFixed;
@@ -36,6 +35,7 @@ namespace UnityEngine
             frameCount++;
             s_UnscaledDeltaTime = dt;
             s_UnscaledTime += dt;
+            s_Realtime += dt;   // le jeu tourne en temps réel : ce temps suit les images
             s_DeltaTime = System.Math.Min(dt, maximumDeltaTime) * timeScale;
             s_Time += s_DeltaTime;
             s_SmoothDelta = s_SmoothDelta * 0.8f + s_DeltaTime * 0.2f;

@@ -224,9 +224,16 @@ public class FlashlightController : MonoBehaviour
     public Behaviour halo;
     public bool LightActive = true;
     public bool hideFlashlight;
+    private bool hidden;
+
+    private void Start() { if (!PlayerAvatar) PlayerAvatar = GetComponentInParent<PlayerAvatar>(); }
 
     private void Update()
     {
+        // Cachee, la lampe n'est pas allumee ; montree de nouveau, elle se rallume si son joueur vit.
+        if (hideFlashlight) LightActive = false;
+        else if (hidden) LightActive = !(PlayerAvatar && PlayerAvatar.isDisabled);
+        hidden = hideFlashlight;
         bool on = LightActive && !hideFlashlight;
         if (spotlight) spotlight.enabled = on;
         if (mesh) mesh.enabled = !hideFlashlight;
@@ -381,6 +388,7 @@ public class PlayerController : MonoBehaviour
     {
         instance = this;
         if (!rb) rb = GetComponent<Rigidbody>();
+        if (!playerAvatarScript) playerAvatarScript = GetComponent<PlayerAvatar>();
     }
 
     private void Update()
@@ -389,6 +397,8 @@ public class PlayerController : MonoBehaviour
         if (inputDisableTimer > 0f) inputDisableTimer -= dt;
         if (overrideSpeedTimer > 0f) { overrideSpeedTimer -= dt; if (overrideSpeedTimer <= 0f) overrideSpeedMultiplier = 1f; }
         if (inputDisableTimer > 0f || (playerAvatarScript && playerAvatarScript.isDisabled)) { sprinting = false; return; }
+        // Renverse, le corps suit la physique du renversement : la marche ne le mene pas.
+        if (playerAvatarScript && playerAvatarScript.tumble && playerAvatarScript.tumble.isTumbling) { sprinting = false; return; }
         Crouching = SemiFunc.InputHold(InputKey.Crouch) || (toggleCrouch && InputManager.instance && InputManager.instance.InputToggleGet(InputKey.Crouch));
         Vector3 input = new Vector3(SemiFunc.InputMovementX(), 0f, SemiFunc.InputMovementY());
         sprinting = !Crouching && input.sqrMagnitude > 0.01f && EnergyCurrent > 0f && SemiFunc.InputHold(InputKey.Sprint);

@@ -171,11 +171,15 @@ public class DollTests
     {
         CreatureManager m = InRound(human: true);
         Assert.NotEqual(Net.LocalActor, m.CreatureActor);
+        RobeUp(m);   // l'ame traine le possede vers la Robe
+        Vector3 start = PlayerAvatar.instance.transform.position;
         Assert.Equal("possede !", Hantise.DebugPossessMe(m));
         Game.Frames(2);
         Assert.True(Sounding("CreatureSonPoupee"));
         Game.Frames(30);
         Assert.True(Hantise.IsPossessed(Net.LocalActor));
+        Vector3 robe = m.Monster.transform.position;
+        Assert.True(Vector3.Distance(PlayerAvatar.instance.transform.position, robe) < Vector3.Distance(start, robe) - 0.3f);
         Assert.True(Game.Logged("[Hantise] l'ame de la poupee POSSEDE Joueur"));
 
         Hantise.DebugFreeAll(m);

@@ -226,12 +226,14 @@ public class Map
             if (wasOff) { Input.Click(1); Game.Frames(2); }
             Assert.True(Lamp.LocalOff);
             Assert.True(PlayerAvatar.instance.flashlightController.hideFlashlight);
+            Assert.False(PlayerAvatar.instance.flashlightController.LightActive);   // eteinte, elle n'aveugle plus la Robe
             Assert.True(Game.Logged("[Lampe] eteinte"));
             TutoPlayer.Stop();
             Input.Click(1);
             Game.Frames(2);
             Assert.False(Lamp.LocalOff);
             Assert.False(PlayerAvatar.instance.flashlightController.hideFlashlight);
+            Assert.True(PlayerAvatar.instance.flashlightController.LightActive);
         });
     }
 

@@ -117,13 +117,16 @@ public static class StandInGame
         var anim = new GameObject("Robe Anim");
         anim.transform.SetParent(body.transform, false);
         anim.AddComponent<Animator>();
-        anim.AddComponent<EnemyRobeAnim>();
+        body.GetComponent<EnemyRobe>().robeAnim = anim.AddComponent<EnemyRobeAnim>();
         var mesh = new GameObject("Robe Mesh");
         mesh.transform.SetParent(anim.transform, false);
         mesh.transform.localPosition = Vector3.up * 1.1f;
         mesh.transform.localScale = new Vector3(0.8f, 2.2f, 0.8f);
         mesh.AddComponent<MeshFilter>().sharedMesh = GameObject.CreatePrimitive(PrimitiveType.Cube).GetComponent<MeshFilter>().sharedMesh;
-        mesh.AddComponent<MeshRenderer>();
+        // Le materiau de la Robe, nomme comme dans le jeu, avec sa texture de couleur (vierge ici).
+        var robeMat = new Material(Shader.Find("Game/Enemy")) { name = "Enemy - Robe" };
+        robeMat.SetTexture("_AlbedoTexture", new Texture2D(4, 4) { name = "Robe Albedo" });
+        mesh.AddComponent<MeshRenderer>().sharedMaterial = robeMat;
         // Le centre du corps et les yeux, comme sur la Robe du jeu (haute de 2,2 m).
         var center = new GameObject("Center");
         center.transform.SetParent(body.transform, false);
@@ -245,6 +248,7 @@ public static class StandInGame
                     var item = new GameObject(v == 0 ? "Valuable Vase" : v == 1 ? "Valuable Clock" : "Enemy Valuable (Small)");
                     item.transform.position = new Vector3(x - 2f + 2f * v, 0.1f, -3f);
                     Valuable(item, 0.3f, v == 2 ? 100 : 400 + 100 * v);
+                    item.GetComponent<PhotonView>().ViewID = PhotonNetwork.AllocateViewID(true);
                     if (v == 1) item.GetComponent<ValuableObject>().volumeType = ValuableVolume.Type.Medium;
                 }
             // The spots where the game's valuables (and the orbs) can be placed.
@@ -271,7 +275,7 @@ public static class StandInGame
         GameObject door = Box("Door", at, new Vector3(0.1f, 2f, 1.2f));
         door.layer = LayerMask.NameToLayer("PhysGrabObjectHinge");
         door.AddComponent<Rigidbody>().isKinematic = true;
-        door.AddComponent<PhotonView>();
+        door.AddComponent<PhotonView>().ViewID = PhotonNetwork.AllocateViewID(true);   // vue de scene : a la salle
         door.AddComponent<PhysGrabObject>();
         door.AddComponent<PhysGrabObjectImpactDetector>();
         door.AddComponent<HingeJoint>();
@@ -284,7 +288,7 @@ public static class StandInGame
         go.transform.position = at;
         go.AddComponent<Rigidbody>().useGravity = false;
         go.AddComponent<CapsuleCollider>().height = 1.8f;
-        go.AddComponent<PhotonView>();
+        go.AddComponent<PhotonView>().ViewID = PhotonNetwork.AllocateViewID(false);   // au joueur local
         PlayerHealth health = go.AddComponent<PlayerHealth>();
         // Les yeux de l'avatar (materiaux que le jeu donne a PlayerHealth) et sa voix.
         health.eyeMaterial = new Material(Shader.Find("Standard")) { name = "Player Eye" };

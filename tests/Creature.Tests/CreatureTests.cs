@@ -476,6 +476,9 @@ public class CreatureTests
         // Skin de la Robe : ses images lues (ou, sans elles, l'apparence du jeu gardee), sans erreur.
         Assert.True(Game.Logged("[Skin] textures Soeur Agathe chargees") || Game.Logged("[Skin] texture de Soeur Agathe introuvable"));
         Assert.False(Game.Logged("erreur dans [Skin Ombeline]"));
+        // Habillee : l'albedo de son materiau est celui de Soeur Agathe ; son visuel (poupees, mannequin) est trouve.
+        Assert.Equal("CreatureAgatheCouleur", robeMesh.sharedMaterial?.GetTexture("_AlbedoTexture")?.name);
+        Assert.NotNull(WaitingDolls.RobeVisualSource());
         Assert.True(robeMesh.enabled || CreatureManager.FirstPerson);
     }
 }

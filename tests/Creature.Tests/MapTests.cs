@@ -33,6 +33,23 @@ public class Map
         finally { m.ToggleSoloRole(); Cfg.TutoAuto.Value = tuto; }
     }
 
+    /// <summary>Plays the action in a new round of a Photon room with Bob (who has the mod); creature: "Hote" or "Bob".</summary>
+    static void WithBob(string creature, System.Action<Photon.Realtime.Player> act)
+    {
+        Cfg.JoueurCreature.Value = creature;
+        Cfg.TutoAuto.Value = false;
+        Photon.Pun.PhotonOffline.JoinRoom();
+        try
+        {
+            Photon.Realtime.Player bob = Photon.Pun.PhotonOffline.AddPlayer("Bob");
+            bob.CustomProperties[Net.PropKey] = Plugin.Version;
+            Game.Frames(2);
+            Assert.True(Game.Round(10).Active);
+            act(bob);
+        }
+        finally { Photon.Pun.PhotonOffline.LeaveRoom(); round = null; }
+    }
+
     [Fact]
     public void MapIsEnlargedAndTheRoundScaledToItsSize()
     {
@@ -209,6 +226,22 @@ public class Map
         Assert.Equal(1, DoorRepair.DebugRebuildAll());
         Seconds(1f);
         Assert.True(door.GetComponent<Renderer>().enabled);
+        // A deux dans la salle : deux portes arrachees disparaissent, puis Bob (explorateur) remonte chacune.
+        WithBob("Hote", bob =>
+        {
+            Seconds(4f);
+            PhysGrabHinge[] two = Object.FindObjectsByType<PhysGrabHinge>(FindObjectsSortMode.None).Where(h => !h.broken && !h.dead).Take(2).ToArray();
+            foreach (PhysGrabHinge h in two) h.GetComponent<PhysGrabObjectImpactDetector>().DestroyObject();
+            EngineLoop.Step();
+            Assert.All(two, h => Assert.True(h.broken && !h.GetComponent<Renderer>().enabled && !h.GetComponent<Collider>().enabled));
+            foreach (PhysGrabHinge h in two)
+                for (float t = 0f; t < Cfg.ReparationDuree.V + 1f; t += 0.1f)
+                {
+                    Photon.Pun.PhotonOffline.ReceiveEvent(Net.EvRepair, h.GetComponent<Photon.Pun.PhotonView>().ViewID, bob.ActorNumber);
+                    Seconds(0.1f);
+                }
+            Assert.All(two, h => Assert.True(!h.broken && h.GetComponent<Renderer>().enabled && h.GetComponent<Collider>().enabled));
+        });
     }
 
     [Fact]
@@ -398,6 +431,16 @@ public class Map
             Assert.True(Game.Logged("[Yeux des murs] un oeil s'ouvre"));
             Game.Frames(5);
             Assert.StartsWith("Yeux des murs : 1 visible(s)", WallEyes.DebugLine());
+        });
+        // A deux dans la salle, Bob creature : l'hote qui fixe un oeil est nomme, et Bob apprend ou il est.
+        WithBob("Bob", bob =>
+        {
+            int log = Game.Log.Length, sent = Photon.Pun.PhotonOffline.Sent.Count;
+            Camera.main.transform.SetPositionAndRotation(new Vector3(20f, 1.5f, 0f), Quaternion.LookRotation(Vector3.forward));
+            WallEyes.DebugHere();
+            Seconds(2f);
+            Assert.Contains(Game.Log.Skip(log), l => l.Contains($"[Yeux des murs] {PlayerAvatar.instance.playerName} a croise le regard"));
+            Assert.Contains(Photon.Pun.PhotonOffline.Sent.Skip(sent), e => e.Code == 185 && e.Receivers.Contains(bob.ActorNumber) && (int)((object[])e.Content)[2] == 1);
         });
     }
 

@@ -325,7 +325,8 @@ public class CreatureTests
     {
         try
         {
-            PlayerAvatar bob = Game.RoundWithBob(new Vector3(20f, 0f, 2f));
+            Game.RoundWithBob();
+            PlayerAvatar bob = Game.BobAvatar(new Vector3(20f, 0f, 2f));
             m = CreatureManager.I;
             Assert.Equal(1, m.CreatureActor);
             m.Host.DebugSpawnRobeNow();

@@ -51,19 +51,23 @@ internal static class Game
         return CreatureManager.I;
     }
 
-    /// <summary>A room where the host plays the creature against Bob (actor 2, with the mod), and
-    /// a new round; Bob's avatar stands at the given spot. The caller leaves the room.</summary>
-    internal static PlayerAvatar RoundWithBob(Vector3 at)
+    /// <summary>A new round in a Photon room where Bob (actor 2) has the mod; the creature is
+    /// "Hote" or "Bob". The caller leaves the room.</summary>
+    internal static Photon.Realtime.Player RoundWithBob(string creature = "Hote")
     {
-        Cfg.JoueurCreature.Value = "Hote";
+        Cfg.JoueurCreature.Value = creature;
+        Cfg.TutoAuto.Value = false;
         PhotonOffline.JoinRoom("Bob");
         var bob = PhotonOffline.AddPlayer("Bob");
-        bob.CustomProperties["norteRix"] = Plugin.Version;   // le mod de Bob se declare
+        bob.CustomProperties[Net.PropKey] = Plugin.Version;   // le mod de Bob se declare
         Frames(2);
-        Cfg.TutoAuto.Value = false;
         Round(10);
-        // Les avatars que le jeu fait apparaitre par le reseau (ViewID = acteur * 1000 + n).
-        PlayerAvatar.instance.photonView.ViewID = 1001;
+        return bob;
+    }
+
+    /// <summary>Bob's avatar at a spot, as the game spawns it over the network (ViewID = actor * 1000 + n).</summary>
+    internal static PlayerAvatar BobAvatar(Vector3 at)
+    {
         var go = new GameObject("Player Bob");
         go.transform.position = at;
         go.AddComponent<PhotonView>().ViewID = 2001;

@@ -36,15 +36,10 @@ public class Map
     /// <summary>Plays the action in a new round of a Photon room with Bob (who has the mod); creature: "Hote" or "Bob".</summary>
     static void WithBob(string creature, System.Action<Photon.Realtime.Player> act)
     {
-        Cfg.JoueurCreature.Value = creature;
-        Cfg.TutoAuto.Value = false;
-        Photon.Pun.PhotonOffline.JoinRoom();
         try
         {
-            Photon.Realtime.Player bob = Photon.Pun.PhotonOffline.AddPlayer("Bob");
-            bob.CustomProperties[Net.PropKey] = Plugin.Version;
-            Game.Frames(2);
-            Assert.True(Game.Round(10).Active);
+            Photon.Realtime.Player bob = Game.RoundWithBob(creature);
+            Assert.True(CreatureManager.I.Active);
             act(bob);
         }
         finally { Photon.Pun.PhotonOffline.LeaveRoom(); round = null; }

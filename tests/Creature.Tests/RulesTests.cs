@@ -357,7 +357,8 @@ public class Rules : System.IDisposable
         string choice = Cfg.JoueurCreature.Value;
         try
         {
-            PlayerAvatar avatar = Game.RoundWithBob(new Vector3(20f, 0f, 2f));
+            Game.RoundWithBob();
+            PlayerAvatar avatar = Game.BobAvatar(new Vector3(20f, 0f, 2f));
             CreatureManager m = CreatureManager.I;
             Assert.True(m.Active, string.Join("\n", Game.Log.TakeLast(10)));
             Assert.Equal(1, m.CreatureActor);

@@ -217,11 +217,12 @@ public class DollTests
         Cfg.GoreRituel.Save(3f);
         try
         {
+            // La Robe etourdie ne frappe pas : son coup jetterait le joueur hors du cercle.
+            m.Monster.enemy.Stun(12f);
             PlayerController.instance.transform.position = circle;
-            // un coup de la Robe pendant le rituel en retire la moitie : on attend jusqu'a 10 s
             for (int i = 0; i < 20 && !m.Host.ExplorersWon; i++) Game.Frames(30);
         }
-        finally { Cfg.GoreRituel.Save(learn); }
+        finally { Cfg.GoreRituel.Save(learn); m.Monster.enemy.StunTimer = 0f; }
         Assert.True(Game.Logged("[Rituel] Joueur entame le rituel au cercle 0"));
         Assert.True(Game.Logged("[Rituel] ACCOMPLI au cercle 0 par Joueur : la creature est bannie"));
         Assert.True(m.Host.ExplorersWon);

@@ -17,8 +17,9 @@ public class CreatureTests
     {
         Game.Boot();
         m = CreatureManager.I;
-        // (Les autres tests peuvent laisser un joueur mort, un role humain, le menu de test ouvert.)
-        if (fresh || !m.Active || !m.IsLocalCreature || m.Bots.Ended || m.Host.ExplorersWon || RunManager.instance.levelCurrent != StandInGame.RunLevel
+        // (Les autres tests peuvent laisser un joueur mort, un role humain, le menu de test ouvert,
+        // une manche a plusieurs, sans bots.)
+        if (fresh || !m.Active || !m.IsLocalCreature || m.Bots.Ended || m.Bots.Total == 0 || m.Host.ExplorersWon || RunManager.instance.levelCurrent != StandInGame.RunLevel
             || !PlayerAvatar.instance || PlayerAvatar.instance.isDisabled)
         {
             Cfg.SoloHumain.Value = false;

@@ -432,6 +432,7 @@ public class Map
         // A deux dans la salle, Bob creature : l'hote qui fixe un oeil est nomme, et Bob apprend ou il est.
         WithBob("Bob", bob =>
         {
+            Seconds(0.5f);   // la camera de la creature de la manche d'avant la tient encore 0,3 s
             int log = Game.Log.Length, sent = Photon.Pun.PhotonOffline.Sent.Count;
             Camera.main.transform.SetPositionAndRotation(new Vector3(20f, 1.5f, 0f), Quaternion.LookRotation(Vector3.forward));
             WallEyes.DebugHere();

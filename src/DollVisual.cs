@@ -61,8 +61,10 @@ namespace NorteRix
                 {
                     // Renderer.material gives this renderer its own instance, so the red tint
                     // never reaches the shared button material.
-                    evilM[i] = eyes[i].material;
-                    evilC[i] = evilM[i].color;
+                    // When SetSoul already gave this eye a private copy, that copy is shared.
+                    int si = soulM != null ? Array.IndexOf(soulR, eyes[i]) : -1;
+                    evilM[i] = si >= 0 && soulM[si] ? soulM[si] : eyes[i].material;
+                    evilC[i] = si >= 0 && soulM[si] ? soulC[si] : evilM[i].color;
                     evilM[i].EnableKeyword("_EMISSION");
                 }
             }
@@ -257,8 +259,10 @@ namespace NorteRix
                     if (!shared) continue;
                     // The copy is DontSave, so scene unloads never free it; Destroy must release
                     // it.
-                    soulM[i] = new Material(shared) { hideFlags = HideFlags.DontSave };
-                    soulC[i] = shared.color;
+                    // Eyes already given their own instance by SetEvilEyes reuse that instance.
+                    int ei = evilM != null ? eyes.IndexOf(soulR[i]) : -1;
+                    soulM[i] = ei >= 0 && evilM[ei] ? evilM[ei] : new Material(shared) { hideFlags = HideFlags.DontSave };
+                    soulC[i] = ei >= 0 && evilM[ei] ? evilC[ei] : shared.color;
                     // 0.1 is used as the resting gloss when the shader has no _Glossiness.
                     soulG[i] = shared.HasProperty("_Glossiness") ? shared.GetFloat("_Glossiness") : 0.1f;
                     soulEye[i] = eyes.Contains(soulR[i]);

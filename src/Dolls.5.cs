@@ -569,7 +569,7 @@ namespace NorteRix
                 x.TLos = los; x.TLooking = looking; x.TSmall = h.Small;
                 Vector3 v = new Vector3(h.V.x, 0f, h.V.z);
                 x.TRunning = v.magnitude > 3.2f;
-                x.TClosing = fl.sqrMagnitude > 0.01f && Vector3.Dot(v, fl.normalized) < -0.7f;
+                x.TClosing = fl.sqrMagnitude > 0.01f && Vector3.Dot(v, fl.normalized) > 0.7f;
             }
             // LostSightT only moves while the target is in view, so it marks when sight was last
             // had.

@@ -200,7 +200,7 @@ namespace NorteRix
             // 3 segments of 3 m.
             int segs = Mathf.Max(2, Mathf.RoundToInt(len / 2.8f));
             float segLen = len / segs;
-            float dockX = doorFront ? backX : frontX;
+            float dockX = doorFront ? frontX : backX;
             // la position reglee fait autorite ; sinon le segment le plus proche de
             // x = -20.7, loin de la porte
             float vx = -20.2f, best = float.MaxValue;

@@ -225,8 +225,8 @@ namespace NorteRix
             if (grabPhase == 2)
             {
                 debugHoldPos = hold;
-                bool reached = grabWall == Vector3.zero || m.Bots.ControlDone(grabBot)
-                    || Vector3.Distance(new Vector3(bhand.x, 0f, bhand.z), new Vector3(grabStand.x, 0f, grabStand.z)) < 0.8f;
+                bool reached = grabWall != Vector3.zero && (m.Bots.ControlDone(grabBot)
+                    || Vector3.Distance(new Vector3(bhand.x, 0f, bhand.z), new Vector3(grabStand.x, 0f, grabStand.z)) < 0.8f);
                 // Without a wall the bot holds the doll 4 s, then drops it and waits 10 s before
                 // another draw.
                 if (grabWall == Vector3.zero && now - grabT0 > 4f) { Plugin.Log.LogInfo("Creature : [Possession] pas de mur : le bot la lache"); BotGrabStop(m); grabNextCheck = now + 10f; return; }

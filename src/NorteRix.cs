@@ -342,10 +342,12 @@ namespace NorteRix
             for (int row = 0; row < h; row++)
             {
                 string line = rows[row];
-                for (int i = 0; i < w && i < line.Length; i++)
+                for (int i = 0; i < w; i++)
                 {
-                    char ch = line[flip ? w - 1 - i : i];
-                    if (ch == '.') continue;
+                    // A short row is mirrored across the whole width; past its end is transparent.
+                    int j = flip ? w - 1 - i : i;
+                    if (j >= line.Length || line[j] == '.') continue;
+                    char ch = line[j];
                     // '.' is transparent, 'a' is the accent colour and 'A' is the accent at 62%.
                     // flat paints every opaque cell in one colour.
                     uint col = flat.HasValue ? flat.Value : ch == 'a' ? accent : ch == 'A' ? accentSh : TutoSprites.Pal(ch);

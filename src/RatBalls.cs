@@ -464,9 +464,9 @@ namespace NorteRix
                 var b = Find(key);
                 if (b != null) { Undress(b); List.Remove(b); }
                 Shatter((Vector3)a[3]);
-                // Clear local ride state if we were credited or if this was our ball. This also
+                // Clear local ride state if this was our ball. This also
                 // re-arms SendBreak.
-                if (who == Net.LocalActor || key == myBall)
+                if (key == myBall)
                 {
                     myBall = 0;
                     breakSent = false;

@@ -310,8 +310,8 @@ namespace NorteRix
                     // any distance in the square, so it means no stroke yet.
                     float line = 9f;
                     // les trois anneaux, d'épaisseur variable
-                    float w0 = 0.75f + 0.5f * Fbm(ang * 6f + 2, 1.3f, 3);
-                    float w1 = 0.75f + 0.5f * Fbm(ang * 7f + 9, 4.1f, 3);
+                    float w0 = 0.75f + 0.5f * Fbm(Mathf.Cos(ang) * 6f + 2, Mathf.Sin(ang) * 6f + 1.3f, 3);
+                    float w1 = 0.75f + 0.5f * Fbm(Mathf.Cos(ang) * 7f + 9, Mathf.Sin(ang) * 7f + 4.1f, 3);
                     // |r - R| minus a half-width: with w0 between 0.75 and 1.25, the outer ring
                     // reaches 0.011 to 0.019 on each side.
                     float ro = Mathf.Abs(r - RingOut + wob) - 0.015f * w0;

@@ -1314,9 +1314,9 @@ internal static class Telepods
             }
             Vector3 posK = new Vector3(d[0], d[1], d[2]);
             Vector3 posV = new Vector3(d[4], d[5], d[6]);
-            // Same level and the same far position means the machines are already built, so
-            // nothing is rebuilt. The cooldown above was still refreshed.
-            if (level == lv && Ready && (Pods[1].Pos - posV).sqrMagnitude < 0.01f)
+            // Same level and the same positions and home yaw means the machines are already
+            // built, so nothing is rebuilt. The cooldown above was still refreshed.
+            if (level == lv && Ready && (Pods[1].Pos - posV).sqrMagnitude < 0.01f && (Pods[0].Pos - posK).sqrMagnitude < 0.01f && Mathf.Abs(Mathf.DeltaAngle(Pods[0].Yaw, d[3])) < 0.01f)
                 return; // deja les memes ; le chrono reste a jour
             ClearState();
             level = lv;

@@ -687,14 +687,17 @@ namespace NorteRix
         private static AudioClip Pick()
         {
             float[] o = new float[39690];
+            double ph = 0;
             for (int i = 0; i < o.Length; i++)
             {
                 float t = i / 44100f;
                 float u = Mathf.Clamp01(t / 0.25f);
                 // Pitch rises from 1800 to 3200 Hz over 0.25 s, then holds.
                 float f = 1800f + 1400f * u;
-                o[i] = Mathf.Sin(t * 2f * 3.1415927f * f) * Mathf.Exp(-t * 4f) * 0.4f * u
-                     + Mathf.Sin(t * 2f * 3.1415927f * f * 1.5f) * Mathf.Exp(-t * 6f) * 0.15f;
+                ph += f / 44100f;
+                float w = (float)(ph * 2d * Math.PI);
+                o[i] = Mathf.Sin(w) * Mathf.Exp(-t * 4f) * 0.4f * u
+                     + Mathf.Sin(w * 1.5f) * Mathf.Exp(-t * 6f) * 0.15f;
             }
             return Make("TelsarixArme", o, 0.5f);
         }

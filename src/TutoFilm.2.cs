@@ -202,7 +202,7 @@ internal sealed partial class TutoFilm
 	{
 		var p = c.P;
 		const uint Body = 0xD8DCE6, BodyDark = 0x6A6F80;
-		p.Fill(x + 1, y, 10, SY, Body, 1f);
+		p.Fill(x + 1, y, 10, 14, Body, 1f);
 		p.Fill(x, y + 2, 12, 12, Body, 1f);
 		if (pressed) p.Fill(button == 0 ? x + 1 : x + 6, y + 1, 5, 6, c.Acc, 1f);
 		p.Fill(x + 6, y, 1, 7, BodyDark, 1f); // the split between the two buttons

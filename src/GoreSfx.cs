@@ -404,11 +404,13 @@ namespace NorteRix
                 // Each drop lasts 80 ms, and its pitch slides from 1500 to 520 Hz in the first 30
                 // ms.
                 int dn = (int)(Rate * 0.08f);
+                double ph = 0;
                 for (int i = 0; i < dn && s + i < n; i++)
                 {
                     float t = i / (float)Rate;
                     float f = Mathf.Lerp(1500f, 520f, Mathf.Clamp01(t / 0.03f));
-                    d[s + i] += Mathf.Sin(t * 2 * Mathf.PI * f) * Mathf.Exp(-t * 60f);
+                    ph += f / Rate;
+                    d[s + i] += Mathf.Sin((float)(ph * 2 * Mathf.PI)) * Mathf.Exp(-t * 60f);
                 }
             }
             return Make("GoreGouttes", d);

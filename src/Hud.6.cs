@@ -153,7 +153,7 @@ namespace NorteRix
                 float f = Mathf.Lerp(f0, f0 * 0.55f, t / 0.2f); // le boom descend
                 // A 4 ms ramp avoids a click. exp(-22 * 0.2) is about 0.012, so cutting at 0.2 s
                 // is nearly silent.
-                return Mathf.Sin(2f * Mathf.PI * f * t) * Mathf.Exp(-t * 22f) * amp * Mathf.Clamp01(t / 0.004f);
+                return Mathf.Sin(Mathf.PI * (f0 + f) * t) * Mathf.Exp(-t * 22f) * amp * Mathf.Clamp01(t / 0.004f);
             };
             // One beat cycle is 0.62 s at pitch 1. At HeartPitch 1.55 it plays every 0.62 / 1.55 =
             // 0.4 s, about 150 per minute instead of about 97.

@@ -144,6 +144,19 @@ public class DollTests
         try { Game.Frames(60); } finally { Input.Release(KeyCode.W); }
         Assert.True(Vector3.Distance(from, d.Pgo.transform.position) > 0.5f);
 
+        // Au bout est du niveau, aucun mur a 7 m : le bot qui l'y attrape la tient 4 s, puis la lache.
+        int seen = Game.Log.Length;
+        Dolls.DebugMove(d.Pgo.transform.position, new Vector3(48.9f, 0.4f, 0f));
+        for (int i = 0; i < 4800 && !Game.Log.Skip(seen).Any(l => l.Contains("pas de mur") || l.Contains("contre le mur")); i++)
+        {
+            foreach (UnityEngine.AI.NavMeshAgent bot in Object.FindObjectsByType<UnityEngine.AI.NavMeshAgent>(FindObjectsSortMode.None))
+                if (bot.name.StartsWith("CreatureBot")) { bot.transform.position = new Vector3(49.9f, 0f, 0f); bot.Warp(bot.transform.position); }
+            Game.Frames(1);   // les bots restent la, tout pres d'elle
+        }
+        Assert.Contains(Game.Log.Skip(seen), l => l.Contains("attrape la poupee (mur aucun)"));
+        Assert.Contains(Game.Log.Skip(seen), l => l.Contains("pas de mur : le bot la lache"));
+        Assert.DoesNotContain(Game.Log.Skip(seen), l => l.Contains("un bot cogne la poupee contre le mur"));
+
         Assert.Equal("possession terminee", Dolls.DebugPossessNearest());
         Game.Frames(2);
         Assert.False(Dolls.HostPossessing || d.Possessed);

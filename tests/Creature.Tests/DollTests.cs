@@ -263,6 +263,28 @@ public class DollTests
         Assert.True(RatHoles.BlockLeft(0) > 0f);
         RatHoles.DebugClearRubble();
         Assert.Equal(0f, RatHoles.BlockLeft(0));
+
+        // Une autre boule brisee au nom du rat (la derniere qu'il a tenue) ne le sort pas de la sienne.
+        m = InRound(human: true);
+        Cfg.TutoAuto.Value = false;   // le film couperait les entrees
+        TutoPlayer.Stop();
+        RatBalls.DebugSpawnInFront(m, new Vector3(22f, 0f, 2f));
+        RatBalls.DebugSpawnInFront(m, new Vector3(22f, 0f, -2f));
+        RatBalls.Ball ride = RatBalls.List[^2], thrown = RatBalls.List[^1];
+        PlayerAvatar.instance.physGrabber.GrabStart(thrown.Pgo);
+        PlayerAvatar.instance.physGrabber.ReleaseObject();
+        Input.Press(KeyCode.LeftControl);
+        Game.Frames(60);
+        PlayerController.instance.transform.position = ride.Pgo.transform.position;
+        Game.Frames(30);
+        Assert.True(RatBalls.Riding);
+        // lachee de 5 m, elle touche le sol a pres de 10 m/s : brisee comme lancee trop fort
+        thrown.Pgo.Teleport(thrown.Pgo.transform.position + Vector3.up * 5f, Quaternion.identity);
+        Game.Frames(120);
+        Assert.True(Game.Logged("[Boule] brisee (lancee trop fort)"));
+        Assert.True(RatBalls.Riding);
+        Assert.Equal(Net.LocalActor, ride.Rider);
+        Input.Release(KeyCode.LeftControl);
     }
 
     // Job 51

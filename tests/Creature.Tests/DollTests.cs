@@ -88,6 +88,18 @@ public class DollTests
         Game.Frames(300);
         PlayerAvatar.instance.physGrabber.ReleaseObject();
         Assert.True(Game.Logged(rot.Key + " : il ne reste rien du corps pourri"));
+
+        // Un explorateur qui recule vers une poupee, de dos, vient sur elle : elle s'enfuit.
+        InRound(human: true);
+        Cfg.TutoAuto.Value = false; TutoPlayer.Stop();   // un film tiendrait le joueur
+        Dolls.Doll doll = Dolls.List.First(d => d.Pgo && !d.Soulless && !d.Armed);
+        Dolls.DebugMove(doll.Pgo.transform.position, new Vector3(22f, 0.4f, 2f));
+        PlayerController.instance.transform.SetPositionAndRotation(new Vector3(30f, 0f, 2f), Quaternion.LookRotation(Vector3.right));
+        Game.Frames(10);
+        seen = Game.Log.Length;
+        Input.Press(KeyCode.S);
+        try { Game.Frames(45); } finally { Input.Release(KeyCode.S); }
+        Assert.Contains(Game.Log.Skip(seen), l => l.Contains("[Poupee] " + doll.Key + " ") && l.EndsWith("-> fuite"));
     }
 
     // Job 46

@@ -147,6 +147,15 @@ public class Map
         Assert.True(Telepods.Ready);
         Assert.True(Vector3.Distance(Telepods.Pods[0].Pos, Telepods.Pods[1].Pos) > 10f);
         Assert.True(Game.Logged("modele du teleporteur pret"));
+        // Client (Bob est l'hote) : l'hote repose la machine du camion, la lointaine reste ; le client suit.
+        WithBob("Hote", bob =>
+        {
+            Photon.Pun.PhotonNetwork.SetMasterClient(bob);
+            foreach (float x in new[] { 1f, 4f })
+                Photon.Pun.PhotonOffline.ReceiveEvent(Net.EvBalls, new object[] { Telepods.KState, CreatureManager.CurrentLevelId(), new[] { x, 0f, 0f, x * 10f, 30f, 0f, 0f, 0f }, 0f, 0 }, bob.ActorNumber);
+            Photon.Pun.PhotonOffline.DispatchEvents();
+            Assert.Equal((4f, 40f), (Telepods.Pods[0].Pos.x, Telepods.Pods[0].Yaw));
+        });
     }
 
     [Fact]

@@ -464,7 +464,7 @@ namespace NorteRix
             {
                 b.Visual.transform.localScale = b.VisualScale * b.Scale;
                 Sparkles.Step(CreatureManager.I, b, b.Visual.transform.position, prev, b.Scale, false, dt);
-                Squeak.Step((bool)b.Go ? b.Go.transform : b.Visual.transform, prev, b.Scale);
+                Squeak.Step(b.Go ? b.Go.transform : b.Visual.transform, prev, b.Scale);
                 MouseSkin.StepClone(b, b.Visual.transform, b.Scale, Mathf.Clamp(Cfg.PetitTaille, 0.03f, 0.95f));
             }
             // The lamp's offset scales with the body so it stays at the hand.
@@ -860,7 +860,7 @@ namespace NorteRix
             ended = false;
             surviveT = 0f;
 
-            int agentType = (bool)monster.enemy.NavMeshAgent.Agent ? monster.enemy.NavMeshAgent.Agent.agentTypeID : 0;
+            int agentType = monster.enemy.NavMeshAgent.Agent ? monster.enemy.NavMeshAgent.Agent.agentTypeID : 0;
             lastAgentType = agentType;
             int count = Cfg.BotsNombre.Value;
             var spawnAt = new List<Vector3>();

@@ -398,7 +398,7 @@ namespace NorteRix
                         creatureGhostTimer = 0.15f;
                         // Mesh et animator sur des objets frères : on capture tout le corps.
                         Animator anim = Monster.robeAnim ? Monster.robeAnim.animator : null;
-                        GameObject body = (bool)anim ? anim.gameObject : (Monster.robeAnim ? Monster.robeAnim.gameObject : null);
+                        GameObject body = anim ? anim.gameObject : (Monster.robeAnim ? Monster.robeAnim.gameObject : null);
                         if (body) CreatureGhost.Capture(1, body, null, null);
                     }
                 }

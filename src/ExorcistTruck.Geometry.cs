@@ -106,7 +106,7 @@ namespace NorteRix
         internal static string DebugLine()
         {
             if (Built) return string.Format("Camion des exorcistes : actif ('{0}', sol {1:0.0}, plafond {2:0.0})",
-                (bool)truck ? truck.name : "?", floorY, ceilY);
+                truck ? truck.name : "?", floorY, ceilY);
             return DebugOff ? "Camion des exorcistes : COUPE" : "Camion des exorcistes : pas de camion";
         }
 

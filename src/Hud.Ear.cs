@@ -21,7 +21,7 @@ namespace NorteRix
         {
             CreatureManager m = CreatureManager.I;
             PlayerAvatar pa = PlayerAvatar.instance;
-            return (bool)m && m.Active && !m.IsLocalCreature && (bool)pa && !pa.isDisabled;
+            return m && m.Active && !m.IsLocalCreature && pa && !pa.isDisabled;
         }
 
         /// <summary>Portee a laquelle la creature entend l'explorateur hors concentration :
@@ -169,7 +169,7 @@ namespace NorteRix
                     earShown = 0f;
                 }
                 // Le son n'est cree qu'au premier besoin ; ensuite il suit jusqu'au silence.
-                if ((bool)heartSrc || EarOn) UpdateHeart(Mathf.Min(0.1f, Time.unscaledDeltaTime));
+                if (heartSrc || EarOn) UpdateHeart(Mathf.Min(0.1f, Time.unscaledDeltaTime));
             }
             catch { }
         }

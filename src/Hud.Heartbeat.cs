@@ -82,7 +82,7 @@ namespace NorteRix
                 // The clip is 0.62 s long, so clip time / 0.62 runs 0..1 once per looped beat and
                 // stays locked to the audible thumps at any pitch. This 0.62 must match the clip
                 // length set in MakeHeart.
-                if (heartSrc.isPlaying && (bool)heartClip)
+                if (heartSrc.isPlaying && heartClip)
                     earBeatPhase = heartSrc.time / 0.62f; // metronome sur les VRAIS battements
                 else
                     earBeatPhase += dt / 0.62f; // repli : mesure reglee de la jauge
@@ -95,9 +95,9 @@ namespace NorteRix
             if (kind == 3) return;
             if (!LocalAliveHunter()) return;
             CreatureManager m = CreatureManager.I;
-            int fz = (duringFocus?1:0) | ((bool)m && (m.FocusActive||m.FocusWarning) ? 1 : 0);
+            int fz = (duringFocus?1:0) | (m && (m.FocusActive||m.FocusWarning) ? 1 : 0);
             // le Focus peut deja etre termine quand le son arrive : memo de 1.5 s
-            if (fz != 0 || Time.unscaledTime - lastFocusSeen < 1.5f) { if((bool)m && m.FocusActive) FocusSpotted(m); else if(duringFocus) pendingSpotAt=Time.unscaledTime; return; } // pattern demasque : le ring commence, plus de vigilance a l'oreille
+            if (fz != 0 || Time.unscaledTime - lastFocusSeen < 1.5f) { if(m && m.FocusActive) FocusSpotted(m); else if(duringFocus) pendingSpotAt=Time.unscaledTime; return; } // pattern demasque : le ring commence, plus de vigilance a l'oreille
             if (m == null || !InHearZone(m)) return;
             // Only the first qualifying startle latches. Later ones stop here until spotLatched is
             // cleared.
@@ -246,7 +246,7 @@ namespace NorteRix
                 return;
             var full = new Rect(0, 0, w, h);
             int localId = Net.LocalActor;
-            bool haveB = (bool)PlayerAvatar.instance && !PlayerAvatar.instance.isDisabled;
+            bool haveB = PlayerAvatar.instance && !PlayerAvatar.instance.isDisabled;
 
             float fe = Time.time - Hantise.LocalEndAt;
             // A warm flash fades from 0.55 to 0 over 1.2 s, only for end reasons 2 and 3.
@@ -263,7 +263,7 @@ namespace NorteRix
                 float pulse = 0.8f + Mathf.Sin(Time.time * 2.4f) * 0.1f;
                 if (fade > 0f)
                     Tint(full, white, new Color(0f, 0f, 0f, 0.75f * fade));
-                if ((bool)vignette)
+                if (vignette)
                 {
                     Tint(full, vignette, new Color(0.04f, 0.02f, 0.07f, Mathf.Clamp01(pulse + 0.15f * fade)));
                     Tint(full, vignette, new Color(0.25f, 0.2f, 0.35f,

@@ -64,7 +64,7 @@ internal static partial class MouseSkin
 
     internal static void StepClone(object key, Transform cloneRoot, float scale, float tiny)
     {
-        var v = (bool)PlayerAvatar.instance ? PlayerAvatar.instance.playerAvatarVisuals : null;
+        var v = PlayerAvatar.instance ? PlayerAvatar.instance.playerAvatarVisuals : null;
         if (!cloneRoot) return;
         // The path-based bone lookup is skipped when a skin already sits on this root, or when the
         // clone is at full size. In that second case Step gets no bones, and a build would place

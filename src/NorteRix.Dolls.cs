@@ -19,7 +19,7 @@ namespace NorteRix
             }
             float dt = Time.deltaTime;
             d.Path.Clear(); d.Scared = false; d.InTele = false;
-            Rigidbody rb = (bool)d.Pgo ? d.Pgo.rb : null;
+            Rigidbody rb = d.Pgo ? d.Pgo.rb : null;
             Vector3 vel = rb ? rb.linearVelocity : Vector3.zero, horiz0 = new Vector3(vel.x, 0f, vel.z);
             // grounded/speed calcules une fois ici.
             bool grounded = Grounded(d, c);
@@ -30,7 +30,7 @@ namespace NorteRix
             // instead of snapping to the input.
             if (now < d.StunUntil || (!grounded && horiz0.magnitude > spd + SenseDrift))
             {
-                possVel = horiz0; d.Desired = Vector3.zero; possStuckT = 0f; SetSt(d, (int)St.Rest);  // sonnee ou emportee par son propre elan en l'air
+                possVel = horiz0; d.Desired = Vector3.zero; possStuckT = 0f; SetSt(d, St.Rest);  // sonnee ou emportee par son propre elan en l'air
                 return;
             }
             bool has = dir.sqrMagnitude > 0.01f;
@@ -55,14 +55,14 @@ namespace NorteRix
                 // VelocityChange ignores mass: this adds 2.8 m/s upward and 0.6 m/s forward.
                 rb.AddForce(Vector3.up * 2.8f + dir.normalized * 0.6f, ForceMode.VelocityChange); // elan vers le haut et vers l'avant
             }
-            SetSt(d, has ? (sprint ? (int)St.Chase : (int)St.Walk) : (int)St.Rest);
+            SetSt(d, has ? (sprint ? St.Chase : St.Walk) : St.Rest);
         }
 
         // Saut de la poupee possedee (au sol seulement).
         internal static void HostPossJump()
         {
             Doll d = Find(PossKey);
-            if (d == null || !(bool)d.Pgo || !(bool)d.Pgo.rb || d.Pgo.rb.isKinematic || d.St == (int)St.Dead || Time.time < d.StunUntil) return;
+            if (d == null || !d.Pgo || !d.Pgo.rb || d.Pgo.rb.isKinematic || d.St == St.Dead || Time.time < d.StunUntil) return;
             Vector3 c = Center(d);
             if (!Grounded(d, c)) return;
             // VelocityChange adds 3.4 m/s upward whatever the doll's mass.
@@ -71,9 +71,9 @@ namespace NorteRix
 
         internal static void HostPossAttack(CreatureManager m)
         {
-            Doll d = Find(PossKey); if (d == null || !(bool)d.Pgo) return;
+            Doll d = Find(PossKey); if (d == null || !d.Pgo) return;
             float now = Time.time; Vector3 c = Center(d);
-            if (d.St == (int)St.Dead || d.St == (int)St.Broken) return;
+            if (d.St == St.Dead || d.St == St.Broken) return;
             if (now < possNextStab || now < d.StunUntil || d.Locked) return;
             // The cooldown is set before the search, so a miss still costs 0.7 s; a hit replaces
             // it below.
@@ -162,7 +162,7 @@ namespace NorteRix
             // --- 0 : repos : tirage periodique ---
             if (grabPhase == 0)
             {
-                if (now < grabNextCheck || d.St == (int)St.Dead || d.Locked) return;
+                if (now < grabNextCheck || d.St == St.Dead || d.Locked) return;
                 // Reessaie toutes les 6-12 s ; chance de DEPART : 60 %.
                 grabNextCheck = now + UnityEngine.Random.Range(6f, 12f);
                 // Returns 40 % of the time, so a grab starts in 60 % of the draws.
@@ -308,7 +308,7 @@ namespace NorteRix
         // Senseur : etats libres d'une poupee.
         private static bool FreeState(int st)
         {
-            return st == (int)St.Rest || st == (int)St.Walk || st == (int)St.Chase || st == (int)St.Smash || st == (int)St.Roam || st == StWatch || st == StSneak || st == StStalk;
+            return st == St.Rest || st == St.Walk || st == St.Chase || st == St.Smash || st == St.Roam || st == StWatch || st == StSneak || st == StStalk;
         }
 
         // Tour des senseurs (rendu + cycle de vie de chaque fantome).
@@ -327,12 +327,12 @@ namespace NorteRix
                 foreach (Doll d in List)
                 {
                     bool poss = PossEnabled && LocalPossible(m); // avec possession : statut connu uniquement
-                    if (d.Vis == null || !(bool)d.Vis.Root || !(bool)d.Pgo || d.Ashed) continue;
+                    if (d.Vis == null || !d.Vis.Root || !d.Pgo || d.Ashed) continue;
                     if (!(poss ? ClientShowPossess(d) : FreeState(d.St))) continue;
                     seen.Add(d.Key);
                     // A missing or destroyed copy is rebuilt; on failure the doll is skipped and
                     // retried next frame.
-                    if (!senses.TryGetValue(d.Key, out SenseFx s) || !(bool)s.Go) { s = NewSense(d); if (s == null) continue; senses[d.Key] = s; }
+                    if (!senses.TryGetValue(d.Key, out SenseFx s) || !s.Go) { s = NewSense(d); if (s == null) continue; senses[d.Key] = s; }
                     // Fading in at 2.5 per second takes 0.4 s from zero.
                     s.A = Mathf.MoveTowards(s.A, 1f, dt * 2.5f);
                     s.Col = !poss ? SenseCol : d.Key == Telsarix.SelKey && ClientCanPossess(d, out _)
@@ -361,7 +361,7 @@ namespace NorteRix
                     // horizontal axis; with possession active there is no drift.
                     Vector3 drift = poss ? Vector3.zero : new Vector3(Mathf.PerlinNoise(s.Seed, ph) - 0.5f, 0f, Mathf.PerlinNoise(ph, s.Seed + 7.3f) - 0.5f) * 3f;
                     Vector3 tgt = pos + drift; float k = 1f;
-                    if ((bool)cam) // distance apparente plafonnee au plan de coupe de la camera
+                    if (cam) // distance apparente plafonnee au plan de coupe de la camera
                     {
                         Vector3 cp = cam.transform.position; float dd = Vector3.Distance(cp, tgt), dmax = Mathf.Max(2f, cam.farClipPlane * 0.8f);
                         // The target is pulled in to dmax and the scale shrinks by the same
@@ -430,8 +430,8 @@ namespace NorteRix
         }
         private static void KillSense(SenseFx s)
         {
-            if ((bool)s.Go) UnityEngine.Object.Destroy(s.Go);
-            if ((bool)s.Mat) UnityEngine.Object.Destroy(s.Mat);
+            if (s.Go) UnityEngine.Object.Destroy(s.Go);
+            if (s.Mat) UnityEngine.Object.Destroy(s.Mat);
         }
         private static void ClearSenses()
         {
@@ -457,7 +457,7 @@ namespace NorteRix
         {
             // Toutes les poupees armees encore vivantes.
             int n = 0;
-            foreach (Doll d in List) if (d.Armed && (bool)d.Pgo && !d.Pgo.dead) n++;
+            foreach (Doll d in List) if (d.Armed && d.Pgo && !d.Pgo.dead) n++;
             return n;
         }
         private static int HunterCount(CreatureManager m)
@@ -491,8 +491,8 @@ namespace NorteRix
         // deja armee, verrouillee, en feu, dans un etat bloquant ou connue brisee/mimic.
         private static bool CanArm(Doll d)
         {
-            if (!(bool)d.Pgo || d.Pgo.dead || d.Soulless || d.Captured || d.Armed || d.Locked) return false;
-            if (d.BurnUntil > Time.time || d.St == (int)St.Dead || d.St == (int)St.Broken || d.St == (int)St.Locked || d.St == (int)St.Air || IsHollow(d.St)) return false;
+            if (!d.Pgo || d.Pgo.dead || d.Soulless || d.Captured || d.Armed || d.Locked) return false;
+            if (d.BurnUntil > Time.time || d.St == St.Dead || d.St == St.Broken || d.St == St.Locked || d.St == St.Air || IsHollow(d.St)) return false;
             Gore.G gm = Gore.Peek(d.Key); // memoire numerique
             // Refused when both low bits of Missing are set or when all StSneak bits are set.
             return gm == null || ((gm.Missing & 3) != 3 && (gm.Missing & StSneak) != StSneak); // connue brisee ou mimic = jamais

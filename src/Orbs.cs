@@ -420,7 +420,7 @@ namespace NorteRix
                 var n = 0;
                 foreach (var v in used)
                 {
-                    if ((bool)v && dYmax.TryGetValue(v, out var d) && d < 9000f) { min = Mathf.Min(min, d); sum += d; n++; }
+                    if (v && dYmax.TryGetValue(v, out var d) && d < 9000f) { min = Mathf.Min(min, d); sum += d; n++; }
                 }
                 if (n > 0) Plugin.Log.LogInfo($"Creature : orbes a {min:0} m minimum a pied de l'extracteur (moyenne {sum / n:0} m, seuil {tMin:0} m, le plus loin possible {dMax:0} m).");
             }

@@ -10,18 +10,18 @@ internal static partial class Hud
     {
         // The flash lasts 0.7 s with alpha 0.85·(1 - t/0.7)², so it is about 0.21 at 0.35 s. A
         // FlashAt in the future shows nothing.
-        float num = Time.unscaledTime - Telepods.FlashAt;
-        if (num >= 0f && num < 0.7f)
+        float sinceFlash = Time.unscaledTime - Telepods.FlashAt;
+        if (sinceFlash >= 0f && sinceFlash < 0.7f)
         {
-            float num2 = 1f - num / 0.7f;
-            Tint(new Rect(0f, 0f, w, h), white, new Color(1f, 0.92f, 0.75f, 0.85f * num2 * num2));
+            float fade = 1f - sinceFlash / 0.7f;
+            Tint(new Rect(0f, 0f, w, h), white, new Color(1f, 0.92f, 0.75f, 0.85f * fade * fade));
         }
         if (!Telepods.Ready)
         {
             return;
         }
-        Color color = new Color(1f, 0.82f, 0.45f);
-        string text = ((Telepods.NearPod == 0) ? "l'autre sanctuaire" : Telepods.Home);
+        Color readyColor = new Color(1f, 0.82f, 0.45f);
+        string destination = ((Telepods.NearPod == 0) ? "l'autre sanctuaire" : Telepods.Home);
         float cooldown = Telepods.Cooldown;
         if (Telepods.Asleep)
         {
@@ -42,7 +42,7 @@ internal static partial class Hud
             }
             else if (Telepods.Charge > 0f)
             {
-                ReviveBar(w, h, "Teleportation vers " + text + "... reste dans le cercle", Telepods.Charge);
+                ReviveBar(w, h, "Teleportation vers " + destination + "... reste dans le cercle", Telepods.Charge);
             }
             else
             {
@@ -56,8 +56,8 @@ internal static partial class Hud
         {
             return;
         }
-        string text2 = ((cooldown > 0f) ? $"Teleporteur en recharge : {Mathf.CeilToInt(cooldown)} s" : "Entre dans le cercle : teleportation vers " + text + " (avec ta " + Dolls.Word(plural: false) + ")");
-        Pill(new Rect((w - 620f * s) / 2f, h * 0.74f, 620f * s, 38f * s), text2, (cooldown > 0f) ? Muted : color);
+        string prompt = ((cooldown > 0f) ? $"Teleporteur en recharge : {Mathf.CeilToInt(cooldown)} s" : "Entre dans le cercle : teleportation vers " + destination + " (avec ta " + Dolls.Word(plural: false) + ")");
+        Pill(new Rect((w - 620f * s) / 2f, h * 0.74f, 620f * s, 38f * s), prompt, (cooldown > 0f) ? Muted : readyColor);
     }
 
     internal static bool FocusMode(CreatureManager m)
@@ -121,11 +121,11 @@ internal static partial class Hud
     {
         // The step is capped at 0.1 s so a long frame hitch cannot jump the fade. The level rises
         // at 1.2 per second and falls at 0.7.
-        float num = Mathf.Min(0.1f, Time.unscaledDeltaTime);
-        float num2 = 0f;
-        float num3 = 0f;
-        bool flag = FocusMode(m);
-        if (flag)
+        float dt = Mathf.Min(0.1f, Time.unscaledDeltaTime);
+        float target = 0f;
+        float volume = 0f;
+        bool inFocus = FocusMode(m);
+        if (inFocus)
         {
             lastFocusSeen = Time.unscaledTime;
         }
@@ -142,18 +142,18 @@ internal static partial class Hud
                 pendingSpotAt = -99f;
             }
         }
-        if (flag)
+        if (inFocus)
         {
             PlayerAvatar instance = PlayerAvatar.instance;
             if (m.IsLocalCreature || LocalAliveHunter())
             {
                 if (m.FocusActive)
                 {
-                    num2 = 1f;
+                    target = 1f;
                 }
                 else if (m.IsLocalCreature)
                 {
-                    num2 = 0.3f;
+                    target = 0.3f;
                 }
                 else
                 {
@@ -162,27 +162,27 @@ internal static partial class Hud
                     // and the target is 0.405. A near-zero ConcPreavis gives 1 instead of
                     // dividing.
                     float b = (((float)Cfg.ConcPreavis > 0.01f) ? Mathf.Clamp01(1f - m.FocusWarnLeft / (float)Cfg.ConcPreavis) : 1f);
-                    num2 = Mathf.Lerp(0.12f, 0.5f, b);
+                    target = Mathf.Lerp(0.12f, 0.5f, b);
                 }
-                num3 = ((!m.IsLocalCreature) ? (Cfg.ChuchotVolume?.Value ?? 0.7f) : (Cfg.ChuchotCreature?.Value ?? 0.3f));
+                volume = ((!m.IsLocalCreature) ? (Cfg.ChuchotVolume?.Value ?? 0.7f) : (Cfg.ChuchotCreature?.Value ?? 0.3f));
             }
             else
             {
-                flag = false;
+                inFocus = false;
             }
         }
         // A zero volume setting fades the layers out rather than cutting them.
-        if (num3 <= 0.001f)
+        if (volume <= 0.001f)
         {
-            num2 = 0f;
+            target = 0f;
         }
-        if (flag)
+        if (inFocus)
         {
             // The volume is latched only while focus shows, so the fade-out keeps the last volume
             // instead of dropping to silence at once.
-            lastWhisperVol = num3;
+            lastWhisperVol = volume;
         }
-        whisperLevel = Mathf.MoveTowards(whisperLevel, num2, num * ((num2 > whisperLevel) ? 1.2f : 0.7f));
+        whisperLevel = Mathf.MoveTowards(whisperLevel, target, dt * ((target > whisperLevel) ? 1.2f : 0.7f));
         // Sources are built on the first audible frame. Once they exist, updates continue so the
         // fade-out reaches them.
         if (whisperLevel <= 0.001f && whisperSrc == null)
@@ -192,23 +192,23 @@ internal static partial class Hud
         try
         {
             InitWhisper();
-            float num4 = Time.unscaledTime - whisperFlareAt;
-            float num5 = 1f;
-            float num6 = 1f;
+            float sinceFlare = Time.unscaledTime - whisperFlareAt;
+            float volBoost = 1f;
+            float pitchBoost = 1f;
             // For 0.5 s after a flare every layer is muted to leave room for the scare cue. From
             // 0.5 s to 3 s, volume and pitch get a boost that shrinks linearly to none. At 1.75 s
             // it is halfway: volume x1.175, pitch x1.09.
-            if (num4 >= 0f && num4 < 0.5f)
+            if (sinceFlare >= 0f && sinceFlare < 0.5f)
             {
-                num5 = 0f;
+                volBoost = 0f;
             }
-            else if (num4 >= 0.5f && num4 < 3f)
+            else if (sinceFlare >= 0.5f && sinceFlare < 3f)
             {
-                float num7 = 1f - (num4 - 0.5f) / 2.5f;
-                num5 = 1f + 0.35f * num7;
-                num6 = 1f + 0.18f * num7;
+                float boostLeft = 1f - (sinceFlare - 0.5f) / 2.5f;
+                volBoost = 1f + 0.35f * boostLeft;
+                pitchBoost = 1f + 0.18f * boostLeft;
             }
-            float num8 = whisperLevel * lastWhisperVol;
+            float masterVol = whisperLevel * lastWhisperVol;
             for (int i = 0; i < 5; i++)
             {
                 AudioSource audioSource = whisperSrc[i];
@@ -216,15 +216,15 @@ internal static partial class Hud
                 // full at (1 + 0.85·i)/5. The creature's 0.3 reaches only layer 1, and the
                 // hunters' warning peak of 0.5 reaches layer 2 at 0.8. Layers 3 and 4 need active
                 // focus.
-                float num9 = Mathf.Clamp01(whisperLevel * 5f - (float)i * 0.85f);
-                float num10 = num8 * num9 * num5 * ((i == 0) ? 0.55f : 0.42f);
-                audioSource.volume = num10;
-                audioSource.pitch = whisperPitch[i] * num6;
+                float layerGain = Mathf.Clamp01(whisperLevel * 5f - (float)i * 0.85f);
+                float layerVol = masterVol * layerGain * volBoost * ((i == 0) ? 0.55f : 0.42f);
+                audioSource.volume = layerVol;
+                audioSource.pitch = whisperPitch[i] * pitchBoost;
                 // Each layer's pan phase advances at its own rate, so the voices drift apart
                 // across the stereo field. Layer 0 swings narrower.
-                whisperPanPh[i] += num * (0.25f + 0.08f * (float)i);
+                whisperPanPh[i] += dt * (0.25f + 0.08f * (float)i);
                 audioSource.panStereo = Mathf.Sin(whisperPanPh[i]) * ((i == 0) ? 0.35f : 0.85f);
-                if (num10 > 0.0005f)
+                if (layerVol > 0.0005f)
                 {
                     if (!audioSource.isPlaying)
                     {
@@ -234,9 +234,9 @@ internal static partial class Hud
                         audioSource.Play();
                     }
                 }
-                else if (audioSource.isPlaying && num5 > 0f)
+                else if (audioSource.isPlaying && volBoost > 0f)
                 {
-                    // Reached only while num5 > 0, so during the muted half second the layers keep
+                    // Reached only while volBoost > 0, so during the muted half second the layers keep
                     // playing silently and resume where they were instead of restarting at a
                     // random offset.
                     audioSource.Stop();
@@ -278,14 +278,14 @@ internal static partial class Hud
 
     private static AudioClip MakeWhisper(int seed, float len)
     {
-        int num = Mathf.RoundToInt(len * 44100f);
-        float[] data = new float[num];
+        int sampleCount = Mathf.RoundToInt(len * 44100f);
+        float[] data = new float[sampleCount];
         System.Random rng = new System.Random(seed);
         float R()
         {
             return (float)rng.NextDouble();
         }
-        float[,] array = new float[6, 2]
+        float[,] vowels = new float[6, 2]
         {
             { 700f, 1200f },
             { 400f, 2000f },
@@ -294,54 +294,54 @@ internal static partial class Hud
             { 350f, 800f },
             { 600f, 1700f }
         };
-        List<float> list = new List<float>();
-        List<float> list2 = new List<float>();
-        List<int> list3 = new List<int>();
+        List<float> starts = new List<float>();
+        List<float> durs = new List<float>();
+        List<int> kinds = new List<int>();
         // Syllables come in groups of 3 to 9, each 0.09 to 0.26 s long with gaps of up to 0.04 s.
         // Groups are 0.3 to 1.2 s apart, and nothing starts in the last 0.5 s.
-        for (float num2 = 0.25f + R() * 0.3f; num2 < len - 0.6f; num2 += 0.3f + R() * 0.9f)
+        for (float at = 0.25f + R() * 0.3f; at < len - 0.6f; at += 0.3f + R() * 0.9f)
         {
-            int num3 = 3 + rng.Next(7);
-            for (int i = 0; i < num3 && !(num2 >= len - 0.5f); i++)
+            int groupSize = 3 + rng.Next(7);
+            for (int i = 0; i < groupSize && !(at >= len - 0.5f); i++)
             {
-                float num4 = 0.09f + R() * 0.17f;
-                list.Add(num2);
-                list2.Add(num4);
-                // About 22% of syllables get -1 or -2, which skips the table and uses bp4 alone.
-                list3.Add((R() < 0.22f) ? (-1 - rng.Next(2)) : rng.Next(array.GetLength(0)));
-                num2 += num4 + R() * 0.04f;
+                float dur = 0.09f + R() * 0.17f;
+                starts.Add(at);
+                durs.Add(dur);
+                // About 22% of syllables get -1 or -2, which skips the table and uses hiss alone.
+                kinds.Add((R() < 0.22f) ? (-1 - rng.Next(2)) : rng.Next(vowels.GetLength(0)));
+                at += dur + R() * 0.04f;
             }
         }
-        TelsarixSfx.Res bp = default(TelsarixSfx.Res);
-        TelsarixSfx.Res bp2 = default(TelsarixSfx.Res);
-        TelsarixSfx.Res bp3 = default(TelsarixSfx.Res);
-        TelsarixSfx.Res bp4 = default(TelsarixSfx.Res);
-        int num5 = 0;
-        float num6 = 0.0001f;
-        float num7 = 500f;
-        float num8 = 1500f;
-        for (int j = 0; j < num; j++)
+        TelsarixSfx.Res f1 = default(TelsarixSfx.Res);
+        TelsarixSfx.Res f2 = default(TelsarixSfx.Res);
+        TelsarixSfx.Res f3 = default(TelsarixSfx.Res);
+        TelsarixSfx.Res hiss = default(TelsarixSfx.Res);
+        int syl = 0;
+        float peak = 0.0001f;
+        float f1Hz = 500f;
+        float f2Hz = 1500f;
+        for (int j = 0; j < sampleCount; j++)
         {
-            float num9 = (float)j / 44100f;
+            float t = (float)j / 44100f;
             // Syllables are in time order, so the cursor only moves forward and stops on the last
             // one.
-            while (num5 < list.Count - 1 && num9 > list[num5] + list2[num5])
+            while (syl < starts.Count - 1 && t > starts[syl] + durs[syl])
             {
-                num5++;
+                syl++;
             }
-            float num10 = 0f;
-            int num11 = 0;
-            if (num5 < list.Count)
+            float env = 0f;
+            int kind = 0;
+            if (syl < starts.Count)
             {
-                float num12 = (num9 - list[num5]) / list2[num5];
-                if (num12 >= 0f && num12 <= 1f)
+                float phase = (t - starts[syl]) / durs[syl];
+                if (phase >= 0f && phase <= 1f)
                 {
-                    num11 = list3[num5];
+                    kind = kinds[syl];
                     // A squared sine envelope, times a per-syllable gain of 0.4 to 1.0 taken from
                     // the seed and index.
-                    num10 = Mathf.Sin(MathF.PI * num12);
-                    num10 *= num10;
-                    num10 *= 0.7f + 0.3f * Mathf.Sin((float)seed + (float)num5 * 1.7f);
+                    env = Mathf.Sin(MathF.PI * phase);
+                    env *= env;
+                    env *= 0.7f + 0.3f * Mathf.Sin((float)seed + (float)syl * 1.7f);
                 }
             }
             // Filters are reset every 64 samples. Centres glide a quarter of the way to their
@@ -349,48 +349,48 @@ internal static partial class Hud
             // 1500 between syllables.
             if ((j & 0x3F) == 0)
             {
-                float num13 = 500f;
-                float num14 = 1500f;
-                if (num11 >= 0 && num10 > 0f)
+                float f1Goal = 500f;
+                float f2Goal = 1500f;
+                if (kind >= 0 && env > 0f)
                 {
-                    num13 = array[num11, 0];
-                    num14 = array[num11, 1];
+                    f1Goal = vowels[kind, 0];
+                    f2Goal = vowels[kind, 1];
                 }
-                num7 = Mathf.Lerp(num7, num13, 0.25f);
-                num8 = Mathf.Lerp(num8, num14, 0.25f);
-                bp.Set(num7, 6f);
-                bp2.Set(num8, 8f);
-                bp3.Set(2800f, 6f);
-                bp4.Set((num11 == -2) ? 3200f : 6500f, (num11 == -2) ? 2f : 2.5f);
+                f1Hz = Mathf.Lerp(f1Hz, f1Goal, 0.25f);
+                f2Hz = Mathf.Lerp(f2Hz, f2Goal, 0.25f);
+                f1.Set(f1Hz, 6f);
+                f2.Set(f2Hz, 8f);
+                f3.Set(2800f, 6f);
+                hiss.Set((kind == -2) ? 3200f : 6500f, (kind == -2) ? 2f : 2.5f);
             }
-            float num15 = R() * 2f - 1f;
-            float num16;
-            if (num11 < 0)
+            float noise = R() * 2f - 1f;
+            float sample;
+            if (kind < 0)
             {
-                num16 = bp4.Run(num15) * num10 * 1.3f;
+                sample = hiss.Run(noise) * env * 1.3f;
             }
             else
             {
-                float num17 = bp.Run(num15);
-                float num18 = bp2.Run(num15);
-                float num19 = bp3.Run(num15);
-                num16 = (num17 * 1f + num18 * 0.7f + num19 * 0.25f) * num10;
+                float out1 = f1.Run(noise);
+                float out2 = f2.Run(noise);
+                float out3 = f3.Run(noise);
+                sample = (out1 * 1f + out2 * 0.7f + out3 * 0.25f) * env;
             }
-            num16 += num15 * 0.012f;
-            data[j] = num16;
-            num6 = Mathf.Max(num6, Mathf.Abs(num16));
+            sample += noise * 0.012f;
+            data[j] = sample;
+            peak = Mathf.Max(peak, Mathf.Abs(sample));
         }
         // 4410 samples is 0.1 s. The peak is normalised to 0.9 and both ends are faded, so the
-        // loop seam is silent. num6 starts above zero so a silent buffer never divides by zero.
-        int num20 = 4410;
-        for (int k = 0; k < num; k++)
+        // loop seam is silent. peak starts above zero so a silent buffer never divides by zero.
+        int fadeLen = 4410;
+        for (int k = 0; k < sampleCount; k++)
         {
-            float num21 = Mathf.Clamp01((float)k / (float)num20) * Mathf.Clamp01((float)(num - 1 - k) / (float)num20);
-            data[k] = data[k] / num6 * 0.9f * num21;
+            float fade = Mathf.Clamp01((float)k / (float)fadeLen) * Mathf.Clamp01((float)(sampleCount - 1 - k) / (float)fadeLen);
+            data[k] = data[k] / peak * 0.9f * fade;
         }
-        AudioClip obj = AudioClip.Create("creature_whisper_" + seed, num, 1, 44100, stream: false);
-        obj.SetData(data, 0);
-        return obj;
+        AudioClip clip = AudioClip.Create("creature_whisper_" + seed, sampleCount, 1, 44100, stream: false);
+        clip.SetData(data, 0);
+        return clip;
     }
 
     /// <summary>
@@ -416,14 +416,14 @@ internal static partial class Hud
         {
             ek.px[i] = new Color32(0, 0, 0, 0);
         }
-        float num = 0.5f + 0.5f * Mathf.Sin(t * 8f);
-        uint col = TutoPix.Mix(16726598u, 16756912u, red * num * 0.7f);
-        uint col2 = TutoPix.Mix(11544112u, 16728144u, 0.4f + 0.6f * red);
-        uint col3 = 16769184u;
-        uint col4 = 11544112u;
-        float num2 = (float)ek.W / 2f;
+        float pulse = 0.5f + 0.5f * Mathf.Sin(t * 8f);
+        uint lidCol = TutoPix.Mix(16726598u, 16756912u, red * pulse * 0.7f);
+        uint irisCol = TutoPix.Mix(11544112u, 16728144u, 0.4f + 0.6f * red);
+        uint pupilCol = 16769184u;
+        uint bloodCol = 11544112u;
+        float cx = (float)ek.W / 2f;
         ek.cy = (float)ek.H / 2f;
-        float num3 = (float)ek.W / 2f - 1.5f;
+        float halfW = (float)ek.W / 2f - 1.5f;
         ek.up = ((float)ek.H / 2f - 2.5f) * open;
         // Capped at open 1.1, so an overshoot to 1.15 stretches ek.up by 15% but ek.dn by only
         // 10%.
@@ -433,17 +433,17 @@ internal static partial class Hud
         {
             // The radius is 0.26 of the height, 6.76 px on a 26 px eye. dx = 0.85 moves the centre
             // about 6.3 px, while dy moves it only 0.4 of the radius.
-            float num4 = (float)ek.H * 0.26f;
-            float num5 = num2 + dx * num4 * 1.1f;
-            float num6 = ek.cy + dy * num4 * 0.4f;
+            float radius = (float)ek.H * 0.26f;
+            float irisX = cx + dx * radius * 1.1f;
+            float irisY = ek.cy + dy * radius * 0.4f;
             if (fill > 0f)
             {
                 for (int j = 0; j < ek.H; j++)
                 {
                     for (int k = 0; k < ek.W; k++)
                     {
-                        float num7 = ((float)k + 0.5f - num2) / num3;
-                        if (!(Mathf.Abs(num7) >= 1f) && !((float)j + 0.5f <= ky(num7, ref ek)) && !((float)j + 0.5f >= kz(num7, ref ek)))
+                        float nx = ((float)k + 0.5f - cx) / halfW;
+                        if (!(Mathf.Abs(nx) >= 1f) && !((float)j + 0.5f <= ky(nx, ref ek)) && !((float)j + 0.5f >= kz(nx, ref ek)))
                         {
                             kw(k, j, 1310724u, fill, ref ek);
                         }
@@ -452,81 +452,81 @@ internal static partial class Hud
             }
             for (int l = 0; l < 120; l++)
             {
-                float num8 = (float)l / 120f * MathF.PI * 2f;
-                float num9 = num5 + Mathf.Cos(num8) * num4;
-                float num10 = num6 + Mathf.Sin(num8) * num4;
-                float num11 = (num9 - num2) / num3;
-                if (!(Mathf.Abs(num11) >= 1f) && !(num10 <= ky(num11, ref ek) + 0.5f) && !(num10 >= kz(num11, ref ek) - 0.5f))
+                float angle = (float)l / 120f * MathF.PI * 2f;
+                float ringX = irisX + Mathf.Cos(angle) * radius;
+                float ringY = irisY + Mathf.Sin(angle) * radius;
+                float nx = (ringX - cx) / halfW;
+                if (!(Mathf.Abs(nx) >= 1f) && !(ringY <= ky(nx, ref ek) + 0.5f) && !(ringY >= kz(nx, ref ek) - 0.5f))
                 {
-                    kw(Mathf.FloorToInt(num9), Mathf.FloorToInt(num10), col2, 1f, ref ek);
+                    kw(Mathf.FloorToInt(ringX), Mathf.FloorToInt(ringY), irisCol, 1f, ref ek);
                 }
             }
             // The pupil half-width runs from 0.5 px to 0.55 of the radius, and its half-height is
             // 0.75 of it. Max(0.5, …) keeps a one-pixel column at the tips.
-            float num12 = Mathf.Lerp(0.5f, num4 * 0.55f, pupil);
-            float num13 = num4 * 0.75f;
-            for (int m = Mathf.FloorToInt(num6 - num13); m <= Mathf.CeilToInt(num6 + num13); m++)
+            float pupilW = Mathf.Lerp(0.5f, radius * 0.55f, pupil);
+            float pupilH = radius * 0.75f;
+            for (int m = Mathf.FloorToInt(irisY - pupilH); m <= Mathf.CeilToInt(irisY + pupilH); m++)
             {
-                for (int n = Mathf.FloorToInt(num5 - num12 - 1f); n <= Mathf.CeilToInt(num5 + num12 + 1f); n++)
+                for (int n = Mathf.FloorToInt(irisX - pupilW - 1f); n <= Mathf.CeilToInt(irisX + pupilW + 1f); n++)
                 {
-                    float num14 = ((float)m + 0.5f - num6) / num13;
-                    if (!(Mathf.Abs(num14) > 1f))
+                    float ny = ((float)m + 0.5f - irisY) / pupilH;
+                    if (!(Mathf.Abs(ny) > 1f))
                     {
-                        float num15 = num12 * Mathf.Sqrt(1f - num14 * num14);
-                        float num16 = ((float)n + 0.5f - num2) / num3;
-                        if (!(Mathf.Abs(num16) >= 1f) && !(Mathf.Abs((float)n + 0.5f - num5) > Mathf.Max(0.5f, num15)) && !((float)m + 0.5f <= ky(num16, ref ek)) && !((float)m + 0.5f >= kz(num16, ref ek)))
+                        float rowHalf = pupilW * Mathf.Sqrt(1f - ny * ny);
+                        float nx = ((float)n + 0.5f - cx) / halfW;
+                        if (!(Mathf.Abs(nx) >= 1f) && !(Mathf.Abs((float)n + 0.5f - irisX) > Mathf.Max(0.5f, rowHalf)) && !((float)m + 0.5f <= ky(nx, ref ek)) && !((float)m + 0.5f >= kz(nx, ref ek)))
                         {
-                            kw(n, m, col3, 1f, ref ek);
+                            kw(n, m, pupilCol, 1f, ref ek);
                         }
                     }
                 }
             }
-            for (int num17 = 0; num17 < 48; num17++)
+            for (int seg = 0; seg < 48; seg++)
             {
-                float num18 = -1f + 2f * (float)num17 / 48f;
-                float num19 = -1f + 2f * (float)(num17 + 1) / 48f;
-                kx(num2 + num18 * num3, ky(num18, ref ek), num2 + num19 * num3, ky(num19, ref ek), col, ref ek);
-                kx(num2 + num18 * num3, kz(num18, ref ek), num2 + num19 * num3, kz(num19, ref ek), col, ref ek);
+                float u0 = -1f + 2f * (float)seg / 48f;
+                float u1 = -1f + 2f * (float)(seg + 1) / 48f;
+                kx(cx + u0 * halfW, ky(u0, ref ek), cx + u1 * halfW, ky(u1, ref ek), lidCol, ref ek);
+                kx(cx + u0 * halfW, kz(u0, ref ek), cx + u1 * halfW, kz(u1, ref ek), lidCol, ref ek);
             }
-            for (int num20 = -1; num20 <= 1; num20++)
+            for (int lash = -1; lash <= 1; lash++)
             {
-                float num21 = (float)num20 * 0.45f;
-                kx(num2 + num21 * num3, ky(num21, ref ek) - 1f, num2 + num21 * num3 + num21 * 2.5f, ky(num21, ref ek) - 3.5f, col, ref ek);
+                float lashX = (float)lash * 0.45f;
+                kx(cx + lashX * halfW, ky(lashX, ref ek) - 1f, cx + lashX * halfW + lashX * 2.5f, ky(lashX, ref ek) - 3.5f, lidCol, ref ek);
             }
         }
         else
         {
-            for (int num22 = 0; num22 < 48; num22++)
+            for (int seg = 0; seg < 48; seg++)
             {
-                float num23 = -1f + 2f * (float)num22 / 48f;
-                float num24 = -1f + 2f * (float)(num22 + 1) / 48f;
-                kx(num2 + num23 * num3, la(num23, ref ek), num2 + num24 * num3, la(num24, ref ek), col, ref ek);
+                float u0 = -1f + 2f * (float)seg / 48f;
+                float u1 = -1f + 2f * (float)(seg + 1) / 48f;
+                kx(cx + u0 * halfW, la(u0, ref ek), cx + u1 * halfW, la(u1, ref ek), lidCol, ref ek);
             }
-            for (int num25 = -1; num25 <= 1; num25++)
+            for (int lash = -1; lash <= 1; lash++)
             {
-                float num26 = (float)num25 * 0.45f;
-                kx(num2 + num26 * num3, la(num26, ref ek) + 1f, num2 + num26 * num3 + num26 * 2.5f, la(num26, ref ek) + 3.5f, col, ref ek);
+                float lashX = (float)lash * 0.45f;
+                kx(cx + lashX * halfW, la(lashX, ref ek) + 1f, cx + lashX * halfW + lashX * 2.5f, la(lashX, ref ek) + 3.5f, lidCol, ref ek);
             }
         }
         if (blood > 0.05f && open > 0.08f)
         {
-            float[] array = new float[2] { -0.45f, 0.3f };
-            for (int num27 = 0; num27 < array.Length; num27++)
+            float[] drips = new float[2] { -0.45f, 0.3f };
+            for (int d = 0; d < drips.Length; d++)
             {
                 // The second drip starts once blood passes about 0.27, and both are full by about
                 // 0.93. Length stops two pixels above the bottom, and the tip pixel gets its own
                 // colour.
-                float value = Mathf.Clamp01(blood * 1.5f - (float)num27 * 0.4f);
-                if (!(value <= 0f))
+                float reach = Mathf.Clamp01(blood * 1.5f - (float)d * 0.4f);
+                if (!(reach <= 0f))
                 {
-                    int num28 = Mathf.FloorToInt(num2 + array[num27] * num3);
-                    int num29 = Mathf.FloorToInt(kz(array[num27], ref ek)) + 1;
-                    int num30 = Mathf.RoundToInt(value * (float)(ek.H - num29 - 2));
-                    for (int num31 = 0; num31 < num30; num31++)
+                    int x = Mathf.FloorToInt(cx + drips[d] * halfW);
+                    int top = Mathf.FloorToInt(kz(drips[d], ref ek)) + 1;
+                    int length = Mathf.RoundToInt(reach * (float)(ek.H - top - 2));
+                    for (int y = 0; y < length; y++)
                     {
-                        kw(num28, num29 + num31, col4, 1f, ref ek);
+                        kw(x, top + y, bloodCol, 1f, ref ek);
                     }
-                    kw(num28, num29 + num30, 16728144u, 1f, ref ek);
+                    kw(x, top + length, 16728144u, 1f, ref ek);
                 }
             }
         }
@@ -552,32 +552,32 @@ internal static partial class Hud
             swarmCloseAt = -1f;
             if (swarm.Count == 0)
             {
-                int[] array = new int[SwarmSlots.Length];
-                for (int i = 0; i < array.Length; i++)
+                int[] order = new int[SwarmSlots.Length];
+                for (int i = 0; i < order.Length; i++)
                 {
-                    array[i] = i;
+                    order[i] = i;
                 }
                 // Fisher–Yates shuffle, so slots fill in random order.
-                for (int num = array.Length - 1; num > 0; num--)
+                for (int last = order.Length - 1; last > 0; last--)
                 {
-                    int num2 = UnityEngine.Random.Range(0, num + 1);
-                    int num3 = array[num];
-                    array[num] = array[num2];
-                    array[num2] = num3;
+                    int pick = UnityEngine.Random.Range(0, last + 1);
+                    int swap = order[last];
+                    order[last] = order[pick];
+                    order[pick] = swap;
                 }
                 // Appearance is spread over 0.3 s if focus is already active, else over 0.75 of
                 // the warning time with a 0.3 s floor. A 4 s warning spreads it over 3 s.
-                float num4 = (m.FocusActive ? 0.3f : Mathf.Max(0.3f, (((float)Cfg.ConcPreavis > 0.01f) ? (float)Cfg.ConcPreavis : 0.3f) * 0.75f));
-                for (int j = 0; j < array.Length; j++)
+                float spread = (m.FocusActive ? 0.3f : Mathf.Max(0.3f, (((float)Cfg.ConcPreavis > 0.01f) ? (float)Cfg.ConcPreavis : 0.3f) * 0.75f));
+                for (int j = 0; j < order.Length; j++)
                 {
-                    Vector2 vector = SwarmSlots[array[j]];
+                    Vector2 slot = SwarmSlots[order[j]];
                     swarm.Add(new SwarmEye
                     {
                         Eye = new PixEye(40, 26, UnityEngine.Random.Range(1, 99999)),
-                        Pos = vector + new Vector2(UnityEngine.Random.Range(-0.02f, 0.02f), UnityEngine.Random.Range(-0.02f, 0.02f)),
+                        Pos = slot + new Vector2(UnityEngine.Random.Range(-0.02f, 0.02f), UnityEngine.Random.Range(-0.02f, 0.02f)),
                         Size = UnityEngine.Random.Range(0.055f, 0.095f),
                         Tilt = UnityEngine.Random.Range(-16f, 16f),
-                        AppearAt = unscaledTime + num4 * (float)j / (float)array.Length,
+                        AppearAt = unscaledTime + spread * (float)j / (float)order.Length,
                         OpenDelay = UnityEngine.Random.Range(0f, 0.12f),
                         CloseDelay = (float)j * 0.11f,
                         NextLook = unscaledTime + UnityEngine.Random.Range(0.2f, 0.8f)
@@ -601,58 +601,58 @@ internal static partial class Hud
             return;
         }
         // Red fades from 1 to 0 over 2.5 s after a flare.
-        float num5 = Mathf.Clamp01(1f - (unscaledTime - eyeRedAt) / 2.5f);
+        float redFade = Mathf.Clamp01(1f - (unscaledTime - eyeRedAt) / 2.5f);
         // True when a flare came after the eyes opened, with 10 ms leeway. The eyes then stare
         // centre, turn red and bleed.
-        bool flag = swarmOpenAt >= 0f && eyeRedAt >= swarmOpenAt - 0.01f;
-        float num6 = unscaledTime - freakAt;
+        bool flared = swarmOpenAt >= 0f && eyeRedAt >= swarmOpenAt - 0.01f;
+        float sinceFreak = unscaledTime - freakAt;
         // Shake strength is 1 at the flare, falling to 0 over 0.8 s.
-        float num7 = ((!(num6 >= 0f) || !(num6 < 0.8f)) ? 0f : (1f - num6 / 0.8f));
+        float shake = ((!(sinceFreak >= 0f) || !(sinceFreak < 0.8f)) ? 0f : (1f - sinceFreak / 0.8f));
         float height = Screen.height;
         float width = Screen.width;
         if (crGlow == null)
         {
             crGlow = SoftDot(64);
         }
-        bool flag2 = false;
+        bool anyShown = false;
         foreach (SwarmEye item in swarm)
         {
-            float num8 = Mathf.Clamp01((unscaledTime - item.AppearAt) / 0.3f);
+            float fade = Mathf.Clamp01((unscaledTime - item.AppearAt) / 0.3f);
             if (unscaledTime < item.AppearAt)
             {
                 continue;
             }
-            float num9 = 0f;
+            float openTarget = 0f;
             if (swarmCloseAt < 0f && swarmOpenAt >= 0f && unscaledTime >= swarmOpenAt + item.OpenDelay)
             {
-                num9 = 1f;
+                openTarget = 1f;
             }
-            if (num9 > 0f && unscaledTime < item.BlinkUntil)
+            if (openTarget > 0f && unscaledTime < item.BlinkUntil)
             {
-                num9 = 0f;
+                openTarget = 0f;
             }
             if (swarmCloseAt >= 0f)
             {
                 // Closing ripples in spawn order, 0.11 s per eye. Each holds 0.15 s past its
                 // delay, then fades over 0.3 s while shutting. Before its delay an opened eye
                 // stays open, even through a blink.
-                float num10 = unscaledTime - swarmCloseAt - item.CloseDelay;
-                if (num10 > 0.15f)
+                float sinceClose = unscaledTime - swarmCloseAt - item.CloseDelay;
+                if (sinceClose > 0.15f)
                 {
-                    num8 *= Mathf.Clamp01(1f - (num10 - 0.15f) / 0.3f);
+                    fade *= Mathf.Clamp01(1f - (sinceClose - 0.15f) / 0.3f);
                 }
-                else if (num10 < 0f && swarmOpenAt >= 0f)
+                else if (sinceClose < 0f && swarmOpenAt >= 0f)
                 {
-                    num9 = 1f;
+                    openTarget = 1f;
                 }
             }
-            if (!(num8 <= 0.001f))
+            if (!(fade <= 0.001f))
             {
-                flag2 = true;
+                anyShown = true;
                 // Opens at 9 per second and shuts at 7. During the shake the target is 1.15, so
                 // the eye bulges.
-                item.Open = Mathf.MoveTowards(item.Open, num9 * ((num7 > 0f) ? 1.15f : 1f), Time.unscaledDeltaTime * ((num9 > item.Open) ? 9f : 7f));
-                if (flag)
+                item.Open = Mathf.MoveTowards(item.Open, openTarget * ((shake > 0f) ? 1.15f : 1f), Time.unscaledDeltaTime * ((openTarget > item.Open) ? 9f : 7f));
+                if (flared)
                 {
                     item.Dx = Mathf.Lerp(item.Dx, 0f, 0.4f);
                     item.Dy = Mathf.Lerp(item.Dy, 0f, 0.4f);
@@ -673,27 +673,27 @@ internal static partial class Hud
                 if (unscaledTime >= item.NextPaint || !item.Eye.Tex)
                 {
                     item.NextPaint = unscaledTime + 0.06f;
-                    float pupil = (flag ? (0.55f + 0.35f * num5) : 0.12f);
-                    PaintEye(item.Eye, item.Open, item.Dx, item.Dy, flag ? Mathf.Max(0.5f, num5) : 0f, pupil, flag ? Mathf.Clamp01((unscaledTime - eyeRedAt) / 2f) : 0f, unscaledTime, 0.35f);
+                    float pupil = (flared ? (0.55f + 0.35f * redFade) : 0.12f);
+                    PaintEye(item.Eye, item.Open, item.Dx, item.Dy, flared ? Mathf.Max(0.5f, redFade) : 0f, pupil, flared ? Mathf.Clamp01((unscaledTime - eyeRedAt) / 2f) : 0f, unscaledTime, 0.35f);
                 }
-                float num11 = 1f + 0.03f * Mathf.Sin(unscaledTime * 2.4f + item.Tilt);
-                float num12 = ((num8 < 1f) ? Mathf.Lerp(0.6f, 1f, num8) : 1f);
+                float breathe = 1f + 0.03f * Mathf.Sin(unscaledTime * 2.4f + item.Tilt);
+                float grow = ((fade < 1f) ? Mathf.Lerp(0.6f, 1f, fade) : 1f);
                 // Sizes are rounded so point-filtered pixels stay square. The eye grows from 60%
                 // while fading in and breathes by ±3%.
-                float num13 = Mathf.Round(height * item.Size * num11 * num12);
-                float num14 = Mathf.Round(num13 * (float)item.Eye.W / (float)item.Eye.H);
+                float eyeH = Mathf.Round(height * item.Size * breathe * grow);
+                float eyeW = Mathf.Round(eyeH * (float)item.Eye.W / (float)item.Eye.H);
                 // Jitter is 0.6 px at 1080p, up to 5.6 px at the flare, scaled with screen height.
-                float num15 = (num7 * 5f + 0.6f) * (height / 1080f);
-                Vector2 vector = new Vector2(item.Pos.x * width + UnityEngine.Random.Range(0f - num15, num15), item.Pos.y * height + UnityEngine.Random.Range(0f - num15, num15));
-                Rect position = new Rect(Mathf.Round(vector.x - num14 / 2f), Mathf.Round(vector.y - num13 / 2f), num14, num13);
-                float num16 = num8 * (flag ? 0.75f : 0.5f);
-                GUI.color = new Color(0.9f, 0.03f, 0.05f, num16 * (0.25f + 0.35f * num7));
-                GUI.DrawTexture(new Rect(vector.x - num14 * 0.65f, vector.y - num13 * 0.8f, num14 * 1.3f, num13 * 1.6f), crGlow);
+                float jitter = (shake * 5f + 0.6f) * (height / 1080f);
+                Vector2 centre = new Vector2(item.Pos.x * width + UnityEngine.Random.Range(0f - jitter, jitter), item.Pos.y * height + UnityEngine.Random.Range(0f - jitter, jitter));
+                Rect position = new Rect(Mathf.Round(centre.x - eyeW / 2f), Mathf.Round(centre.y - eyeH / 2f), eyeW, eyeH);
+                float alpha = fade * (flared ? 0.75f : 0.5f);
+                GUI.color = new Color(0.9f, 0.03f, 0.05f, alpha * (0.25f + 0.35f * shake));
+                GUI.DrawTexture(new Rect(centre.x - eyeW * 0.65f, centre.y - eyeH * 0.8f, eyeW * 1.3f, eyeH * 1.6f), crGlow);
                 // The matrix is restored after the rotated draw so later GUI calls are not turned.
                 // The glow above is drawn unrotated.
                 Matrix4x4 matrix = GUI.matrix;
-                GUIUtility.RotateAroundPivot(item.Tilt, vector);
-                GUI.color = new Color(1f, 1f, 1f, num16);
+                GUIUtility.RotateAroundPivot(item.Tilt, centre);
+                GUI.color = new Color(1f, 1f, 1f, alpha);
                 GUI.DrawTexture(position, item.Eye.Tex);
                 GUI.matrix = matrix;
             }
@@ -701,7 +701,7 @@ internal static partial class Hud
         GUI.color = Color.white;
         // Once the close is done and no eye shows, the swarm is cleared so the next focus gets a
         // fresh layout.
-        if (!flag2 && swarmCloseAt >= 0f)
+        if (!anyShown && swarmCloseAt >= 0f)
         {
             swarm.Clear();
         }
@@ -713,60 +713,60 @@ internal static partial class Hud
     /// </summary>
     private static AudioClip MakeFreak()
     {
-        int num = Mathf.RoundToInt(2.6f * 44100f);
-        float[] array = new float[num];
-        System.Random random = new System.Random(13);
-        TelsarixSfx.Res bp5 = default(TelsarixSfx.Res);
-        bp5.Set(180f, 0.8f);
-        TelsarixSfx.Res bp6 = default(TelsarixSfx.Res);
-        bp6.Set(1400f, 1.5f);
-        float num2 = 0f;
-        float num3 = 0f;
-        float num4 = 0f;
-        float num5 = 0f;
-        float num6 = 0.0001f;
-        for (int i = 0; i < num; i++)
+        int sampleCount = Mathf.RoundToInt(2.6f * 44100f);
+        float[] data = new float[sampleCount];
+        System.Random rng = new System.Random(13);
+        TelsarixSfx.Res lowBand = default(TelsarixSfx.Res);
+        lowBand.Set(180f, 0.8f);
+        TelsarixSfx.Res highBand = default(TelsarixSfx.Res);
+        highBand.Set(1400f, 1.5f);
+        float ramp1Ph = 0f;
+        float ramp2Ph = 0f;
+        float sinePh = 0f;
+        float sweepPh = 0f;
+        float peak = 0.0001f;
+        for (int i = 0; i < sampleCount; i++)
         {
-            float num7 = (float)i / 44100f;
-            float num8 = 0f;
-            float num9 = (float)random.NextDouble() * 2f - 1f;
-            if (num7 < 0.22f)
+            float t = (float)i / 44100f;
+            float sample = 0f;
+            float noise = (float)rng.NextDouble() * 2f - 1f;
+            if (t < 0.22f)
             {
-                num8 += bp6.Run(num9) * Mathf.Pow(num7 / 0.22f, 3f) * 0.9f;
+                sample += highBand.Run(noise) * Mathf.Pow(t / 0.22f, 3f) * 0.9f;
             }
-            float num10 = num7 - 0.22f;
-            if (num10 >= 0f)
+            float sinceHit = t - 0.22f;
+            if (sinceHit >= 0f)
             {
-                float num11 = Mathf.Exp(-num10 * 2.2f);
+                float decay = Mathf.Exp(-sinceHit * 2.2f);
                 // Sweeps from 110 Hz to 28 Hz over 0.5 s, saturated by tanh and decaying.
-                num5 += MathF.PI * 2f * Mathf.Lerp(110f, 28f, Mathf.Clamp01(num10 / 0.5f)) / 44100f;
-                num8 += (float)Math.Tanh(Mathf.Sin(num5) * 4f) * num11 * 1.1f;
-                num2 += 0.00584151f;
-                num3 += 0.0061977003f;
-                num4 += 0.008306343f;
-                // Two ramp waves plus a sine, mixed with noise into bp5, with a 0.08 s attack and
+                sweepPh += MathF.PI * 2f * Mathf.Lerp(110f, 28f, Mathf.Clamp01(sinceHit / 0.5f)) / 44100f;
+                sample += (float)Math.Tanh(Mathf.Sin(sweepPh) * 4f) * decay * 1.1f;
+                ramp1Ph += 0.00584151f;
+                ramp2Ph += 0.0061977003f;
+                sinePh += 0.008306343f;
+                // Two ramp waves plus a sine, mixed with noise into lowBand, with a 0.08 s attack and
                 // slow decay.
-                float num12 = Mathf.Repeat(num2 / (MathF.PI * 2f), 1f) * 2f - 1f + (Mathf.Repeat(num3 / (MathF.PI * 2f), 1f) * 2f - 1f) * 0.8f + Mathf.Sin(num4) * 0.6f;
-                float num13 = Mathf.Clamp01(num10 / 0.08f) * Mathf.Exp(-num10 * 1.1f);
-                num8 += bp5.Run(num12 * 0.8f + num9 * 0.6f) * num13 * 2.2f;
+                float tone = Mathf.Repeat(ramp1Ph / (MathF.PI * 2f), 1f) * 2f - 1f + (Mathf.Repeat(ramp2Ph / (MathF.PI * 2f), 1f) * 2f - 1f) * 0.8f + Mathf.Sin(sinePh) * 0.6f;
+                float env = Mathf.Clamp01(sinceHit / 0.08f) * Mathf.Exp(-sinceHit * 1.1f);
+                sample += lowBand.Run(tone * 0.8f + noise * 0.6f) * env * 2.2f;
                 // A 60 ms burst of raw noise marks the hit.
-                if (num10 < 0.06f)
+                if (sinceHit < 0.06f)
                 {
-                    num8 += num9 * (1f - num10 / 0.06f) * 0.7f;
+                    sample += noise * (1f - sinceHit / 0.06f) * 0.7f;
                 }
             }
-            array[i] = (float)Math.Tanh(num8 * 1.6f);
-            num6 = Mathf.Max(num6, Mathf.Abs(array[i]));
+            data[i] = (float)Math.Tanh(sample * 1.6f);
+            peak = Mathf.Max(peak, Mathf.Abs(data[i]));
         }
         // The peak is set to 0.97 and the last 5512 samples, about 0.125 s, fade so the clip ends
         // silent.
-        int num14 = 5512;
-        for (int j = 0; j < num; j++)
+        int fadeLen = 5512;
+        for (int j = 0; j < sampleCount; j++)
         {
-            array[j] = array[j] / num6 * 0.97f * Mathf.Clamp01((float)(num - 1 - j) / (float)num14);
+            data[j] = data[j] / peak * 0.97f * Mathf.Clamp01((float)(sampleCount - 1 - j) / (float)fadeLen);
         }
-        AudioClip obj = AudioClip.Create("creature_eye_freak", num, 1, 44100, stream: false);
-        obj.SetData(array, 0);
-        return obj;
+        AudioClip clip = AudioClip.Create("creature_eye_freak", sampleCount, 1, 44100, stream: false);
+        clip.SetData(data, 0);
+        return clip;
     }
 }

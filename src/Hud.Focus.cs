@@ -216,13 +216,13 @@ internal static partial class Hud
                 // full at (1 + 0.85·i)/5. The creature's 0.3 reaches only layer 1, and the
                 // hunters' warning peak of 0.5 reaches layer 2 at 0.8. Layers 3 and 4 need active
                 // focus.
-                float layerGain = Mathf.Clamp01(whisperLevel * 5f - (float)i * 0.85f);
+                float layerGain = Mathf.Clamp01(whisperLevel * 5f - i * 0.85f);
                 float layerVol = masterVol * layerGain * volBoost * ((i == 0) ? 0.55f : 0.42f);
                 audioSource.volume = layerVol;
                 audioSource.pitch = whisperPitch[i] * pitchBoost;
                 // Each layer's pan phase advances at its own rate, so the voices drift apart
                 // across the stereo field. Layer 0 swings narrower.
-                whisperPanPh[i] += dt * (0.25f + 0.08f * (float)i);
+                whisperPanPh[i] += dt * (0.25f + 0.08f * i);
                 audioSource.panStereo = Mathf.Sin(whisperPanPh[i]) * ((i == 0) ? 0.35f : 0.85f);
                 if (layerVol > 0.0005f)
                 {
@@ -267,7 +267,7 @@ internal static partial class Hud
             audioSource.volume = 0f;
             audioSource.priority = 20;
             // Distinct seeds and lengths from 5.5 s to 8.3 s keep the five loops from lining up.
-            audioSource.clip = MakeWhisper(101 + i * 37, 5.5f + (float)i * 0.7f);
+            audioSource.clip = MakeWhisper(101 + i * 37, 5.5f + i * 0.7f);
             whisperSrc[i] = audioSource;
         }
         whisperFx = gameObject.AddComponent<AudioSource>();
@@ -322,7 +322,7 @@ internal static partial class Hud
         float f2Hz = 1500f;
         for (int j = 0; j < sampleCount; j++)
         {
-            float t = (float)j / 44100f;
+            float t = j / 44100f;
             // Syllables are in time order, so the cursor only moves forward and stops on the last
             // one.
             while (syl < starts.Count - 1 && t > starts[syl] + durs[syl])
@@ -341,7 +341,7 @@ internal static partial class Hud
                     // the seed and index.
                     env = Mathf.Sin(MathF.PI * phase);
                     env *= env;
-                    env *= 0.7f + 0.3f * Mathf.Sin((float)seed + (float)syl * 1.7f);
+                    env *= 0.7f + 0.3f * Mathf.Sin(seed + syl * 1.7f);
                 }
             }
             // Filters are reset every 64 samples. Centres glide a quarter of the way to their
@@ -385,7 +385,7 @@ internal static partial class Hud
         int fadeLen = 4410;
         for (int k = 0; k < sampleCount; k++)
         {
-            float fade = Mathf.Clamp01((float)k / (float)fadeLen) * Mathf.Clamp01((float)(sampleCount - 1 - k) / (float)fadeLen);
+            float fade = Mathf.Clamp01((float)k / fadeLen) * Mathf.Clamp01((float)(sampleCount - 1 - k) / fadeLen);
             data[k] = data[k] / peak * 0.9f * fade;
         }
         AudioClip clip = AudioClip.Create("creature_whisper_" + seed, sampleCount, 1, 44100, stream: false);
@@ -421,19 +421,19 @@ internal static partial class Hud
         uint irisCol = TutoPix.Mix(11544112u, 16728144u, 0.4f + 0.6f * red);
         uint pupilCol = 16769184u;
         uint bloodCol = 11544112u;
-        float cx = (float)ek.W / 2f;
-        ek.cy = (float)ek.H / 2f;
-        float halfW = (float)ek.W / 2f - 1.5f;
-        ek.up = ((float)ek.H / 2f - 2.5f) * open;
+        float cx = ek.W / 2f;
+        ek.cy = ek.H / 2f;
+        float halfW = ek.W / 2f - 1.5f;
+        ek.up = (ek.H / 2f - 2.5f) * open;
         // Capped at open 1.1, so an overshoot to 1.15 stretches ek.up by 15% but ek.dn by only
         // 10%.
-        ek.dn = ((float)ek.H / 2f - 4.5f) * Mathf.Min(open, 1.1f);
+        ek.dn = (ek.H / 2f - 4.5f) * Mathf.Min(open, 1.1f);
         // At 0.08 open or below the eye is drawn closed with la, and no blood.
         if (open > 0.08f)
         {
             // The radius is 0.26 of the height, 6.76 px on a 26 px eye. dx = 0.85 moves the centre
             // about 6.3 px, while dy moves it only 0.4 of the radius.
-            float radius = (float)ek.H * 0.26f;
+            float radius = ek.H * 0.26f;
             float irisX = cx + dx * radius * 1.1f;
             float irisY = ek.cy + dy * radius * 0.4f;
             if (fill > 0f)
@@ -442,8 +442,8 @@ internal static partial class Hud
                 {
                     for (int k = 0; k < ek.W; k++)
                     {
-                        float nx = ((float)k + 0.5f - cx) / halfW;
-                        if (!(Mathf.Abs(nx) >= 1f) && !((float)j + 0.5f <= ky(nx, ref ek)) && !((float)j + 0.5f >= kz(nx, ref ek)))
+                        float nx = (k + 0.5f - cx) / halfW;
+                        if (!(Mathf.Abs(nx) >= 1f) && !(j + 0.5f <= ky(nx, ref ek)) && !(j + 0.5f >= kz(nx, ref ek)))
                         {
                             kw(k, j, 1310724u, fill, ref ek);
                         }
@@ -452,7 +452,7 @@ internal static partial class Hud
             }
             for (int l = 0; l < 120; l++)
             {
-                float angle = (float)l / 120f * MathF.PI * 2f;
+                float angle = l / 120f * MathF.PI * 2f;
                 float ringX = irisX + Mathf.Cos(angle) * radius;
                 float ringY = irisY + Mathf.Sin(angle) * radius;
                 float nx = (ringX - cx) / halfW;
@@ -469,12 +469,12 @@ internal static partial class Hud
             {
                 for (int n = Mathf.FloorToInt(irisX - pupilW - 1f); n <= Mathf.CeilToInt(irisX + pupilW + 1f); n++)
                 {
-                    float ny = ((float)m + 0.5f - irisY) / pupilH;
+                    float ny = (m + 0.5f - irisY) / pupilH;
                     if (!(Mathf.Abs(ny) > 1f))
                     {
                         float rowHalf = pupilW * Mathf.Sqrt(1f - ny * ny);
-                        float nx = ((float)n + 0.5f - cx) / halfW;
-                        if (!(Mathf.Abs(nx) >= 1f) && !(Mathf.Abs((float)n + 0.5f - irisX) > Mathf.Max(0.5f, rowHalf)) && !((float)m + 0.5f <= ky(nx, ref ek)) && !((float)m + 0.5f >= kz(nx, ref ek)))
+                        float nx = (n + 0.5f - cx) / halfW;
+                        if (!(Mathf.Abs(nx) >= 1f) && !(Mathf.Abs(n + 0.5f - irisX) > Mathf.Max(0.5f, rowHalf)) && !(m + 0.5f <= ky(nx, ref ek)) && !(m + 0.5f >= kz(nx, ref ek)))
                         {
                             kw(n, m, pupilCol, 1f, ref ek);
                         }
@@ -483,14 +483,14 @@ internal static partial class Hud
             }
             for (int seg = 0; seg < 48; seg++)
             {
-                float u0 = -1f + 2f * (float)seg / 48f;
-                float u1 = -1f + 2f * (float)(seg + 1) / 48f;
+                float u0 = -1f + 2f * seg / 48f;
+                float u1 = -1f + 2f * (seg + 1) / 48f;
                 kx(cx + u0 * halfW, ky(u0, ref ek), cx + u1 * halfW, ky(u1, ref ek), lidCol, ref ek);
                 kx(cx + u0 * halfW, kz(u0, ref ek), cx + u1 * halfW, kz(u1, ref ek), lidCol, ref ek);
             }
             for (int lash = -1; lash <= 1; lash++)
             {
-                float lashX = (float)lash * 0.45f;
+                float lashX = lash * 0.45f;
                 kx(cx + lashX * halfW, ky(lashX, ref ek) - 1f, cx + lashX * halfW + lashX * 2.5f, ky(lashX, ref ek) - 3.5f, lidCol, ref ek);
             }
         }
@@ -498,13 +498,13 @@ internal static partial class Hud
         {
             for (int seg = 0; seg < 48; seg++)
             {
-                float u0 = -1f + 2f * (float)seg / 48f;
-                float u1 = -1f + 2f * (float)(seg + 1) / 48f;
+                float u0 = -1f + 2f * seg / 48f;
+                float u1 = -1f + 2f * (seg + 1) / 48f;
                 kx(cx + u0 * halfW, la(u0, ref ek), cx + u1 * halfW, la(u1, ref ek), lidCol, ref ek);
             }
             for (int lash = -1; lash <= 1; lash++)
             {
-                float lashX = (float)lash * 0.45f;
+                float lashX = lash * 0.45f;
                 kx(cx + lashX * halfW, la(lashX, ref ek) + 1f, cx + lashX * halfW + lashX * 2.5f, la(lashX, ref ek) + 3.5f, lidCol, ref ek);
             }
         }
@@ -516,12 +516,12 @@ internal static partial class Hud
                 // The second drip starts once blood passes about 0.27, and both are full by about
                 // 0.93. Length stops two pixels above the bottom, and the tip pixel gets its own
                 // colour.
-                float reach = Mathf.Clamp01(blood * 1.5f - (float)d * 0.4f);
+                float reach = Mathf.Clamp01(blood * 1.5f - d * 0.4f);
                 if (!(reach <= 0f))
                 {
                     int x = Mathf.FloorToInt(cx + drips[d] * halfW);
                     int top = Mathf.FloorToInt(kz(drips[d], ref ek)) + 1;
-                    int length = Mathf.RoundToInt(reach * (float)(ek.H - top - 2));
+                    int length = Mathf.RoundToInt(reach * (ek.H - top - 2));
                     for (int y = 0; y < length; y++)
                     {
                         kw(x, top + y, bloodCol, 1f, ref ek);
@@ -577,9 +577,9 @@ internal static partial class Hud
                         Pos = slot + new Vector2(UnityEngine.Random.Range(-0.02f, 0.02f), UnityEngine.Random.Range(-0.02f, 0.02f)),
                         Size = UnityEngine.Random.Range(0.055f, 0.095f),
                         Tilt = UnityEngine.Random.Range(-16f, 16f),
-                        AppearAt = unscaledTime + spread * (float)j / (float)order.Length,
+                        AppearAt = unscaledTime + spread * j / order.Length,
                         OpenDelay = UnityEngine.Random.Range(0f, 0.12f),
-                        CloseDelay = (float)j * 0.11f,
+                        CloseDelay = j * 0.11f,
                         NextLook = unscaledTime + UnityEngine.Random.Range(0.2f, 0.8f)
                     });
                 }
@@ -681,7 +681,7 @@ internal static partial class Hud
                 // Sizes are rounded so point-filtered pixels stay square. The eye grows from 60%
                 // while fading in and breathes by ±3%.
                 float eyeH = Mathf.Round(height * item.Size * breathe * grow);
-                float eyeW = Mathf.Round(eyeH * (float)item.Eye.W / (float)item.Eye.H);
+                float eyeW = Mathf.Round(eyeH * item.Eye.W / item.Eye.H);
                 // Jitter is 0.6 px at 1080p, up to 5.6 px at the flare, scaled with screen height.
                 float jitter = (shake * 5f + 0.6f) * (height / 1080f);
                 Vector2 centre = new Vector2(item.Pos.x * width + UnityEngine.Random.Range(0f - jitter, jitter), item.Pos.y * height + UnityEngine.Random.Range(0f - jitter, jitter));
@@ -727,7 +727,7 @@ internal static partial class Hud
         float peak = 0.0001f;
         for (int i = 0; i < sampleCount; i++)
         {
-            float t = (float)i / 44100f;
+            float t = i / 44100f;
             float sample = 0f;
             float noise = (float)rng.NextDouble() * 2f - 1f;
             if (t < 0.22f)
@@ -763,7 +763,7 @@ internal static partial class Hud
         int fadeLen = 5512;
         for (int j = 0; j < sampleCount; j++)
         {
-            data[j] = data[j] / peak * 0.97f * Mathf.Clamp01((float)(sampleCount - 1 - j) / (float)fadeLen);
+            data[j] = data[j] / peak * 0.97f * Mathf.Clamp01((float)(sampleCount - 1 - j) / fadeLen);
         }
         AudioClip clip = AudioClip.Create("creature_eye_freak", sampleCount, 1, 44100, stream: false);
         clip.SetData(data, 0);

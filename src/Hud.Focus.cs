@@ -417,10 +417,10 @@ internal static partial class Hud
             ek.px[i] = new Color32(0, 0, 0, 0);
         }
         float pulse = 0.5f + 0.5f * Mathf.Sin(t * 8f);
-        uint lidCol = TutoPix.Mix(16726598u, 16756912u, red * pulse * 0.7f);
-        uint irisCol = TutoPix.Mix(11544112u, 16728144u, 0.4f + 0.6f * red);
-        uint pupilCol = 16769184u;
-        uint bloodCol = 11544112u;
+        uint lidCol = TutoPix.Mix(0xFF3A46u, 0xFFB0B0u, red * pulse * 0.7f);
+        uint irisCol = TutoPix.Mix(0xB02630u, 0xFF4050u, 0.4f + 0.6f * red);
+        uint pupilCol = 0xFFE0A0u;
+        uint bloodCol = 0xB02630u;
         float cx = ek.W / 2f;
         ek.cy = ek.H / 2f;
         float halfW = ek.W / 2f - 1.5f;
@@ -445,7 +445,7 @@ internal static partial class Hud
                         float nx = (k + 0.5f - cx) / halfW;
                         if (!(Mathf.Abs(nx) >= 1f) && !(j + 0.5f <= ky(nx, ref ek)) && !(j + 0.5f >= kz(nx, ref ek)))
                         {
-                            kw(k, j, 1310724u, fill, ref ek);
+                            kw(k, j, 0x140004u, fill, ref ek);
                         }
                     }
                 }
@@ -526,7 +526,7 @@ internal static partial class Hud
                     {
                         kw(x, top + y, bloodCol, 1f, ref ek);
                     }
-                    kw(x, top + length, 16728144u, 1f, ref ek);
+                    kw(x, top + length, 0xFF4050u, 1f, ref ek);
                 }
             }
         }

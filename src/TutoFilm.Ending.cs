@@ -432,7 +432,7 @@ namespace NorteRix
                 for (int k = 0; k < 4; k++)
                 {
                     int sy = 109 - k * 4, sw = 58 - k * 6;
-                    p.Fill(x - sw / 2, sy, sw, 4, (uint)(k % 2 == 0 ? 0x5A3618u : 0x4A2C14u));
+                    p.Fill(x - sw / 2, sy, sw, 4, (k % 2 == 0 ? 0x5A3618u : 0x4A2C14u));
                     p.Fill(x - sw / 2, sy, sw, 1, 0x7A5030u);
                     for (int e = -1; e <= 1; e += 2) { p.Disc(x + e * (sw / 2), sy + 2, 2f, 0xC89A62u); p.Put(x + e * (sw / 2), sy + 2, 0x6B4426u); }
                 }

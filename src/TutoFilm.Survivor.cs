@@ -24,7 +24,7 @@ internal sealed partial class TutoFilm
                 // Positions wrap over a 380 px span offset by -30, so each robot leaves past x 350
                 // and re-enters at -30, off both edges of the 320 px screen. The robots stay 24 px
                 // apart.
-                Robot(c, (c.T * 34f + (float)i * 24f) % 380f - 30f, colors[i], 2);
+                Robot(c, (c.T * 34f + i * 24f) % 380f - 30f, colors[i], 2);
             }
             // C#'s % keeps the sign of the dividend. Until c.T * 34 exceeds 46 (about 1.35 s) the
             // value is below -30, so the eyes stay off the left edge. After that they trail the
@@ -336,7 +336,7 @@ internal sealed partial class TutoFilm
                     {
                         // Six debris bits, 2 px apart, start falling 0.04 s after one another and
                         // all land by 6.8 s.
-                        c.P.Disc(56 + k * 2, L(46f, 111f, P(c.T, 6.3f + (float)k * 0.04f, 6.8f)), 1.6f, 6975354u);
+                        c.P.Disc(56 + k * 2, L(46f, 111f, P(c.T, 6.3f + k * 0.04f, 6.8f)), 1.6f, 6975354u);
                     }
                 }
                 float mouseX = L(RingR, 160f, P(c.T, 5.8f, 7.2f));
@@ -374,7 +374,7 @@ internal sealed partial class TutoFilm
                 {
                     for (int i = 0; i < 4; i++)
                     {
-                        c.P.Line(ballX - 10f - (float)(i * 5), 110 - i * 2, ballX - 18f - (float)(i * 5), 110 - i * 2, c.Acc, 0.4f);
+                        c.P.Line(ballX - 10f - i * 5, 110 - i * 2, ballX - 18f - i * 5, 110 - i * 2, c.Acc, 0.4f);
                     }
                 }
                 // The spin is tied to distance travelled, so the ball rolls without sliding.
@@ -501,13 +501,13 @@ internal sealed partial class TutoFilm
                 // Each eye fades in 0.25 s after the previous one, opens 0.03 s later than the
                 // previous, and closes 0.1 s later from 6.8 s. It then fades out between 0.25 and
                 // 0.7 s after closing.
-                float closeAt = 6.8f + (float)i * 0.1f;
-                float alpha = P(c.T, 0.6f + (float)i * 0.25f, 0.9f + (float)i * 0.25f) * (1f - P(c.T, closeAt + 0.25f, closeAt + 0.7f));
-                float open = ((c.T < 2.6f + (float)i * 0.03f) ? 0f : ((c.T < closeAt) ? 1f : (1f - P(c.T, closeAt, closeAt + 0.2f))));
+                float closeAt = 6.8f + i * 0.1f;
+                float alpha = P(c.T, 0.6f + i * 0.25f, 0.9f + i * 0.25f) * (1f - P(c.T, closeAt + 0.25f, closeAt + 0.7f));
+                float open = ((c.T < 2.6f + i * 0.03f) ? 0f : ((c.T < closeAt) ? 1f : (1f - P(c.T, closeAt, closeAt + 0.2f))));
                 bool heard = c.T >= 2.75f;
                 // After 2.75 s (the "hit" cue) every eye looks 2 px toward the cyan hunter. Before
                 // that it sways on its own phase.
-                int gaze = (heard ? ((hunterX < (float)eyeX[i]) ? (-2) : 2) : ((int)Math.Round(2.0 * Math.Sin(c.T * 1.7f + (float)i * ThrowEvery))));
+                int gaze = (heard ? ((hunterX < eyeX[i]) ? (-2) : 2) : ((int)Math.Round(2.0 * Math.Sin(c.T * 1.7f + i * ThrowEvery))));
                 // The jitter is a whole-pixel shake drawn from Hash, reseeded 30 times a second.
                 // It only runs from 2.75 to 3.6 s.
                 int jitter = (heard && c.T < 3.6f) ? ((int)(Hash(i * 7 + (int)(c.T * 30f)) * 3f) - 1) : 0;
@@ -544,7 +544,7 @@ internal sealed partial class TutoFilm
                 for (int i = 0; i < 12; i++)
                 {
                     // Twelve motes are reseeded 10 times a second by (int)(c.T × 10).
-                    c.P.Add(200 + (int)(Hash(i + (int)((float)c.T * 10f) * 13) * 14f), FY - (int)(Hash(i * 3 + (int)((float)c.T * 10f)) * 28f), 9080730u, 0.4f);
+                    c.P.Add(200 + (int)(Hash(i + (int)(c.T * 10f) * 13) * 14f), FY - (int)(Hash(i * 3 + (int)(c.T * 10f)) * 28f), 9080730u, 0.4f);
                 }
             }
             if (c.T > 0.8f && c.T < 2.6f)
@@ -598,7 +598,7 @@ internal sealed partial class TutoFilm
             bool broken = c.T >= 2.2f && c.T < 8.2f;
             // The generator shows a quarter more damage per slash (hits at 0.5, 1, 1.5, 2 s). From
             // 2.2 s it is flagged broken until the repair ends at 8.2 s.
-            Generator(c, 226, broken ? 1f : ((float)hitCount / 4f), broken);
+            Generator(c, 226, broken ? 1f : (hitCount / 4f), broken);
             float creatureX = ((c.T < 2.6f) ? 250f : L(250f, 350f, P(c.T, 2.6f, 3.6f)));
             bool striking = false;
             foreach (float hit in hits)
@@ -694,7 +694,7 @@ internal sealed partial class TutoFilm
                 {
                     for (int i = 0; i < 26; i += 3)
                     {
-                        c.P.Blend((int)(hunterX + 3f + (float)i), 102 - i / 6, c.Acc, 0.7f);
+                        c.P.Blend((int)(hunterX + 3f + i), 102 - i / 6, c.Acc, 0.7f);
                     }
                     Bar(c, 140, 68, 40, 6, P(c.T, 5.6f, 8.4f), c.Acc);
                     c.P.Label("RECONSTRUCTION", 160, 56, c.Acc);
@@ -787,7 +787,7 @@ internal sealed partial class TutoFilm
                 {
                     // Each particle loops every 1.25 s with its own offset, rising 22 px while
                     // fading out.
-                    float rise = (c.T * 0.8f + (float)i / 6f) % 1f;
+                    float rise = (c.T * 0.8f + i / 6f) % 1f;
                     c.P.Add(140 + (int)(Hash(i) * 20f), 112 - (int)(rise * 22f), Lime, 1f - rise);
                 }
                 Bar(c, 130, 74, 40, 6, P(c.T, 3.8f, 6.8f), Lime);

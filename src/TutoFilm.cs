@@ -446,7 +446,7 @@ namespace NorteRix
             {
                 // This is guarded for a one-row body. The dress widens from 3.2s at the top to 6s
                 // at the hem.
-                float k = bot == top ? 1f : (float)(row - top) / (float)(bot - top);
+                float k = bot == top ? 1f : (float)(row - top) / (bot - top);
                 float w = (3.2f + 2.8f * k) * s;
                 p.Fill((int)Math.Round(x - w / 2f), row, Math.Max(1, (int)Math.Round(w)), 1, row == bot ? hem : dress, a);
             }

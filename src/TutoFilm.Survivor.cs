@@ -13,7 +13,7 @@ internal sealed partial class TutoFilm
             float intro = Ease(P(c.T, 0f, 0.6f));
             c.P.TextC("TUTORIEL", 160, (int)L(-10f, 26f, intro), Grey);
             c.P.TextC("CHASSEUR", 160, (int)L(-30f, 38f, intro), c.Acc, 3, 1f, shadow: true);
-            c.P.TextC("MODE CREATURE", 160, 66, 6975360u);
+            c.P.TextC("MODE CREATURE", 160, 66, 0x6A6F80u);
             if (c.T > 0.8f && Blink(c.T, 1.6f))
             {
                 c.P.TextC("PRET ?", 160, 82, White);
@@ -34,9 +34,9 @@ internal sealed partial class TutoFilm
             // blink.
             if (!(c.T % 2.6f < 0.15f))
             {
-                c.P.Put((int)eyesX - 1, 94, 16724806u);
-                c.P.Put((int)eyesX + 2, 94, 16724806u);
-                c.P.Glow(eyesX, 94f, 8f, 16719920u, 0.35f);
+                c.P.Put((int)eyesX - 1, 94, 0xFF3346u);
+                c.P.Put((int)eyesX + 2, 94, 0xFF3346u);
+                c.P.Glow(eyesX, 94f, 8f, 0xFF2030u, 0.35f);
             }
             c.Snd(0.05f, "coin");
         });
@@ -229,8 +229,8 @@ internal sealed partial class TutoFilm
             Sparkles(c, 90f, 106f, c.T - 0.8f, 0.9f);
             if (c.T > 0.9f && c.T < 2f)
             {
-                c.P.Label("COUIC !", 90, 80, 16751280u);
-                Rings(c, 90f, 110f, c.T - 0.9f, 16751280u, 0.6f);
+                c.P.Label("COUIC !", 90, 80, 0xFF9AB0u);
+                Rings(c, 90f, 110f, c.T - 0.9f, 0xFF9AB0u, 0.6f);
             }
             if (c.T > 4f && c.T < 5f)
             {
@@ -268,7 +268,7 @@ internal sealed partial class TutoFilm
             else if (c.T < 5.6f)
             {
                 TutoPix p = c.P;
-                p.Fill(0, SY, 320, 112, 197898u);
+                p.Fill(0, SY, 320, 112, 0x03050Au);
                 p.TextC("CHOISIS TA SORTIE", 160, 20, c.Acc);
                 // Each row is x, y, width, height.
                 int[,] rooms = new int[6, 4]
@@ -336,7 +336,7 @@ internal sealed partial class TutoFilm
                     {
                         // Six debris bits, 2 px apart, start falling 0.04 s after one another and
                         // all land by 6.8 s.
-                        c.P.Disc(56 + k * 2, L(46f, 111f, P(c.T, 6.3f + k * 0.04f, 6.8f)), 1.6f, 6975354u);
+                        c.P.Disc(56 + k * 2, L(46f, 111f, P(c.T, 6.3f + k * 0.04f, 6.8f)), 1.6f, 0x6A6F7Au);
                     }
                 }
                 float mouseX = L(RingR, 160f, P(c.T, 5.8f, 7.2f));
@@ -382,7 +382,7 @@ internal sealed partial class TutoFilm
             }
             else
             {
-                Shards(c, 292f, 108f, c.T - 3f, 13626111u);
+                Shards(c, 292f, 108f, c.T - 3f, 0xCFEAFFu);
                 Rings(c, 292f, 108f, c.T - 3f, Red);
                 if (c.T < 4.5f)
                 {
@@ -402,7 +402,7 @@ internal sealed partial class TutoFilm
                 }
                 else
                 {
-                    Shards(c, 140f, 108f, c.T - 5.5f, 13626111u);
+                    Shards(c, 140f, 108f, c.T - 5.5f, 0xCFEAFFu);
                     Sparkles(c, 140f, 106f, c.T - 5.5f, 0.9f);
                     Robot(c, 140f, Yellow, 0, flip: false, P(c.T, 5.5f, 5.9f));
                     c.P.Label("REGRANDIR = BOULE BRISEE", 140, 84, Red);
@@ -426,7 +426,7 @@ internal sealed partial class TutoFilm
             Robe(c, creatureX, (c.T > 2f) ? 1 : 0, flip: true);
             if (blinded)
             {
-                Robe(c, creatureX, 0, flip: true, FlyTime * (1f - P(c.T, 3.5f, 5f)), 1, 16777215u, false);
+                Robe(c, creatureX, 0, flip: true, FlyTime * (1f - P(c.T, 3.5f, 5f)), 1, 0xFFFFFFu, false);
                 c.P.Label("AVEUGLEE !", (int)creatureX, 74, White);
             }
             if (c.T > 5.5f && c.T < 6.6f)
@@ -463,8 +463,8 @@ internal sealed partial class TutoFilm
             if (listening)
             {
                 float glare = 0.55f + 0.25f * (float)Math.Sin(c.T * 5f);
-                Robe(c, 252f, 3, flip: true, glare, 1, 16722490u, false);
-                c.P.Glow(252f, 100f, 26f, 16719920u, 0.25f);
+                Robe(c, 252f, 3, flip: true, glare, 1, 0xFF2A3Au, false);
+                c.P.Glow(252f, 100f, 26f, 0xFF2030u, 0.25f);
             }
             Robot(c, 46f, Yellow, (c.T < 1.2f) ? 1 : 0);
             if (c.T > 1.4f && c.T < 6.8f)
@@ -544,7 +544,7 @@ internal sealed partial class TutoFilm
                 for (int i = 0; i < 12; i++)
                 {
                     // Twelve motes are reseeded 10 times a second by (int)(c.T × 10).
-                    c.P.Add(200 + (int)(Hash(i + (int)(c.T * 10f) * 13) * 14f), FY - (int)(Hash(i * 3 + (int)(c.T * 10f)) * 28f), 9080730u, 0.4f);
+                    c.P.Add(200 + (int)(Hash(i + (int)(c.T * 10f) * 13) * 14f), FY - (int)(Hash(i * 3 + (int)(c.T * 10f)) * 28f), 0x8A8F9Au, 0.4f);
                 }
             }
             if (c.T > 0.8f && c.T < 2.6f)
@@ -560,7 +560,7 @@ internal sealed partial class TutoFilm
             float hunterX = L(20f, 184f, P(c.T, 3f, 5.2f));
             if (c.T < 5.5f)
             {
-                Robot(c, hunterX, 6284287u, (c.T > 3f && c.T < 5.2f) ? 1 : 0);
+                Robot(c, hunterX, Cyan, (c.T > 3f && c.T < 5.2f) ? 1 : 0);
                 Beam(c, hunterX + 5f, 104f, 1f, 70f, 0.8f);
             }
             else
@@ -741,7 +741,7 @@ internal sealed partial class TutoFilm
             Field(c, 212, System.Math.Max(proximity * 0.6f, burn));
             if (burn > 0f)
             {
-                c.P.Glow(212f, 84f, 30f, 4892927u, burn * 0.5f);
+                c.P.Glow(212f, 84f, 30f, 0x4AA8FFu, burn * 0.5f);
             }
             Robot(c, 256f, Yellow, 0, flip: true, 1f);
             if (c.T > 2.3f && c.T < 6f)
@@ -817,7 +817,7 @@ internal sealed partial class TutoFilm
                 Robot(c, 226f, Green);
             }
             float hunterX = ((c.T < 5.5f) ? 150f : L(150f, 212f, P(c.T, 5.5f, 6.3f)));
-            Robot(c, hunterX, 6284287u, (c.T > 5.5f && c.T < 6.3f) ? 1 : 0);
+            Robot(c, hunterX, Cyan, (c.T > 5.5f && c.T < 6.3f) ? 1 : 0);
             if (c.T > 0.3f && c.T < 2.8f)
             {
                 Banner(c, "TU ES LE DERNIER", 24, c.Acc, 1f, 2);
@@ -860,8 +860,8 @@ internal sealed partial class TutoFilm
                 string text = (seconds / 60).ToString() + ":" + (seconds % 60).ToString("00");
                 // The frozen state takes priority over the 10 s warning colour, so a frozen clock
                 // never shows the warning colour.
-                uint color = (uint)((!frozen) ? ((seconds <= 10) ? 16730714 : 16754237) : 9226495);
-                c.P.Fill(126, 46, 68, 20, 328714u, 0.8f);
+                uint color = (uint)((!frozen) ? ((seconds <= 10) ? Red : Orange) : Ice);
+                c.P.Fill(126, 46, 68, 20, 0x05040Au, 0.8f);
                 c.P.TextC(text, 160, 49, color, 2);
                 if (seconds <= 10)
                 {
@@ -902,9 +902,9 @@ internal sealed partial class TutoFilm
             int lift = (carried ? (6 + (int)Math.Round(Math.Sin(c.T * 6f) * 1.5)) : 0);
             if (carried)
             {
-                c.P.Glow(hunterX, 106 - lift, 14f, 16747040u, 0.5f);
+                c.P.Glow(hunterX, 106 - lift, 14f, 0xFF8A20u, 0.5f);
             }
-            Robot(c, hunterX, 6284287u, (c.T > 1.5f && c.T < 2.8f) ? 1 : 0, c.T < 2.8f, 1f, FY - lift);
+            Robot(c, hunterX, Cyan, (c.T > 1.5f && c.T < 2.8f) ? 1 : 0, c.T < 2.8f, 1f, FY - lift);
             if (carried)
             {
                 c.P.Label("EMPORTE !", (int)hunterX, 80, Orange);

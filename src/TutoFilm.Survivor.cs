@@ -857,12 +857,12 @@ internal sealed partial class TutoFilm
                 // example, clockT 3.5 gives 64 s, shown as "1:04". It drops to 10 s or less at
                 // about clockT 6.39, just before the tick sounds at 6.4.
                 int seconds = (int)Math.Ceiling(L(120f, 8f, P(clockT, 0.5f, 6.5f)));
-                string text = (seconds / 60).ToString() + ":" + (seconds % 60).ToString("00");
+                string readout = (seconds / 60).ToString() + ":" + (seconds % 60).ToString("00");
                 // The frozen state takes priority over the 10 s warning colour, so a frozen clock
                 // never shows the warning colour.
                 uint color = (uint)((!frozen) ? ((seconds <= 10) ? Red : Orange) : Ice);
                 c.P.Fill(126, 46, 68, 20, 0x05040Au, 0.8f);
-                c.P.TextC(text, 160, 49, color, 2);
+                c.P.TextC(readout, 160, 49, color, 2);
                 if (seconds <= 10)
                 {
                     EdgeTint(c, Red, 0.5f);

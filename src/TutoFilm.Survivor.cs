@@ -860,7 +860,7 @@ internal sealed partial class TutoFilm
                 string readout = (seconds / 60).ToString() + ":" + (seconds % 60).ToString("00");
                 // The frozen state takes priority over the 10 s warning colour, so a frozen clock
                 // never shows the warning colour.
-                uint color = (uint)((!frozen) ? ((seconds <= 10) ? Red : Orange) : Ice);
+                uint color = (!frozen) ? ((seconds <= 10) ? Red : Orange) : Ice;
                 c.P.Fill(126, 46, 68, 20, 0x05040Au, 0.8f);
                 c.P.TextC(readout, 160, 49, color, 2);
                 if (seconds <= 10)

@@ -258,7 +258,7 @@ namespace NorteRix
             Box(exPlat, new Vector3(0.235f, 0.27f, BoardZ), new Vector3(0.018f, 0.54f, 0.035f), ChapelArt.Gold);
 
             // --- le drain ---
-            Box(exPlat, new Vector3(0f, LastTearAt, -0.18f), new Vector3(LastTearAt, 0.1f, 0.1f), ChapelArt.DarkWood);
+            Box(exPlat, new Vector3(0f, 0.05f, -0.18f), new Vector3(0.05f, 0.1f, 0.1f), ChapelArt.DarkWood);
 
             // --- la poupee ---
             NewDoll();
